@@ -1,0 +1,58 @@
+using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb.SStable;
+
+namespace Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
+
+public class MemTable
+{
+    public OrderedDictionary<byte[], byte[]?> Entries { get; private set; } = new OrderedDictionary<byte[], byte[]?>();
+
+    public static MemTable FromFile(string e)
+    {
+        using var r = new LogReader(new FileStream(e, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), false);
+        return FromLogReader(r);
+    }
+
+    public static MemTable FromLogReader(LogReader e)
+    {
+        var _entries = new MemTable();
+        var map = new Dictionary<byte[], byte[]?>(ByteArrayComparer.Default);
+
+        while (e.GetNext(out var entryStream))
+        {
+            if (entryStream == null) continue;
+            using (entryStream)
+            using (var memReader = new BinaryReader(entryStream))
+            {
+                memReader.ReadUInt64(); //seqNum
+                var batchCount = memReader.ReadUInt32();
+
+                for (var i = 0; i < batchCount; i++)
+                {
+                    //if more than one of each batch it will add it repeatedly, newly added (2nd) will always be kept.
+                    var type = memReader.ReadByte();
+                    if (type == 1)
+                    {
+                        var key = memReader.ReadLevelDbByteArray();
+                        if (key == null) throw new InvalidDataException("Null key in memtable");
+                        var value = memReader.ReadLevelDbByteArray();
+                        map[key] = value;
+                        continue;
+                    }
+
+                    if (type == 0)
+                    {
+                        var key = memReader.ReadLevelDbByteArray();
+                        if (key == null) throw new InvalidDataException("Null key in memtable");
+                        map[key] = null;
+                        continue;
+                    }
+
+                    throw new InvalidDataException($"Invalid operation type: {type}");
+                }
+            }
+        }
+
+        _entries.Entries = new OrderedDictionary<byte[], byte[]?>(map.OrderBy(x => x.Key, ByteArrayComparer.Default));
+        return _entries;
+    }
+}

@@ -1,0 +1,36 @@
+using System.Collections;
+
+namespace Peltafen.Common;
+public class BucketArray<T> : IEnumerable<KeyValuePair<int, T>>
+{
+	//To index into a bucket, use last 10 bits
+	//To index into the bucket list, use the remaining high bits
+	private readonly T[][] _array;
+
+	public BucketArray(int e)
+	{
+		_array = new T[e][];
+	}
+
+	public ref T this[int e]
+	{
+		get { return ref (_array[e >> 10] ??= new T[1024])[e & 1023]; }
+	}
+
+	public IEnumerator<KeyValuePair<int, T>> GetEnumerator()
+	{
+		for (var i = 0; i < _array.Length; i++)
+		{
+			var arr = _array[i];
+			if (arr == null)
+				continue;
+			for (var j = 0; j < arr.Length; j++)
+				yield return new KeyValuePair<int, T>((i << 10) + j, arr[j]);
+		}
+	}
+
+	IEnumerator IEnumerable.GetEnumerator()
+	{
+		return GetEnumerator();
+	}
+}

@@ -1,0 +1,8 @@
+namespace Peltafen.Core.Expressions;
+
+public enum BinaryOperator
+{
+    And,
+    Xor,
+    Or
+}

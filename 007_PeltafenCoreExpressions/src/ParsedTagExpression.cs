@@ -1,0 +1,16 @@
+namespace Peltafen.Core.Expressions;
+
+public class ParsedTagExpression:ParsedExpression
+{
+    public ParsedTagExpression(string name)
+    {
+        Name=name;
+    }
+
+    public string Name { get; }
+
+    public override string ToString()
+    {
+        return Name;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.Project;
+
+public interface IBedrockToJavaBlockStateMapper
+{
+    int GetJavaBlockState(int bedrockBlockStateIndex);
+}

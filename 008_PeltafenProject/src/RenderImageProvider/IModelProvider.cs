@@ -1,0 +1,9 @@
+using System;
+using Peltafen.Core.Isometric;
+
+namespace Peltafen.Project.RenderImageProvider;
+
+public interface IModelProvider : IDisposable
+{
+    Model GetModel(string modelName);
+}

@@ -1,0 +1,9 @@
+namespace Peltafen.Core.Isometric;
+
+public enum FlatShadingStyle
+{
+	None,
+	Static,
+	SunAligned,
+	Realistic
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateAmbientOcclusionMapProvider
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	AmbientOcclusionMap[] this[int blockStateId] { get; }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateCombinedImageProvider
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	BlockStateCombinedImage[] this[int blockStateId] { get; }
+}

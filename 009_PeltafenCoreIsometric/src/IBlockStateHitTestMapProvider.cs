@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateHitTestMapProvider
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	float[][] this[int blockStateId] { get; }
+}

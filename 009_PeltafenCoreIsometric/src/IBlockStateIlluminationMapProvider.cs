@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateIlluminationMapProvider
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	IsometricIlluminationMap[] this[int blockStateId] { get; }
+}

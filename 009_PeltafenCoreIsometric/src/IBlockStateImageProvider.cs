@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateImageProvider
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	Rgba32[][] this[int blockStateId] { get; }
+}

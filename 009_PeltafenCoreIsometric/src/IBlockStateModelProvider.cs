@@ -1,0 +1,13 @@
+using System;
+using System.Threading.Tasks;
+using Peltafen.Common;
+using MathNet.Spatial.Euclidean;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateModelProvider : IDisposable
+{
+	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+	IRefC<RandomVariants<BlockStateModel>> this[int blockStateId] { get; }
+}

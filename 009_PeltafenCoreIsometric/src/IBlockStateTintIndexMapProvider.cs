@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Peltafen.Core.Isometric;
+
+public interface IBlockStateTintIndexMapProvider
+{
+    Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
+
+    byte[][] this[int blockStateId] { get; }
+}

@@ -1,0 +1,14 @@
+namespace Peltafen.Core.Isometric;
+
+public enum IsometricProjectionKind
+{
+	/// <summary>
+	/// True axonometric.
+	/// </summary>
+	Axonometric,
+
+	/// <summary>
+	/// Cabinet projection.
+	/// </summary>
+	Cabinet
+}

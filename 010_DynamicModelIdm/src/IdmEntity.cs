@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace DynamicModel.Idm;
+
+[AttributeUsage(AttributeTargets.Interface)]
+public class IdmEntity : Attribute
+{
+
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace DynamicModel.Idm;
+
+public class ModelDefinition
+{
+
+
+    public ICollection<EntityDefinition> EntityDefinitions { get; set; } = new List<EntityDefinition>();
+
+}

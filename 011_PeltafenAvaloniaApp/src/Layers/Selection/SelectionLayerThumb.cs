@@ -1,0 +1,10 @@
+using Avalonia.Controls.Primitives;
+
+namespace Peltafen.AvaloniaApp.Layers.Selection;
+
+public class SelectionLayerThumb : Thumb
+{
+    public SelectionLayerThumb()
+    {
+    }
+}

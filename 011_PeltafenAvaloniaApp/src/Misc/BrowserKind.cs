@@ -1,0 +1,12 @@
+namespace Peltafen.AvaloniaApp.Misc;
+
+public enum BrowserKind
+{
+    Unknown,
+    InternetExplorer,
+    Edge,
+    Chrome,
+    Firefox,
+    Safari,
+    Opera
+}

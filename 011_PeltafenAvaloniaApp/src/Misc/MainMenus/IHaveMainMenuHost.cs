@@ -1,0 +1,6 @@
+namespace Peltafen.AvaloniaApp.Misc.MainMenus;
+
+public interface IHaveMainMenuHost
+{
+    MainMenuHost MainMenuHost { get; }
+}

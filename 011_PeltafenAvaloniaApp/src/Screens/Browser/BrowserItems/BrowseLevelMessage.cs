@@ -1,0 +1,5 @@
+namespace Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
+
+public class BrowseLevelMessage
+{
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
+
+public interface IHavePath
+{
+    string Path { get; }
+}

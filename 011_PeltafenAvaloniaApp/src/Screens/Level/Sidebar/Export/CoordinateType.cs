@@ -1,0 +1,8 @@
+namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Export;
+
+public enum CoordinateType
+{
+    Block,
+    Chunk,
+    Region
+}

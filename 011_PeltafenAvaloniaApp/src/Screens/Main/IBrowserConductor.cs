@@ -1,0 +1,6 @@
+namespace Peltafen.AvaloniaApp.Screens.Main;
+
+public interface IBrowserConductor
+{
+    bool IsBrowserVisible { get; set; }
+}

@@ -1,0 +1,5 @@
+using Caliburn.Micro;
+
+namespace Peltafen.AvaloniaApp.Screens.Settings;
+
+public class EngineSettingsViewModel : Screen;

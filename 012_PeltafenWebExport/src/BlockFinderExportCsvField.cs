@@ -1,0 +1,11 @@
+namespace Peltafen.WebExport
+{
+    public enum BlockFinderExportCsvField
+    {
+        Block,
+        State,
+        X,
+        Z,
+        Y
+    }
+}

@@ -1,0 +1,10 @@
+using Peltafen.Common;
+
+namespace Peltafen.Core.Shadows;
+
+public interface IShadowMapCacheHolder : IAsyncDisposable
+{
+	Task PreloadAsync(CancellationToken cancel);
+
+	IRef<IShadowMap>? GetCompositeShadowMap();
+}

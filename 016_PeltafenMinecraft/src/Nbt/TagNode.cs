@@ -1,0 +1,8 @@
+namespace Peltafen.Minecraft.Nbt;
+
+public abstract class TagNode
+{
+	public abstract TagNode Copy();
+
+	public abstract TagType GetTagType();
+}

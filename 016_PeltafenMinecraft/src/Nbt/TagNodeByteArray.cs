@@ -1,0 +1,14 @@
+namespace Peltafen.Minecraft.Nbt;
+
+public class TagNodeByteArray : TagNode
+{
+	public TagNodeByteArray(byte[] data) => Data = data;
+
+	public byte[] Data { get; set; }
+
+	public override TagNode Copy() => new TagNodeByteArray(Data);
+
+	public override TagType GetTagType() => TagType.ByteArray;
+
+	public override string ToString() => Data.ToString();
+}

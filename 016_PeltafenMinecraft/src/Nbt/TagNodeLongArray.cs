@@ -1,0 +1,14 @@
+namespace Peltafen.Minecraft.Nbt;
+
+public class TagNodeLongArray : TagNode
+{
+	public TagNodeLongArray(long[] data) => Data = data;
+
+	public long[] Data { get; set; }
+
+	public override TagNode Copy() => new TagNodeLongArray(Data);
+
+	public override TagType GetTagType() => TagType.LongArray;
+
+	public override string ToString() => Data.ToString();
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.Core.BlockModelRender;
+
+public interface IBlockModel
+{
+    IReadOnlyList<IBlockModelPart> Parts { get; }
+}

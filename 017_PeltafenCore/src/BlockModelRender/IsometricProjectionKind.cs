@@ -1,0 +1,7 @@
+namespace Peltafen.Core.BlockModelRender;
+
+public enum IsometricProjectionKind
+{
+    Axonometric,
+    Cabinet
+}

@@ -1,0 +1,10 @@
+namespace Peltafen.Core.BlockModelRender;
+
+public enum Viewpoint
+{
+    Top,
+    North,
+    South,
+    East,
+    West
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.Core.ChunkProcessor;
+
+public class RegionChunkProcessorServiceOptions
+{
+    public int? MaxRegionProcessorCount { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace Peltafen.Core.Expressions;
+
+public abstract class ParsedBinaryOperation : ParsedExpression
+{
+	protected ParsedBinaryOperation(ParsedExpression left, ParsedExpression right)
+	{
+		Left = left;
+		Right = right;
+	}
+
+	public ParsedExpression Left { get; set; }
+	public ParsedExpression Right { get; set; }
+}

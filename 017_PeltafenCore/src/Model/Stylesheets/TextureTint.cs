@@ -1,0 +1,9 @@
+namespace Peltafen.Core.Model.Stylesheets;
+
+public enum TextureTint
+{
+    None,
+    Grass,
+    Foliage,
+    Water
+}

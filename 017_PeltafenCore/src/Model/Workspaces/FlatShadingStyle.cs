@@ -1,0 +1,9 @@
+namespace Peltafen.Core.Model.Workspaces;
+
+public enum FlatShadingStyle
+{
+    None,
+    Static,
+    SunAligned,
+    Realistic
+}

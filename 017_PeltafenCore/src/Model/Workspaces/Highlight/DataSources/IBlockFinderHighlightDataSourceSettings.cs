@@ -1,0 +1,11 @@
+using DynamicModel.Idm;
+
+namespace Peltafen.Core.Model.Workspaces.Highlight.DataSources;
+
+[IdmEntity]
+public interface IBlockFinderHighlightDataSourceSettings
+{
+    string Expression { get; set; }
+    int? MinY { get; set; }
+    int? MaxY { get; set; }
+}

@@ -1,0 +1,9 @@
+using DynamicModel.Idm;
+
+namespace Peltafen.Core.Model.Workspaces;
+
+[IdmEntity]
+public interface IStylesheetSettings
+{
+    IDictionary<string, string> Settings { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Peltafen.Core.Processing;
+
+public interface IHaveConsumers
+{
+    void AddConsumer();
+
+    void RemoveConsumer();
+}

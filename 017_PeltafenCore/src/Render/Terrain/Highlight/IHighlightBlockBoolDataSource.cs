@@ -1,0 +1,8 @@
+using Peltafen.Geometry;
+
+namespace Peltafen.Core.Render.Terrain.Highlight;
+
+public interface IHighlightBlockBoolDataSource : IHighlightBlockDataSource
+{
+    bool GetValue(BlockPoint blockPoint);
+}

@@ -1,0 +1,11 @@
+using Nito.AsyncEx.Synchronous;
+using SixLabors.ImageSharp.Advanced;
+using Peltafen.Core.Tiles.Terrain.Slice;
+using Peltafen.Geometry;
+
+namespace Peltafen.Core.Render.Terrain;
+
+public interface IShadowMapGenerator : IShadowMap
+{
+    void Generate(BlockPoint blockPoint, TerrainDbBlocksToSliceBlocksConverter sliceBlockSource);
+}

@@ -1,0 +1,9 @@
+namespace Peltafen.Core.Render.Terrain;
+
+public enum ShadowMode
+{
+    Heightmap,
+    Blockmap,
+    BlockmapWithOpacity,
+    BlockmapWithBlockstate
+}

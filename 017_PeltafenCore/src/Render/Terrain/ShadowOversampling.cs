@@ -1,0 +1,8 @@
+namespace Peltafen.Core.Render.Terrain;
+
+public enum ShadowOversampling
+{
+    One,
+    Four,
+    Five
+}

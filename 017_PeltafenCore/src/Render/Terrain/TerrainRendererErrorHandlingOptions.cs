@@ -1,0 +1,7 @@
+namespace Peltafen.Core.Render.Terrain
+{
+    public class TerrainRendererErrorHandlingOptions
+    {
+        public bool HandleExceptions { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.Core.Resolver;
+
+public interface INameMatcher
+{
+    bool IsMatch(ReadOnlySpan<char> searchPattern, ReadOnlySpan<char> name);
+}

@@ -1,0 +1,8 @@
+namespace Peltafen.Core.Tags;
+
+public enum BlockMatchResult
+{
+    No = 0,
+    YesStateIndependent,
+    YesStateDependent
+}

@@ -1,0 +1,6 @@
+namespace Peltafen.Core.Tags;
+
+public interface IGeneratorFactory
+{
+    Task CreateGeneratorTask(int param);
+}

@@ -1,0 +1,7 @@
+namespace Peltafen.Core.Textures.BedrockResourcePacks;
+
+public enum ManifestModuleType
+{
+    Resources,
+    Data
+}

@@ -1,0 +1,7 @@
+namespace Peltafen.Core.Textures;
+
+public interface IBlockTextureProvider
+{
+    public IMultiTexture? GetBlockTexture(int blockState, int? biome);
+    public Task EnsureGenerated(ReadOnlyMemory<int> blockStates);
+} 

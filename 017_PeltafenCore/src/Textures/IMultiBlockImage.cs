@@ -1,0 +1,6 @@
+namespace Peltafen.Core.Textures;
+
+public interface IMultiBlockImage
+{
+    IBlockImage GetImage(int size);
+}

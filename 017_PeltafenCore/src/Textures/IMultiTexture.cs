@@ -1,0 +1,6 @@
+namespace Peltafen.Core.Textures;
+
+public interface IMultiTexture
+{
+    public ITexture GetTexture(int size);
+}

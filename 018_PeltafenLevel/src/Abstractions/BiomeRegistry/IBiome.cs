@@ -1,0 +1,6 @@
+namespace Peltafen.Level.Abstractions.BiomeRegistry;
+
+public interface IBiome : IHaveName
+{
+    int Index { get; }
+}

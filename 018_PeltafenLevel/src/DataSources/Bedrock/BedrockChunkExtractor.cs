@@ -1,0 +1,368 @@
+using System.Buffers.Binary;
+using System.Text;
+using CommunityToolkit.HighPerformance.Buffers;
+using Peltafen.Allocation;
+using Peltafen.Geometry;
+using Peltafen.Level.Abstractions.BiomeRegistry;
+using Peltafen.Level.Abstractions.BlockRegistry;
+using Peltafen.Level.DataSources.Java.Flattened;
+using Peltafen.Level.DataSources.Java.Flattened.ChunkDataMappings;
+using Peltafen.Level.Extensions.BlocksAndBiomes;
+using Peltafen.Level.Registry.Blocks;
+using Peltafen.Minecraft.BitPackedArray;
+using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
+using Peltafen.Minecraft.Nbt;
+using Peltafen.Minecraft.Nbt.Parsers;
+
+namespace Peltafen.Level.DataSources.Bedrock;
+
+public partial class BedrockChunkExtractor : IDisposable {
+    private byte[] _blockNameBuffer = Allocator<byte>.Shared.Rent(128);
+
+    private KeyValuePair<BlockProperty, BlockPropertyValue>[]
+        _propBuffer = Allocator<KeyValuePair<BlockProperty, BlockPropertyValue>>.Shared.Rent(128);
+
+    public BedrockChunkExtractor(
+        Minecraft.FileFormats.Bedrock.LevelDb.Db levelDb,
+        IBlockRegistry blockRegistry,
+        IBiomeRegistry biomeRegistry,
+        IBiomeNumberMap biomeNumberMap) {
+        LevelDb = levelDb;
+        BlockRegistry = blockRegistry;
+        BiomeNumberMap = biomeNumberMap;
+        BiomeRegistry = biomeRegistry;
+    }
+
+    public Minecraft.FileFormats.Bedrock.LevelDb.Db LevelDb { get; }
+
+    private static readonly byte[] TAG_NAME = Encoding.UTF8.GetBytes("name");
+    private static readonly byte[] TAG_STATES = Encoding.UTF8.GetBytes("states");
+
+
+    /// <summary>
+    /// The new storage block spec formatted as little endian integer32, length <paramref name="bytesRead"/>
+    /// </summary>
+    private void SkipSectionBlockStorage(
+        ReadOnlyMemory<byte> data,
+        out int bytesRead) {
+        var header = data.Span[0];
+        var bitsPerBlock = header >> 1;
+
+        // 2D
+        if (bitsPerBlock == 0) {
+            bytesRead = 1;
+            return;
+        }
+
+        var dataLength =
+            AlignedLittleEndianInt32Accessor.GetInt32ArrayLength(
+                1 << 4 * 3,
+                bitsPerBlock) * sizeof(int);
+
+        var paletteLength = BinaryPrimitives.ReadInt32LittleEndian(
+            data.Span.Slice(dataLength + 1));
+
+        bytesRead = dataLength + 1 + sizeof(int);
+        var remainder = data.Slice(dataLength + 1 + sizeof(int));
+
+        if (paletteLength < 0 || paletteLength > remainder.Length)
+            throw new InvalidDataException("Invalid block palette length.");
+
+        for (var i = 0; i < paletteLength; i++) {
+            using var parser = new BinaryNbtMemoryParserOwner(remainder,
+                BinaryNbtFormat.Bedrock);
+            var p = parser.Parser;
+            p.BeginChildren();
+
+            // parse nbt
+            while (p.FetchNextSibling()) ;
+
+            bytesRead += p.InputPosition;
+            remainder = remainder.Slice(p.InputPosition);
+        }
+    }
+
+    /// <summary>
+    /// The new storage block spec formatted as little endian integer32, length <paramref name="bytesRead"/>
+    /// </summary>
+    private void LoadSectionBlockStorage(
+        FlattenedSectionData section,
+        ReadOnlyMemory<byte> data,
+        out int bytesRead) {
+        var header = data.Span[0];
+        var bitsPerBlock = header >> 1;
+
+        section.BitsPerBlock = bitsPerBlock;
+        section.BlockStateEncoding = BlockStateEncoding.AlignedLittleEndian32;
+        section.BlockStateLayout = BlockStateLayout.Xzy;
+
+        // 2D
+        if (bitsPerBlock == 0) {
+            bytesRead = 1;
+            return;
+        }
+
+        var dataLength =
+            AlignedLittleEndianInt32Accessor.GetInt32ArrayLength(
+                1 << 4 * 3,
+                bitsPerBlock) * sizeof(int);
+
+        section.BlockStates =
+            ArraySegmentPoolExtensions.Allocate<byte>(dataLength);
+
+        var blocksData = data.Span.Slice(1, dataLength);
+        blocksData.CopyTo(section.BlockStates.Value.Array!);
+
+        var paletteData = data.Slice(dataLength + 1);
+        var paletteLength = BinaryPrimitives.ReadInt32LittleEndian(paletteData.Span);
+        if (paletteLength < 0 || paletteLength > paletteData.Length - sizeof(int))
+            throw new InvalidDataException("Invalid block palette length.");
+        section.BlockPalette = ArraySegmentPoolExtensions.Allocate<int>(paletteLength);
+
+        bytesRead = dataLength + 1 + sizeof(int);
+        var remainder = paletteData.Slice(sizeof(int));
+
+        for (var i = 0; i < paletteLength; i++) {
+            using var parser = new BinaryNbtMemoryParserOwner(remainder,
+                BinaryNbtFormat.Bedrock);
+            var p = parser.Parser;
+
+            var dataLen = 0;
+            var pc = 0;
+            p.BeginChildren();
+
+            // parse nbt
+            while (p.FetchNextSibling()) {
+                if (p.NameEquals(TAG_NAME)) {
+                    p.GetData(_blockNameBuffer);
+                    dataLen = p.DataLength;
+                }
+                else if (p.NameEquals(TAG_STATES)) {
+                    p.BeginChildren();
+
+                    while (p.FetchNextSibling()) {
+                        var prop = BlockRegistry.GetOrAddBlockProperty(
+                            p.NameMemory);
+                        var val = prop.GetOrAddValue(
+                            p.DataMemory, p.Type,
+                            BinaryNbtFormat.Bedrock);
+
+                        if (pc >= _propBuffer.Length)
+                            GrowPropBuffer();
+
+                        _propBuffer[pc] = new KeyValuePair<BlockProperty,
+                            BlockPropertyValue
+                        >(prop, val);
+                        pc++;
+                    }
+                }
+            }
+
+            if (dataLen <= 0)
+                section.BlockPalette.Value.Array![i] = BlockRegistry.Air.Index;
+            else {
+                var key = new BlockKey(
+                    _blockNameBuffer.AsMemory(0, dataLen)
+                );
+                var state = BlockRegistry.GetOrAddBlockState(key,
+                    _propBuffer.AsMemory(0, pc));
+
+                section.BlockPalette.Value.Array![i] = state.Index;
+            }
+
+            bytesRead += p.InputPosition;
+            remainder = remainder.Slice(p.InputPosition);
+        }
+    }
+
+    private void GrowPropBuffer() {
+        var larger = Allocator<KeyValuePair<BlockProperty, BlockPropertyValue>>.Shared.Rent(
+            _propBuffer.Length * 2);
+        _propBuffer.AsSpan().CopyTo(larger);
+        Allocator<KeyValuePair<BlockProperty, BlockPropertyValue>>.Shared.Return(
+            _propBuffer, true);
+        _propBuffer = larger;
+    }
+
+    public IBlockRegistry BlockRegistry { get; }
+    public IBiomeRegistry BiomeRegistry { get; }
+
+    public IBiomeNumberMap BiomeNumberMap { get; }
+    
+    public async Task<FlattenedChunkData> LoadChunkAsync(
+        ChunkPoint chunkPoint, int dimensionNumber) {
+        var chunk = FlattenedChunkData.Create(WorldMetrics.Minecraft);
+        chunk.Location = chunkPoint;
+        var key = ChunkKey.EncodePosition(chunkPoint.X, chunkPoint.Z, dimensionNumber);
+
+        var entries = await LevelDb.EnumEntriesWithPrefixAsync(key,
+            dimensionNumber == 0
+                ? ChunkKey.ValidLengthsWithoutDimension
+                : ChunkKey.ValidLengthsWithDimension).ConfigureAwait(false);
+
+        using var sections = new ArrayPoolBufferWriter<FlattenedSectionData>(64);
+        foreach (var entry in entries) {
+            if (entry.Value is { } valueSegment) {
+                var k = ChunkKey.Decode(entry.Key.Span);
+
+                if (k is { Dimension: { } d, Type: { } t }
+                    && d == dimensionNumber
+                    && t == ChunkKeyType.SubChunkBlocks) {
+                    var ms = LoadSectionBlocks(valueSegment);
+                    if (ms is not null) {
+                        ms.Y = k.Value.SubChunkIndex;
+
+                        sections.Write(ms);
+                    }
+                }
+            }
+        }
+
+        if (sections.WrittenCount > 0)
+            chunk.LoadSections(sections);
+
+        sections.Clear();
+
+        Load2DBiomes(chunkPoint, dimensionNumber, entries, chunk);
+        Load3DBiomes(chunkPoint, dimensionNumber, entries, chunk);
+
+        foreach (var entry in entries) {
+            if (entry.Value is { } valueSegment) {
+                if (valueSegment.Array is not null) {
+                    Allocator<byte>.Shared.Return(valueSegment.Array, false);
+                }
+            }
+        }
+
+        return chunk;
+    }
+
+    private bool Load3DBiomes(
+        ChunkPoint chunkPoint,
+        int dimensionNumber,
+        Dictionary<ReadOnlyMemory<byte>, ArraySegment<byte>?> entries,
+        FlattenedChunkData chunk) {
+        foreach (var entry in entries) {
+            if (entry.Value is { } valueSegment) {
+                var k = ChunkKey.Decode(entry.Key.Span);
+
+                if (k is { Type: ChunkKeyType.SubChunkBiomes }) {
+                    chunk.BiomeLayout = BiomeLayout.BedrockSectionPalette;
+                    Load3DBiomesFromData(chunk, valueSegment);
+                    return true;
+                }
+            }
+        }
+
+        return false;
+    }
+
+    private void Load3DBiomesFromData(
+        FlattenedChunkData chunk,
+        ReadOnlyMemory<byte> biomeEntryValue) {
+        if (chunk.Sections == null)
+            return;
+
+        var data = biomeEntryValue.Span;
+
+        data = data.Slice(512);
+
+        foreach (var section in chunk.Sections) {
+            if (section is null || section.Y < -4 || section.Y > 19)
+                continue;
+
+            var header = data[0];
+            data = data.Slice(1);
+
+            if (header == 0xFF)
+                return;
+
+            var isPersisted = (header & 1) == 1;
+            if (!isPersisted)
+                return;
+
+            var bitsPerBiome = header >> 1;
+
+            var paletteLength = 1;
+
+            if (bitsPerBiome > 0) {
+                var dataLength =
+                    AlignedLittleEndianInt32Accessor.GetInt32ArrayLength(
+                        1 << 4 * 3,
+                        bitsPerBiome) * sizeof(int);
+
+                section.Biomes =
+                    ArraySegmentPoolExtensions.Allocate<byte>(dataLength);
+
+                var blocksData = data.Slice(0, dataLength);
+                blocksData.CopyTo(section.Biomes.Value.Array!);
+
+                data = data.Slice(dataLength);
+
+                paletteLength =
+                    BinaryPrimitives.ReadInt32LittleEndian(data);
+                data = data.Slice(4);
+
+                if (paletteLength < 0 || paletteLength > data.Length / 4)
+                    throw new InvalidDataException("Invalid biome palette length.");
+
+                section.BitsPerBiome = bitsPerBiome;
+                section.BiomeAccessor =
+                    BitPackedArrayAccessor.AlignedLittleEndianInt32Intf[
+                        bitsPerBiome];
+
+                section.BiomeLayout = BiomeLayout.BedrockSectionPalette;
+            }
+
+            section.BiomePalette =
+                ArraySegmentPoolExtensions.Allocate<int>(paletteLength);
+
+            for (var i = 0; i < paletteLength; i++) {
+                var biomePackedNumber =
+                    BinaryPrimitives.ReadInt32LittleEndian(data);
+                data = data.Slice(4);
+
+                var biome = BiomeNumberMap.GetBiome(biomePackedNumber);
+
+                section.BiomePalette.Value.Array![i] = biome.Index;
+            }
+        }
+    }
+
+    private bool Load2DBiomes(ChunkPoint chunkPoint, int dimensionNumber,
+        Dictionary<ReadOnlyMemory<byte>, ArraySegment<byte>?> entries,
+        FlattenedChunkData chunk) {
+        foreach (var entry in entries) {
+            if (entry.Value is { } valueSegment) {
+                var k = ChunkKey.Decode(entry.Key.Span);
+
+                if (k is { Type: ChunkKeyType.Data2D }) {
+                    Load2DBiomesFromData(chunk, valueSegment);
+                    return true;
+                }
+            }
+        }
+
+        return false;
+    }
+
+    private void Load2DBiomesFromData(
+        FlattenedChunkData chunkData,
+        ReadOnlyMemory<byte> data) {
+        if (data.Length == 768) {
+            chunkData.BiomeLayout = BiomeLayout.FlatZxLegacy;
+            chunkData.Biomes = ArraySegmentPoolExtensions.Allocate<byte>(256);
+
+            var heightMap = data.Span;
+            var biomeMap = heightMap.Slice(512, 256);
+
+            biomeMap.CopyTo(chunkData.Biomes.Value!);
+        }
+    }
+
+    public void Dispose() {
+        Allocator<byte>.Shared.Return(_blockNameBuffer, false);
+        Allocator<KeyValuePair<BlockProperty, BlockPropertyValue>>.Shared.Return(
+            _propBuffer, true);
+    }
+}

@@ -1,0 +1,24 @@
+using System.Collections.Concurrent;
+using System.Threading.Channels;
+using CommunityToolkit.HighPerformance.Buffers;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Extensions.ObjectPool;
+using Nito.AsyncEx;
+using Peltafen.Common;
+using Peltafen.Geometry;
+using Peltafen.Level.Abstractions;
+using Peltafen.Level.Abstractions.DataSources;
+using Peltafen.Level.Abstractions.EntityRegistry;
+using Peltafen.Level.Abstractions.Logging;
+using Peltafen.Level.DataSources.Java.Flattened;
+using Peltafen.Level.Downscaling;
+using Peltafen.Level.Registry.EntityRegistry;
+using Peltafen.Level.XaeroMap;
+using Peltafen.Minecraft.Compression;
+using Peltafen.Minecraft.FileFormats.Bedrock;
+using Peltafen.Minecraft.FileFormats.Bedrock.LevelDat;
+using Peltafen.Minecraft.Nbt.Serialization;
+using Peltafen.Minecraft.Nbt.Tags;
+using Peltafen.Minecraft.Serialization;
+
+namespace Peltafen.Level.DataSources.Bedrock;

@@ -1,0 +1,5 @@
+namespace Peltafen.Level.DataSources.Bedrock;
+
+public class RequiredResourcePack : BedrockRequiredPackBase
+{
+}

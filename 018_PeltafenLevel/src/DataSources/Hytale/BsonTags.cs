@@ -1,0 +1,3 @@
+using Peltafen.Minecraft.Nbt.Tags;
+
+namespace Peltafen.Level.DataSources.Hytale;

@@ -1,0 +1,4 @@
+using System.Buffers.Binary;
+using Peltafen.Geometry;
+
+namespace Peltafen.Level.DataSources.Java.Flattened;

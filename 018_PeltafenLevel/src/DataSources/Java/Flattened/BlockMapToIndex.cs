@@ -1,0 +1,5 @@
+using System.Buffers;
+using CommunityToolkit.HighPerformance.Buffers;
+using Peltafen.Geometry;
+
+namespace Peltafen.Level.DataSources.Java.Flattened;

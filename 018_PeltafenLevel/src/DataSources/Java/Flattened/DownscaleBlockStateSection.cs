@@ -1,0 +1,3 @@
+using Peltafen.Geometry;
+
+namespace Peltafen.Level.DataSources.Java.Flattened;

@@ -1,0 +1,4 @@
+using Peltafen.Geometry;
+using Peltafen.Level.Abstractions.DataSources;
+
+namespace Peltafen.Level.DataSources.Java.Flattened;

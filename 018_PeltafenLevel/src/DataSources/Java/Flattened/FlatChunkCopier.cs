@@ -1,0 +1,1 @@
+namespace Peltafen.Level.DataSources.Java.Flattened;

@@ -1,0 +1,3 @@
+using System.Buffers;
+
+namespace Peltafen.Level.DataSources.Java.Flattened.PayloadState;

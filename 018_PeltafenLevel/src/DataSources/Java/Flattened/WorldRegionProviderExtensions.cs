@@ -1,0 +1,3 @@
+using Peltafen.Level.Abstractions.DataSources;
+
+namespace Peltafen.Level.DataSources.Java.Flattened;

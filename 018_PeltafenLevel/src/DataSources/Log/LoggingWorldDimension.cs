@@ -1,0 +1,7 @@
+using Microsoft.Extensions.Primitives;
+using Peltafen.Level.Abstractions.DataSources;
+using Peltafen.Level.Abstractions.Logging;
+using Peltafen.Minecraft.Nbt.Tags;
+using Peltafen.Minecraft.Nbt.Util;
+
+namespace Peltafen.Level.DataSources.Log;

@@ -1,0 +1,5 @@
+using System.Buffers;
+using CommunityToolkit.HighPerformance.Helpers;
+using Peltafen.Geometry;
+
+namespace Peltafen.Level.Downscaling;

@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+using System.Threading.Channels;
+using Microsoft.Extensions.Primitives;
+using Peltafen.Level.Abstractions.BiomeRegistry;
+using Peltafen.Level.Abstractions.BlockRegistry;
+using Peltafen.Level.Abstractions.DataSources;
+using Peltafen.Level.Abstractions.EntityRegistry;
+
+namespace Peltafen.Level.Registry.Biomes;

@@ -1,0 +1,4 @@
+using Peltafen.Level.Abstractions;
+using Peltafen.Level.Abstractions.BlockRegistry;
+
+namespace Peltafen.Level.Registry.Mapping;
