@@ -17,6 +17,12 @@ public class BucketArray<T> : IEnumerable<KeyValuePair<int, T>>
 		get { return ref (_array[e >> 10] ??= new T[1024])[e & 1023]; }
 	}
 
+	public void EnsureBucketCreatedForIndex(int e)
+	{
+		if (_array[e >> 10] == null)
+			Interlocked.CompareExchange(ref _array[e >> 10], new T[1024], null);
+	}
+
 	public IEnumerator<KeyValuePair<int, T>> GetEnumerator()
 	{
 		for (var i = 0; i < _array.Length; i++)
