@@ -40,6 +40,7 @@ public partial class Map : ReactiveObject, IMap
                 .FirstOrDefault(x => v >= x.MinZoomLevel && v <= x.MaxZoomLevel);
             IsIsometric = IsIsometricEnabled && il != null;
         }).DisposeWith(Disposables);
+        this.WhenAnyValue(x => x.ContentLocation).SubscribePrimitives(_ => UpdateViewport()).DisposeWith(Disposables);
     }
 
     [Reactive] public partial Point? ClickContentLocation { get; set; }

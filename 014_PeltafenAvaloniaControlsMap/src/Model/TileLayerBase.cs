@@ -23,7 +23,7 @@ public abstract class TileLayerBase : Layer
         TileSize = tileSize;
         this.WhenAnyValue(x => x.Map.ContentViewport, x => x.IsActuallyVisible).SubscribePrimitives(v =>
         {
-            if (v.Item2) UpdateVisibleTiles();
+            if (v.Property2) UpdateVisibleTiles();
         }).DisposeWith(_disposables);
         this.WhenAnyValue(x => x.Map).SubscribePrimitives(m => { UpdateVisibleTiles(); })
             .DisposeWith(_disposables);
@@ -107,7 +107,7 @@ public abstract class TileLayerBase : Layer
                 var tileKey = new TileKey(tp.X, tp.Z, zoomLevel);
                 if (!_visibleTiles.ContainsKey(tileKey))
                 {
-                    var d = RefCountable.Create<ITile>(CreateTile(tileKey)!)!;
+                    var d = RefCountable.Create<ITile>(CreateTile(tileKey)!)!.Value;
                     _visibleTiles[tileKey] = d;
                     d.Item.PropertyChanged += VisibleTilePropertyChanged;
                     tilesCreated.Add(d.Clone());

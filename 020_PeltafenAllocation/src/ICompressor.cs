@@ -1,0 +1,6 @@
+namespace Peltafen.Allocation;
+
+public interface ICompressor
+{
+    IArrayPoolMemoryOwner<byte> Decompress(ReadOnlyMemory<byte> compressed);
+}
