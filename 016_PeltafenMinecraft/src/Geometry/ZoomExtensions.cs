@@ -1,6 +1,7 @@
 namespace Peltafen.Minecraft.Geometry;
 
 using System;
+using Peltafen.Geometry;
 
 public static class ZoomExtensions
 {

@@ -1,3 +1,5 @@
+using Peltafen.Allocation;
+
 namespace Peltafen.Minecraft.Misc;
 
 public static class StreamExtensions
@@ -25,5 +27,29 @@ public static class StreamExtensions
             if(bytesRead <= 0) throw new EndOfStreamException();
             numBytes -= bytesRead;
         }
+    }
+
+    /// <summary>
+    /// Reads the rest of the stream into pooled memory
+    /// </summary>
+    /// <param name="stream"></param>
+    /// <returns></returns>
+    public static IArrayPoolMemoryOwner<byte> ReadToPooledMemory(this Stream stream)
+    {
+        var buffer = Allocator<byte>.Shared.Rent(64 * 1024);
+        var length = 0;
+        int bytesRead;
+        while((bytesRead = stream.Read(buffer, length, buffer.Length - length)) > 0)
+        {
+            length += bytesRead;
+            if(length < buffer.Length)
+                continue;
+            var larger = Allocator<byte>.Shared.Rent(buffer.Length * 2);
+            buffer.AsSpan().CopyTo(larger);
+            Allocator<byte>.Shared.Return(buffer);
+            buffer = larger;
+        }
+
+        return Allocator<byte>.Shared.CreateOwner(buffer, 0, length);
     }
 }

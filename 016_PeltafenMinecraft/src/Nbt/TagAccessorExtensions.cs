@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 
-namespace Peltafen.Minecraft.Nbt;
+namespace Peltafen.Minecraft.Nbt.Extensions;
 
 public static class TagAccessorExtensions
 {

@@ -1,13 +1,15 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.IO;
+using System.Collections.Concurrent;
 using System.Threading;
 using ICSharpCode.SharpZipLib.GZip;
 using Microsoft.Extensions.ObjectPool;
-using Microsoft.Toolkit.HighPerformance;
+using CommunityToolkit.HighPerformance;
 using LibDeflate;
+using Peltafen.Allocation;
 
-namespace Peltafen.Minecraft.Java.Regions;
+namespace Peltafen.Minecraft.FileFormats.Java;
 
 /// <summary>
 /// Provides methods for compressing and decompressing region file data.
@@ -29,6 +31,11 @@ public static class RegionCompressor
     /// </summary>
     public static ObjectPool<DeflateDecompressor> DecompressorPool =
         ObjectPoolProvider.Create(new DefaultPooledObjectPolicy<DeflateDecompressor>());
+
+    /// <summary>
+    /// Decompressors of further compression methods by method number (LZ4 is 4), registered by their assemblies.
+    /// </summary>
+    public static ConcurrentDictionary<int, ICompressor> Compressors { get; } = new();
 
     static RegionCompressor()
     {
@@ -89,6 +96,15 @@ public static class RegionCompressor
                 }
 
                 return buffer.AsStream();
+
+            case 3: // Uncompressed
+            {
+                var stream = compressedData.AsStream();
+                stream.Seek(5, SeekOrigin.Begin);
+                return stream;
+            }
+            case 4 when Compressors.TryGetValue(compressionMethod, out var compressor): // LZ4
+                return compressor.Decompress(compressedData.Memory.Slice(5, chunkLength - 1)).AsStream();
 
             default:
                 throw new InvalidDataException(

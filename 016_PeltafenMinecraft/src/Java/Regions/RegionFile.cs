@@ -4,14 +4,16 @@ using System.IO;
 using System.Threading.Tasks;
 using Serilog;
 using Serilog.Core;
-using Peltafen.Minecraft.Geometry;
+using Peltafen.Geometry;
+using Peltafen.Allocation;
+using Peltafen.Minecraft.Misc;
 
-namespace Peltafen.Minecraft.Java.Regions;
+namespace Peltafen.Minecraft.FileFormats.Java;
 
 /// <summary>
 /// Represents a region file.
 /// </summary>
-public class RegionFile : IRegionFile
+public class ReadOnlyRegionFile : IReadOnlyRegionFile
 {
     /// <summary>
     /// The logger for this class.
@@ -29,11 +31,11 @@ public class RegionFile : IRegionFile
     private FileStream? _stream;
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="RegionFile"/> class.
+    /// Initializes a new instance of the <see cref="ReadOnlyRegionFile"/> class.
     /// </summary>
     /// <param name="regionLocation">The region location.</param>
     /// <param name="fileName">The file name.</param>
-    public RegionFile(RegionPoint regionLocation, string fileName)
+    public ReadOnlyRegionFile(RegionPoint regionLocation, string fileName)
     {
         RegionLocation = regionLocation;
         FileName = fileName;
@@ -82,7 +84,7 @@ public class RegionFile : IRegionFile
     public async Task<Stream?> GetDecompressedStreamAsync(ChunkPoint chunkPoint)
     {
         if(_stream == null)
-            throw new ObjectDisposedException(nameof(RegionFile));
+            throw new ObjectDisposedException(nameof(ReadOnlyRegionFile));
 
         if(!RegionHeaderFormat.GetChunkOffsetAndSize(HeaderDataMemory.Span, chunkPoint,
                out var chunkOffset, out var chunkLength)
@@ -105,6 +107,17 @@ public class RegionFile : IRegionFile
     }
 
     /// <summary>
+    /// Gets the decompressed data of a chunk in the region file.
+    /// </summary>
+    /// <param name="chunkPoint">The chunk pointer.</param>
+    /// <returns>The pooled chunk data, or <c>null</c> if the chunk is empty.</returns>
+    public async Task<IArrayPoolMemoryOwner<byte>?> GetChunkAsync(ChunkPoint chunkPoint)
+    {
+        await using var stream = await GetDecompressedStreamAsync(chunkPoint).ConfigureAwait(false);
+        return stream?.ReadToPooledMemory();
+    }
+
+    /// <summary>
     /// Checks if the region file has a chunk at the specified location.
     /// </summary>
     /// <param name="chunkPoint">The chunk pointer.</param>
@@ -121,7 +134,7 @@ public class RegionFile : IRegionFile
     /// </summary>
     /// <param name="chunkRect">The rectangle of chunks.</param>
     /// <returns><c>true</c> if any chunks exist within the rectangle; otherwise, <c>false</c>.</returns>
-    public bool HasChunks(ChunkRect chunkRect)
+    public bool HasAnyChunk(ChunkRect chunkRect)
     {
         return chunkRect
             .Intersect(RegionLocation.ToChunkRect())
@@ -144,7 +157,7 @@ public class RegionFile : IRegionFile
     private void LoadHeader()
     {
         if(_stream == null)
-            throw new ObjectDisposedException(nameof(RegionFile));
+            throw new ObjectDisposedException(nameof(ReadOnlyRegionFile));
 
         if(_stream.Length == 0)
             HeaderDataMemory.Span.Fill(0); // Fresh empty file should be initialized with zeros

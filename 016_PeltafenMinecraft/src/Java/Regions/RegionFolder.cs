@@ -3,10 +3,10 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Collections.Generic;
 using Serilog;
-using Peltafen.Minecraft.Geometry;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Misc;
 
-namespace Peltafen.Minecraft.Java.Regions;
+namespace Peltafen.Minecraft.FileFormats.Java;
 
 /// <summary>
 /// Utility methods for enumerating region files in a level
@@ -15,14 +15,14 @@ public class RegionFolder
 {
     public RegionFolder(string folderName, string fileExtension)
     {
-        FolderName = folderName;
+        Path = folderName;
         FileExtension = fileExtension;
     }
 
     /// <summary>
     /// Name of the folder containing region files
     /// </summary>
-    public string FolderName { get; }
+    public string Path { get; }
 
     /// <summary>
     /// Extension of region files, .mca for default importers and .mcr for legacy
@@ -105,7 +105,7 @@ public class RegionFolder
     {
         r = new RegionPoint(0, 0);
 
-        var withoutExt = Path.GetFileNameWithoutExtension(fileName);
+        var withoutExt = System.IO.Path.GetFileNameWithoutExtension(fileName);
         if(withoutExt is not { Length: >= 5 } || withoutExt[..2] != "r.") return false;
 
         // Skip "r."
@@ -145,7 +145,7 @@ public class RegionFolder
     public IEnumerable<RegionPoint> EnumRegions(CancellationToken ctsToken,
         IProgressHandler? progressHandler = null)
     {
-        return EnumRegions(FolderName, FileExtension, ctsToken, progressHandler);
+        return EnumRegions(Path, FileExtension, ctsToken, progressHandler);
     }
     
     /// <summary>
@@ -154,7 +154,7 @@ public class RegionFolder
     /// <returns></returns>
     public IEnumerable<Tuple<RegionPoint, RegionMetadata>> EnumRegionsWithMetadata()
     {
-        return EnumRegionsWithMetadata(FolderName, FileExtension);
+        return EnumRegionsWithMetadata(Path, FileExtension);
     }
     
     /// <summary>
@@ -164,7 +164,7 @@ public class RegionFolder
     /// <returns></returns>
     public string GetRegionFileName(RegionPoint regionLocation)
     {
-        return Path.Combine(FolderName, GetRegionFileName(regionLocation, FileExtension));
+        return System.IO.Path.Combine(Path, GetRegionFileName(regionLocation, FileExtension));
     }
 
     /// <summary>
