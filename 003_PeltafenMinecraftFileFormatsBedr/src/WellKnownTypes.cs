@@ -18,7 +18,9 @@ public enum ChunkKeyType
     RandomTicks = 58,
     Section = 47,
     Version = 44,
-    VersionLegacy = 118
+    VersionLegacy = 118,
+    SubChunkBlocks = Section,
+    SubChunkBiomes = Data3D
 }
 
 public enum ManifestTagType

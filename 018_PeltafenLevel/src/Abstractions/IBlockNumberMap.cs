@@ -21,5 +21,5 @@ public interface IBlockNumberMap
     /// Maps block numbers and data to specific block state.
     /// e.g. ("minecraft:log", 3) to "minecraft:log[variant=jungle]"
     /// </summary>
-    void AddBlockDataMapping(IReadOnlyDictionary<ValueTuple<string, int>, string> mapping);
+    void AddBlockDataMapping(IReadOnlyDictionary<(string BlockStateId, int Data), string> mapping);
 }

@@ -1,6 +1,7 @@
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.DataSources.Java.Anvil;
 using Peltafen.Minecraft.Nbt;
+using Peltafen.Core.Tiles.Terrain.Db;
 
 namespace Peltafen.Level.Registry;
 public class AnvilBlockMapper : IAnvilBlockMapper
@@ -22,9 +23,9 @@ public class AnvilBlockMapper : IAnvilBlockMapper
 		if (blockState is not null) return blockState;
 
 		if (Mapping.TryGetValue(anvilBlock, out var id))
-			blockState = BlockRegistry.GetOrAddBlockState(id);
+			blockState = BlockRegistry.GetOrAddEmptyBlockState(id);
 		else
-			blockState = BlockRegistry.GetOrAddBlockState("minecraft:" + anvilBlock);
+			blockState = BlockRegistry.GetOrAddEmptyBlockState("minecraft:" + anvilBlock);
 
 		MappingArray[anvilBlock] = blockState;
 		return blockState;

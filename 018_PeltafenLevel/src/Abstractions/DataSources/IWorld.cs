@@ -1,3 +1,4 @@
+using Peltafen.Geometry;
 using Peltafen.Level.DataSources;
 using Peltafen.Minecraft.Nbt.Tags;
 

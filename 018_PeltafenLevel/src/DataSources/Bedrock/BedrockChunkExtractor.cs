@@ -1,13 +1,12 @@
 using System.Buffers.Binary;
 using System.Text;
+using CommunityToolkit.HighPerformance;
 using CommunityToolkit.HighPerformance.Buffers;
 using Peltafen.Allocation;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.DataSources.Java.Flattened;
-using Peltafen.Level.DataSources.Java.Flattened.ChunkDataMappings;
-using Peltafen.Level.Extensions.BlocksAndBiomes;
 using Peltafen.Level.Registry.Blocks;
 using Peltafen.Minecraft.BitPackedArray;
 using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;

@@ -8,6 +8,7 @@ using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.Registry;
 using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
+using LevelDb = Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
 using Peltafen.Minecraft.Nbt;
 using Peltafen.Minecraft.Nbt.Parsers;
 using Peltafen.Minecraft.Nbt.Tags;

@@ -2,6 +2,7 @@ using Peltafen.Allocation;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
+using LevelDb = Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
 using Peltafen.Geometry;
 
 namespace Peltafen.Level.DataSources.Bedrock;

@@ -3,6 +3,7 @@ using Peltafen.Level.Abstractions.DataSources;
 using System.Text;
 using System.Buffers;
 using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
+using LevelDb = Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
 using Peltafen.Minecraft.Nbt.Parsers;
 using Peltafen.Minecraft.Nbt.Serializers;
 using Peltafen.Minecraft.Nbt.Tags;
@@ -99,6 +100,11 @@ public class BedrockWorldEntityRegion : IWorldEntityRegion
         var chunkPointInRegion = chunkPoint.ToRegionRelative(WorldMetrics.Minecraft);
         var i = chunkPointInRegion.Z * WorldMetrics.Minecraft.ChunksPerRegion + chunkPointInRegion.X;
         return IndexRegion.Chunks[i];
+    }
+
+    public bool HasAnyChunk(ChunkRect chunkRect)
+    {
+        return chunkRect.Intersect(BoundsChunkRect).EnumChunksZx().Any(HasChunk);
     }
 
     public void Dispose()

@@ -6,7 +6,6 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Level.Abstractions.ItemRegistry;
 using Peltafen.Level.DataSources.Java.Flattened;
 using Peltafen.Level.Registry;
 using Peltafen.Level.Registry.Biomes;

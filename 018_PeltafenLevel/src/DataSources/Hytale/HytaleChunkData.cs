@@ -10,17 +10,14 @@ using Microsoft.Extensions.ObjectPool;
 using Serilog;
 using Peltafen.Allocation;
 using Peltafen.Geometry;
-using Peltafen.Hytale.IO;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Level.Abstractions.ItemRegistry;
 using Peltafen.Level.DataSources.Java.Flattened;
 using Peltafen.Level.Registry;
 using Peltafen.Level.Registry.Biomes;
 using Peltafen.Minecraft.BitPackedArray;
 using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
-using Peltafen.Minecraft.FileFormats.Java.ChunkRegionFile;
 using Peltafen.Minecraft.Nbt;
 using ChunkPoint = Peltafen.Geometry.ChunkPoint;
 

@@ -7,7 +7,6 @@ using Peltafen.Allocation;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
-using Peltafen.Minecraft.Data;
 
 namespace Peltafen.Level.DataSources.Hytale;
 

@@ -6,7 +6,7 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.Registry;
-using Peltafen.Minecraft.Compression;
+using Compression = Peltafen.Minecraft.Compression;
 using Peltafen.Minecraft.Nbt;
 using Peltafen.Minecraft.Nbt.Serializers;
 using Peltafen.Minecraft.Nbt.Tags;

@@ -6,7 +6,6 @@ using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Minecraft.Nbt;
 using Peltafen.Minecraft.Nbt.Extensions;
 using Peltafen.Minecraft.Nbt.Tags;
-using Peltafen.Minecraft.Nbt.Utilities;
 
 namespace Peltafen.Level.DataSources.Java;
 

@@ -7,13 +7,10 @@ using System.Threading.Tasks;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
-using Peltafen.Level.Preprocessing;
-using Peltafen.Level.Preprocessing.Jobs;
 using Peltafen.Minecraft.FileFormats.Java;
 using Peltafen.Minecraft.Nbt.Parsers;
 using Peltafen.Level.DataSources.Java.Flattened;
 using Peltafen.Level.Registry;
-using Peltafen.Minecraft.Nbt.Serialization.Source;
 
 namespace Peltafen.Level.DataSources.Java;
 
@@ -85,7 +82,7 @@ public class JavaWorldRegion : IWorldRegion
         if (r == null)
             return null;
 
-        using var chunkParser = new BinaryNbtMemoryParserOwner(r.Memory);
+        using var chunkParser = new BinaryNbtMemoryParserOwner(r.Memory, BinaryNbtFormat.BinaryNbt);
 
         return FlattenedChunkExtractor.Load(chunkParser.Parser, chunkPoint, Registry.BlockRegistry, Registry.BiomeRegistry, DefaultBlockStateResolver, options, WorldMetrics.Minecraft);
     }

@@ -3,8 +3,6 @@ using System.Collections.Frozen;
 
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Minecraft.Support.ModelParsers.Deserialization;
-using Peltafen.Minecraft.Support.ModelParsers.Serialization;
 
 
 namespace Peltafen.Level.Registry.Biomes

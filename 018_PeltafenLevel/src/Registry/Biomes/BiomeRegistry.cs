@@ -10,7 +10,6 @@ using ReactiveUI.Primitives.Signals;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Registry.Blocks;
-using Peltafen.Minecraft.Support.ModelParsers.Deserialization;
 
 
 namespace Peltafen.Level.Registry.Biomes

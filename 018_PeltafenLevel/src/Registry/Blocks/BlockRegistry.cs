@@ -16,9 +16,6 @@ using Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
 using Peltafen.Minecraft.Nbt;
 using Peltafen.Minecraft.Nbt.Parsers;
 using Peltafen.Minecraft.Nbt.Tags;
-using Peltafen.Minecraft.Support;
-using Peltafen.Minecraft.Support.ModelParsers.Deserialization;
-using Peltafen.Minecraft.Support.ModelParsers.Serialization;
 
 namespace Peltafen.Level.Registry.Blocks
 {

@@ -3,8 +3,6 @@ using System.Collections.Frozen;
 using ReactiveUI.Primitives.Disposables;
 
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Minecraft.Support.ModelParsers.Deserialization;
-using Peltafen.Minecraft.Support.ModelParsers.Serialization;
 
 namespace Peltafen.Level.Registry.Blocks
 {
@@ -13,6 +11,13 @@ namespace Peltafen.Level.Registry.Blocks
     /// </summary>
     public class BlockState : IBlockState
     {
+        public BlockState(IBlock block, ReadOnlyMemory<KeyValuePair<BlockProperty, BlockPropertyValue>> properties)
+        {
+            Block = block;
+            PropertiesList = properties.ToArray();
+            Properties = PropertiesList.ToFrozenDictionary();
+        }
+
         public IReadOnlyDictionary<BlockProperty, BlockPropertyValue> Properties { get; }
 
         public IReadOnlyList<KeyValuePair<BlockProperty, BlockPropertyValue>> PropertiesList { get; }

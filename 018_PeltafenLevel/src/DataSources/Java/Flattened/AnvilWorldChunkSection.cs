@@ -7,6 +7,7 @@ using Peltafen.Allocation;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.DataSources;
+using BlockRegistry = Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Minecraft.BitPackedArray;
 
 namespace Peltafen.Level.DataSources.Java.Flattened;

@@ -16,4 +16,11 @@ public enum BlockStateEncoding
     /// Aligns the sections to not exceed 32bit LE
     /// </summary>
     AlignedLittleEndian32,
+
+    /// <summary>
+    /// Java sections from data version 2529 on (aligned), and before it (unaligned)
+    /// </summary>
+    Yzx = AlignedBigEndian64,
+    Zxy = UnalignedBigEndian64,
+    Unaligned = UnalignedBigEndian64,
 }

@@ -296,7 +296,7 @@ public class FlattenedSectionExtractor : IDisposable
                         }
 
                         var blockProp = blockRegistry.GetOrAddBlockProperty(parser.NameMemory);
-                        var blockPropValue = blockProp.GetOrAddValue(parser.DataMemory, TagType.String);
+                        var blockPropValue = blockProp.GetOrAddValue(parser.DataMemory, TagType.String, BinaryNbtFormat.BinaryNbt);
                         _blockPropertiesBuffer[propCount] =
                             new KeyValuePair<BlockProperty, BlockPropertyValue>(blockProp, blockPropValue);
                         propCount++;

@@ -1,5 +1,6 @@
 using Serilog;
 using Peltafen.Minecraft.Nbt;
+using Peltafen.Minecraft.Nbt.Extensions;
 
 namespace Peltafen.Core.Tiles.Terrain.Db;
 
