@@ -45,6 +45,40 @@ public sealed partial class AmbientOcclusionMap
         return GetTopEdgeExposure(y * Width + x, neighborMap, width);
     }
 
+    // An AO pixel weighs the three vertex rules of its triangle, from VertexRuleIndex on.
+    private float GetAmbientOcclusion(int index, ulong neighborMap)
+    {
+        var pixel = AoPixels.Span[index];
+        if (pixel.IsEmpty)
+            return 1;
+
+        var rules = AoVertexRules.Span.Slice(pixel.VertexRuleIndex, 3);
+        return pixel.Weight0 * rules[0].GetAmbientOcclusion(neighborMap) +
+               pixel.Weight1 * rules[1].GetAmbientOcclusion(neighborMap) +
+               pixel.Weight2 * rules[2].GetAmbientOcclusion(neighborMap);
+    }
+
+    private float GetTopEdgeExposure(int index, ulong neighborMap, float width)
+    {
+        var pixel = AoPixels.Span[index];
+        if (pixel.IsEmpty)
+            return 0;
+
+        var rules = AoVertexRules.Span.Slice(pixel.VertexRuleIndex, 3);
+        var x = pixel.Weight0 * rules[0].VertexX + pixel.Weight1 * rules[1].VertexX + pixel.Weight2 * rules[2].VertexX;
+        var y = pixel.Weight0 * rules[0].VertexY + pixel.Weight1 * rules[1].VertexY + pixel.Weight2 * rules[2].VertexY;
+        var z = pixel.Weight0 * rules[0].VertexZ + pixel.Weight1 * rules[1].VertexZ + pixel.Weight2 * rules[2].VertexZ;
+        return rules[0].Direction switch
+        {
+            Direction.Up => GetTopFaceExposure(x, z, neighborMap, width),
+            Direction.North => GetSideFaceExposure(x, y, 0, -1, neighborMap, width),
+            Direction.South => GetSideFaceExposure(x, y, 0, 1, neighborMap, width),
+            Direction.West => GetSideFaceExposure(z, y, -1, 0, neighborMap, width),
+            Direction.East => GetSideFaceExposure(z, y, 1, 0, neighborMap, width),
+            _ => 0,
+        };
+    }
+
     private static float GetTopFaceExposure(float x, float z, ulong opening, float width)
     {
         return Math.Max(

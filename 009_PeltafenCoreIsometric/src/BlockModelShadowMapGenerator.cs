@@ -209,7 +209,7 @@ public static class BlockModelShadowMapGenerator
 
 				if (alphaWeight >= 0 && beta >= 0 && gamma >= 0)
 				{
-					var texturePixel = (color == null) ? new Rgba32(0, 0, 0, 255) : color.Value.ToRgba32();
+					var texturePixel = (color == null) ? new Rgba32(0, 0, 0, 255) : new Rgba32(color.Value.R, color.Value.G, color.Value.B);
 					if (sampler is not null)
 					{
 						// Extract texture coordinates.

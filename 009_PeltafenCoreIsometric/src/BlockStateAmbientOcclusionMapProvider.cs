@@ -40,33 +40,33 @@ public class BlockStateAmbientOcclusionMapProvider : AsyncFallbackProviderBase<A
         for (var i = 0; i < multipartResults.Length; i++)
         {
             var quads = multipartResults[i];
-            var (variant, _) = variants[i];
+            var variant = variants.Variants[i].Item;
 
-            if (variant.ShouldDrawFullCubeByDefaultIfOpaque == true &&
-                !quads.ModelRefs.Any(m => m.Model.AmbientOcclusion == false) &&
-                quads.Textures.All(t => t?.Item.IsOpaque ?? false))
+            if (variant.Parts is [{ X: null, Y: null, Z: null, Model.IsFullCube: true }] &&
+                !variant.Parts.Any(m => m.Model.AmbientOcclusion == false) &&
+                quads.Parts.SelectMany(p => p.Textures ?? []).All(t => t?.Item.IsOpaque ?? false))
             {
                 result[i] = _opaqueFullCube;
                 continue;
             }
 
-            if (quads.ModelRefs.Length == 1 && quads.Textures.All(t => t?.Item.IsOpaque ?? false))
+            if (variant.Parts.Length == 1 && quads.Parts.SelectMany(p => p.Textures ?? []).All(t => t?.Item.IsOpaque ?? false))
             {
-                var modelRef = quads.ModelRefs[0];
-                var cacheKey = new OpaqueMapKey(modelRef.Model, modelRef.Options.XRotationInDegrees, modelRef.Options.YRotationInDegrees, modelRef.Options.ZRotationInDegrees);
+                var modelRef = variant.Parts[0];
+                var cacheKey = new OpaqueMapKey(modelRef.Model, modelRef.X, modelRef.Y, modelRef.Z);
 
                 // run the renderer in a new task, once per cached opaque model
                 var lazy = _opaqueModels.GetOrAdd(cacheKey, _ => new Lazy<Task<AmbientOcclusionMap>>(() => Task.Run(() =>
                 {
                     // GenerateAoMap() may internally use parallelism
-                    IsometricBlockModelRenderer.GenerateAoMap(quads.RenderQuads, _renderParams, _size.Width, _size.Height, out var partResultValue);
+                    IsometricBlockModelRenderer.GenerateAoMap(quads, _renderParams, _size.Width, _size.Height, out var partResultValue);
                     return partResultValue;
                 }), LazyThreadSafetyMode.ExecutionAndPublication));
                 result[i] = await lazy.Value.ConfigureAwait(false);
                 continue;
             }
 
-            IsometricBlockModelRenderer.GenerateAoMap(quads.RenderQuads, _renderParams, _size.Width, _size.Height, out result[i]);
+            IsometricBlockModelRenderer.GenerateAoMap(quads, _renderParams, _size.Width, _size.Height, out result[i]);
         }
         return result;
     }

@@ -41,26 +41,26 @@ public class BlockStateHitTestMapProvider : AsyncFallbackProviderBase<float[][]>
         for (var i = 0; i < multipartResults.Length; i++)
         {
             var quads = multipartResults[i];
-            var (variant, _) = variants[i];
+            var variant = variants.Variants[i].Item;
 
-            if (variant.ShouldDrawFullCubeByDefaultIfOpaque == true &&
-                quads.Textures.All(t => t?.Item.IsOpaque ?? false))
+            if (variant.Parts is [{ X: null, Y: null, Z: null, Model.IsFullCube: true }] &&
+                quads.Parts.SelectMany(p => p.Textures ?? []).All(t => t?.Item.IsOpaque ?? false))
             {
                 result[i] = _opaqueFullCube;
                 continue;
             }
 
-            if (quads.ModelRefs.Length == 1 && quads.Textures.All(t => t?.Item.IsOpaque ?? false))
+            if (variant.Parts.Length == 1 && quads.Parts.SelectMany(p => p.Textures ?? []).All(t => t?.Item.IsOpaque ?? false))
             {
-                var modelRef = quads.ModelRefs[0];
-                var cacheKey = new OpaqueMapKey(modelRef.Model, modelRef.Options.XRotationInDegrees, modelRef.Options.YRotationInDegrees, modelRef.Options.ZRotationInDegrees);
+                var modelRef = variant.Parts[0];
+                var cacheKey = new OpaqueMapKey(modelRef.Model, modelRef.X, modelRef.Y, modelRef.Z);
 
                 // run the renderer in a new task, once per cached opaque model
                 var lazy = _opaqueModels.GetOrAdd(cacheKey, _ => new Lazy<Task<float[]>>(() => Task.Run(() =>
                 {
                     // GenerateHitMap() may internally use parallelism
                     var partResultValue = new float[_size.Width * _size.Height * 3];
-                    IsometricBlockModelRenderer.GenerateHitMap(quads.RenderQuads, _renderParams, _size.Width, _size.Height, partResultValue.AsMemory());
+                    IsometricBlockModelRenderer.GenerateHitMap(quads, _renderParams, _size.Width, _size.Height, partResultValue.AsMemory());
                     return partResultValue;
                 }), LazyThreadSafetyMode.ExecutionAndPublication));
                 result[i] = await lazy.Value.ConfigureAwait(false);
@@ -68,7 +68,7 @@ public class BlockStateHitTestMapProvider : AsyncFallbackProviderBase<float[][]>
             }
 
             var partResult = new float[_size.Width * _size.Height * 3];
-            IsometricBlockModelRenderer.GenerateHitMap(quads.RenderQuads, _renderParams, _size.Width, _size.Height, partResult.AsMemory());
+            IsometricBlockModelRenderer.GenerateHitMap(quads, _renderParams, _size.Width, _size.Height, partResult.AsMemory());
             result[i] = partResult;
         }
         return result;

@@ -60,7 +60,7 @@ public class BlockStateIlluminationMapProvider :
         {
             BlockStateModel blockStateModel = random.Variants[i].Item;
             MultipartRenderQuadsWithTextures quads = quadsVariants[i];
-            bool opaque = quads.Textures.All(t => t.HasValue && t.Value.Item.IsOpaque);
+            bool opaque = quads.Parts.SelectMany(p => p.Textures ?? []).All(t => t.HasValue && t.Value.Item.IsOpaque);
 
             if (opaque &&
                 blockStateModel.Parts.Length == 1 &&
@@ -87,7 +87,7 @@ public class BlockStateIlluminationMapProvider :
                             () => Task.Run(() =>
                             {
                                 IsometricBlockModelRenderer.GenerateIlluminationMap(
-                                    [.. quads.Quads],
+                                    quads,
                                     _renderParams,
                                     _size.Width, _size.Height,
                                     _sunVector,
@@ -99,7 +99,7 @@ public class BlockStateIlluminationMapProvider :
             }
 
             IsometricBlockModelRenderer.GenerateIlluminationMap(
-                [.. quads.Quads],
+                quads,
                 _renderParams,
                 _size.Width, _size.Height,
                 _sunVector,

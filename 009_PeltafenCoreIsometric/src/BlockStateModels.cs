@@ -14,6 +14,7 @@ public static class BlockStateModels
                 Model = new Model
                 {
                     IsFullCube = true,
+                    Textures = new Dictionary<string, string> { ["all"] = "all" },
                     Elements =
                     [
                         new ModelElement

@@ -41,7 +41,8 @@ public class BlockStateTintIndexMapProvider
 
             if(variant.Parts.Any(p => p.Model.HasTintIndex))
             {
-                tintIndexes[variantIndex] = RenderQuadGenerator.GetTintIndexMap(quad, _size.Width * _size.Height);
+                tintIndexes[variantIndex] = new byte[_size.Width * _size.Height];
+                IsometricBlockModelRenderer.GenerateTintIndexMap(quad, _renderParams, _size.Width, _size.Height, tintIndexes[variantIndex]);
             }
         }
         return tintIndexes;

@@ -6,5 +6,5 @@ public interface IBlockStateAmbientOcclusionMapProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	AmbientOcclusionMap[] this[int blockStateId] { get; }
+	AmbientOcclusionMap[] GetItem(int blockStateId);
 }

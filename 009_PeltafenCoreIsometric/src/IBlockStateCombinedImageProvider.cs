@@ -6,5 +6,5 @@ public interface IBlockStateCombinedImageProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	BlockStateCombinedImage[] this[int blockStateId] { get; }
+	BlockStateCombinedImage[] GetItem(int blockStateId);
 }

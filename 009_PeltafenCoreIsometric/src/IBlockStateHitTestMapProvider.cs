@@ -6,5 +6,5 @@ public interface IBlockStateHitTestMapProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	float[][] this[int blockStateId] { get; }
+	float[][] GetItem(int blockStateId);
 }

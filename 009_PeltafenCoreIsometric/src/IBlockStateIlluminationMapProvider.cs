@@ -6,5 +6,5 @@ public interface IBlockStateIlluminationMapProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	IsometricIlluminationMap[] this[int blockStateId] { get; }
+	IsometricIlluminationMap[] GetItem(int blockStateId);
 }

@@ -7,5 +7,5 @@ public interface IBlockStateImageProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	Rgba32[][] this[int blockStateId] { get; }
+	Rgba32[][] GetItem(int blockStateId);
 }

@@ -9,5 +9,5 @@ public interface IBlockStateModelProvider : IDisposable
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	IRefC<RandomVariants<BlockStateModel>> this[int blockStateId] { get; }
+	IRefC<RandomVariants<BlockStateModel>> GetItem(int blockStateId);
 }

@@ -6,5 +6,5 @@ public interface IBlockStateParamsProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	BlockStateParams[] this[int blockStateId] { get; }
+	BlockStateParams[] GetItem(int blockStateId);
 }

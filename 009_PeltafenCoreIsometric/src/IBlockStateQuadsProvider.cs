@@ -7,5 +7,5 @@ public interface IBlockStateQuadsProvider
 {
 	Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-	MultipartRenderQuadsWithTextures[] this[int blockStateId] { get; }
+	MultipartRenderQuadsWithTextures[] GetItem(int blockStateId);
 }

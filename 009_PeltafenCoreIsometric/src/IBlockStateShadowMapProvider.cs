@@ -13,5 +13,5 @@ public interface IBlockStateShadowMapProvider
 	/// One <see cref="BlockModelShadowMap"/> per model variant of
 	/// <paramref name="blockStateId"/>.
 	/// </summary>
-	BlockModelShadowMap[] this[int blockStateId] { get; }
+	BlockModelShadowMap[] GetItem(int blockStateId);
 }

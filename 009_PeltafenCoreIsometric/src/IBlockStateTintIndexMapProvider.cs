@@ -6,5 +6,5 @@ public interface IBlockStateTintIndexMapProvider
 {
     Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStateIds);
 
-    byte[][] this[int blockStateId] { get; }
+    byte[][] GetItem(int blockStateId);
 }

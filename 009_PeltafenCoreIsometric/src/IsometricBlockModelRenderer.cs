@@ -374,7 +374,7 @@ public static partial class IsometricBlockModelRenderer
             double u0 = w * quad.Uv0.X + u * quad.Uv1.X + v * quad.Uv2.X;
             double v0 = w * quad.Uv0.Y + u * quad.Uv1.Y + v * quad.Uv2.Y;
 
-            byte occluderPixelAlpha = quad.Color?.ToRgba32().A ?? (byte)0;
+            byte occluderPixelAlpha = (quad.Color.HasValue ? (byte)255 : (byte)0);
             if (quad.Texture is not null)
             {
                 int px = (int)(u0 * quad.Texture.Width / 16.0);
@@ -518,7 +518,7 @@ public static partial class IsometricBlockModelRenderer
             {
                 if (w1 >= 0 && w2 >= 0 && w1 + w2 <= 1.0f && z >= depthBuffer[bufferIdx])
                 {
-                    var color = tintColor?.ToRgba32() ?? default;
+                    var color = tintColor is { } tint ? new Rgba32(tint.R, tint.G, tint.B) : default;
 
                     if (texture != null)
                     {

@@ -39,44 +39,44 @@ public class IsometricContext : IIsometricContext
 
         ImageProvider = new BlockStateImageProvider(
             renderParams: renderParams,
-            spriteSize: SpriteSize,
-            modelProvider: ModelProvider,
+            size: SpriteSize,
+            blockStateModelProvider: ModelProvider,
             flatShadingStyle: flatShadingStyle,
             sunVector: SunVector,
-            quadsProvider: QuadsProvider);
+            blockStateQuadsProvider: QuadsProvider);
 
         ShadowMapProvider = shadowMapMode == null ? null : new BlockStateShadowMapProvider(
             sunVector: SunVector, 
             shadowMapMode: shadowMapMode.Value,
-            modelProvider: ModelProvider,
-            paramsProvider: ParamsProvider,
-            quadsProvider: QuadsProvider);
+            blockStateModelProvider: ModelProvider,
+            blockStateParamsProvider: ParamsProvider,
+            blockStateQuadsProvider: QuadsProvider);
 
 
         AmbientOcclusionMapProvider = new BlockStateAmbientOcclusionMapProvider(
             renderParams: renderParams,
-            spriteSize: SpriteSize,
-            modelProvider: ModelProvider,
-            quadsProvider: QuadsProvider);
+            size: SpriteSize,
+            blockStateModelProvider: ModelProvider,
+            blockStateQuadsProvider: QuadsProvider);
 
         HitTestMapProvider = new BlockStateHitTestMapProvider(
             renderParams: renderParams,
-            spriteSize: SpriteSize,
-            modelProvider: ModelProvider,
-            quadsProvider: QuadsProvider);
+            size: SpriteSize,
+            blockStateModelProvider: ModelProvider,
+            blockStateQuadsProvider: QuadsProvider);
 
         IlluminationMapProvider = new BlockStateIlluminationMapProvider(
             renderParams: renderParams,
-            spriteSize: SpriteSize,
-            modelProvider: ModelProvider,
+            size: SpriteSize,
+            blockStateModelProvider: ModelProvider,
             sunVector: SunVector,
-            quadsProvider: QuadsProvider);
+            blockStateQuadsProvider: QuadsProvider);
 
         TintIndexMapProvider = new BlockStateTintIndexMapProvider(
             renderParams: renderParams,
-            spriteSize: SpriteSize,
-            modelProvider: modelProvider,
-            quadsProvider: QuadsProvider);
+            size: SpriteSize,
+            blockStateModelProvider: modelProvider,
+            blockStateQuadsProvider: QuadsProvider);
 
         CombinedProvider = new BlockStateCombinedImageProvider(this);
     }

@@ -16,4 +16,8 @@ public class IsometricIlluminationMap
     }
 
     public int Width { get; }
+
+    public bool IsIlluminated(int x, int y) => (_buffer.Span[(y * Width + x) / 8] & (1 << ((y * Width + x) % 8))) != 0;
+
+    public void SetIlluminated(int x, int y) => _buffer.Span[(y * Width + x) / 8] |= (byte)(1 << ((y * Width + x) % 8));
 }

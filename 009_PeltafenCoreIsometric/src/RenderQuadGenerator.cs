@@ -29,6 +29,13 @@ public static class RenderQuadGenerator
         return new MultipartRenderQuadsWithTextures(source.ToArray());
     }
 
+    public static RenderQuadsWithTextures GetQuadsWithTextures(
+        RenderQuads quads, Dictionary<string, Common.IRef<ITextureWithMetadata>?>? textures)
+    {
+        return new RenderQuadsWithTextures(quads.Quads, quads.Textures
+            .Select(t => textures is not null && textures.TryGetValue(t, out var r) ? r?.Clone() : null).ToArray());
+    }
+
     public static MultipartRenderQuadsWithTextures GetQuadsWithTextures(
         BlockStateModel model, Viewpoint? backfaceCullingViewpoint = null)
     {

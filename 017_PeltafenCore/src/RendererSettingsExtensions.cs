@@ -110,7 +110,7 @@ public static class RendererSettingsExtensions
         var minStep = (int)steps[0].Position;
         var maxStep = (int)steps[^1].Position;
 
-        var heightmapColors = StylesheetCompilationContext.GenerateGradient(steps, minStep, maxStep);
+        var heightmapColors = StylesheetCompilationContext.GenerateGradient<Rgba32>(steps, minStep, maxStep);
         return new HeightmapColors
         {
             ColorMap = heightmapColors,

@@ -9,7 +9,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Peltafen.Core.Textures;
-using Peltafen.Geometry.Euclidean;
 using MathNet.Spatial.Euclidean;
 using Peltafen.Common;
 using CommunityToolkit.HighPerformance;
@@ -132,7 +131,7 @@ public class BlockModelShadowMap
     }
 }
 
-public static class IsometricBlockModelRenderer
+public static partial class IsometricBlockModelRenderer
 {
     private readonly struct ShadowTriangle(
         Vertex v0,

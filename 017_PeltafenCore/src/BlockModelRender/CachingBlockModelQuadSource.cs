@@ -38,7 +38,7 @@ public class CachingBlockModelQuadSource(
                     .LoadTextures(blockModel.Parts, loadedTextures, _textureSource)
                     .ConfigureAwait(false);
 
-                quads[index] = BlockModelRenderer.GetQuads(blockModel.Parts, loadedTextures);
+                quads[index] = BlockModelRenderer.GetQuads(blockModel.Parts, loadedTextures, null);
                 index++;
             }
 

@@ -68,6 +68,7 @@ public class CachingBlockModelShadowMapSource(
                     blockModel.Parts,
                     rayVector,
                     loadedTextures,
+                    2,
                     mode: mode);
 
                 index++;

@@ -9,6 +9,7 @@ using Peltafen.Allocation;
 using Peltafen.Core.BlockModelRender.ImageSource;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Geometry;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.BlockModelRender;
 

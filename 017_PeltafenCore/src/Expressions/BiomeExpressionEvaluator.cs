@@ -55,7 +55,7 @@ public class BiomeExpressionEvaluator : IBiomeExpressionEvaluator
             for (int i = 0; i < tags.Count; i++)
             {
                 var tag = tags[i];
-                if (_biomeTagAssociations.HasItem(tag, biome.Index) != TagAssociationResult.NotFound)
+                if (_biomeTagAssociations.HasItem(tag, biome.Index) != BlockMatchResult.No)
                     return true;
             }
             

@@ -2,7 +2,7 @@ namespace Peltafen.Core.Expressions;
 
 public enum PatternKind
 {
-    Equals = 0,
+    Exact = 0,
     StartsWith,
     EndsWith,
     StartsAndEndsWith,

@@ -58,7 +58,7 @@ public class PatternMatcher
 				}
 				else
 				{
-					_patternKind = _asterixPosition < 0 ? PatternKind.Full : PatternKind.StartsAndEndsWith;
+					_patternKind = _asterixPosition < 0 ? PatternKind.Exact : PatternKind.StartsAndEndsWith;
 				}
 			}
 		}
@@ -73,6 +73,38 @@ public class PatternMatcher
 			var escapedPattern = Regex.Escape(pattern.ToString());
 			var transformedPattern = escapedPattern.Replace("\\*", ".*").Replace("\\?", ".");
 			_regex = new Regex($"^{transformedPattern}$", RegexOptions.Compiled);
+		}
+	}
+
+	public bool IsMatch(ReadOnlySpan<char> value)
+	{
+		var pattern = _pattern.Span;
+		switch (_patternKind)
+		{
+			case PatternKind.Any:
+				return true;
+			case PatternKind.Empty:
+				return value.IsEmpty;
+			case PatternKind.Exact:
+				return _hasQuestionMarks ? SequenceEqualUsingQuestionMarks(value, pattern) : value.SequenceEqual(pattern);
+			case PatternKind.StartsWith:
+				return _hasQuestionMarks ? StartsWithUsingQuestionMarks(value, pattern) : value.StartsWith(pattern);
+			case PatternKind.EndsWith:
+				return _hasQuestionMarks ? EndsWithUsingQuestionMarks(value, pattern) : value.EndsWith(pattern);
+			case PatternKind.Contains:
+				return value.IndexOf(pattern) >= 0;
+			case PatternKind.StartsAndEndsWith:
+				var prefix = pattern[.._asterixPosition];
+				var suffix = pattern[(_asterixPosition + 1)..];
+				if (value.Length < prefix.Length + suffix.Length)
+				{
+					return false;
+				}
+				return _hasQuestionMarks
+					? (prefix.IsEmpty || StartsWithUsingQuestionMarks(value, prefix)) && (suffix.IsEmpty || EndsWithUsingQuestionMarks(value, suffix))
+					: value.StartsWith(prefix) && value.EndsWith(suffix);
+			default:
+				return _regex.IsMatch(value);
 		}
 	}
 

@@ -145,7 +145,7 @@ public class CachingIsometricViewportRenderer : IAsyncDisposable
             hitTestAnchorX,
             hitTestAnchorY,
             hitTestAnchorZ,
-            declusterPixels: false,
+            useScreenAlignment: false,
             minY,
             maxY,
             cancellationToken,
@@ -170,7 +170,7 @@ public class CachingIsometricViewportRenderer : IAsyncDisposable
         if (sections.ChunkPoint != chunkPoint || sections.SectionY != sectionY)
             GetSectionWithNeighbors(chunkPoint, sectionY, sections);
 
-        if ((sections.GetSection(chunkPoint, sectionY).section) == null)
+        if ((sections.GetSection(chunkPoint, sectionY).Section) == null)
             return default;
 
         var blockStateIndex = sections.GetBlockStateIndex(x, z, y);
@@ -449,16 +449,16 @@ public class CachingIsometricViewportRenderer : IAsyncDisposable
             distinctBlocks.Write(_blockRegistry.GetBlockState(blockState).Block.Index);
         }
 
-        await _blockTagAssociations.EnsureGeneratedAsync(distinctBlocks.WrittenMemory)
+        await _blockTagAssociations.EnsureGenerated(distinctBlocks.WrittenMemory)
             .ConfigureAwait(false);
-        await _blockStateTagNameAssociations.EnsureGeneratedAsync(distinctBlockStates.WrittenMemory)
+        await _blockStateTagNameAssociations.EnsureGenerated(distinctBlockStates.WrittenMemory)
             .ConfigureAwait(false);
-        await _biomeTintsProvider.EnsureGeneratedAsync(distinctBiomes.WrittenMemory)
+        await _biomeTintsProvider.EnsureGenerated(distinctBiomes.WrittenMemory)
             .ConfigureAwait(false);
         await _styleProvider.EnsureAccessible(distinctBlocks.WrittenMemory, distinctBlockStates.WrittenMemory, distinctBiomes.WrittenMemory)
             .ConfigureAwait(false);
 
-        await _sliceGeneratorBlockStateSettingsProvider.EnsureGeneratedAsync(distinctBlockStates.WrittenMemory)
+        await _sliceGeneratorBlockStateSettingsProvider.EnsureGenerated(distinctBlockStates.WrittenMemory)
             .ConfigureAwait(false);
 
         await _isoContext.Item.EnsureGeneratedAsync(distinctBlockStates.WrittenMemory)

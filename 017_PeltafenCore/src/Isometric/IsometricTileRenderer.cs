@@ -233,7 +233,7 @@ public class IsometricTileRenderer
 
                         var chunksInView = _renderer.GetSourceChunkPoints(_tileSize, _tileSize, world.Item1, world.Item2, world.Item3, _minY, _maxY);
 
-                        var holder = await _renderer.ChunkCache.HoldAsync(chunksInView).ConfigureAwait(false);
+                        var holder = await _renderer.ChunkCache.HoldAsync((HashSet<ChunkPoint>)chunksInView).ConfigureAwait(false);
 
                         var offset = nativeTile - tile.TileLocation.ScaleBy(tileScale);
                         var resultIndex = resultBase + (offset.Z << tileScale) + offset.X;
@@ -329,14 +329,14 @@ public class IsometricTileRenderer
                     var world2 = IsometricTileTools.TileAnchorToWorld(nativeTile.X, nativeTile.Z, _tileSize, false, 0, 62, 0, _renderer.RenderParams);
 
                     // Allocate color buffer sized to the native tile dimensions
-                    using var imageBuffer = RefCountable.Create(Allocator<Rgba32>.Shared.Allocate(_tileSize * _tileSize));
+                    using var imageBuffer = RefCountable.Create<IMemoryOwner<Rgba32>>(Allocator<Rgba32>.Shared.Allocate(_tileSize * _tileSize));
                     var buffer = imageBuffer.Value.Item.Memory;
                     var bufferSpan = buffer.Span;
 
                     // clear the buffer
                     bufferSpan.Fill(new Rgba32(0, 0, 0, 0));
 
-                    using var heightBuffer = RefCountable.Create(Allocator<short>.Shared.Allocate(_tileSize * _tileSize * 3));
+                    using var heightBuffer = RefCountable.Create<IMemoryOwner<short>>(Allocator<short>.Shared.Allocate(_tileSize * _tileSize * 3));
                     var heightMemory = heightBuffer.Value.Item.Memory;
                     var heightBufferSpan = heightMemory.Span;
 

@@ -1,9 +1,7 @@
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Core.Render.Terrain.Highlight;
-using Peltafen.Core.Tiles.Shading;
 using Peltafen.Geometry;
-using Peltafen.Level.Abstractions.Colors;
 using Peltafen.Level.Abstractions.DataSources;
 
 namespace Peltafen.Core.Processing

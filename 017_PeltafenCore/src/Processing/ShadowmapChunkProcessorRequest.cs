@@ -13,6 +13,7 @@ using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.DataSources;
 using Peltafen.Level.DataSources.Java.Flattened;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Processing;
 
@@ -128,14 +129,14 @@ public class ShadowmapChunkProcessorRequest : IChunkProcessorRequest, IDisposabl
             var terrainDbBlocksToSliceBlocksConverter = ConverterPools.TerrainDbBlocksToSliceBlocksConverterPool.Get();
             try
             {
-                blocksToTerrainDbConverter.ResetToChunk(chunk, WorldMetrics, WorldType, BlockRegistry.Air);
+                blocksToTerrainDbConverter.ResetToChunk(chunk, WorldMetrics, WorldType, BlockRegistry.Air, false, false);
                 var blockRect = chunkPoint.ToBlockRect(WorldMetrics);
                 for (var y = blockRect.Top; y < blockRect.Bottom; y++)
                 for (var x = blockRect.Left; x < blockRect.Right; x++)
                 {
                     var blockPoint = new BlockPoint(x, y);
                     blocksToTerrainDbConverter.ResetToBlockPoint(blockPoint, WorldMetrics, WorldType);
-                    terrainDbBlocksToSliceBlocksConverter.Reset(SliceGeneratorBlockStateSettingsProvider, SliceGeneratorOptions, BlockRegistry, blocksToTerrainDbConverter, chunk.MaxY);
+                    terrainDbBlocksToSliceBlocksConverter.Reset(SliceGeneratorBlockStateSettingsProvider, SliceGeneratorOptions, BlockRegistry, blocksToTerrainDbConverter, chunk.MaxY, false, false);
                     if (!terrainDbBlocksToSliceBlocksConverter.MoveNext())
                         continue;
 

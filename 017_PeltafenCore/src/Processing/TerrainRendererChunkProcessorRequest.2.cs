@@ -4,7 +4,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Common;
 using Peltafen.Core.Render.Terrain;
-using Peltafen.Core.Utility;
 
 namespace Peltafen.Core.Processing;
 

@@ -18,6 +18,7 @@ using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.DataSources;
 using Peltafen.Level.DataSources.Java.Flattened;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Processing;
 
@@ -391,7 +392,7 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
             try
             {
                 blocksConverter.ResetToChunk(chunk, WorldMetrics, WorldType,
-                    BlockRegistry.Air, RendererOptions.NightMode, resolveCorrectAir: true);
+                    BlockRegistry.Air, RendererOptions.NightMode, includeBiomes: true);
 
                 var baseRect = chunkPoint.ToBlockRect(WorldMetrics);
                 var renderRect = BlockRect.Intersect(baseRect, _renderState.BlockRect);
@@ -422,13 +423,11 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
 
                     if (inShadow)
                     {
-                        blocksConverter.ResetToBlockPoint(blockPoint, WorldMetrics, WorldType,
-                            resolveCorrectAir: false, resolveDisallowedBlocks: false);
+                        blocksConverter.ResetToBlockPoint(blockPoint, WorldMetrics, WorldType);
 
                         sliceConverter.Reset(SliceGeneratorBlockStateSettingsProvider, SliceGeneratorOptions, BlockRegistry,
                             blocksConverter, chunk.MaxY,
-                            inNetherChunk: false, useNightMode: false,
-                            useSliceForModels: false);
+                            skipShadelessBlocks: false, skipShadowlessBlocks: false);
 
                         if (sliceConverter.MoveNext())
                             _shaderState.GenerateElevationMap(blockPoint, sliceConverter, (short)RendererOptions.WaterVisibilityRange);
@@ -440,8 +439,7 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
 
                         sliceConverter.Reset(SliceGeneratorBlockStateSettingsProvider, SliceGeneratorOptions, BlockRegistry,
                             blocksConverter, chunk.MaxY,
-                            inNetherChunk: false, useNightMode: false,
-                            useSliceForModels: false);
+                            skipShadelessBlocks: false, skipShadowlessBlocks: false);
 
                         if (sliceConverter.MoveNext())
                         {
@@ -473,13 +471,11 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
                             var ds = _highlightState.BlockDataSources[i];
                             if (!ds.BlockRect.Contains(blockPoint)) continue;
 
-                            blocksConverter.ResetToBlockPoint(blockPoint, WorldMetrics, WorldType,
-                                resolveCorrectAir: false, resolveDisallowedBlocks: false);
+                            blocksConverter.ResetToBlockPoint(blockPoint, WorldMetrics, WorldType);
 
                             sliceConverter.Reset(SliceGeneratorBlockStateSettingsProvider, SliceGeneratorOptions, BlockRegistry,
                                 blocksConverter, chunk.MaxY,
-                                inNetherChunk: false, useNightMode: false,
-                                useSliceForModels: false);
+                                skipShadelessBlocks: false, skipShadowlessBlocks: false);
 
                             ds.ProcessBlock(blockPoint, sliceConverter, chunk);
                         }

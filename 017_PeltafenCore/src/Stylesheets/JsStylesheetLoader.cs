@@ -1,5 +1,5 @@
 using DynamicModel.Idm;
-using Esprima.Ast;
+using Acornima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Function;
@@ -8,6 +8,7 @@ using Jint.Runtime.Debugger;
 using System.Collections.Concurrent;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.Core.Stylesheets.Builder;
+using Peltafen.Project.JsLoader.Builder;
 using ILogger = Serilog.ILogger;
 
 
@@ -23,6 +24,11 @@ public class JsStylesheetLoader
     {
         this.Factory = factory;
         this.DebugInfo = debugInfo;
+    }
+
+    public JsStylesheetLoader(IFactory factory, ILogger logger, StylesheetDebugInfo? debugInfo = null) : this(factory, debugInfo)
+    {
+        Logger = logger;
     }
 
     public StylesheetDebugInfo? DebugInfo { get; }
@@ -41,18 +47,18 @@ public class JsStylesheetLoader
     {
         var stylesheet = Factory.Create<IStylesheet>();
 
-        var engine = new Engine(options => { options.DebugMode(enable: true); });
+        var engine = new Engine(options => { options.DebugMode(true); });
 
         var settings = new List<StylesheetSetting>();
-        var settingsBuilder = new StylesheetSettingsBuilder(settings, StylesheetBuilderOptions.SettingsValues);
+        var settingsBuilder = new StylesheetSettingsBuilder(settings, StylesheetBuilderOptions.SettingsValues, null);
 
         var builder = new StylesheetBuilder(Factory, stylesheet, StylesheetBuilderOptions);
 
         Statement? statement = null;
 
-        engine.Step += (sender, information) =>
+        engine.Debugger.Step += (sender, information) =>
         {
-            statement = information.CurrentStatement;
+            statement = information.CurrentNode as Statement;
             return StepMode.Into;
         };
 
@@ -73,7 +79,7 @@ public class JsStylesheetLoader
 
             // call settings
             var settingsObj = stylesheetMain.Get(new JsString("settings"));
-            if (settingsObj != null && !settingsObj.IsUndefined() && settingsObj is FunctionInstance)
+            if (settingsObj != null && !settingsObj.IsUndefined() && settingsObj is Function)
             {
                 engine.Invoke(
                     settingsObj,
@@ -83,7 +89,7 @@ public class JsStylesheetLoader
 
             var mainObj = stylesheetMain.Get(new JsString("main"));
             if (mainObj == null || mainObj.IsUndefined() ||
-                mainObj is not FunctionInstance)
+                mainObj is not Function)
             {
                 throw new KeyNotFoundException("STYLESHEET.main not found");
             }
@@ -100,8 +106,8 @@ public class JsStylesheetLoader
             Logger.Error(
                 "JavaScript error in \"{sourceName}\" at line {lineNumber} at column {column}: {message}",
                 sourceName,
-                ex.LineNumber,
-                ex.Column,
+                ex.Location.Start.Line,
+                ex.Location.Start.Column,
                 ex.Message);
             Logger.Error("JavaScript stack trace: {stackStrace}", ex.StackTrace);
             throw;

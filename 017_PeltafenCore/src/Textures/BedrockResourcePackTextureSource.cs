@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Nito.AsyncEx;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Peltafen.Common;
 using Peltafen.Core.Textures.BedrockResourcePacks;
 using Peltafen.Level;
 using Serilog;
@@ -64,12 +65,12 @@ public class BedrockResourcePackTextureSource : ITextureSource, IDisposable
     
     
     
-    public async Task<Image<Rgba32>?> GetTexture(string textureName)
+    public async Task<IRef<Image<Rgba32>>?> GetTextureImage(string textureName)
     {
         var texturePath = GetBlockTexture(textureName)?.Path;
         if (texturePath == null) return null;
 
-        return await LoadTextureFromPath(texturePath).ConfigureAwait(false);
+        return RefCountable.Create(await LoadTextureFromPath(texturePath).ConfigureAwait(false));
     }
 
     public bool HasTexture(string textureName)
@@ -93,7 +94,7 @@ public class BedrockResourcePackTextureSource : ITextureSource, IDisposable
 
     private BedrockTexture? GetBlockTexture(string textureName)
     {
-        textureName.GetNameAndNamespace(out _, out var blockName);
+        Level.NamespaceParser.GetNameAndNamespace(textureName, out _, out var blockName);
 
         if (!Blocks.TryGetValue(blockName, out var block)) return null;
 

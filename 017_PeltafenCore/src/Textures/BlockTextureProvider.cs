@@ -4,6 +4,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Level;
+using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.BlockRegistry;
 
 namespace Peltafen.Core.Textures;
@@ -54,14 +55,14 @@ public class BlockTextureProvider : IBlockTextureProvider
         
             var multiTexture = await _textures.GetOrAdd(textureName, new AsyncLazy<IMultiTexture?>(async () =>
             {
-                using var img = await _source.GetTexture(textureName).ConfigureAwait(false);
+                using var img = await _source.GetTextureImage(textureName).ConfigureAwait(false);
 
                 if (img == null)
                 {
                     return null;
                 }
 
-                return await _textureSprites.AddAsync(img).ConfigureAwait(false);
+                return await _textureSprites.AddAsync(img.Value.Item).ConfigureAwait(false);
 
             })).ConfigureAwait(false);
 
@@ -71,16 +72,16 @@ public class BlockTextureProvider : IBlockTextureProvider
     
     string GetTextureName(IBlock block, string textureExpression)
     {
-        textureExpression.GetNameAndNamespace(out var nameSpace, out var name);
+        NamespaceParser.GetNameAndNamespace(textureExpression, out var nameSpace, out var name);
         
         if (nameSpace == "*" || string.IsNullOrWhiteSpace(nameSpace))
         {
             // Use the namespace from the block
             
-            nameSpace = ((IHaveName)block).Name.GetNamespace();
+            nameSpace = NamespaceParser.GetNamespace(((IHaveName)block).Name);
         }
         
-        name = nameSpace + ":" + name.Replace("*", ((IHaveName)block).Name.GetName());
+        name = nameSpace + ":" + name.Replace("*", NamespaceParser.GetName(((IHaveName)block).Name));
         
         return name;
     }

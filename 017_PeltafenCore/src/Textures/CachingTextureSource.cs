@@ -42,7 +42,7 @@ public class CachingTextureSource : ITextureWithMetadataSource
 
         var textureWithMetaData =
             (ITextureWithMetadata) new TextureWithMetadata(image,
-                ImageUtils.HasTransparency(image.Item));
+                ImageUtils.HasTransparency(image.Value.Item));
         
         return RefCountable.Create(textureWithMetaData);
     }

@@ -1,4 +1,5 @@
 using SixLabors.ImageSharp.PixelFormats;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Tiles;

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Peltafen.Misc;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Tiles;

@@ -1,6 +1,6 @@
 namespace Peltafen.Core.Tiles;
 
-public class TileMetadata
+public class TileMetadata : ITileMetadata
 {
     public string? SourceVersionHash { get; set; }
     public string? VersionHash { get; set; }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Globalization;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Tiles;

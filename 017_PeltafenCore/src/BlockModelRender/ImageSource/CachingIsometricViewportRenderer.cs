@@ -16,6 +16,7 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.BlockModelRender.ImageSource;
 

@@ -84,14 +84,14 @@ public class ChunkmapImageRenderer
                 return;
             }
 
-            var region = await dimension.Regions.GetWorldRegionAsync(regionPoint.X, regionPoint.Z, false).ConfigureAwait(false);
+            var region = await dimension.Regions.GetRegion(regionPoint, ctsToken).ConfigureAwait(false);
 
             if (region == null)
             {
                 continue;
             }
 
-            ChunkRect regionChunkRect = region.ToChunkRect(_worldMetrics);
+            ChunkRect regionChunkRect = region.Location.ToChunkRect(_worldMetrics);
             var chunkRectOverlap = regionChunkRect.Intersect(chunkRect);
             int z = chunkRectOverlap.Z;
 
@@ -99,7 +99,7 @@ public class ChunkmapImageRenderer
             {
                 Span<byte> span = new byte[chunkRectOverlap.Width];
 
-                region.GetHashBytes(z, chunkRectOverlap.X, span);
+                for (int i = 0; i < span.Length; i++) span[i] = region.HasChunk(new ChunkPoint(chunkRectOverlap.X + i, z)) ? (byte)1 : (byte)0;
 
                 for (int partOfChunkRow = 0; partOfChunkRow < chunkRectOverlap.Width; ++partOfChunkRow)
                 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Peltafen.Core.BlockModelRender;
-using Peltafen.Core.Compat.JMC;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 
 namespace Peltafen.Core.Render.Terrain

@@ -5,6 +5,7 @@ using MathNet.Spatial.Euclidean;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Core.BlockModelRender;
 using Peltafen.Geometry;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Render.Terrain
 {

@@ -46,6 +46,10 @@ namespace Peltafen.Core.Render.Terrain
 
         public BlockRect BlockRect { get; }
 
+        public Span2D<short> Elevations => _elevationsMem.Span;
+        public Span2D<short> Depths => _depthsMem.Span;
+        public Span2D<short> CaveMap => _caveMapMem.Span;
+
         public short MaxElevation { get; set; }
 
         public short MinElevation { get; set; }

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.HighPerformance;
 using Peltafen.Allocation;
+using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;
 
 namespace Peltafen.Core.Render.Terrain;
@@ -61,4 +62,25 @@ public class Heightmap : IShadowMapGenerator
 
     public bool IsAvailable(int x, int z, int y)
             => BlockRect.Contains(new BlockPoint(x, z));
+
+    public void Generate(BlockPoint blockPoint, TerrainDbBlocksToSliceBlocksConverter sliceBlockSource)
+    {
+        var topY = sliceBlockSource.Current.TopY;
+        InterlockedEx.InterlockedExchangeIfGreaterThan(ref _maxElevation, topY, topY);
+        InterlockedEx.InterlockedExchangeIfLessThan(ref _minElevation, topY, topY);
+        _data[(blockPoint.Z - BlockRect.Z) * BlockRect.Width + blockPoint.X - BlockRect.X] = topY;
+
+        var chunkPoint = blockPoint.ToChunkPoint(_worldMetrics);
+        ref var chunkMax = ref _chunkHeightmap[(chunkPoint.Z - _chunkRect.Z) * _chunkRect.Width + chunkPoint.X - _chunkRect.X];
+        if (topY > chunkMax)
+            chunkMax = topY;
+    }
+
+    public int? GetMaxElevation(ChunkPoint chunkPoint)
+    {
+        if (!_chunkRect.Contains(chunkPoint))
+            return null;
+        var elevation = _chunkHeightmap[(chunkPoint.Z - _chunkRect.Z) * _chunkRect.Width + chunkPoint.X - _chunkRect.X];
+        return elevation == short.MinValue ? null : elevation;
+    }
 }

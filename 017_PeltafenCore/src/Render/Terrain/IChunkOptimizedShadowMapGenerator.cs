@@ -1,5 +1,6 @@
 using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Render.Terrain;
 

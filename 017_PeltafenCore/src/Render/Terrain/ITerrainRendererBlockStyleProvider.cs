@@ -6,7 +6,7 @@ namespace Peltafen.Core.Render.Terrain;
 
 public interface ITerrainRendererBlockStyleProvider
 {
-    TerrainRendererBlockStyle GetOvergroundStyle(int blockState, int? biome);
+    TerrainRendererBlockStyle GetOvergroundStyle(int blockState, int? biome = null);
     TerrainRendererBlockStyle GetUndergroundStyle(int blockState, int? biome);
-    Task EnsureAccessible(ReadOnlyMemory<int> blocks, ReadOnlyMemory<int> blockStates, ReadOnlyMemory<int>? biomes, bool includeUnderground);
+    Task EnsureAccessible(ReadOnlyMemory<int> blocks, ReadOnlyMemory<int> blockStates, ReadOnlyMemory<int>? biomes, bool includeUnderground = true);
 }

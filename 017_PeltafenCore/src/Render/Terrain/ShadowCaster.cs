@@ -4,6 +4,7 @@ using MathNet.Spatial.Euclidean;
 using MathNet.Spatial.Units;
 using Peltafen.Core.BlockModelRender;
 using Peltafen.Geometry;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Render.Terrain;
 

@@ -59,6 +59,35 @@ public abstract class ShadowMapBase : IDisposable
     }
 
 
+    public void FinishChunk(ChunkPoint chunkPoint, ShadowMapChunkContext chunkContext)
+    {
+        if (chunkContext == null || !_chunkRect.Contains(chunkPoint))
+            return;
+
+        _chunkHeightmap[(chunkPoint.Z - _chunkRect.Top) * _chunkRect.Width + chunkPoint.X - _chunkRect.Left] = chunkContext.MaxElevation;
+        if (chunkContext.Writer.WrittenCount == 0)
+            return;
+
+        // the chunk's columns were indexed relative to the chunk writer: move them into the shared buffer
+        var position = Write(chunkContext.Writer.WrittenSpan);
+        var rect = chunkPoint.ToBlockRect(_worldMetrics).Intersect(BlockRect);
+        for (var z = rect.Top; z < rect.Bottom; z++)
+        for (var x = rect.Left; x < rect.Right; x++)
+        {
+            ref var index = ref _index[(z - BlockRect.Top) * BlockRect.Width + x - BlockRect.Left];
+            if (index >= 0)
+                index += position;
+        }
+    }
+
+    public int? GetMaxElevation(ChunkPoint chunkPoint)
+    {
+        if (!_chunkRect.Contains(chunkPoint))
+            return null;
+        var elevation = _chunkHeightmap[(chunkPoint.Z - _chunkRect.Top) * _chunkRect.Width + chunkPoint.X - _chunkRect.Left];
+        return elevation == short.MinValue ? null : elevation;
+    }
+
     /// <summary>
     /// Writes bytes to the bucketed buffer without crossing a bucket boundary and returns the write position.
     /// </summary>

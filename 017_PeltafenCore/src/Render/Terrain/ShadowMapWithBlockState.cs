@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.ObjectPool;
-using Peltafen.Common.Pooling;
 using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;
 

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Extensions.ObjectPool;
-using Peltafen.Common.Pooling;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;

@@ -1,3 +1,4 @@
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Render.Terrain;

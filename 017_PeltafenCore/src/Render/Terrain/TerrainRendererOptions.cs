@@ -1,8 +1,6 @@
 using System.Linq;
 using SixLabors.ImageSharp.PixelFormats;
-using Peltafen.Core.Model.DynamicAssets;
 using Peltafen.Core.Model.Stylesheets;
-using Peltafen.Core.Configuration;
 
 namespace Peltafen.Core.Render.Terrain
 {

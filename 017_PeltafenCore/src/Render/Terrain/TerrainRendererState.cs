@@ -13,6 +13,7 @@ using Peltafen.Core.Textures;
 using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BlockRegistry;
+using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.Render.Terrain;
 

@@ -296,6 +296,26 @@ public partial class TerrainShader
         }
     }
 
+    private static void AdjustLightness<TPixel>(Memory<TPixel> destPixels,
+                                  int destStride,
+                                  int dx,
+                                  int dy,
+                                  double zoomFactor,
+                                  int stepX,
+                                  int stepY,
+                                  double factor) where TPixel : unmanaged, IPixel<TPixel> {
+        var span = destPixels.Span;
+        var dp = dx + dy * destStride;
+        Rgba32 color = default;
+        for(var dz = 0; dz < zoomFactor; dz++)
+        {
+            span[dp].ToRgba32(ref color);
+            Peltafen.Core.Render.Graphics.RgbExtensions.AdjustLightness(ref color, factor);
+            span[dp].FromRgba32(color);
+            dp += (stepX + stepY * destStride);
+        }
+    }
+
     private static void DrawLine<TPixel>(Memory<TPixel> destPixels,
                                   int destStride,
                                   int dx,

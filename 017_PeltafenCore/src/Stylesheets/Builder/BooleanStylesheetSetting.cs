@@ -1,3 +1,5 @@
+using Peltafen.Project.JsLoader.Builder;
+
 namespace Peltafen.Core.Stylesheets.Builder;
 
 public class BooleanStylesheetSetting : StylesheetSetting

@@ -103,19 +103,19 @@ public class StyleBuilder
 
     public StyleBuilder UseBiomeFoliageColor(bool value = true)
     {
-        Style.UseBiomeFoliageColor = value;
+        Style.UseBiomeFoliageTint = value;
         return this;
     }
 
     public StyleBuilder UseBiomeGrassColor(bool value = true)
     {
-        Style.UseBiomeGrassColor = value;
+        Style.UseBiomeGrassTint = value;
         return this;
     }
 
     public StyleBuilder UseBiomeWaterColor(bool value = true)
     {
-        Style.UseBiomeWaterColor = value;
+        Style.UseBiomeWaterTint = value;
         return this;
     }
 }

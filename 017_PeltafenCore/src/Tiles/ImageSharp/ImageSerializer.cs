@@ -1,5 +1,6 @@
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Tiles.ImageSharp;
@@ -13,7 +14,7 @@ public class ImageSerializer : ITileSerializer<ImageTile>
 
     public ImageFormat ImageFormat { get; }
 
-    public async Task SerializeTileAsync(ImageTile tile, Stream stream)
+    public async Task SerializeTileAsync(ImageTile tile, Stream stream, ImageFormatSettings? settings = null)
     {
         await Task.Run(() =>
         {

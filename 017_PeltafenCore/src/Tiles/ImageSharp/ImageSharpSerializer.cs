@@ -5,13 +5,11 @@ using SixLabors.ImageSharp.Formats.Bmp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Formats.Pbm;
 using SixLabors.ImageSharp.Formats.Png;
-using SixLabors.ImageSharp.Formats.Qoi;
 using SixLabors.ImageSharp.Formats.Tiff;
 using SixLabors.ImageSharp.Formats.Webp;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Peltafen.Core.Tiles.FileBased;
 using Peltafen.Geometry;
 
 namespace Peltafen.Core.Tiles.ImageSharp;
@@ -49,9 +47,6 @@ public class ImageSharpSerializer(ImageFormat imageFormat, ImageFormatSettings? 
                 break;
             case ImageFormat.Webp:
                 await tile.Image.SaveAsWebpAsync(stream, GetWebpEncoder(settings)).ConfigureAwait(false);
-                break;
-            case ImageFormat.Qoi:
-                await tile.Image.SaveAsQoiAsync(stream).ConfigureAwait(false);
                 break;
             default: throw new Exception($"Image format \"{ImageFormat}\" not supported");
         }
@@ -124,9 +119,6 @@ public class ImageSharpSerializer(ImageFormat imageFormat, ImageFormatSettings? 
                 break;
             case ImageFormat.Webp:
                 await image.SaveAsWebpAsync(imageFileName, GetWebpEncoder(settings)).ConfigureAwait(false);
-                break;
-            case ImageFormat.Qoi:
-                await image.SaveAsQoiAsync(imageFileName).ConfigureAwait(false);
                 break;
             default: throw new Exception($"Image format \"{imageFormat}\" not supported");
         }

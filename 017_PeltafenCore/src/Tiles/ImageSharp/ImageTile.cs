@@ -1,5 +1,6 @@
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Peltafen.Geometry;
 using Peltafen.Minecraft.Geometry;
 
 namespace Peltafen.Core.Tiles.ImageSharp;

@@ -91,6 +91,23 @@ public partial class StylesheetCompilationContext
         };
     }
 
+    public static T[] GenerateGradient<T>(IReadOnlyList<(double Position, Rgba32 Color)> steps, int minY, int maxY)
+        where T : unmanaged, IPixel<T>
+    {
+        var values = new T[maxY - minY + 1];
+        var s = 0;
+        for (var y = minY; y <= maxY; y++)
+        {
+            while (s < steps.Count - 1 && steps[s + 1].Position <= y) s++;
+            var from = steps[s];
+            var to = s < steps.Count - 1 ? steps[s + 1] : from;
+            var t = to.Position > from.Position ? (float)Math.Clamp((y - from.Position) / (to.Position - from.Position), 0, 1) : 0f;
+            values[y - minY].FromVector4(System.Numerics.Vector4.Lerp(from.Color.ToVector4(), to.Color.ToVector4(), t));
+        }
+
+        return values;
+    }
+
     public bool LookupColor(string colorId, out Rgba32 color)
     {
         if (string.Equals(colorId, "transparent", StringComparison.InvariantCultureIgnoreCase))
@@ -152,7 +169,8 @@ public partial class StylesheetCompilationContext
     private static Rgba32 ApplyOpacity<T>(T color, int? opacity)
         where T : IPixel
     {
-        var rgba = color.ToRgba32();
+        Rgba32 rgba = default;
+        color.ToRgba32(ref rgba);
         rgba.A = opacity is null ? (byte)255 : (byte)Math.Clamp((opacity.Value / 100.0) * 255.0, 0.0, 255.0);
         return rgba;
     }

@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using Peltafen.Core.Cartography;
 using Peltafen.Core.Expressions;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.Level.Abstractions;

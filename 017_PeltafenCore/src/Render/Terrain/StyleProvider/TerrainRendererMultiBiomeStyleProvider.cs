@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Core.Expressions;
 using Peltafen.Core.Render.Terrain.StyleGenerator;
-using Peltafen.Core.SpanHelpers;
 using Peltafen.Common;
 
 namespace Peltafen.Core.Render.Terrain.StyleProvider;

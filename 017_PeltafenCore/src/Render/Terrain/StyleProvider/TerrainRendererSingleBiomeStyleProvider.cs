@@ -1,6 +1,5 @@
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Core.Render.Terrain.StyleGenerator;
-using Peltafen.Core.SpanHelpers;
 
 namespace Peltafen.Core.Render.Terrain.StyleProvider;
 

@@ -1,5 +1,4 @@
 using BlockRegistry = Peltafen.Level.Abstractions.BlockRegistry.IBlockRegistry;
-using Peltafen.Core.Render.Terrain.Renderers;
 using Peltafen.Core.Render.Terrain.StyleGenerator;
 
 namespace Peltafen.Core.Render.Terrain.StyleProvider;

@@ -1,14 +1,9 @@
 using System.Buffers;
 using System.Collections;
 using System.Runtime.CompilerServices;
-using Peltafen.Common.Abstractions;
-using Peltafen.Common.Abstractions.Pooling;
-using Peltafen.Common.Pooling;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
-using Peltafen.Level.Abstractions.NbtConvertion;
-using Peltafen.Level.Abstractions.Types;
 using Peltafen.Level.DataSources;
 
 namespace Peltafen.Core.Tiles.Terrain.Db;

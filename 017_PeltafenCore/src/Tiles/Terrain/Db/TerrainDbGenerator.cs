@@ -1,10 +1,8 @@
 using System.Buffers;
 using Microsoft.Extensions.ObjectPool;
-using Peltafen.Common.Pooling;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
-using Peltafen.Level.Abstractions.Types;
 using Peltafen.Level.DataSources;
 using Peltafen.Geometry;
 

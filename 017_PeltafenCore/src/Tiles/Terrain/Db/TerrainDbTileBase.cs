@@ -1,4 +1,3 @@
-using Peltafen.Common.Extensions;
 using Peltafen.Geometry;
 
 namespace Peltafen.Core.Tiles.Terrain.Db;

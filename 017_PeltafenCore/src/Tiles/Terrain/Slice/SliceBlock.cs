@@ -1,7 +1,6 @@
 using Peltafen.Core.Tiles.Terrain.Db;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Level.Array;
 
 namespace Peltafen.Core.Tiles.Terrain.Slice;
 

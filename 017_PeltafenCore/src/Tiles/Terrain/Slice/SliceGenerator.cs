@@ -3,18 +3,10 @@ using System.Linq;
 using System.Text;
 using Peltafen.Core.Tiles.Terrain.Db;
 using Peltafen.Geometry;
-using Peltafen.Core.Internal.Extensions;
-using Peltafen.Core.Internal.NumArrayHelper;
-using Peltafen.Core.Internal.Regions;
-using Peltafen.Core.Tiles.Builder;
 using Peltafen.Level;
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Level.Array;
+using Peltafen.Minecraft.Nbt;
 using Peltafen.Minecraft.Nbt.Parsers;
-using Peltafen.Minecraft.Raw;
-using Peltafen.Minecraft.Raw.Manager;
-using Peltafen.Minecraft.Raw.TerrainLevel;
-using static Peltafen.Minecraft.Raw.DataVersions;
 
 namespace Peltafen.Core.Tiles.Terrain.Slice;
 
@@ -50,7 +42,7 @@ public class SliceGenerator
         var biomesPaletteBuilder = new PaletteBuilder<int>();
         var terrainBlocks = new List<TerrainDbBlockData>();
         var block = BlockRegistry.GetOrAddBlockProperty("waterlogged");
-        block.GetOrAddValue(Encoding.UTF8.GetBytes("true"));
+        block.GetOrAddValue(Encoding.UTF8.GetBytes("true"), TagType.String, BinaryNbtFormat.NetworkLittleEndian);
         var converter = new TerrainDbBlocksToSliceBlocksConverter();
         foreach (var blocksForBlockX in tile.TileLocation.ToBlockRect(tile.TileSize).EnumBlocksZx())
         {

@@ -1,6 +1,4 @@
 using Peltafen.Level.Abstractions.BlockRegistry;
-using Peltafen.Minecraft.Properties.Parser;
-using Peltafen.Minecraft.Resources;
 
 namespace Peltafen.Core.Tiles.Terrain.Slice;
 

@@ -1,5 +1,4 @@
 using System.Collections;
-using Peltafen.Common.Internal;
 using Peltafen.Core.Tiles.Terrain.Db;
 using Peltafen.Level.Abstractions.BlockRegistry;
 

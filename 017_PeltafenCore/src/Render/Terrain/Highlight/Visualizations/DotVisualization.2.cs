@@ -119,6 +119,19 @@ public partial class DotVisualization<TPixel>(BlockRect blockRect, DotVisualizat
         
     }
 
+    private static void DrawCircle(Memory<TPixel> pixels, int cx, int cz, int width, int height, int radius, Rgba32 color)
+    {
+        TPixel pixel = default;
+        pixel.FromRgba32(color);
+        var span = pixels.Span;
+        for (var z = Math.Max(0, cz - radius); z <= Math.Min(height - 1, cz + radius); z++)
+        for (var x = Math.Max(0, cx - radius); x <= Math.Min(width - 1, cx + radius); x++)
+        {
+            if ((x - cx) * (x - cx) + (z - cz) * (z - cz) <= radius * radius)
+                span[z * width + x] = pixel;
+        }
+    }
+
     private void ZoomImage(Image<TPixel> image, int factor)
     {
         image.Mutate(ctx =>

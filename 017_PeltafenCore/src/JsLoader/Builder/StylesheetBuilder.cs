@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using DynamicModel.Idm;
 using Peltafen.Core.Model.Stylesheets;
+using Peltafen.Core.Stylesheets.Builder;
 
 namespace Peltafen.Project.JsLoader.Builder;
 
@@ -105,7 +106,7 @@ public class StylesheetBuilder : IDisposable
 
         Stylesheet.Styles.Add(style);
 
-        return new StyleBuilder(Factory, this, style);
+        return new StyleBuilder(Factory, style);
     }
 
     public StylesheetTagBuilder BlockTag() => BlockTag(string.Empty);

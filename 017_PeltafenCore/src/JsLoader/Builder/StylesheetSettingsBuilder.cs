@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Peltafen.Core.Stylesheets.Builder;
 
 namespace Peltafen.Project.JsLoader.Builder;
 

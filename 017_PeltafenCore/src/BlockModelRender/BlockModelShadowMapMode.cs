@@ -1,0 +1,8 @@
+namespace Peltafen.Core.BlockModelRender;
+
+public enum BlockModelShadowMapMode
+{
+    Bitmask,
+    Alpha,
+    Color
+}

@@ -1,0 +1,8 @@
+using DynamicModel.Idm;
+
+namespace Peltafen.Core.Model.Stylesheets;
+
+[IdmEntity]
+public interface IStylesheetEffect
+{
+}
