@@ -53,22 +53,31 @@ namespace DynamicModel.Idm {
             }
         }
 
+        // array arguments come as a collection of typed arguments; the builder wants the typed array
+        private static object ArgumentValue(CustomAttributeTypedArgument argument) {
+            if (!(argument.Value is IReadOnlyCollection<CustomAttributeTypedArgument> items)) return argument.Value;
+            var array = Array.CreateInstance(argument.ArgumentType.GetElementType(), items.Count);
+            var i = 0;
+            foreach (var item in items) array.SetValue(ArgumentValue(item), i++);
+            return array;
+        }
+
         public static CustomAttributeBuilder CloneAttribute(CustomAttributeData attrData) {
             if (attrData.NamedArguments.Count == 0) {
                 return new CustomAttributeBuilder(
                     attrData.Constructor,
-                    attrData.ConstructorArguments.Select(ca => ca.Value).ToArray());
+                    attrData.ConstructorArguments.Select(ArgumentValue).ToArray());
             }
             return new CustomAttributeBuilder(
                 attrData.Constructor,
-                attrData.ConstructorArguments.Select(ca => ca.Value).ToArray(),
+                attrData.ConstructorArguments.Select(ArgumentValue).ToArray(),
                 attrData.NamedArguments
                     .Where(na => na.MemberInfo is PropertyInfo)
                     .Select(na => (PropertyInfo)na.MemberInfo)
                     .ToArray(),
                 attrData.NamedArguments
                     .Where(na => na.MemberInfo is PropertyInfo)
-                    .Select(na => na.TypedValue.Value)
+                    .Select(na => ArgumentValue(na.TypedValue))
                     .ToArray(),
                 attrData.NamedArguments
                     .Where(na => na.MemberInfo is FieldInfo)
@@ -76,7 +85,7 @@ namespace DynamicModel.Idm {
                     .ToArray(),
                 attrData.NamedArguments
                     .Where(na => na.MemberInfo is FieldInfo)
-                    .Select(na => na.TypedValue.Value)
+                    .Select(na => ArgumentValue(na.TypedValue))
                     .ToArray()
                 );
         }

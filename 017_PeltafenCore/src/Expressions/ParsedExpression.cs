@@ -7,11 +7,11 @@ public class ParsedExpression
 
 	public override string ToString()
 	{
-		if (this == True)
+		if (ReferenceEquals(this, True))
 		{
 			return "True";
 		}
-		if (this == False)
+		if (ReferenceEquals(this, False))
 		{
 			return "False";
 		}

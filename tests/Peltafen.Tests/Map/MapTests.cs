@@ -97,16 +97,16 @@ public class MapTests
         {
             var position = new Point(0, 0);
             using var scroller = new InertialScroller(() => position, p => position = p);
-            scroller.MouseDown(new Point(100, 100));
-            for (var x = 90; x >= 60; x -= 10)
+            scroller.MouseDown(new Point(1000, 100));
+            for (var x = 800; x >= 200; x -= 200)
             {
                 await Task.Delay(16);
                 scroller.MouseMove(new Point(x, 100));
             }
 
-            scroller.MouseUp(new Point(60, 100));
+            scroller.MouseUp(new Point(200, 100));
             var released = position;
-            Assert.Equal(40, released.X, 6);
+            Assert.Equal(800, released.X, 6);
             Assert.True(scroller.IsPanning);
 
             var deadline = DateTime.UtcNow.AddSeconds(5);
