@@ -2,6 +2,7 @@ using CommunityToolkit.HighPerformance.Buffers;
 using Peltafen.Allocation;
 using Peltafen.Common;
 using Peltafen.Core;
+using Peltafen.Core.BlockModelRender.ImageSource;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Core.Tiles.Terrain.Db;
 using Peltafen.Core.Tiles.Terrain.Slice;
@@ -71,7 +72,7 @@ public class CachedFocusInfoProvider : IFocusInfoProvider, IDisposable
         if (regionRef == null)
             return null;
 
-        var worldChunk = await regionRef.Item.GetChunk(chunkPoint, cancellationToken).ConfigureAwait(false);
+        var worldChunk = await regionRef.Value.Item.GetChunk(chunkPoint, cancellationToken).ConfigureAwait(false);
         return RefCountable.Create(worldChunk);
     }
 
@@ -86,7 +87,7 @@ public class CachedFocusInfoProvider : IFocusInfoProvider, IDisposable
         using var chunkRef = await GetChunkAsync(chunkPoint, cancellationToken).ConfigureAwait(false);
         if (chunkRef == null)
             return null;
-        var worldChunk = chunkRef.Item;
+        var worldChunk = chunkRef.Value.Item;
 
         if (_workspaceMap.Settings.RendererSettings.InhabitedChunksOnly ?? TerrainRendererOptions.Default.InhabitedChunksOnly)
         {
@@ -103,9 +104,9 @@ public class CachedFocusInfoProvider : IFocusInfoProvider, IDisposable
             blockStatesChunk.Memory.Span[i] = _workspaceMap.World.Registry.BlockRegistry.GetBlockIndexFromState(writer.WrittenSpan[i]);
         }
 
-        await _workspaceMap.LevelEngine.BlockTagAssociations.EnsureGeneratedAsync(blockStatesChunk.Memory).ConfigureAwait(false);
-        await _workspaceMap.LevelEngine.BlockStateTagNameAssociations.EnsureGeneratedAsync(writer.WrittenMemory).ConfigureAwait(false);
-        await _workspaceMap.SliceGeneratorBlockStateSettingsProvider.EnsureGeneratedAsync(writer.WrittenMemory).ConfigureAwait(false);
+        await _workspaceMap.LevelEngine.BlockTagAssociations.EnsureGenerated(blockStatesChunk.Memory).ConfigureAwait(false);
+        await _workspaceMap.LevelEngine.BlockStateTagNameAssociations.EnsureGenerated(writer.WrittenMemory).ConfigureAwait(false);
+        await _workspaceMap.SliceGeneratorBlockStateSettingsProvider.EnsureGenerated(writer.WrittenMemory).ConfigureAwait(false);
 
         var dbTile = new TerrainDbGenerator(
             _workspaceMap.World.Registry.BlockRegistry,

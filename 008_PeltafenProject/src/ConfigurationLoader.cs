@@ -8,13 +8,15 @@ using Peltafen.Config;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Core.Render.Terrain.StyleGenerator;
+using Peltafen.Core.Stylesheets;
+using Peltafen.Core.Stylesheets.Builder;
 using Peltafen.Level.DataSources;
 using Peltafen.Project.JsLoader;
 using Peltafen.Project.JsLoader.Builder;
 
 namespace Peltafen.Project;
 
-public static class ConfigurationLoader
+public static partial class ConfigurationLoader
 {
     public static void LoadJsStylesheets(
         IFactory factory,

@@ -9,6 +9,8 @@ using Peltafen.Core.Textures;
 using Peltafen.Core.Tags;
 using Peltafen.Level.Abstractions.BiomeRegistry;
 
+using ITextureWithMetadataSource = Peltafen.Core.Isometric.ITextureWithMetadataSource;
+
 namespace Peltafen.Project;
 
 public class LevelEngine : ILevelEngine

@@ -29,6 +29,8 @@ using Peltafen.Project.GamePacks.Java;
 using Peltafen.Project.GamePacks.Java.Model;
 using Peltafen.Project.RenderImageProvider;
 
+using ITextureWithMetadataSource = Peltafen.Core.Isometric.ITextureWithMetadataSource;
+
 namespace Peltafen.Project;
 
 public static class LevelEngineFactory
@@ -52,7 +54,7 @@ public static class LevelEngineFactory
 
         if (world is JavaWorld javaWorld1 && javaWorld1.Properties.DataVersion is { } dataVersion && dataVersion >= 5009)
         {
-            var defaultBlockStates = ConfigLoader.LoadTxtDefaultBlockStates(world.Type, logger);
+            var defaultBlockStates = ConfigurationLoader.LoadTxtDefaultBlockStates(world.Type, logger);
             if (defaultBlockStates.Count > 0)
             {
                 var defaultBlockStateResolver = new DefaultBlockStateResolver(defaultBlockStates, world.Registry.BlockRegistry);
@@ -61,25 +63,25 @@ public static class LevelEngineFactory
         }
 
         var tagDefinitions = new List<TagDefinition>();
-        tagDefinitions.AddRange(ConfigLoader.LoadJsBlockTags(world.Type, factory, logger));
-        tagDefinitions.AddRange(ConfigLoader.LoadTxtBlockTags(world.Type, logger));
+        tagDefinitions.AddRange(ConfigurationLoader.LoadJsBlockTags(world.Type, factory, logger));
+        tagDefinitions.AddRange(ConfigurationLoader.LoadTxtBlockTags(world.Type, logger));
         if (packs?.Tags is not null)
         {
-            tagDefinitions.AddRange(ConfigLoader.LoadStylesheetTags(packs.Tags, null));
+            tagDefinitions.AddRange(ConfigurationLoader.LoadStylesheetTags(packs.Tags, null));
         }
 
-        var biomeNumberMap = ConfigLoader.LoadBiomeNumberMaps(world.Type, "biomenumbers", logger);
+        var biomeNumberMap = ConfigurationLoader.LoadBiomeNumberMaps(world.Type, "biomenumbers", logger);
         world.Registry.BiomeNumberMap.SetBiomeIds(biomeNumberMap);
 
-        var cubiomesIds = ConfigLoader.LoadBiomeNumberMaps(world.Type, "cubiomesids", logger) as IReadOnlyDictionary<int, string>;
+        var cubiomesIds = ConfigurationLoader.LoadBiomeNumberMaps(world.Type, "cubiomesids", logger) as IReadOnlyDictionary<int, string>;
         var cubiomesBiomeNumberMap = new BiomeNumberMap(world.Registry.BiomeRegistry, cubiomesIds);
 
         if (world.Type == WorldType.Java)
         {
-            var (blockNumberMap, blockDataMap) = ConfigLoader.LoadBlockNumberMaps(world.Type, logger);
+            var (blockNumberMap, blockDataMap) = ConfigurationLoader.LoadBlockNumberMaps(world.Type, logger);
             world.Registry.BlockNumberMap.AddBlockNumberMapping(blockNumberMap);
             world.Registry.BlockNumberMap.AddBlockDataMapping(blockDataMap);
-            world.Registry.BlockNumberMap.AddBlockNumberMapping(ConfigLoader.LoadForgeNumberMaps(world, logger));
+            world.Registry.BlockNumberMap.AddBlockNumberMapping(ConfigurationLoader.LoadForgeNumberMaps(world, logger));
         }
 
         var blockTagRegistry = new BlockTagRegistry(tagDefinitions, world.Registry.BlockRegistry, world.DefaultNamespace);
@@ -89,7 +91,7 @@ public static class LevelEngineFactory
         blockTagAssociations.SetBlockExpressionSolver(blockExpressionSolver);
 
         var blockStateTagNameAssociations = new BlockStateTagNameAssociations(blockTagAssociations, world.Registry.BlockRegistry, logger);
-        var blockStateExpressionEvaluator = new BlockStateExpressionEvaluator(world.Registry.BlockRegistry, blockStateTagNameAssociations, blockTagRegistry);
+        var blockStateExpressionEvaluator = new BlockStateExpressionEvaluator(world.Registry.BlockRegistry, blockStateTagNameAssociations);
         blockStateTagNameAssociations.SetBlockStateExpressionEvaluator(blockStateExpressionEvaluator);
 
         var blockExpressionResolver = new BlockExpressionResolver(blockTagRegistry, world.Registry.BlockRegistry);
@@ -119,8 +121,8 @@ public static class LevelEngineFactory
 
         biomeExpressionEvaluator = new BiomeExpressionEvaluator(biomeTagRegistry, biomeTagAssociations);
 
-        await blockTagAssociations.EnsureGeneratedAsync(new[] { world.Registry.BlockRegistry.Air.Block.Index }).ConfigureAwait(false);
-        await blockStateTagNameAssociations.EnsureGeneratedAsync(new[] { world.Registry.BlockRegistry.Air.Index }).ConfigureAwait(false);
+        await blockTagAssociations.EnsureGenerated(new[] { world.Registry.BlockRegistry.Air.Block.Index }).ConfigureAwait(false);
+        await blockStateTagNameAssociations.EnsureGenerated(new[] { world.Registry.BlockRegistry.Air.Index }).ConfigureAwait(false);
 
         IRef<ITextureWithMetadataSource>? textureSource = null;
         IRef<IBlockStateModelProvider>? blockStateModelProvider = null;
@@ -145,7 +147,7 @@ public static class LevelEngineFactory
                             modelProvider.Value,
                             [javaPack.Value],
                             javaBlockRegistry,
-                            new BlockStateExpressionEvaluator(javaBlockRegistry, null, null),
+                            new BlockStateExpressionEvaluator(javaBlockRegistry, null),
                             textureSource.Value);
 
                         var bedrockModelSource = new BedrockToJavaBlockModelSource(
@@ -174,7 +176,7 @@ public static class LevelEngineFactory
                     packs.ModelProvider.Value,
                     packs.Packs.Prepend(packs.VanillaPack.Value),
                     world.Registry.BlockRegistry,
-                    new BlockStateExpressionEvaluator(world.Registry.BlockRegistry, null, null),
+                    new BlockStateExpressionEvaluator(world.Registry.BlockRegistry, null),
                     textureSource.Value))
                 : null;
         }

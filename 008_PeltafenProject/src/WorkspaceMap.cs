@@ -19,6 +19,9 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.DataSources;
 
+using FlatShadingStyle = Peltafen.Core.Model.Workspaces.FlatShadingStyle;
+using BlockModelShadowMapMode = Peltafen.Core.BlockModelRender.BlockModelShadowMapMode;
+
 namespace Peltafen.Project;
 
 public partial class WorkspaceMap : ReactiveObject, IDisposable
@@ -302,8 +305,8 @@ public partial class WorkspaceMap : ReactiveObject, IDisposable
         if (!string.IsNullOrWhiteSpace(Settings!.RendererSettings!.UnknownBlocksAs))
         {
             IBlockState unknownBlockState = World.Registry.BlockRegistry.GetOrAddEmptyBlockState(Settings!.RendererSettings!.UnknownBlocksAs);
-            await LevelEngine!.BlockTagAssociations.EnsureGeneratedAsync(new int[] { unknownBlockState.Block.Index }).ConfigureAwait(false);
-            await LevelEngine!.BlockStateTagNameAssociations.EnsureGeneratedAsync(new int[] { unknownBlockState.Index }).ConfigureAwait(false);
+            await LevelEngine!.BlockTagAssociations.EnsureGenerated(new int[] { unknownBlockState.Block.Index }).ConfigureAwait(false);
+            await LevelEngine!.BlockStateTagNameAssociations.EnsureGenerated(new int[] { unknownBlockState.Index }).ConfigureAwait(false);
         }
     }
 
@@ -327,7 +330,7 @@ public partial class WorkspaceMap : ReactiveObject, IDisposable
         if (!string.IsNullOrWhiteSpace(Settings!.RendererSettings!.UnknownBlocksAs))
         {
             IBlockState unknownBlockState = WorkspaceDimension.WorkspaceLevel.World.Registry.BlockRegistry.GetOrAddEmptyBlockState(Settings!.RendererSettings!.UnknownBlocksAs);
-            await MapEngine!.StyleProvider.EnsureAccessible(new int[] { unknownBlockState.Block.Index }, new int[] { unknownBlockState.Index }, skipOnRenderLoadError: true).ConfigureAwait(false);
+            await MapEngine!.StyleProvider.EnsureAccessible(new int[] { unknownBlockState.Block.Index }, new int[] { unknownBlockState.Index }, null).ConfigureAwait(false);
         }
     }
 
@@ -358,6 +361,6 @@ public partial class WorkspaceMap : ReactiveObject, IDisposable
         _blockFilterExpression = blockFilterExpression;
         SliceGeneratorBlockStateSettingsProvider = new(World.Registry.BlockRegistry, LevelEngine!.BlockTagRegistry, LevelEngine!.BlockTagAssociations, LevelEngine!.BlockStateTagNameAssociations, options, Logger, BlockFilterFunction);
         await SliceGeneratorBlockStateSettingsProvider.InitializeAsync().ConfigureAwait(false);
-        await SliceGeneratorBlockStateSettingsProvider.EnsureGeneratedAsync(new int[] { World.Registry.BlockRegistry.Air.Index }).ConfigureAwait(false);
+        await SliceGeneratorBlockStateSettingsProvider.EnsureGenerated(new int[] { World.Registry.BlockRegistry.Air.Index }).ConfigureAwait(false);
     }
 }

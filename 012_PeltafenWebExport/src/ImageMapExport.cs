@@ -141,10 +141,10 @@ namespace Peltafen.WebExport
             var destImageRect = IntRect.Empty;
             int renderedChunks = 0;
 
-            var backgroundColor = imageFormat.SupportsTransparency(Options.ImageFormatSettings)
+            var backgroundColor = ImageSharpSerializer.SupportsTransparency(imageFormat, Options.ImageFormatSettings)
                 ? Color.Transparent.ToPixel<Bgra32>() : Color.White.ToPixel<Bgra32>();
             if (ColorParser.TryParseRgb(Options.BackgroundColor, out var backgroundColorRgb))
-                backgroundColor = Bgra32.FromRgba32(backgroundColorRgb);
+                backgroundColor = new Bgra32(backgroundColorRgb.R, backgroundColorRgb.G, backgroundColorRgb.B, backgroundColorRgb.A);
 
             // assembly of whole image from regions
             var bytes = new Bgra32[destWidth * destHeight];
@@ -260,7 +260,7 @@ namespace Peltafen.WebExport
 
                 Logger.Information("Saving output image");
 
-                await resultImage.SaveImageToFileAsync(Options.OutputFileName, Options.ImageFormatSettings).ConfigureAwait(false);
+                await ImageSharpSerializer.SaveImageToFileAsync(resultImage, Options.OutputFileName, Options.ImageFormatSettings).ConfigureAwait(false);
             }
         }
     }

@@ -133,7 +133,7 @@ public class BlockModelSource : AsyncFallbackProviderBase<IBlockModel[]>, IBlock
             {
                 if (part.When is not null && !_evaluator.Match(part.When, blockState)) continue;
 
-                var apply = part.Apply;
+                var apply = part.Apply[0];
                 var renderpart = RenderBlockModelBuilder.GetRenderBlockModel(_dataPacks, apply.Model);
 
                 renderpart.X = apply.X;

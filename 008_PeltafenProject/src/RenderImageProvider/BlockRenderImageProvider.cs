@@ -8,6 +8,8 @@ using Peltafen.Core.Isometric;
 using Peltafen.Core.Textures;
 using Peltafen.Level.Abstractions.BlockRegistry;
 
+using ITextureWithMetadataSource = Peltafen.Core.Isometric.ITextureWithMetadataSource;
+
 namespace Peltafen.Project.RenderImageProvider;
 
 public class BlockRenderImageProvider : IBlockImageProvider, IDisposable
@@ -27,7 +29,7 @@ public class BlockRenderImageProvider : IBlockImageProvider, IDisposable
         _textureSource = textureSource.Clone();
     }
 
-    public async Task EnsureGeneratedAsync(ReadOnlyMemory<int> blockStates)
+    public async Task EnsureGenerated(ReadOnlyMemory<int> blockStates)
     {
         await _blockModelSource.Item.EnsureGeneratedAsync(blockStates).ConfigureAwait(false);
 
@@ -52,11 +54,11 @@ public class BlockRenderImageProvider : IBlockImageProvider, IDisposable
             {
                 using var img = new Image<Rgba32>(64, 64);
                 
-                await TopDownBlockModelRenderer.RenderTopDown(blockModel.Item.Variants[0].Item, img, destX: 0, destY: 0, 64,[], null, _textureSource.Item).ConfigureAwait(false);
+                await TopDownBlockModelRenderer.RenderTopDown(blockModel.Item.Variants[0].Item, img, destPixelX: 0, destPixelY: 0, 64,[], null, _textureSource.Item).ConfigureAwait(false);
                 var avg = ImageUtils.GetAverageColor(img);
                 if (!avg.HasValue)
                 {
-                    await TopDownBlockModelRenderer.RenderTopDown(blockModel.Item.Variants[0].Item, img, destX: 0, destY: 0, 64, [], null, _textureSource.Item, viewpoint: Viewpoint.North).ConfigureAwait(false);
+                    await TopDownBlockModelRenderer.RenderTopDown(blockModel.Item.Variants[0].Item, img, destPixelX: 0, destPixelY: 0, 64, [], null, _textureSource.Item, viewPoint: Viewpoint.North).ConfigureAwait(false);
                     
                 }
                 return await _blockImageSprites.AddAsync(img).ConfigureAwait(false);

@@ -4,5 +4,6 @@ public enum BlockModelShadowMapMode
 {
     Bitmask,
     Alpha,
-    Color
+    Color,
+    BlockLight
 }

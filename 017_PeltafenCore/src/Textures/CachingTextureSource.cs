@@ -2,15 +2,16 @@ using System.Collections.Concurrent;
 using Peltafen.Core.BlockModelRender.ImageSource;
 using Peltafen.Common;
 using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Advanced;
 using SixLabors.ImageSharp.PixelFormats;
 
 namespace Peltafen.Core.Textures;
 
-public class CachingTextureSource : ITextureWithMetadataSource
+public class CachingTextureSource : Isometric.ITextureWithMetadataSource
 {
     private readonly IRef<ITextureSource> _source;
 
-    private readonly AsyncSingletonRefCache<string, ITextureWithMetadata> _cache = new AsyncSingletonRefCache<string, ITextureWithMetadata>();
+    private readonly AsyncSingletonRefCache<string, Isometric.ITextureWithMetadata> _cache = new AsyncSingletonRefCache<string, Isometric.ITextureWithMetadata>();
 
     public CachingTextureSource(IRef<ITextureSource> source)
     {
@@ -23,7 +24,7 @@ public class CachingTextureSource : ITextureWithMetadataSource
         _source.Dispose();
     }
 
-    public Task<IRef<ITextureWithMetadata>?> GetTextureImage(
+    public Task<IRef<Isometric.ITextureWithMetadata>?> GetTextureImage(
         string textureName)
     {
         return _cache.GetOrLoadAsync(textureName, async (name, token) =>
@@ -32,7 +33,7 @@ public class CachingTextureSource : ITextureWithMetadataSource
                     .ConfigureAwait(false)));
     }
 
-    private IRef<ITextureWithMetadata>? GetTextureWithMetadata(
+    private IRef<Isometric.ITextureWithMetadata>? GetTextureWithMetadata(
         IRef<Image<Rgba32>>? image)
     {
         if (image == null)
@@ -41,10 +42,19 @@ public class CachingTextureSource : ITextureWithMetadataSource
         }
 
         var textureWithMetaData =
-            (ITextureWithMetadata) new TextureWithMetadata(image,
-                ImageUtils.HasTransparency(image.Value.Item));
+            (Isometric.ITextureWithMetadata) new Isometric.TextureWithMetadata(image,
+                ImageUtils.HasTransparency(image.Value.Item), IsOpaque(image.Value.Item));
         
         return RefCountable.Create(textureWithMetaData);
+    }
+
+    private static bool IsOpaque(Image<Rgba32> image)
+    {
+        for (var y = 0; y < image.Height; y++)
+            foreach (var pixel in image.DangerousGetPixelRowMemory(y).Span)
+                if (pixel.A != 0xFF)
+                    return false;
+        return true;
     }
 
     public bool HasTexture(string textureName)

@@ -2,15 +2,15 @@ using Peltafen.Common;
 
 namespace Peltafen.Core.Textures;
 
-public class NullTextureSource : ITextureWithMetadataSource
+public class NullTextureSource : Isometric.ITextureWithMetadataSource
 {
     public void Dispose()
     {
     }
 
-    public Task<IRef<ITextureWithMetadata>?> GetTextureImage(string textureName)
+    public Task<IRef<Isometric.ITextureWithMetadata>?> GetTextureImage(string textureName)
     {
-        return Task.FromResult<IRef<ITextureWithMetadata>?>(null);
+        return Task.FromResult<IRef<Isometric.ITextureWithMetadata>?>(null);
     }
 
     public bool HasTexture(string textureName)

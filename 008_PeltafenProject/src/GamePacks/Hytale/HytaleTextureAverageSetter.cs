@@ -27,7 +27,7 @@ public static class HytaleTextureAverageSetter
                 if (blockId.StartsWith("Fluid_Water"))
                 {
                     if (textureAverageStyles != null)
-                        Add(blockId.Substring("Fluid_".Length) + "**", "$water", TextureTint.Tint1);
+                        Add(blockId.Substring("Fluid_".Length) + "**", "$water", TextureTint.Water);
                 }
                 else
                 {

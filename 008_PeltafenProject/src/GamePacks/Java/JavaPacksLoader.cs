@@ -364,7 +364,7 @@ public static class JavaPacksLoader
 
         var pixel = foliageMap[x, y];
 
-        return Rgb24.FromRgba32(pixel);
+        return new Rgb24(pixel.R, pixel.G, pixel.B);
     }
 
     private static async Task<IRef<IFileStorage>> GetNestedZipAsync(string fileName, string[] subFileNames)

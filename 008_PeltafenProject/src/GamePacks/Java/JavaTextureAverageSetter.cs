@@ -148,9 +148,9 @@ public static class JavaTextureAverageSetter
                         if (textureInfo?.IsTintable ?? false)
                         {
                             if (water)
-                                tint = TextureTint.BiomeWaterColor;
+                                tint = TextureTint.Water;
                             if (textureIsTinted)
-                                tint = leaves ? TextureTint.BiomeFoliageColor : TextureTint.BiomeGrassColor;
+                                tint = leaves ? TextureTint.Foliage : TextureTint.Grass;
                         }
 
                         if (hasShadow && tags != null)
@@ -181,8 +181,8 @@ public static class JavaTextureAverageSetter
                         {
                             var style = factory.Create<IStyle>();
                             style.Selector = selector;
-                            style.UseBiomeGrassTint = tint == TextureTint.BiomeGrassColor;
-                            style.UseBiomeFoliageTint = tint == TextureTint.BiomeFoliageColor;
+                            style.UseBiomeGrassTint = tint == TextureTint.Grass;
+                            style.UseBiomeFoliageTint = tint == TextureTint.Foliage;
                             colorTintStyles.Add(style);
                         }
                     }

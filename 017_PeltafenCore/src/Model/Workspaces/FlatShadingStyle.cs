@@ -5,5 +5,6 @@ public enum FlatShadingStyle
     None,
     Static,
     SunAligned,
-    Realistic
+    Realistic,
+    FixedResolution
 }
