@@ -10,5 +10,10 @@ public enum IsometricProjectionKind
 	/// <summary>
 	/// Cabinet projection.
 	/// </summary>
-	Cabinet
+	Cabinet,
+
+	/// <summary>
+	/// The app's name for the axonometric view.
+	/// </summary>
+	Isometric = Axonometric
 }

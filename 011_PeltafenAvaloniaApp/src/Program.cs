@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Svg.Skia;
 using Caliburn.Micro;
 using ReactiveUI;
+using ReactiveUI.Avalonia;
 using ReactiveUI.Primitives;
 using Serilog;
 using Serilog.Events;
@@ -19,6 +20,7 @@ class Program
 
         return AppBuilder.Configure<App>()
                          .UsePlatformDetect()
+                         .UseReactiveUI(_ => { })
                          .AfterPlatformServicesSetup(b =>
                          {
                          });

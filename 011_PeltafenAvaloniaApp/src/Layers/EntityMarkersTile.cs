@@ -57,7 +57,7 @@ public class EntityMarkersTile : MarkerTile
         {
             using var region = WorkspaceDimension.WorldDimension.EntityRegions is null 
                 ? null
-                : await WorkspaceDimension.WorldDimension.EntityRegions.GetRegion(BlockRect.ToRegionRect(WorldMetrics).TopLeft).ConfigureAwait(false);
+                : await WorkspaceDimension.WorldDimension.EntityRegions.GetRegion(BlockRect.ToRegionRect(WorldMetrics).TopLeft, CancellationToken.None).ConfigureAwait(false);
             if (region is null) return;
 
             var scanArea = BlockRect.ToChunkRect(WorldMetrics);
@@ -69,7 +69,7 @@ public class EntityMarkersTile : MarkerTile
             
             foreach (var p in scanArea.EnumChunksZx())
             {
-                using var chunk = await region.GetChunk(p).ConfigureAwait(false);
+                using var chunk = await region.GetChunk(p, CancellationToken.None).ConfigureAwait(false);
                 if (chunk is null) continue;
 
                 foreach (var entity in chunk.Entities)

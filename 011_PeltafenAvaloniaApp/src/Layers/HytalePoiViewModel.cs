@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Media;
 using Caliburn.Micro;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Disposables;
 using ReactiveUI.SourceGenerators;
 using Peltafen.AvaloniaApp.Services;

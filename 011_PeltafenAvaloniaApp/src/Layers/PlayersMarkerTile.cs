@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using AvaloniaEdit.Utils;
 using Caliburn.Micro;
 using Nito.AsyncEx;
+using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Disposables;
 using Peltafen.AvaloniaApp.Services;
 using Peltafen.AvaloniaControls.Extensions;

@@ -59,6 +59,6 @@ public class ImageSharpPixelMemorySerializer : ITileSerializer<PixelMemoryTile<B
             tile.TileSize,
             tile.TileSize);
 
-        await image.SaveAsync(stream, _imageFormat).ConfigureAwait(false);
+        await image.SaveAsync(stream, image.GetConfiguration().ImageFormatsManager.FindEncoder(_imageFormat)).ConfigureAwait(false);
     }
 }

@@ -62,6 +62,19 @@ public class ShadowmapChunkProcessorRequest : IChunkProcessorRequest, IDisposabl
 
         Interlocked.Increment(ref InstanceCount);
     }
+
+    // the isometric renderer's form: its block states' shadow maps come from the isometric context
+    public ShadowmapChunkProcessorRequest(ChunkRect chunkRect, IBlockRegistry blockRegistry, SliceGeneratorOptions sliceGeneratorOptions,
+        ISliceGeneratorBlockStateSettingsProvider sliceGeneratorBlockStateSettingsProvider, CancellationToken ctsToken,
+        BlockTagAssociations blockTagAssociations, BlockStateTagNameAssociations blockStateTagNameAssociations, ShadowMode shadowMode,
+        WorldMetrics worldMetrics, WorldType worldType, Peltafen.Core.Isometric.IBlockStateShadowMapProvider? blockStateShadowMapProvider, int groupId = 0)
+        : this(chunkRect, blockRegistry, sliceGeneratorOptions, sliceGeneratorBlockStateSettingsProvider, ctsToken, blockTagAssociations,
+            blockStateTagNameAssociations, shadowMode, worldMetrics, worldType, (IBlockModelShadowMapSource?)null, groupId)
+    {
+        _blockStateShadowMapProvider = blockStateShadowMapProvider;
+    }
+
+    private readonly Peltafen.Core.Isometric.IBlockStateShadowMapProvider? _blockStateShadowMapProvider;
     
     public ISliceGeneratorBlockStateSettingsProvider SliceGeneratorBlockStateSettingsProvider { get; }
     public SliceGeneratorOptions SliceGeneratorOptions { get; }
@@ -92,7 +105,7 @@ public class ShadowmapChunkProcessorRequest : IChunkProcessorRequest, IDisposabl
             ShadowMode.Heightmap => RefCountable.Create<IShadowMap>(new Heightmap(ConversionExtensions.ToBlockRect(ChunkRect, WorldMetrics), WorldMetrics)),
             ShadowMode.Blockmap => RefCountable.Create<IShadowMap>(new ShadowMap(ConversionExtensions.ToBlockRect(ChunkRect, WorldMetrics), WorldMetrics)),
             ShadowMode.BlockmapWithOpacity => RefCountable.Create<IShadowMap>(new ShadowMapWithOpacity(ConversionExtensions.ToBlockRect(ChunkRect, WorldMetrics), WorldMetrics)),
-            ShadowMode.BlockmapWithBlockstate => RefCountable.Create<IShadowMap>(new ShadowMapWithBlockState(ConversionExtensions.ToBlockRect(ChunkRect, WorldMetrics), WorldMetrics, BlockRegistry.Water.Index, BlockRegistry.WaterTopmost?.Index ?? -1, BlockRegistry.Lava.Index, BlockRegistry.LavaTopmost?.Index ?? -1)),
+            ShadowMode.BlockmapWithBlockstate or ShadowMode.PowerMapBased or ShadowMode.Global => RefCountable.Create<IShadowMap>(new ShadowMapWithBlockState(ConversionExtensions.ToBlockRect(ChunkRect, WorldMetrics), WorldMetrics, BlockRegistry.Water.Index, BlockRegistry.WaterTopmost?.Index ?? -1, BlockRegistry.Lava.Index, BlockRegistry.LavaTopmost?.Index ?? -1)),
             _ => throw new ArgumentOutOfRangeException()
         };
         _shadowMap = _shadowMapRef.Value.Item;
@@ -108,6 +121,8 @@ public class ShadowmapChunkProcessorRequest : IChunkProcessorRequest, IDisposabl
 
         if (_blockShadowmapSource != null)
             await _blockShadowmapSource.EnsureGenerated(state.BlockStates).ConfigureAwait(false);
+        if (_blockStateShadowMapProvider != null)
+            await _blockStateShadowMapProvider.EnsureGeneratedAsync(state.BlockStates).ConfigureAwait(false);
     }
 
     public void ChunkLoaderInit(ChunkLoaderOptions chunkLoaderOptions)

@@ -76,7 +76,7 @@ public class CubiomesImageRenderer(
                 {
                     var id = srcSpan[z, x];
                     var biome = biomeNumberMap.GetBiome(id);
-                    var color = Bgra32.FromRgba32(biomeColorProvider.GetBiomeColor(biome.Index) ?? new Rgba32(0));
+                    var color = new Color(biomeColorProvider.GetBiomeColor(biome.Index) ?? new Rgba32(0)).ToPixel<Bgra32>();
                     for (var y2 = 0; y2 < ppm; y2++)
                     {
                         for (var x2 = 0; x2 < ppm; x2++)

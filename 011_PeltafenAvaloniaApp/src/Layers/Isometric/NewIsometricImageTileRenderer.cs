@@ -11,12 +11,10 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using Peltafen.Allocation;
-using Peltafen.AvaloniaControls.Map.Layer;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.Common;
 using Peltafen.Core.ChunkProcessor;
 using Peltafen.Core.Isometric;
-using Peltafen.Core.Isometric.Policies;
 using Peltafen.Core.Model.Workspaces;
 using Peltafen.Core.Processing;
 using Peltafen.Core.Render.Terrain;
@@ -27,6 +25,7 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.DataSources;
+using DirectShadowCaster = Peltafen.Core.Isometric.DirectShadowCaster;
 
 namespace Peltafen.AvaloniaApp.Layers.Isometric;
 
@@ -107,8 +106,8 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
                 viewAngle),
             IsometricProjectionKind.Cabinet => IsometricRenderParams.CreateCabinet(
                 1 << IsoBaseZoom - 4, viewAngle,
-                cabinetRecessionX: cabinetRecessionX,
-                cabinetRecessionY: cabinetRecessionY),
+                cabinetRecessionX,
+                cabinetRecessionY),
             _ => throw new ArgumentOutOfRangeException(nameof(projectionKind), projectionKind, null),
         };
 
@@ -165,6 +164,7 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
         using var _ = await _disposeLock.WriterLockAsync().ConfigureAwait(false);
 
         await Renderer.DisposeAsync().ConfigureAwait(false);
+        IsDisposed = true;
         await base.DisposeAsyncCore().ConfigureAwait(false);
         await _shadowMapCache.DisposeAsync().ConfigureAwait(false);
         _isoContext.Dispose();
@@ -172,8 +172,11 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
 
     private readonly AsyncLock _renderLock = new();
 
-    protected override async Task StartRenderCore(IReadOnlyList<ImageTileRenderState> states)
+    private bool IsDisposed { get; set; }
+
+    protected override async Task StartRenderCore(IReadOnlyList<ImageTileRenderState> imageStates)
     {
+        var states = imageStates.Select(s => new IsoTileRenderState(s)).ToList();
         using var _1 = await _disposeLock.ReaderLockAsync().ConfigureAwait(false);
 
         using var _2 = await _renderLock.LockAsync().ConfigureAwait(false);
@@ -218,13 +221,13 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
         return ((ShadowmapChunkProcessorRequest)request.Value.Item).CloneShadowMap();
     }
 
-    private async Task Render(int zoomLevel, IEnumerable<ImageTileRenderState> states)
+    private async Task Render(int zoomLevel, IEnumerable<IsoTileRenderState> states)
     {
         await TileRenderer.RenderTiles(
             states,
             zoomLevel,
             IsoBaseZoom,
-            nativeLoadAction: async (state, nativeTile, image, hittest) =>
+            updateTileFunc: async (state, nativeTile, image, hittest) =>
             {
                 var tile = (AvaloniaImageTileWithHitTest)state.TileRef.Item;
 
@@ -263,7 +266,7 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
                 if (state.TempImage == null)
                     Interlocked.CompareExchange(ref state.TempImage, new Lazy<IRef<Image<Rgba32>>>(() => RefCountable.Create(new Image<Rgba32>(_tileSize, _tileSize)).Value, LazyThreadSafetyMode.ExecutionAndPublication), null);
                 if (state.TempHitTest == null)
-                    Interlocked.CompareExchange(ref state.TempHitTest, new Lazy<IRef<IMemoryOwner<short>>>(() => RefCountable.Create(Allocator<short>.Shared.Allocate(_tileSize * _tileSize * 3)).Value, LazyThreadSafetyMode.ExecutionAndPublication), null);
+                    Interlocked.CompareExchange(ref state.TempHitTest, new Lazy<IRef<IMemoryOwner<short>>>(() => RefCountable.Create<IMemoryOwner<short>>(Allocator<short>.Shared.Allocate(_tileSize * _tileSize * 3)).Value, LazyThreadSafetyMode.ExecutionAndPublication), null);
 
                 var subTilePoint = tile.TileKey.ToTilePoint().ScaleBy(shrinkBy);
                 using (var imageCont = Image.WrapMemory<Rgba32>(

@@ -11,7 +11,6 @@ using ReactiveMarbles.ObservableEvents;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Disposables;
-using Peltafen.AvaloniaApp.Geometry;
 using Peltafen.AvaloniaApp.Screens.Level.Sidebar.Export;
 using Peltafen.AvaloniaControls.Extensions;
 using Peltafen.AvaloniaControls.Map.Model;

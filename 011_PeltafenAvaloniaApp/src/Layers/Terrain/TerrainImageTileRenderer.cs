@@ -27,7 +27,7 @@ public class TerrainImageTileRenderer : ImageTileRenderer
         IWorldDimension worldDimension,
         ITerrainRendererService<Bgra32> terrainRendererService,
         WorldMetrics worldMetrics,
-        ZoomImageTileCache tileCache,
+        ZoomTileCache<PixelMemoryTile<Bgra32>> tileCache,
         Serilog.ILogger logger)
         : base(logger)
     {
@@ -37,7 +37,7 @@ public class TerrainImageTileRenderer : ImageTileRenderer
         TileCache = tileCache;
     }
 
-    public ZoomImageTileCache TileCache { get; }
+    public ZoomTileCache<PixelMemoryTile<Bgra32>> TileCache { get; }
     public IWorldDimension WorldDimension { get; }
     public ITerrainRendererService<Bgra32> TerrainRendererService { get; set; }
     public bool UsePixelDoubling { get; set; }
@@ -212,7 +212,8 @@ public class TerrainImageTileRenderer : ImageTileRenderer
                 destRect,
                 tile.ZoomLevel >= 0 ? tile.ZoomLevel : 0,
                 state.CtsTokenSource.Token,
-                onResult: async request =>
+                groupId: 0,
+                finishFunc: async request =>
                 {
                     try
                     {
@@ -247,7 +248,7 @@ public class TerrainImageTileRenderer : ImageTileRenderer
                         clone.Dispose();
                     }
                 },
-                processing: null);
+                prepareFunc: null);
         }
 
         return TryGetZoomInRequest();
@@ -500,10 +501,10 @@ public class TerrainImageTileRenderer : ImageTileRenderer
                         0,
                         state.CtsTokenSource.Token,
                         groupId: groupId,
-                        onResult: async request =>
+                        finishFunc: async request =>
                             await DrawSubTileAsync(request, tile, imageWidth, imageHeight, subTilePoint,
                                 refreshStopWatch, tilePixels, tileImage, subtileSourceVersionHash, tileImageLock,
-                                versionHash, state, subTileCompletionSource), processing: null));
+                                versionHash, state, subTileCompletionSource), prepareFunc: null));
                 }
             }
             catch

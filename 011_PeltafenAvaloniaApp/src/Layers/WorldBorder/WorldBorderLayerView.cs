@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Peltafen.AvaloniaControls.Extensions;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.AvaloniaControls.Map.View;
-using Peltafen.Core.Caching;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.DataSources;
 
@@ -45,8 +44,8 @@ public class WorldBorderLayerView : RenderLayerView
         var size = Bounds.Size;
 
         var clamp = 32 + 32.0;
-        rect  = new(new (rect.Left < 0 ? -clamp + rect.Left % 32 : rect.Left, rect.Top < 0 ? -clamp+ rect.Top % 32 : rect.Top), 
-            new (rect.Right > size.Width ? size.Width + clamp + rect.Right % 32 : rect.Right,rect.Bottom > size.Height ? size.Height + clamp + rect.Bottom % 32 : rect.Bottom));
+        rect  = new(new Point(rect.Left < 0 ? -clamp + rect.Left % 32 : rect.Left, rect.Top < 0 ? -clamp+ rect.Top % 32 : rect.Top), 
+            new Point(rect.Right > size.Width ? size.Width + clamp + rect.Right % 32 : rect.Right,rect.Bottom > size.Height ? size.Height + clamp + rect.Bottom % 32 : rect.Bottom));
 
         context.DrawRectangle(_innerPen, rect.Inflate(_innerPen.Thickness / 2));
         context.DrawRectangle(_outerPen, rect.Inflate(_innerPen.Thickness + _outerPen.Thickness / 2));

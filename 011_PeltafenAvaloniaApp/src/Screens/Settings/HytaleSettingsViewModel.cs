@@ -9,7 +9,6 @@ using ReactiveUI.Primitives;
 using ReactiveUI.SourceGenerators;
 using ReactiveUI.Primitives.Disposables;
 using Peltafen.Common;
-using Peltafen.Gui;
 using Peltafen.Level;
 
 namespace Peltafen.AvaloniaApp.Screens.Settings;

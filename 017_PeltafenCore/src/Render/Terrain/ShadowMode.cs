@@ -5,5 +5,8 @@ public enum ShadowMode
     Heightmap,
     Blockmap,
     BlockmapWithOpacity,
-    BlockmapWithBlockstate
+    BlockmapWithBlockstate,
+    // the isometric renderers' shadow maps: block states, for the block models' own shadows
+    PowerMapBased,
+    Global
 }

@@ -25,7 +25,7 @@ public partial class HytaleLevelBrowserItem : CollectionBrowserItem, IHavePath
 
         MaterialIconKind = MaterialIconKind.Earth;
 
-        WorldType = Level.DataSources.WorldType.Hytale;
+        WorldType = Peltafen.Level.DataSources.WorldType.Hytale;
         try
         {
             EditionName = "HT";

@@ -19,7 +19,6 @@ using Caliburn.Micro;
 using DialogHostAvalonia;
 using ReactiveUI.Primitives.Disposables;
 using SixLabors.ImageSharp.PixelFormats;
-using Peltafen.AvaloniaControls.Controls;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Project;
 
@@ -287,10 +286,10 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
             if (WorkspaceMap.LevelEngine != null)
             {
                 await WorkspaceMap.LevelEngine.BlockTagAssociations
-                    .EnsureGeneratedAsync(blockIndexes);
+                    .EnsureGenerated(blockIndexes);
 
                 await WorkspaceMap.LevelEngine.BlockStateTagNameAssociations
-                    .EnsureGeneratedAsync(blockStateIndexes);
+                    .EnsureGenerated(blockStateIndexes);
             }
 
             if (WorkspaceMap.MapEngine != null)
@@ -321,13 +320,13 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
             if (blockIndexes.Length > 0)
             {
                 await WorkspaceMap!.LevelEngine!.BlockTagAssociations
-                    .EnsureGeneratedAsync(blockIndexes);
+                    .EnsureGenerated(blockIndexes);
             }
 
             if (stateIndexes.Length > 0)
             {
                 await WorkspaceMap!.LevelEngine!.BlockStateTagNameAssociations
-                    .EnsureGeneratedAsync(stateIndexes);
+                    .EnsureGenerated(stateIndexes);
             }
 
             if (blockIndexes.Length > 0 || stateIndexes.Length > 0)
@@ -394,10 +393,10 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
                     .ToArray();
 
                 await WorkspaceMap.LevelEngine!.BlockTagAssociations
-                    .EnsureGeneratedAsync(blockIndexes);
+                    .EnsureGenerated(blockIndexes);
 
                 await WorkspaceMap.LevelEngine!.BlockStateTagNameAssociations
-                    .EnsureGeneratedAsync(stateIndexes);
+                    .EnsureGenerated(stateIndexes);
 
                 await WorkspaceMap.MapEngine!.StyleProvider.EnsureAccessible(
                     blockIndexes,

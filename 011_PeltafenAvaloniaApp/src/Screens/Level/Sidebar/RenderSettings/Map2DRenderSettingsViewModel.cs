@@ -22,6 +22,7 @@ using Peltafen.Core;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Project;
+using Screen = Caliburn.Micro.Screen;
 
 namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
 {
@@ -103,12 +104,12 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
                     x => x.WorkspaceMap.Settings.RendererSettings.ShadowMode)
                 .SubscribePrimitives(tuple =>
                 {
-                    var shadows = tuple.Item1 ?? WorkspaceMap.DefaultSettings.RendererSettings.Shadows ?? false;
-                    var shadowMode = tuple.Item2 ?? WorkspaceMap.DefaultSettings.RendererSettings.ShadowMode ?? ShadowMode.Blockmap;
+                    var shadows = tuple.Property1 ?? WorkspaceMap.DefaultSettings.RendererSettings.Shadows ?? false;
+                    var shadowMode = tuple.Property2 ?? WorkspaceMap.DefaultSettings.RendererSettings.ShadowMode ?? ShadowMode.Blockmap;
                     NoShadow = !shadows;
                     HeightmapShadow = shadows && shadowMode == ShadowMode.Heightmap;
                     BlockmapShadow = shadows && shadowMode == ShadowMode.Blockmap;
-                    BlockmapOpacityShadow = shadows && shadowMode == ShadowMode.BlockmapOpacity;
+                    BlockmapOpacityShadow = shadows && shadowMode == ShadowMode.BlockmapWithOpacity;
                 })
                 .DisposeWith(_disposables);
 
@@ -134,20 +135,20 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
                     x => x.WorkspaceMap.Settings.RendererSettings.WaterDepthmapGradient)
                 .SubscribePrimitives(x =>
                 {
-                    var mode = x.Item1 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterHeightmapMode;
+                    var mode = x.Property1 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterHeightmapMode;
                     var gradient = mode switch
                     {
-                        WaterHeightmapMode.HeightmapColors => x.Item2 ?? WorkspaceMap.DefaultSettings.RendererSettings.HeightmapGradient,
-                        WaterHeightmapMode.WaterHeightmapColors => x.Item3 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterHeightmapGradient,
-                        WaterHeightmapMode.DepthmapColors => x.Item4 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterDepthmapGradient,
+                        WaterHeightmapMode.Same => x.Property2 ?? WorkspaceMap.DefaultSettings.RendererSettings.HeightmapGradient,
+                        WaterHeightmapMode.Heightmap => x.Property3 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterHeightmapGradient,
+                        WaterHeightmapMode.Depthmap => x.Property4 ?? WorkspaceMap.DefaultSettings.RendererSettings.WaterDepthmapGradient,
                         _ => throw new ArgumentOutOfRangeException()
                     };
 
                     WaterHeightmapColorsBitmap = gradient == null
                         ? GetHeightmapColorsBitmap(mode switch
                         {
-                            WaterHeightmapMode.HeightmapColors => TerrainRendererOptions.Default.HeightmapColors,
-                            WaterHeightmapMode.DepthmapColors => TerrainRendererOptions.Default.WaterDepthmapColors,
+                            WaterHeightmapMode.Same => TerrainRendererOptions.Default.HeightmapColors,
+                            WaterHeightmapMode.Depthmap => TerrainRendererOptions.Default.WaterDepthmapColors,
                             _ => TerrainRendererOptions.Default.WaterHeightmapColors
                         }, 16)
                         : GetGradientBitmap(gradient, 16);
@@ -194,7 +195,7 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
                 {
                     if (v && WorkspaceMap != null)
                     {
-                        WorkspaceMap.Settings.RendererSettings.ShadowMode = ShadowMode.BlockmapOpacity;
+                        WorkspaceMap.Settings.RendererSettings.ShadowMode = ShadowMode.BlockmapWithOpacity;
                         WorkspaceMap.Settings.RendererSettings.Shadows = true;
                     }
                 })
@@ -206,13 +207,13 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
             LoadWaterHeightmapCommand = ReactiveCommand.CreateFromTask(
                     LoadWaterHeightmapAsync,
                     this.WhenAnyValue(x => x.WorkspaceMap.Settings.RendererSettings.WaterHeightmapMode)
-                        .Select(m => m is WaterHeightmapMode.WaterHeightmapColors or WaterHeightmapMode.DepthmapColors))
+                        .Select(m => m is WaterHeightmapMode.Heightmap or WaterHeightmapMode.Depthmap))
                 .DisposeWith(_disposables);
         }
 
         private Bitmap GetGradientBitmap(IStylesheetGradient gradient, int height)
         {
-            var heightmapColors = gradient.GenerateHeightmapColors(WorkspaceMap.MapEngine.StyleGenerator);
+            var heightmapColors = RendererSettingsExtensions.GenerateHeightmapColors(gradient, WorkspaceMap.MapEngine.StyleGenerator);
             return GetHeightmapColorsBitmap(heightmapColors, height);
         }
 
@@ -267,7 +268,7 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings
             if (WorkspaceMap == null) return;
 
             var depthmapMode =
-                WorkspaceMap.Settings.RendererSettings.WaterHeightmapMode.GetValueOrDefault() == WaterHeightmapMode.DepthmapColors;
+                WorkspaceMap.Settings.RendererSettings.WaterHeightmapMode.GetValueOrDefault() == WaterHeightmapMode.Depthmap;
 
             var topLevel = TopLevel.GetTopLevel(ShellWindowView.Instance);
             if (topLevel == null) return;

@@ -199,7 +199,7 @@ public partial class MapIsoRenderSettingsViewModel : Screen
             )
             .SubscribePrimitives(v =>
             {
-                UsingShadows = v.Item1 ?? v.Item2 ?? false;
+                UsingShadows = v.Property1 ?? v.Property2 ?? false;
             })
             .DisposeWith(_disposables);
 
@@ -211,7 +211,7 @@ public partial class MapIsoRenderSettingsViewModel : Screen
             )
             .SubscribePrimitives(v =>
             {
-                UsingAmbientOcclusion = v.Item1 ?? v.Item2 ?? false;
+                UsingAmbientOcclusion = v.Property1 ?? v.Property2 ?? false;
             })
             .DisposeWith(_disposables);
 
@@ -223,7 +223,7 @@ public partial class MapIsoRenderSettingsViewModel : Screen
             )
             .SubscribePrimitives(v =>
             {
-                UsingTopEdgeLightening = v.Item1 ?? v.Item2 ?? false;
+                UsingTopEdgeLightening = v.Property1 ?? v.Property2 ?? false;
             })
             .DisposeWith(_disposables);
     }

@@ -1,0 +1,47 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Caliburn.Micro;
+using Material.Icons;
+using Peltafen.AvaloniaApp.Screens;
+using Peltafen.AvaloniaApp.Screens.Main;
+using Serilog;
+
+namespace Peltafen.AvaloniaApp;
+
+public partial class App : Application
+{
+    // Icon images the views name: Material ones from Material.Icons, the others (not served) a blank placeholder.
+    private static readonly MaterialIconKind[] MaterialIcons =
+        [MaterialIconKind.Grid, MaterialIconKind.LayersOutline, MaterialIconKind.MapMarkerOutline, MaterialIconKind.ChevronDown];
+
+    private static readonly string[] MissingIcons =
+        ["BoxIcons.RegularBullseye", "BoxIcons.RegularUser", "BoxIcons.RegularGroup", "BoxIcons.RegularCog", "JamIcons.Sun"];
+
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+        Bootstrapper.Start();
+        this.RegisterConventionDataTemplates();
+        this.RegisterDynamicViewLocator();
+
+        this.TryGetResource("ThemeForegroundBrush", ActualThemeVariant, out var brush);
+        foreach (var kind in MaterialIcons)
+            Resources["Material." + kind] = new DrawingImage(new GeometryDrawing { Geometry = StreamGeometry.Parse(MaterialIconDataProvider.GetData(kind)), Brush = (IBrush?)brush });
+        foreach (var key in MissingIcons)
+            Resources[key] = new DrawingImage(new GeometryDrawing { Geometry = new RectangleGeometry(new Rect(0, 0, 24, 24)), Brush = Brushes.Transparent });
+    }
+
+    public override async void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var shell = IoC.Get<ShellViewModel>();
+            desktop.MainWindow = new ShellWindowView { DataContext = shell };
+            await shell.ActivateAsync();
+            Log.Information("Settings file: {Path}", GuiSettings.DefaultPath);
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+}

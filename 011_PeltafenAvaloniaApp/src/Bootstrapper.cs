@@ -1,0 +1,80 @@
+using System.Collections.ObjectModel;
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Caliburn.Micro;
+using DynamicModel.Idm;
+using Microsoft.Extensions.DependencyInjection;
+using Peltafen.AvaloniaApp.Services.Libraries;
+using Peltafen.Core.Model.Stylesheets;
+using Peltafen.AvaloniaApp.Screens;
+using Peltafen.AvaloniaApp.Screens.Browser;
+using Peltafen.AvaloniaApp.Screens.Level;
+using Peltafen.AvaloniaApp.Screens.Main;
+using Peltafen.AvaloniaApp.Screens.Settings;
+using Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks;
+using Peltafen.AvaloniaApp.Screens.Level.Sidebar.Highlight;
+using Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings;
+using Peltafen.AvaloniaApp.Services.Jobs;
+using ReactiveUI;
+
+namespace Peltafen.AvaloniaApp;
+
+// The container behind Caliburn's IoC.Get: built at the start, it serves the program's services and view models.
+public static class Bootstrapper
+{
+    // Assemblies whose [IdmEntity] interfaces the factory implements (008 joins here when it builds).
+    private static readonly Assembly[] ModelAssemblies = [typeof(Bootstrapper).Assembly, typeof(IStylesheetGradient).Assembly];
+
+    public static IServiceProvider Start(string? settingsPath = null)
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IMessageBus>(MessageBus.Current)
+            .AddSingleton(GuiSettings.Load(settingsPath ?? GuiSettings.DefaultPath))
+            .AddSingleton(CreateFactory())
+            .AddSingleton<ILibrary, Library>()
+            .AddSingleton<IClipboard>(_ => TopLevel.GetTopLevel(ShellWindowView.Instance)!.Clipboard!)
+            .AddSingleton<ShellViewModel>()
+            .AddTransient<GlobalSettingsViewModel>()
+            .AddTransient<JavaSettingsViewModel>()
+            .AddTransient<BedrockSettingsViewModel>()
+            .AddTransient<HytaleSettingsViewModel>()
+            .AddSingleton<IBackgroundJobManager, BackgroundJobManager>()
+            .AddTransient<ChunkRectVisualizationSettingsViewModel>()
+            .AddTransient<HighlightListViewModel>()
+            .AddTransient<BlockListViewModel>()
+            .AddTransient<Map2DRenderSettingsViewModel>()
+            .AddSingleton<BrowserViewModel>()
+            .AddTransient<LevelViewModel>();
+        // To add when their classes build: IItemIconRegistry,
+        // MarkerImageProvider (singletons); EntityLocationViewModel, ManyMarkersViewModel, PlayerLocationViewModel (transients).
+        var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+        IoC.GetInstance = (type, _) => provider.GetRequiredService(type);
+        return provider;
+    }
+
+    public static IFactory CreateFactory()
+    {
+        var builder = new ModelDefinitionBuilder();
+        foreach (var type in ModelAssemblies.SelectMany(a => a.GetTypes())
+                     .Where(t => t.IsInterface && t.IsDefined(typeof(IdmEntityAttribute), false)))
+            builder.WithType(type);
+        var definition = new ModelDefinition();
+        builder.Build(definition);
+        var implementation = new ModelImplementation();
+        new ModelImplementer(definition, implementation, new ModelImplementerOptions
+        {
+            BaseType = typeof(ModelBase),
+            UseNotification = true,
+            UseNotificationPropagation = true,
+            AutoCreateCollections = true,
+            CollectionImplementations =
+            {
+                [typeof(IList<>)] = typeof(ObservableCollection<>),
+                [typeof(ICollection<>)] = typeof(ObservableCollection<>),
+                [typeof(IDictionary<,>)] = typeof(Dictionary<,>),
+            },
+        }).UpdateImplementation();
+        return new Factory(implementation);
+    }
+}

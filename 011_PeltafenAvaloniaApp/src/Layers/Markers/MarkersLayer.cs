@@ -1,0 +1,58 @@
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Peltafen.AvaloniaControls.Map.Model;
+using Peltafen.AvaloniaControls.Map.View;
+using Peltafen.Geometry;
+using Peltafen.Level.Abstractions.DataSources;
+using Peltafen.Level.Registry;
+
+namespace Peltafen.AvaloniaApp.Layers;
+
+/// <summary>Markers at fixed points of a dimension, like the spawn and the local player.</summary>
+public class MarkersLayer(string id) : Layer(id)
+{
+    public AvaloniaList<IHaveLocation> Markers { get; } = new();
+
+    /// <summary>The world's spawn, when the dimension is the one it is in.</summary>
+    public static MarkersLayer CreateSpawn(string id, IWorld world, IWorldDimension dimension, Services.MarkerImageProvider images)
+    {
+        var layer = new MarkersLayer(id);
+        if (world.Properties.SpawnPosition is { } spawn && dimension.DimensionId == world.EnumDimensionIds().FirstOrDefault())
+        {
+            var marker = new LocationMarkerViewModel { Name = "Spawn", ContentLocation = new(spawn.X + 0.5, spawn.Z + 0.5) };
+            _ = images.GetImageAsync("spawn.png").ContinueWith(t => marker.Image = t.Result, TaskScheduler.FromCurrentSynchronizationContext());
+            layer.Markers.Add(marker);
+        }
+
+        return layer;
+    }
+
+    /// <summary>The local player of the world's properties, when in this dimension.</summary>
+    public static MarkersLayer CreateLocalPlayer(string id, IWorld world, IWorldDimension dimension, Services.MarkerImageProvider images)
+    {
+        var layer = new MarkersLayer(id);
+        if (world.Properties.PlayerProperties is { Location: { } location } properties
+            && (properties.Dimension is null || properties.Dimension == dimension.DimensionId))
+            layer.Markers.Add(new PlayerLocationViewModel(images)
+            {
+                World = world,
+                Player = new Player("local") { Name = "Local player", IsLocal = true, Location = location, Dimension = dimension.DimensionId }
+            });
+        return layer;
+    }
+}
+
+/// <summary>Places the markers of a <see cref="MarkersLayer"/> at their locations.</summary>
+public class MarkersLayerView : EntityLayerView
+{
+    public MarkersLayerView(IMap map, MarkersLayer layer) : base(map, layer)
+    {
+        IsHitTestVisible = false;
+        Children.Add(new ItemsControl
+        {
+            ItemsSource = layer.Markers,
+            ItemsPanel = new FuncTemplate<Panel?>(() => new EntityLayerPanel())
+        });
+    }
+}

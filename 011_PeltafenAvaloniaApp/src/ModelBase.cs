@@ -1,0 +1,9 @@
+using ReactiveUI;
+
+namespace Peltafen.AvaloniaApp;
+
+// Base type of the model classes that DynamicModel.Idm generates: its notification hook raises PropertyChanged.
+public class ModelBase : ReactiveObject
+{
+    public void NotifyOfPropertyChange(string propertyName) => this.RaisePropertyChanged(propertyName);
+}

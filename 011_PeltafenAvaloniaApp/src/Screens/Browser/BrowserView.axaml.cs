@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Peltafen.AvaloniaApp.Screens.Browser;
+
+public partial class BrowserView : UserControl
+{
+    public BrowserView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Highlight;
+
+public partial class HighlightListView : UserControl
+{
+    public HighlightListView()
+    {
+        InitializeComponent();
+    }
+}

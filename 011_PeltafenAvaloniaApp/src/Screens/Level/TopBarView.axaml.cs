@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Peltafen.AvaloniaApp.Screens.Level;
+
+public partial class TopBarView : UserControl
+{
+    public TopBarView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,119 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using AvaloniaEdit.Document;
+using Caliburn.Micro;
+using DialogHostAvalonia;
+using Peltafen.AvaloniaApp.Misc.MainMenus;
+using Peltafen.AvaloniaApp.Screens.Browser;
+using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
+using Peltafen.AvaloniaApp.Screens.Level;
+using Peltafen.AvaloniaApp.Screens.Settings;
+using ReactiveUI;
+using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Disposables;
+using ReactiveUI.SourceGenerators;
+using Serilog.Events;
+
+namespace Peltafen.AvaloniaApp.Screens.Main;
+
+// The main window's model: the browser beside the active level screen, the main menu, the settings dialog and the log.
+public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBrowserConductor
+{
+    private readonly MultipleDisposable _disposables = new();
+    private readonly IMessageBus _messageBus;
+
+    public MainMenuHost MainMenuHost { get; } = new();
+
+    public TextDocument LogDocument { get; } = new();
+
+    [Reactive]
+    public partial bool IsBrowserVisible { get; set; }
+
+    // The browser screen (issue 11) fills this slot.
+    [Reactive]
+    public partial Screen? Browser { get; set; }
+
+    [Reactive]
+    public partial ReactiveCommand<RxVoid, RxVoid> OpenSettingsCommand { get; private set; }
+
+    public ShellViewModel(IMessageBus messageBus)
+    {
+        _messageBus = messageBus;
+        DisplayName = "Peltafen";
+        IsBrowserVisible = true;
+    }
+
+    protected override async Task OnInitializedAsync(CancellationToken cancellationToken)
+    {
+        await base.OnInitializedAsync(cancellationToken);
+
+        _messageBus.Listen<LogEvent>()
+            .SubscribePrimitives(e => Dispatcher.UIThread.Post(() => LogDocument.Insert(LogDocument.TextLength, FormatLogLine(e))))
+            .DisposeWith(_disposables);
+
+        Browser = IoC.Get<BrowserViewModel>();
+        await Browser.ActivateAsync(cancellationToken);
+        _messageBus.Listen<OpenLevelMessage>().SubscribePrimitives(m => _ = OpenLevelAsync(m)).DisposeWith(_disposables);
+
+        OpenSettingsCommand = ReactiveCommand.CreateFromTask(OpenSettingsAsync).DisposeWith(_disposables);
+        MainMenuHost.AddMainMenu(new MainMenu
+        {
+            Items =
+            [
+                new MainMenuSub
+                {
+                    Header = "_File",
+                    Groups = [new MainMenuGroup { Id = "settings", Items = [new MainMenuItem { Header = "_Settings...", Command = OpenSettingsCommand }] }],
+                },
+            ],
+        });
+    }
+
+    // Opens the world as the level screen, in place of the one open before.
+    public async Task OpenLevelAsync(OpenLevelMessage message)
+    {
+        var level = IoC.Get<LevelViewModel>();
+        try
+        {
+            await level.OpenAsync(message.Path, message.DimensionId, this);
+            await ActivateItemAsync(level);
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Could not open {Path}", message.Path);
+            await level.DeactivateAsync(true);
+        }
+    }
+
+    private static async Task OpenSettingsAsync()
+    {
+        var settings = IoC.Get<GlobalSettingsViewModel>();
+        await settings.ActivateAsync();
+        await DialogHost.Show(settings, "GlobalSettings");
+    }
+
+    // "[time LVL] message", the form LogViewer colours.
+    public static string FormatLogLine(LogEvent e)
+    {
+        var level = e.Level switch
+        {
+            LogEventLevel.Verbose => "VRB",
+            LogEventLevel.Debug => "DBG",
+            LogEventLevel.Information => "INF",
+            LogEventLevel.Warning => "WRN",
+            LogEventLevel.Error => "ERR",
+            _ => "FTL",
+        };
+        return $"[{e.Timestamp:HH:mm:ss} {level}] {e.RenderMessage()}{(e.Exception != null ? "\n" + e.Exception : "")}\n";
+    }
+
+    protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
+    {
+        await base.OnDeactivateAsync(close, cancellationToken);
+        if (close)
+        {
+            _disposables.Dispose();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Peltafen.AvaloniaApp.Screens.Map;
+
+public partial class ScrollBackToolbarView : UserControl
+{
+    public ScrollBackToolbarView()
+    {
+        InitializeComponent();
+    }
+}

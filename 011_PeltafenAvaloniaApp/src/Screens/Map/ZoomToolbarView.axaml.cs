@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Peltafen.AvaloniaApp.Screens.Map;
+
+public partial class ZoomToolbarView : UserControl
+{
+    public ZoomToolbarView()
+    {
+        InitializeComponent();
+    }
+}

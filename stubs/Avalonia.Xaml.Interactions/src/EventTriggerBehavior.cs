@@ -1,0 +1,81 @@
+// Stand-in for Avalonia.Xaml.Interactions' EventTriggerBehavior and InvokeCommandAction (the served 11.x package fails
+// beside Avalonia 12): runs its actions each time the named event of the object it is attached to is raised.
+using System.Reflection;
+using System.Windows.Input;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Metadata;
+using Avalonia.Xaml.Interactivity;
+
+namespace Avalonia.Xaml.Interactions.Core;
+
+public class EventTriggerBehavior : Behavior
+{
+    private EventInfo? _event;
+    private Delegate? _handler;
+
+    public static readonly StyledProperty<string> EventNameProperty =
+        AvaloniaProperty.Register<EventTriggerBehavior, string>(nameof(EventName), "");
+
+    public string EventName
+    {
+        get => GetValue(EventNameProperty);
+        set => SetValue(EventNameProperty, value);
+    }
+
+    [Content]
+    public AvaloniaList<IAction> Actions { get; } = [];
+
+    protected override void OnAttached()
+    {
+        // the actions resolve their bindings ($parent, DataContext) from the object the behavior is attached to
+        foreach (var action in Actions.OfType<ISetLogicalParent>())
+            action.SetParent(AssociatedObject as StyledElement);
+        _event = AssociatedObject!.GetType().GetEvent(EventName) ?? throw new ArgumentException($"No event {EventName} on {AssociatedObject.GetType().Name}.");
+        _handler = Delegate.CreateDelegate(_event.EventHandlerType!, this, typeof(EventTriggerBehavior).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance)!);
+        _event.AddEventHandler(AssociatedObject, _handler);
+    }
+
+    protected override void OnDetaching()
+    {
+        _event?.RemoveEventHandler(AssociatedObject, _handler);
+        foreach (var action in Actions.OfType<ISetLogicalParent>())
+            action.SetParent(null);
+    }
+
+    private void OnEvent(object? sender, EventArgs e)
+    {
+        foreach (var action in Actions)
+            action.Execute(sender, e);
+    }
+}
+
+public class InvokeCommandAction : StyledElement, IAction
+{
+    public static readonly StyledProperty<ICommand?> CommandProperty =
+        AvaloniaProperty.Register<InvokeCommandAction, ICommand?>(nameof(Command));
+
+    public static readonly StyledProperty<object?> CommandParameterProperty =
+        AvaloniaProperty.Register<InvokeCommandAction, object?>(nameof(CommandParameter));
+
+    public ICommand? Command
+    {
+        get => GetValue(CommandProperty);
+        set => SetValue(CommandProperty, value);
+    }
+
+    public object? CommandParameter
+    {
+        get => GetValue(CommandParameterProperty);
+        set => SetValue(CommandParameterProperty, value);
+    }
+
+    public object? Execute(object? sender, object? parameter)
+    {
+        var commandParameter = IsSet(CommandParameterProperty) ? CommandParameter : parameter;
+        if (Command?.CanExecute(commandParameter) != true)
+            return false;
+        Command.Execute(commandParameter);
+        return true;
+    }
+}

@@ -1,0 +1,93 @@
+using System.Runtime.CompilerServices;
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Headless;
+using Caliburn.Micro;
+using Peltafen.AvaloniaApp;
+using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
+using Peltafen.AvaloniaApp.Screens.Level;
+using Peltafen.AvaloniaApp.Screens.Main;
+using Peltafen.AvaloniaControls.Map.Model;
+using Peltafen.Geometry;
+using ReactiveUI;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace Peltafen.Tests.App;
+
+// Drives the level screen as its views do, on the world of make-java-world.py --size 2 (Level/Data/JavaWorld): plains (grass)
+// chunks at even x, desert (sand) at odd x, a pool at x 4-7, z 4-7; spawn 8,8; no player.
+public class LevelScreenTests
+{
+    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LevelScreenTests).Assembly);
+
+    // ReactiveUI set up once, as StartTests does
+    static LevelScreenTests() => RuntimeHelpers.RunClassConstructor(typeof(StartTests).TypeHandle);
+
+    private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
+
+    private static async Task<T> WaitFor<T>(Func<Task<T?>> get) where T : class
+    {
+        for (var i = 0; i < 600; i++)
+        {
+            if (await get() is { } value)
+                return value;
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException();
+    }
+
+    // as a browser item does: the shell hears the message and shows the world's level screen
+    private static async Task<(ShellViewModel, LevelViewModel)> OpenLevelAsync()
+    {
+        Bootstrapper.Start(Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"), "settings.json"));
+        var shell = IoC.Get<ShellViewModel>();
+        await shell.ActivateAsync();
+        IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = JavaWorldPath() });
+        return (shell, await WaitFor(() => Task.FromResult(shell.ActiveItem as LevelViewModel)));
+    }
+
+    [Fact]
+    public Task OpenedWorldShowsItsTerrain() => Session.Dispatch(async () =>
+    {
+        var (shell, level) = await OpenLevelAsync();
+        Assert.Equal(["minecraft:overworld"], level.TopBar.AvailableDimensionIds); // no dimension the world lacks is offered
+        var map = level.Map!;
+        map.Map.SetViewportSize(new Size(256, 256), 1); // as the map control does
+        map.Map.ContentLocation = new MapContentLocation(new Point(128, 128), 0); // tile 0,0 fills the view
+
+        var store = map.TileCache.TileStores[0];
+        await WaitFor(() => store.GetTileMetadataAsync(new IntPoint(0, 0)));
+        using var tile = (await store.GetTileAsync(new IntPoint(0, 0), default))!;
+        Bgra32 Pixel(int x, int z) => tile.Image.Span[z * 256 + x];
+        Assert.All([Pixel(1, 1), Pixel(9, 9)], p => Assert.True(p.A == 255 && p.G > p.R && p.G > p.B, $"grass {p}"));
+        Assert.All([Pixel(5, 6)], p => Assert.True(p.A == 255 && p.B > p.R + 40 && p.B > p.G, $"water {p}"));
+        Assert.All([Pixel(20, 3), Pixel(30, 28)], p => Assert.True(p.A == 255 && p.R > 150 && p.G > 140 && p.B < p.R - 30, $"sand {p}"));
+        Assert.All([Pixel(40, 40)], p => Assert.Equal(0, p.A)); // no chunk there
+
+        var shown = Assert.Single(map.TerrainLayer.GetVisibleTiles(false)).Item;
+        await WaitFor(() => Task.FromResult(shown.IsFinished ? shown.Image : null));
+        await shell.DeactivateAsync(true);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task TypedLocationsMoveTheMapToTheirBlock() => Session.Dispatch(async () =>
+    {
+        var (shell, level) = await OpenLevelAsync();
+        var map = level.Map!.Map;
+        async Task GoTo(string text)
+        {
+            level.TopBar.GoToLocationText = text;
+            ((ICommand)level.TopBar.GoToLocationCommand).Execute(null);
+            await Task.Delay(700);
+        }
+
+        foreach (var (text, x, z) in new[] { ("b 40,40", 40, 40), ("c 2,3", 40, 56), ("r -1,0", -256, 256), ("s", 8, 8), ("B-5 7", -5, 7), ("x 1,2", -5, 7), ("p", -5, 7) })
+        {
+            await GoTo(text); // "x 1,2" does not parse and "p" finds no player: the map stays
+            Assert.Equal((x, z), ((int)Math.Round(map.ContentLocation.Location.X), (int)Math.Round(map.ContentLocation.Location.Y)));
+        }
+
+        await shell.DeactivateAsync(true);
+    }, CancellationToken.None);
+}
