@@ -5,6 +5,8 @@ using Avalonia.Input.Platform;
 using Caliburn.Micro;
 using DynamicModel.Idm;
 using Microsoft.Extensions.DependencyInjection;
+using Peltafen.AvaloniaApp.Layers;
+using Peltafen.AvaloniaApp.Services;
 using Peltafen.AvaloniaApp.Services.Libraries;
 using Peltafen.Core.Model.Stylesheets;
 using Peltafen.AvaloniaApp.Screens;
@@ -45,9 +47,14 @@ public static class Bootstrapper
             .AddTransient<BlockListViewModel>()
             .AddTransient<Map2DRenderSettingsViewModel>()
             .AddSingleton<BrowserViewModel>()
-            .AddTransient<LevelViewModel>();
-        // To add when their classes build: IItemIconRegistry,
-        // MarkerImageProvider (singletons); EntityLocationViewModel, ManyMarkersViewModel, PlayerLocationViewModel (transients).
+            .AddTransient<LevelViewModel>()
+            .AddSingleton<MarkerImageProvider>()
+            .AddTransient<EntityLocationViewModel>()
+            .AddTransient<ManyMarkersViewModel>()
+            .AddTransient<PlayerLocationViewModel>()
+            .AddTransient<HytalePoiViewModel>()
+            .AddTransient<MapIsoRenderSettingsViewModel>();
+        // To add when their classes build: IItemIconRegistry (singleton).
         var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
         IoC.GetInstance = (type, _) => provider.GetRequiredService(type);
         return provider;

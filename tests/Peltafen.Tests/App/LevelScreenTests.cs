@@ -9,6 +9,7 @@ using Peltafen.AvaloniaApp.Screens.Level;
 using Peltafen.AvaloniaApp.Screens.Main;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.Geometry;
+using Peltafen.Level.DataSources;
 using ReactiveUI;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -45,6 +46,19 @@ public class LevelScreenTests
         await shell.ActivateAsync();
         IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = JavaWorldPath() });
         return (shell, await WaitFor(() => Task.FromResult(shell.ActiveItem as LevelViewModel)));
+    }
+
+    [Fact]
+    public async Task FolderListsItsWorldsAndAWorldItsDimensions()
+    {
+        var folder = new FolderBrowserItem(Path.GetDirectoryName(JavaWorldPath())!, "Data", 0);
+        await folder.RefreshItemsAsync();
+        var world = Assert.IsType<LevelBrowserItem>(Assert.Single(folder.Items));
+        Assert.Equal((WorldType.Java, "JavaWorld"), (world.WorldType, world.DisplayName));
+
+        await world.RefreshItemsAsync();
+        var dimension = Assert.IsType<HytaleDimensionBrowserItem>(Assert.Single(world.Items));
+        Assert.Equal("minecraft:overworld", dimension.DimensionId);
     }
 
     [Fact]

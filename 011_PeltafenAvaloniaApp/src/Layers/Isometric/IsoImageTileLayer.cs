@@ -1,5 +1,6 @@
 using Avalonia;
 using Peltafen.AvaloniaControls.Map.Model;
+using Peltafen.Core;
 using Peltafen.Core.Isometric;
 using Peltafen.Geometry;
 
@@ -23,6 +24,51 @@ public class IsoImageTileLayer : RenderImageTileLayer, IIsometricLayer
     }
 
     public new NewIsometricImageTileRenderer Renderer { get; }
+
+    /// <summary>The isometric layer of a map, as its isometric settings (over the defaults) say; null without block models.</summary>
+    public static IsoImageTileLayer? Create(Peltafen.Project.WorkspaceMap map, Serilog.ILogger logger, int tileSize = 256)
+    {
+        var level = map.LevelEngine!;
+        if (level.BlockStateModelProvider is not { } models)
+            return null;
+        var s = map.Settings!.IsometricSettings;
+        var d = map.DefaultSettings!.IsometricSettings;
+        var options = new IsometricRendererOptions
+        {
+            Gamma = (s.Gamma ?? d.Gamma ?? 100) / 100.0,
+            Contrast = (s.Contrast ?? d.Contrast ?? 0) / 100.0,
+            MidtoneFactor = (s.MidtoneFactor ?? d.MidtoneFactor ?? 0) / 100.0,
+            MidtoneExponent = (s.MidtoneExponent ?? d.MidtoneExponent ?? 10) / 10.0,
+            UseAmbientOcclusion = s.UseAmbientOcclusion ?? d.UseAmbientOcclusion ?? false,
+            AmbientOcclusionStrength = (s.AmbientOcclusionStrength ?? d.AmbientOcclusionStrength ?? 100) / 100.0,
+            UseTopEdgeLight = s.UseTopEdgeLight ?? d.UseTopEdgeLight ?? false,
+            TopEdgeLightStrength = (s.TopEdgeLightStrength ?? d.TopEdgeLightStrength ?? 15) / 100.0,
+            TopEdgeLightWidth = s.TopEdgeLightWidth ?? d.TopEdgeLightWidth ?? 8,
+            HorizontalTintSmoothingRadius = s.HorizontalTintSmoothingRadius ?? d.HorizontalTintSmoothingRadius ?? 0,
+            VerticalTintSmoothingRadius = s.VerticalTintSmoothingRadius ?? d.VerticalTintSmoothingRadius ?? 0,
+            WaterTransparency = (s.WaterTransparency ?? d.WaterTransparency ?? 100) / 100.0,
+            WaterUseDepthLimit = s.WaterUseDepthLimit ?? d.WaterUseDepthLimit ?? true,
+            WaterVisibleDepth = s.WaterVisibleDepth ?? d.WaterVisibleDepth ?? 12,
+            WaterSmoothFading = s.WaterSmoothFading ?? d.WaterSmoothFading ?? 0,
+            UseShadows = s.UseShadows ?? d.UseShadows ?? false,
+            ShadowStrength = (s.ShadowStrength ?? d.ShadowStrength ?? 30) / 100.0,
+            SunAltitudeAngle = s.SunAltitudeAngle ?? d.SunAltitudeAngle ?? 60,
+            SunDirectionAngle = s.SunDirectionAngle ?? d.SunDirectionAngle ?? 120,
+            UseVariants = s.UseVariants ?? d.UseVariants ?? true,
+            FlatShadingStyle = Enum.TryParse<FlatShadingStyle>((s.FlatShadingStyle ?? d.FlatShadingStyle)?.ToString(), out var f) ? f : FlatShadingStyle.SunAligned,
+            ShadowMapMode = Enum.TryParse<BlockModelShadowMapMode>((s.ShadowMapMode ?? d.ShadowMapMode)?.ToString(), out var m) ? m : BlockModelShadowMapMode.Bitmask,
+        };
+        var cabinet = s.CabinetProjection ?? d.CabinetProjection ?? false;
+        var renderer = new NewIsometricImageTileRenderer(map.World, map.WorkspaceDimension.WorldDimension, map.World.WorldMetrics, logger,
+            tileSize, models, level.BlockStateQuadsProvider, level.IsometricParamsProvider, map.World.Registry.BlockRegistry,
+            map.MapEngine!.StyleProvider, map.MapEngine.BiomeTintsProvider, level.BlockTagAssociations, level.BlockStateTagNameAssociations,
+            map.Settings.SlicerSettings, map.SliceGeneratorBlockStateSettingsProvider,
+            map.Settings.SlicerSettings.ToSliceGeneratorOptions(map.Settings.BlockFilterSettings.IsEnabled), options,
+            map.WorkspaceDimension.ChunkProcessorService, s.Pitch ?? d.Pitch ?? 8, s.ViewAngle ?? d.ViewAngle ?? 0,
+            cabinet ? IsometricProjectionKind.Cabinet : IsometricProjectionKind.Isometric,
+            (s.CabinetRecessionX ?? d.CabinetRecessionX ?? -4) / 16.0, (s.CabinetRecessionY ?? d.CabinetRecessionY ?? 4) / 16.0);
+        return new IsoImageTileLayer("isometric", tileSize, renderer, null!, s.MinZoomLevel ?? d.MinZoomLevel ?? 2);
+    }
 
     private IsometricRenderParams RenderParams => Renderer.Renderer.RenderParams;
 

@@ -214,9 +214,4 @@ public static class TileTools
 
         return new IntRect(rectStartX, rectStartY, rectEndX - rectStartX + 1, rectEndY - rectStartY + 1);
     }
-
-    // the world point a tile's pixel anchor shows, as 017 computes it
-    public static (double x, double y, double z) TileAnchorToWorld(int tileX, int tileY, int tilePixelSize, bool anchorIsCenter,
-        double originBlockX, double originBlockY, double originBlockZ, IsometricRenderParams renderParams) =>
-        IsometricTileTools.TileAnchorToWorld(tileX, tileY, tilePixelSize, anchorIsCenter, originBlockX, originBlockY, originBlockZ, renderParams);
 }

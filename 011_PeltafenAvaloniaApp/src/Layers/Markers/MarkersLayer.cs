@@ -1,6 +1,5 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.AvaloniaControls.Map.View;
 using Peltafen.Geometry;
@@ -44,15 +43,33 @@ public class MarkersLayer(string id) : Layer(id)
 }
 
 /// <summary>Places the markers of a <see cref="MarkersLayer"/> at their locations.</summary>
-public class MarkersLayerView : EntityLayerView
+public class MarkersLayerView : PanelLayerView
 {
     public MarkersLayerView(IMap map, MarkersLayer layer) : base(map, layer)
     {
         IsHitTestVisible = false;
-        Children.Add(new ItemsControl
-        {
-            ItemsSource = layer.Markers,
-            ItemsPanel = new FuncTemplate<Panel?>(() => new EntityLayerPanel())
-        });
+        foreach (var marker in layer.Markers)
+            Children.Add(new ContentControl { Content = marker });
+    }
+
+    protected override Avalonia.Size MeasureOverride(Avalonia.Size availableSize)
+    {
+        foreach (var child in Children)
+            child.Measure(Avalonia.Size.Infinity);
+        return default;
+    }
+
+    protected override Avalonia.Size ArrangeOverride(Avalonia.Size finalSize)
+    {
+        if (Layer.MapViewport is { } viewport)
+            foreach (var child in Children)
+                if (child is ContentControl { Content: IHaveLocation marker })
+                {
+                    var p = viewport.ContentToView.Transform(marker.ContentLocation);
+                    var size = child.DesiredSize;
+                    child.Arrange(new Avalonia.Rect(p.X - size.Width / 2, p.Y - size.Height / 2, size.Width, size.Height));
+                }
+
+        return finalSize;
     }
 }

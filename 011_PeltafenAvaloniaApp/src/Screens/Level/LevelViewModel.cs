@@ -81,8 +81,9 @@ public partial class LevelViewModel : Screen
         var render = IoC.Get<Map2DRenderSettingsViewModel>();
         var blocks = IoC.Get<BlockListViewModel>();
         var highlights = IoC.Get<HighlightListViewModel>();
-        (render.WorkspaceMap, blocks.WorkspaceMap, highlights.WorkspaceMap) = (workspaceMap, workspaceMap, workspaceMap);
-        Sidebars = [render, blocks, highlights];
+        var iso = IoC.Get<MapIsoRenderSettingsViewModel>();
+        (render.WorkspaceMap, blocks.WorkspaceMap, highlights.WorkspaceMap, iso.WorkspaceMap) = (workspaceMap, workspaceMap, workspaceMap, workspaceMap);
+        Sidebars = [render, iso, blocks, highlights];
         foreach (var sidebar in Sidebars)
             await sidebar.ActivateAsync();
     }

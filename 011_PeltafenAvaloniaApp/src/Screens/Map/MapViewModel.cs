@@ -38,7 +38,7 @@ public partial class MapViewModel : ReactiveObject, IDisposable
         WorkspaceMap = workspaceMap;
         GuiSettings = guiSettings;
         _logger = logger;
-        Map = new Peltafen.AvaloniaControls.Map.Model.Map { MinZoomLevel = -4, MaxZoomLevel = 5 };
+        Map = new MixedProjectionMap { MinZoomLevel = -4, MaxZoomLevel = 5 };
         Navigation = new NavigationLayer("navigation");
         Grid = new GridLayer("grid", WorldMetrics);
         CreateLayers();
@@ -112,6 +112,7 @@ public partial class MapViewModel : ReactiveObject, IDisposable
         TerrainLayer = new RenderImageTileLayer("terrain", TileSize, renderer, null!, caching: true);
 
         Map.Layers.Add(TerrainLayer);
+        CreateOverlayLayers();
         Map.Layers.Add(Grid);
         Map.Layers.Add(Navigation);
     }
