@@ -20,12 +20,14 @@ public class MarkersLayer(string id) : Layer(id)
         if (world.Properties.SpawnPosition is { } spawn && dimension.DimensionId == world.EnumDimensionIds().FirstOrDefault())
         {
             var marker = new LocationMarkerViewModel { Name = "Spawn", ContentLocation = new(spawn.X + 0.5, spawn.Z + 0.5) };
-            _ = images.GetImageAsync("spawn.png").ContinueWith(t => marker.Image = t.Result, TaskScheduler.FromCurrentSynchronizationContext());
+            _ = SetImageAsync(marker, images.GetImageAsync("spawn.png"));
             layer.Markers.Add(marker);
         }
 
         return layer;
     }
+
+    private static async Task SetImageAsync(LocationMarkerViewModel marker, Task<Avalonia.Media.IImage?> image) => marker.Image = await image;
 
     /// <summary>The local player of the world's properties, when in this dimension.</summary>
     public static MarkersLayer CreateLocalPlayer(string id, IWorld world, IWorldDimension dimension, Services.MarkerImageProvider images)
