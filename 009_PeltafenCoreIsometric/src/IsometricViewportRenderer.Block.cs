@@ -10,7 +10,8 @@ public static partial class IsometricViewportRenderer
 {
 	/// <summary>
 	/// Adds to <paramref name="result"/> the chunks whose blocks between <paramref name="minY"/> and <paramref name="maxY"/>
-	/// show in a viewport anchored (top left) at the given block.
+	/// show in a viewport anchored (top left) at the given block, with their neighbours (a block's faces and AO read them),
+	/// and with <paramref name="includeSurroundingChunks"/> one ring more.
 	/// </summary>
 	public static void GetSourceChunks(
 		ISet<ChunkPoint> result,
@@ -54,7 +55,7 @@ public static partial class IsometricViewportRenderer
 					continue;
 
 				var chunk = new BlockPoint(x, z).ToChunkPoint(metrics);
-				var reach = includeSurroundingChunks ? 1 : 0;
+				var reach = includeSurroundingChunks ? 2 : 1;
 				for (var dz = -reach; dz <= reach; dz++)
 				for (var dx = -reach; dx <= reach; dx++)
 					result.Add(chunk + new ChunkVector(dx, dz));

@@ -47,15 +47,12 @@ public class LayerTests
     }
 
     [Fact]
-    public async Task MarkersStandAtTheSpawnAndThePlayersBlocks()
+    public async Task SpawnMarkerStandsAtTheSpawnBlock()
     {
         await using var world = (await World.GetWorldAsync(JavaWorldPath(), Serilog.Core.Logger.None, default))!;
         await using var dimension = await world.GetDimensionAsync(world.EnumDimensionIds().First(), default);
         var spawn = world.Properties.SpawnPosition!.Value;
         var marker = Assert.Single(MarkersLayer.CreateSpawn("spawn", world, dimension, new MarkerImageProvider()).Markers);
         Assert.Equal(new Avalonia.Point(spawn.X + 0.5, spawn.Z + 0.5), marker.ContentLocation);
-
-        var player = new PlayerLocationViewModel(new MarkerImageProvider()) { Player = new Player("p") { Location = new WorldPoint3D(40.5, 64, -7.5) } };
-        Assert.Equal(new Avalonia.Point(40.5, -7.5), player.ContentLocation);
     }
 }

@@ -6,6 +6,7 @@ using Caliburn.Micro;
 using Peltafen.AvaloniaApp;
 using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
 using Peltafen.AvaloniaApp.Screens.Level;
+using Peltafen.AvaloniaApp.Screens;
 using Peltafen.AvaloniaApp.Screens.Main;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.Geometry;
@@ -26,7 +27,7 @@ public class LevelScreenTests
 
     private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 
-    private static async Task<T> WaitFor<T>(Func<Task<T?>> get) where T : class
+    internal static async Task<T> WaitFor<T>(Func<Task<T?>> get) where T : class
     {
         for (var i = 0; i < 600; i++)
         {
@@ -39,12 +40,14 @@ public class LevelScreenTests
     }
 
     // as a browser item does: the shell hears the message and shows the world's level screen
-    private static async Task<(ShellViewModel, LevelViewModel)> OpenLevelAsync()
+    internal static async Task<(ShellViewModel, LevelViewModel)> OpenLevelAsync(string? javaClientJar = null, string? path = null)
     {
         Bootstrapper.Start(Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"), "settings.json"));
+        IoC.Get<GuiSettings>().JavaClientJar = javaClientJar;
         var shell = IoC.Get<ShellViewModel>();
+        new ShellWindowView { DataContext = shell }.Show(); // as App does
         await shell.ActivateAsync();
-        IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = JavaWorldPath() });
+        IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = path ?? JavaWorldPath() });
         return (shell, await WaitFor(() => Task.FromResult(shell.ActiveItem as LevelViewModel)));
     }
 
@@ -82,6 +85,8 @@ public class LevelScreenTests
         var shown = Assert.Single(map.TerrainLayer.GetVisibleTiles(false)).Item;
         await WaitFor(() => Task.FromResult(shown.IsFinished ? shown.Image : null));
         await shell.DeactivateAsync(true);
+        ShellWindowView.Instance.Close();
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -103,5 +108,43 @@ public class LevelScreenTests
         }
 
         await shell.DeactivateAsync(true);
+
+        ShellWindowView.Instance.Close();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task ServerPlayerMarkerStandsAtThePlayersBlock() => Session.Dispatch(async () =>
+    {
+        // the test world with one player in playerdata: {Pos: [40.5d, 64d, -7.5d], Dimension: "minecraft:overworld"}
+        var path = Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.EnumerateFiles(JavaWorldPath(), "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(path, Path.GetRelativePath(JavaWorldPath(), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        var nbt = new MemoryStream();
+        var w = new BinaryWriter(nbt);
+        void Name(string n) { w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness((short)n.Length)); w.Write(System.Text.Encoding.UTF8.GetBytes(n)); }
+        w.Write((byte)10); Name("");
+        w.Write((byte)9); Name("Pos"); w.Write((byte)6); w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(3));
+        foreach (var v in new[] { 40.5, 64, -7.5 })
+            w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(BitConverter.DoubleToInt64Bits(v)));
+        w.Write((byte)8); Name("Dimension"); Name("minecraft:overworld");
+        w.Write((byte)0);
+        Directory.CreateDirectory(Path.Combine(path, "playerdata"));
+        using (var gz = new System.IO.Compression.GZipStream(File.Create(Path.Combine(path, "playerdata", Guid.NewGuid() + ".dat")), System.IO.Compression.CompressionLevel.Fastest))
+            gz.Write(nbt.ToArray());
+
+        var (shell, level) = await OpenLevelAsync(path: path);
+        var map = level.Map!;
+        map.Map.SetViewportSize(new Size(256, 256), 1);
+        map.Map.ContentLocation = new MapContentLocation(new Point(40, 0), 0);
+        var marker = await WaitFor(() => Task.FromResult(map.PlayersLayer.GetVisibleTiles(false).SelectMany(t => ((MarkerTile)t.Item).Markers).FirstOrDefault()));
+        Assert.Equal(new Point(40.5, -7.5), marker.ContentLocation);
+        await shell.DeactivateAsync(true);
+        ShellWindowView.Instance.Close();
+        return true;
     }, CancellationToken.None);
 }

@@ -102,5 +102,6 @@ public class StartTests
         Assert.False(host.IsOpen);
         Assert.False(settings.IsActive);
         window.Close();
+        return true;
     }, CancellationToken.None);
 }
