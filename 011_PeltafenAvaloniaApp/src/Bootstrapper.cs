@@ -54,7 +54,7 @@ public static class Bootstrapper
             .AddTransient<PlayerLocationViewModel>()
             .AddTransient<HytalePoiViewModel>()
             .AddTransient<MapIsoRenderSettingsViewModel>();
-        // To add when their classes build: IItemIconRegistry (singleton).
+        // IItemIconRegistry is not registered: nothing asks for it and no IItemIconProvider is written.
         var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
         IoC.GetInstance = (type, _) => provider.GetRequiredService(type);
         return provider;
