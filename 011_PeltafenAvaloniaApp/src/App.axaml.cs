@@ -13,8 +13,8 @@ namespace Peltafen.AvaloniaApp;
 public partial class App : Application
 {
     // Icon images the views name: Material ones from Material.Icons, the others (not served) a blank placeholder.
-    private static readonly MaterialIconKind[] MaterialIcons =
-        [MaterialIconKind.Grid, MaterialIconKind.LayersOutline, MaterialIconKind.MapMarkerOutline, MaterialIconKind.ChevronDown];
+    // by name: some kinds share their value with another name, which their ToString gives
+    private static readonly string[] MaterialIcons = ["Grid", "LayersOutline", "MapMarkerOutline", "ChevronDown"];
 
     private static readonly string[] MissingIcons =
         ["BoxIcons.RegularBullseye", "BoxIcons.RegularUser", "BoxIcons.RegularGroup", "BoxIcons.RegularCog", "JamIcons.Sun"];
@@ -27,8 +27,8 @@ public partial class App : Application
         this.RegisterDynamicViewLocator();
 
         this.TryGetResource("ThemeForegroundBrush", ActualThemeVariant, out var brush);
-        foreach (var kind in MaterialIcons)
-            Resources["Material." + kind] = new DrawingImage(new GeometryDrawing { Geometry = StreamGeometry.Parse(MaterialIconDataProvider.GetData(kind)), Brush = (IBrush?)brush });
+        foreach (var name in MaterialIcons)
+            Resources["Material." + name] = new DrawingImage(new GeometryDrawing { Geometry = StreamGeometry.Parse(MaterialIconDataProvider.GetData(Enum.Parse<MaterialIconKind>(name))), Brush = (IBrush?)brush });
         foreach (var key in MissingIcons)
             Resources[key] = new DrawingImage(new GeometryDrawing { Geometry = new RectangleGeometry(new Rect(0, 0, 24, 24)), Brush = Brushes.Transparent });
     }

@@ -9,4 +9,6 @@ namespace Peltafen.AvaloniaControls.Map.View;
 public class ItemsTileControl(ITile tile) : ItemsControl
 {
     public ITile Tile { get; } = tile;
+
+    protected override Type StyleKeyOverride => typeof(ItemsControl);
 }

@@ -25,40 +25,6 @@ public sealed partial class AmbientOcclusionMap
         return GetTopEdgeExposure(y * Width + x, neighborMap, edgeWidth);
     }
 
-    // An AO pixel weighs the three vertex rules of its triangle, from VertexRuleIndex on.
-    private float GetAmbientOcclusion(int index, ulong neighborMap)
-    {
-        var pixel = AoPixels.Span[index];
-        if (pixel.IsEmpty)
-            return 1f;
-
-        var rules = AoVertexRules.Span.Slice(pixel.VertexRuleIndex, 3);
-        return pixel.Weight0 * rules[0].GetAmbientOcclusion(neighborMap) +
-               pixel.Weight1 * rules[1].GetAmbientOcclusion(neighborMap) +
-               pixel.Weight2 * rules[2].GetAmbientOcclusion(neighborMap);
-    }
-
-    private float GetTopEdgeExposure(int index, ulong neighborMap, float edgeWidth)
-    {
-        var pixel = AoPixels.Span[index];
-        if (pixel.IsEmpty)
-            return 0f;
-
-        var rules = AoVertexRules.Span.Slice(pixel.VertexRuleIndex, 3);
-        var x = pixel.Weight0 * rules[0].VertexX + pixel.Weight1 * rules[1].VertexX + pixel.Weight2 * rules[2].VertexX;
-        var y = pixel.Weight0 * rules[0].VertexY + pixel.Weight1 * rules[1].VertexY + pixel.Weight2 * rules[2].VertexY;
-        var z = pixel.Weight0 * rules[0].VertexZ + pixel.Weight1 * rules[1].VertexZ + pixel.Weight2 * rules[2].VertexZ;
-        return rules[0].Direction switch
-        {
-            Direction.Up => GetTopFaceExposure(x, z, neighborMap, edgeWidth),
-            Direction.North => GetSideFaceExposure(x, y, 0, -1, neighborMap, edgeWidth),
-            Direction.South => GetSideFaceExposure(x, y, 0, 1, neighborMap, edgeWidth),
-            Direction.West => GetSideFaceExposure(z, y, -1, 0, neighborMap, edgeWidth),
-            Direction.East => GetSideFaceExposure(z, y, 1, 0, neighborMap, edgeWidth),
-            _ => 0f,
-        };
-    }
-
     private static float GetTopFaceExposure(
         float modelX,
         float modelZ,

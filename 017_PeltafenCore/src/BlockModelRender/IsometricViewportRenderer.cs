@@ -9,7 +9,6 @@ using Peltafen.Allocation;
 using Peltafen.Core.BlockModelRender.ImageSource;
 using Peltafen.Core.Render.Terrain;
 using Peltafen.Geometry;
-using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.BlockModelRender;
 

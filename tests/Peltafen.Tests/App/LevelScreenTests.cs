@@ -1,7 +1,9 @@
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Caliburn.Micro;
 using Peltafen.AvaloniaApp;
 using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
@@ -82,7 +84,7 @@ public class LevelScreenTests
         Assert.All([Pixel(20, 3), Pixel(30, 28)], p => Assert.True(p.A == 255 && p.R > 150 && p.G > 140 && p.B < p.R - 30, $"sand {p}"));
         Assert.All([Pixel(40, 40)], p => Assert.Equal(0, p.A)); // no chunk there
 
-        var shown = Assert.Single(map.TerrainLayer.GetVisibleTiles(false)).Item;
+        var shown = map.TerrainLayer.GetVisibleTiles(false).Select(t => t.Item).Single(t => t.TileKey == new TileKey(0, 0, 0));
         await WaitFor(() => Task.FromResult(shown.IsFinished ? shown.Image : null));
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
@@ -143,6 +145,11 @@ public class LevelScreenTests
         map.Map.ContentLocation = new MapContentLocation(new Point(40, 0), 0);
         var marker = await WaitFor(() => Task.FromResult(map.PlayersLayer.GetVisibleTiles(false).SelectMany(t => ((MarkerTile)t.Item).Markers).FirstOrDefault()));
         Assert.Equal(new Point(40.5, -7.5), marker.ContentLocation);
+        await WaitFor(() =>
+        {
+            ShellWindowView.Instance.UpdateLayout();
+            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().FirstOrDefault(v => v is Control { DataContext: var d } && d == marker));
+        });
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;

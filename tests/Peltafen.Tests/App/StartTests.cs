@@ -17,14 +17,22 @@ using ReactiveUI.Builder;
 using Serilog.Events;
 using Serilog.Parsing;
 
+[assembly: AvaloniaTestApplication(typeof(Peltafen.Tests.App.TestApp))]
+
 namespace Peltafen.Tests.App;
+
+public static class TestApp
+{
+    // The program's App (its views, styles and icons) with ReactiveUI, as Program builds it, on the headless platform
+    public static Avalonia.AppBuilder BuildAvaloniaApp() =>
+        Avalonia.AppBuilder.Configure<Peltafen.AvaloniaApp.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+}
 
 public class StartTests
 {
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(StartTests).Assembly);
 
-    // ReactiveUI set up as Program's UseReactiveUI does.
-    static StartTests() => Session.Dispatch(() => RxAppBuilder.CreateReactiveUIBuilder().WithAvalonia().BuildApp(), CancellationToken.None).Wait();
+    static StartTests() => Session.Dispatch(() => true, CancellationToken.None).Wait();
 
     private static string NewSettingsPath() => Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"), "settings.json");
 

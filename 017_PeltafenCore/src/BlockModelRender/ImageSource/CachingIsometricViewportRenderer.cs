@@ -16,7 +16,6 @@ using Peltafen.Geometry;
 using Peltafen.Level.Abstractions;
 using Peltafen.Level.Abstractions.BlockRegistry;
 using Peltafen.Level.Abstractions.DataSources;
-using Peltafen.Core.Shadows;
 
 namespace Peltafen.Core.BlockModelRender.ImageSource;
 

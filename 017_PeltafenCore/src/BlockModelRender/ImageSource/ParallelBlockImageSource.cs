@@ -19,9 +19,9 @@ public class ParallelBlockImageSource(
 {
     public async Task EnsureSourcesGenerated(int blockStateIndex)
     {
-        await quadSource.Item.EnsureSourcesGenerated(new[] { blockStateIndex }).ConfigureAwait(false);
+        await quadSource.Item.EnsureSourcesGenerated([blockStateIndex]).ConfigureAwait(false);
 
-        await quadSource.Item.EnsureGenerated(new[] { blockStateIndex }).ConfigureAwait(false);
+        await quadSource.Item.EnsureGenerated([blockStateIndex]).ConfigureAwait(false);
     }
 
     public IRef<BlockImagesWithHitTest>? GetImageAndHitTest(int blockStateIndex, bool provideHitTest,
