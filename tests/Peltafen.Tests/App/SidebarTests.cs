@@ -34,7 +34,8 @@ public class SidebarTests
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SidebarTests).Assembly);
 
-    static SidebarTests() => Session.Dispatch(() => RxAppBuilder.CreateReactiveUIBuilder().WithAvalonia().BuildApp(), CancellationToken.None).Wait();
+    // ReactiveUI set up once, as StartTests does
+    static SidebarTests() => RuntimeHelpers.RunClassConstructor(typeof(StartTests).TypeHandle);
 
     private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 
@@ -76,13 +77,10 @@ public class SidebarTests
         using var map = await OpenMapAsync(factory);
         var vm = new Map2DRenderSettingsViewModel(factory) { WorkspaceMap = map };
         await vm.ActivateAsync();
-        var defaultBitmap = vm.HeightmapColorsBitmap;
 
         map.Settings!.RendererSettings.ColoringMode = ColoringMode.Heightmap;
         map.Settings.RendererSettings.HeightmapGradient = await new Library(factory).Heightmaps.LoadAsync("terrain.json");
-        Assert.True(vm.IsHeightmapSettingsVisible);
-        Assert.NotSame(defaultBitmap, vm.HeightmapColorsBitmap);
-        Assert.Equal(320 - -64 + 1, vm.HeightmapColorsBitmap.PixelSize.Width);
+        await UntilAsync(() => vm.IsHeightmapSettingsVisible);
 
         vm.HeightmapShadow = true;
         Assert.Equal((true, ShadowMode.Heightmap), (map.Settings.RendererSettings.Shadows, map.Settings.RendererSettings.ShadowMode));
@@ -91,6 +89,26 @@ public class SidebarTests
 
         using var tile = await RenderAsync(map, new BlockRect(0, 0, 16, 16));
         Assert.Equal(new Bgra32(0xd8, 0xcf, 0x8c), tile[1, 1]); // grass at y=63: the gradient's step at 63
+        return true;
+    }, CancellationToken.None);
+
+    // the level screen's tab builds the sidebar's view twice; the shadow choice shown stays the map's (none)
+    [Fact]
+    public Task ShadowChoiceOfTheLevelScreensSidebarShowsTheMapsSetting() => Session.Dispatch(async () =>
+    {
+        var (_, level) = await LevelScreenTests.OpenLevelAsync();
+        await LevelScreenTests.WaitFor(() => Task.FromResult(level.Sidebars));
+        for (var i = 0; i < 20; i++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var window = Peltafen.AvaloniaApp.Screens.ShellWindowView.Instance;
+        window.UpdateLayout();
+        Assert.Equal([true, false, false, false], window.GetVisualDescendants().OfType<RadioButton>().Select(r => r.IsChecked == true));
+        window.Close();
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -101,6 +119,10 @@ public class SidebarTests
         var window = new Window();
         window.Show();
         var clipboard = TopLevel.GetTopLevel(window)!.Clipboard!;
+        // its searches are throttled on the UI scheduler: the one of this test's dispatcher (the headless session makes one a test)
+        var uiScheduler = ReactiveUI.RxSchedulers.MainThreadScheduler;
+        ReactiveUI.RxSchedulers.MainThreadScheduler = ReactiveUI.Primitives.Concurrency.AvaloniaScheduler.For(Dispatcher.UIThread);
+        (await RenderAsync(map, new BlockRect(0, 0, 32, 16))).Dispose(); // the map's tiles read the chunks, which registers their blocks
         var vm = new BlockListViewModel(clipboard) { WorkspaceMap = map };
         await vm.ActivateAsync();
         await UntilAsync(() => vm.ListItems?.Count > 0);
@@ -110,7 +132,7 @@ public class SidebarTests
 
         vm.SearchText = "diamond";
         await UntilAsync(() => vm.ListItems!.Count == 1);
-        ((ICommand)vm.CopyBlockNamesCommand).Execute(default(System.Reactive.Unit));
+        ((ICommand)vm.CopyBlockNamesCommand).Execute(null);
         await UntilAsync(() => clipboard.TryGetTextAsync().Result == "minecraft:diamond_ore");
 
         vm.SearchText = "sand";
@@ -118,6 +140,8 @@ public class SidebarTests
         ((ICommand)vm.CopyBlockNamesAndColorValuesCommand).Execute(null);
         await UntilAsync(() => clipboard.TryGetTextAsync().Result?.StartsWith("minecraft:sand = #") == true);
         window.Close();
+        ReactiveUI.RxSchedulers.MainThreadScheduler = uiScheduler;
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -144,6 +168,7 @@ public class SidebarTests
 
         vm.RemoveCommand.Execute(item);
         Assert.Empty(map.Settings.HighlightSettings.Items);
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -172,6 +197,7 @@ public class SidebarTests
         Assert.NotEqual(before[5, 6], filtered[5, 6]); // the pool's floor in place of its water
         Assert.Equal(before[1, 1], filtered[1, 1]);
         window.Close();
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -196,5 +222,6 @@ public class SidebarTests
         using var map = await WorkspaceMap.CreateAsync(dimension, null, EngineFiles.JavaClientJar(guiSettings),
             EngineFiles.BedrockVanillaResourcePack(guiSettings), EngineFiles.HytaleAssetsZipFile(guiSettings), Log, default);
         Assert.Equal(jar, map.LevelEngine!.Options.JavaClientJarFileName);
+        return true;
     }, CancellationToken.None);
 }

@@ -4,7 +4,7 @@ using Peltafen.Core.BlockModelRender;
 namespace Peltafen.Core.Model.Workspaces;
 
 [IdmEntity]
-public interface IIsometricSettings
+public interface IIsometricSettings : System.ComponentModel.INotifyPropertyChanged
 {
     bool? UseIsometric { get; set; }
     double? SunAltitudeAngle { get; set; }

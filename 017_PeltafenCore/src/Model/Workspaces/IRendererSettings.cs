@@ -5,7 +5,7 @@ using Peltafen.Core.Render.Terrain;
 namespace Peltafen.Core.Model.Workspaces;
 
 [IdmEntity]
-public interface IRendererSettings
+public interface IRendererSettings : System.ComponentModel.INotifyPropertyChanged
 {
     bool? TransparentUnderground { get; set; }
     bool? NightMode { get; set; }

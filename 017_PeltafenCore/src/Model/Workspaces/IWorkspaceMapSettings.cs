@@ -4,7 +4,7 @@ using Peltafen.Core.Model.Workspaces.Highlight;
 namespace Peltafen.Core.Model.Workspaces;
 
 [IdmEntity]
-public interface IWorkspaceMapSettings
+public interface IWorkspaceMapSettings : System.ComponentModel.INotifyPropertyChanged
 {
     public IRendererSettings RendererSettings { get; set; }
     public ISlicerSettings SlicerSettings { get; set; }
