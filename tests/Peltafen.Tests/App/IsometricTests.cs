@@ -42,7 +42,6 @@ public class IsometricTests
     {
         var (shell, level) = await LevelScreenTests.OpenLevelAsync(MakeClientJar());
         var map = level.Map!;
-        map.Map.SetViewportSize(new Avalonia.Size(512, 512), 1);
         map.UseIsometric = true;
         var iso = await LevelScreenTests.WaitFor(() => Task.FromResult(map.IsoLayer));
         map.Map.ContentLocation = new MapContentLocation(new Avalonia.Point(16, 16), IsoImageTileLayer.IsoBaseZoom);

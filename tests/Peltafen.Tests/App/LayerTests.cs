@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Peltafen.AvaloniaApp.ExtLib;
 using Peltafen.AvaloniaApp.Layers;
 using Peltafen.AvaloniaApp.Layers.Slime;
@@ -13,8 +12,6 @@ namespace Peltafen.Tests.App;
 
 public class LayerTests
 {
-    private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
-
     private static bool IsSlime(SlimeChunkImageTileRenderer r, ChunkPoint p) =>
         (bool)typeof(SlimeChunkImageTileRenderer).GetMethod("IsSlimeChunk", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(r, [p])!;
 
@@ -49,7 +46,7 @@ public class LayerTests
     [Fact]
     public async Task SpawnMarkerStandsAtTheSpawnBlock()
     {
-        await using var world = (await World.GetWorldAsync(JavaWorldPath(), Serilog.Core.Logger.None, default))!;
+        await using var world = (await World.GetWorldAsync(LevelScreenTests.JavaWorldPath(), Serilog.Core.Logger.None, default))!;
         await using var dimension = await world.GetDimensionAsync(world.EnumDimensionIds().First(), default);
         var spawn = world.Properties.SpawnPosition!.Value;
         var marker = Assert.Single(MarkersLayer.CreateSpawn("spawn", world, dimension, new MarkerImageProvider()).Markers);

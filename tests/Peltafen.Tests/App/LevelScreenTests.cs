@@ -27,7 +27,7 @@ public class LevelScreenTests
     // ReactiveUI set up once, as StartTests does
     static LevelScreenTests() => RuntimeHelpers.RunClassConstructor(typeof(StartTests).TypeHandle);
 
-    private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
+    internal static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 
     internal static async Task<T> WaitFor<T>(Func<Task<T?>> get) where T : class
     {

@@ -37,11 +37,9 @@ public class SidebarTests
     // ReactiveUI set up once, as StartTests does
     static SidebarTests() => RuntimeHelpers.RunClassConstructor(typeof(StartTests).TypeHandle);
 
-    private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
-
     private static async Task<WorkspaceMap> OpenMapAsync(IFactory factory)
     {
-        var world = (await World.GetWorldAsync(JavaWorldPath(), Log, default))!;
+        var world = (await World.GetWorldAsync(LevelScreenTests.JavaWorldPath(), Log, default))!;
         var level = await WorkspaceLevel.CreateAsync(factory, world);
         var dimension = new WorkspaceDimension(level, await world.GetDimensionAsync("minecraft:overworld", default), Log);
         return await WorkspaceMap.CreateAsync(dimension, null, null, null, null, Log, default);
@@ -81,6 +79,7 @@ public class SidebarTests
         map.Settings!.RendererSettings.ColoringMode = ColoringMode.Heightmap;
         map.Settings.RendererSettings.HeightmapGradient = await new Library(factory).Heightmaps.LoadAsync("terrain.json");
         await UntilAsync(() => vm.IsHeightmapSettingsVisible);
+        Assert.Equal(320 - -64 + 1, vm.HeightmapColorsBitmap!.PixelSize.Width); // the preview: a pixel an altitude of the world
 
         vm.HeightmapShadow = true;
         Assert.Equal((true, ShadowMode.Heightmap), (map.Settings.RendererSettings.Shadows, map.Settings.RendererSettings.ShadowMode));
@@ -119,9 +118,6 @@ public class SidebarTests
         var window = new Window();
         window.Show();
         var clipboard = TopLevel.GetTopLevel(window)!.Clipboard!;
-        // its searches are throttled on the UI scheduler: the one of this test's dispatcher (the headless session makes one a test)
-        var uiScheduler = ReactiveUI.RxSchedulers.MainThreadScheduler;
-        ReactiveUI.RxSchedulers.MainThreadScheduler = ReactiveUI.Primitives.Concurrency.AvaloniaScheduler.For(Dispatcher.UIThread);
         (await RenderAsync(map, new BlockRect(0, 0, 32, 16))).Dispose(); // the map's tiles read the chunks, which registers their blocks
         var vm = new BlockListViewModel(clipboard) { WorkspaceMap = map };
         await vm.ActivateAsync();
@@ -140,7 +136,6 @@ public class SidebarTests
         ((ICommand)vm.CopyBlockNamesAndColorValuesCommand).Execute(null);
         await UntilAsync(() => clipboard.TryGetTextAsync().Result?.StartsWith("minecraft:sand = #") == true);
         window.Close();
-        ReactiveUI.RxSchedulers.MainThreadScheduler = uiScheduler;
         return true;
     }, CancellationToken.None);
 
@@ -217,7 +212,7 @@ public class SidebarTests
         window.Close();
 
         var factory = Bootstrapper.CreateFactory();
-        var world = (await World.GetWorldAsync(JavaWorldPath(), Log, default))!;
+        var world = (await World.GetWorldAsync(LevelScreenTests.JavaWorldPath(), Log, default))!;
         var dimension = new WorkspaceDimension(await WorkspaceLevel.CreateAsync(factory, world), await world.GetDimensionAsync("minecraft:overworld", default), Log);
         using var map = await WorkspaceMap.CreateAsync(dimension, null, EngineFiles.JavaClientJar(guiSettings),
             EngineFiles.BedrockVanillaResourcePack(guiSettings), EngineFiles.HytaleAssetsZipFile(guiSettings), Log, default);

@@ -23,9 +23,12 @@ namespace Peltafen.Tests.App;
 
 public static class TestApp
 {
-    // The program's App (its views, styles and icons) with ReactiveUI, as Program builds it, on the headless platform
+    // The program's App (its views, styles and icons) with ReactiveUI, as Program builds it, on the headless platform drawing with
+    // Skia as the program does; ReactiveUI's UI scheduler is the session's dispatcher
     public static Avalonia.AppBuilder BuildAvaloniaApp() =>
-        Avalonia.AppBuilder.Configure<Peltafen.AvaloniaApp.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+        Avalonia.SkiaApplicationExtensions.UseSkia(Avalonia.AppBuilder.Configure<Peltafen.AvaloniaApp.App>())
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseReactiveUI(_ => { })
+            .AfterSetup(_ => RxSchedulers.MainThreadScheduler = ReactiveUI.Primitives.Concurrency.AvaloniaScheduler.For(Dispatcher.UIThread));
 }
 
 public class StartTests
