@@ -91,7 +91,7 @@ public class SidebarTests
         return true;
     }, CancellationToken.None);
 
-    // the level screen's tab builds the sidebar's view twice; the shadow choice shown stays the map's (none)
+    // the level screen's tab shows the 2D sidebar's view, its shadow choice the map's (none)
     [Fact]
     public Task ShadowChoiceOfTheLevelScreensSidebarShowsTheMapsSetting() => Session.Dispatch(async () =>
     {
