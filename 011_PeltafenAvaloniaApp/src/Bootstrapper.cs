@@ -25,7 +25,7 @@ namespace Peltafen.AvaloniaApp;
 // The container behind Caliburn's IoC.Get: built at the start, it serves the program's services and view models.
 public static class Bootstrapper
 {
-    // Assemblies whose [IdmEntity] interfaces the factory implements (008 joins here when it builds).
+    // Assemblies whose [IdmEntity] interfaces the factory implements
     private static readonly Assembly[] ModelAssemblies = [typeof(Bootstrapper).Assembly, typeof(IStylesheetGradient).Assembly];
 
     public static IServiceProvider Start(string? settingsPath = null)
@@ -52,7 +52,6 @@ public static class Bootstrapper
             .AddTransient<EntityLocationViewModel>()
             .AddTransient<ManyMarkersViewModel>()
             .AddTransient<PlayerLocationViewModel>()
-            .AddTransient<HytalePoiViewModel>()
             .AddTransient<MapIsoRenderSettingsViewModel>();
         // IItemIconRegistry is not registered: nothing asks for it and no IItemIconProvider is written.
         var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });

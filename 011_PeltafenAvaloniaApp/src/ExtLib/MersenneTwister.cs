@@ -12,13 +12,9 @@ public class MersenneTwister
     private readonly uint[] _mt = new uint[N];
     private int _mti = N + 1;
 
-    public MersenneTwister() : this(5489)
+    public MersenneTwister()
     {
-    }
-
-    public MersenneTwister(uint seed)
-    {
-        init_genrand(seed);
+        init_genrand(5489);
     }
 
     public void init_genrand(uint s)

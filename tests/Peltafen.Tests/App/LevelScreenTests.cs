@@ -13,6 +13,7 @@ using Peltafen.AvaloniaApp.Screens.Main;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.Geometry;
 using Peltafen.Level.DataSources;
+using Peltafen.Minecraft.Nbt;
 using ReactiveUI;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -126,15 +127,10 @@ public class LevelScreenTests
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
-        var nbt = new MemoryStream();
-        var w = new BinaryWriter(nbt);
-        void Name(string n) { w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness((short)n.Length)); w.Write(System.Text.Encoding.UTF8.GetBytes(n)); }
-        w.Write((byte)10); Name("");
-        w.Write((byte)9); Name("Pos"); w.Write((byte)6); w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(3));
+        var nbt = new Minecraft.NbtTests.NbtWriter(true).Tag(TagType.Compound, "").Tag(TagType.List, "Pos").Num(1, (int)TagType.Double).Num(4, 3);
         foreach (var v in new[] { 40.5, 64, -7.5 })
-            w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(BitConverter.DoubleToInt64Bits(v)));
-        w.Write((byte)8); Name("Dimension"); Name("minecraft:overworld");
-        w.Write((byte)0);
+            nbt.Num(8, BitConverter.DoubleToInt64Bits(v));
+        nbt.Tag(TagType.String, "Dimension").Str("minecraft:overworld").End();
         Directory.CreateDirectory(Path.Combine(path, "playerdata"));
         using (var gz = new System.IO.Compression.GZipStream(File.Create(Path.Combine(path, "playerdata", Guid.NewGuid() + ".dat")), System.IO.Compression.CompressionLevel.Fastest))
             gz.Write(nbt.ToArray());

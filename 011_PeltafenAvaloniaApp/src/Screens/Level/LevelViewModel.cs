@@ -67,7 +67,7 @@ public partial class LevelViewModel : Screen
         await CloseMapAsync(old);
     }
 
-    // the sidebars beside the map (issue 13), made anew for each map
+    // the sidebars beside the map, made anew for each map
     [Reactive]
     public partial IReadOnlyList<Screen>? Sidebars { get; private set; }
 

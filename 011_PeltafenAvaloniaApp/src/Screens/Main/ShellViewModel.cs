@@ -30,7 +30,6 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
     [Reactive]
     public partial bool IsBrowserVisible { get; set; }
 
-    // The browser screen (issue 11) fills this slot.
     [Reactive]
     public partial Screen? Browser { get; set; }
 

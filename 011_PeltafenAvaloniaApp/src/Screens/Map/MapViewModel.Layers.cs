@@ -16,7 +16,7 @@ using ReactiveUI.SourceGenerators;
 
 namespace Peltafen.AvaloniaApp.Screens.Map;
 
-// The overlay layers (issue 12) and their toggles: each layer shows while its toggle is on and, for the 2D ones,
+// The overlay layers and their toggles: each layer shows while its toggle is on and, for the 2D ones,
 // while the map is not isometric.
 public partial class MapViewModel
 {

@@ -100,7 +100,7 @@ public partial class MapViewModel : ReactiveObject, IDisposable
     public ReactiveCommand<RxVoid, RxVoid> CopyClickBiomeNameCommand { get; }
     public ReactiveCommand<RxVoid, RxVoid> CopyRegionFileNameCommand { get; }
 
-    // The layers from bottom to top; the further layers (issue 12: slime, cubiomes, world border, markers, selection,
+    // The layers from bottom to top; the further layers (slime, cubiomes, world border, markers, selection,
     // debug, isometric) are added between the terrain and the grid.
     private void CreateLayers()
     {

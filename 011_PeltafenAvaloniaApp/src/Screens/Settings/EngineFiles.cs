@@ -8,8 +8,11 @@ namespace Peltafen.AvaloniaApp.Screens.Settings;
 public static class EngineFiles
 {
     public static string? JavaClientJar(GuiSettings settings) =>
-        settings.JavaClientJar.NullIfEmptyOrWhitespace()
-        ?? new InstalledJavaVersions(Serilog.Log.Logger, settings.JavaInstallationPath.NullIfEmptyOrWhitespace()).LatestVersion?.MinecraftJarFileName;
+        settings.JavaClientJar.NullIfEmptyOrWhitespace() ?? DefaultJavaClientJar(settings.JavaInstallationPath);
+
+    // The newest installed version's client JAR under the installation path (the default one when none is set).
+    public static string? DefaultJavaClientJar(string? installationPath) =>
+        new InstalledJavaVersions(Serilog.Log.Logger, installationPath.NullIfEmptyOrWhitespace()).LatestVersion?.MinecraftJarFileName;
 
     public static string? BedrockVanillaResourcePack(GuiSettings settings) => settings.BedrockVanillaResourcePack.NullIfEmptyOrWhitespace();
 

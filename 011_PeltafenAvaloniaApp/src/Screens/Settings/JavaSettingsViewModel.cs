@@ -7,9 +7,7 @@ using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.SourceGenerators;
 using ReactiveUI.Primitives.Disposables;
-using Peltafen.Common;
 using Peltafen.Level;
-using Serilog;
 
 namespace Peltafen.AvaloniaApp.Screens.Settings;
 
@@ -26,7 +24,6 @@ public partial class JavaSettingsViewModel(GuiSettings guiSettings) : Screen
 
 	[Reactive] public partial ReactiveCommand<RxVoid, RxVoid> BrowseJavaClientJarCommad { get; private set; }
 
-	// The newest installed version's client JAR under the installation path (the default one when none is set).
 	[Reactive] public partial string DefaultJavaClientJar { get; private set; }
 
 	protected override async Task OnInitializedAsync(CancellationToken cancellationToken)
@@ -52,7 +49,7 @@ public partial class JavaSettingsViewModel(GuiSettings guiSettings) : Screen
 				GuiSettings.JavaClientJar = path;
 		}).DisposeWith(_disposables);
 		this.WhenAnyValue(x => x.GuiSettings.JavaInstallationPath)
-			.SubscribePrimitives(path => DefaultJavaClientJar = new InstalledJavaVersions(Log.Logger, path.NullIfEmptyOrWhitespace()).LatestVersion?.MinecraftJarFileName)
+			.SubscribePrimitives(path => DefaultJavaClientJar = EngineFiles.DefaultJavaClientJar(path))
 			.DisposeWith(_disposables);
 	}
 

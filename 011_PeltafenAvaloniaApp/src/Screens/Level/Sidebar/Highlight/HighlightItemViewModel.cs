@@ -36,8 +36,7 @@ public class HighlightItemViewModel : ReactiveObject
 
         if (item.Visualization == "ChunkRect")
         {
-            var chunkRect = new ChunkRectVisualizationSettingsViewModel(factory);
-            chunkRect.Setup(item);
+            var chunkRect = (ChunkRectVisualizationSettingsViewModel)ChunkRectVisualizationSettingsViewModel.GetViewModel(item);
             chunkRect.DefaultColor = chunkRect.DefaultSettings.Color.ToPixel<Rgba32>();
             VisualizationSettings = chunkRect;
         }
