@@ -10,6 +10,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace Peltafen.Tests.App;
 
+[Collection("App")]
 public class IsometricTests
 {
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(IsometricTests).Assembly);

@@ -21,6 +21,7 @@ namespace Peltafen.Tests.App;
 
 // Drives the level screen as its views do, on the world of make-java-world.py --size 2 (Level/Data/JavaWorld): plains (grass)
 // chunks at even x, desert (sand) at odd x, a pool at x 4-7, z 4-7; spawn 8,8; no player.
+[Collection("App")]
 public class LevelScreenTests
 {
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LevelScreenTests).Assembly);
@@ -42,6 +43,20 @@ public class LevelScreenTests
         throw new TimeoutException();
     }
 
+    // A copy of the test world for each test that opens it: the map caches its tiles in a folder named by the world's path
+    private static string CopyOfJavaWorld()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.EnumerateFiles(JavaWorldPath(), "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(path, Path.GetRelativePath(JavaWorldPath(), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
+        return path;
+    }
+
     // as a browser item does: the shell hears the message and shows the world's level screen
     internal static async Task<(ShellViewModel, LevelViewModel)> OpenLevelAsync(string? javaClientJar = null, string? path = null)
     {
@@ -50,7 +65,7 @@ public class LevelScreenTests
         var shell = IoC.Get<ShellViewModel>();
         new ShellWindowView { DataContext = shell }.Show(); // as App does
         await shell.ActivateAsync();
-        IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = path ?? JavaWorldPath() });
+        IoC.Get<IMessageBus>().SendMessage(new OpenLevelMessage { Path = path ?? CopyOfJavaWorld() });
         return (shell, await WaitFor(() => Task.FromResult(shell.ActiveItem as LevelViewModel)));
     }
 
@@ -120,13 +135,7 @@ public class LevelScreenTests
     public Task ServerPlayerMarkerStandsAtThePlayersBlock() => Session.Dispatch(async () =>
     {
         // the test world with one player in playerdata: {Pos: [40.5d, 64d, -7.5d], Dimension: "minecraft:overworld"}
-        var path = Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"));
-        foreach (var file in Directory.EnumerateFiles(JavaWorldPath(), "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(path, Path.GetRelativePath(JavaWorldPath(), file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
+        var path = CopyOfJavaWorld();
         var nbt = new Minecraft.NbtTests.NbtWriter(true).Tag(TagType.Compound, "").Tag(TagType.List, "Pos").Num(1, (int)TagType.Double).Num(4, 3);
         foreach (var v in new[] { 40.5, 64, -7.5 })
             nbt.Num(8, BitConverter.DoubleToInt64Bits(v));

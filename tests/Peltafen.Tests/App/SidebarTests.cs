@@ -29,6 +29,7 @@ namespace Peltafen.Tests.App;
 
 // The level sidebars driven as their views do, on the world of Level/Data/JavaWorld (odd chunk x desert with sand, else plains
 // with grass at y=63; a water pool at x 4-7, z 4-7; diamond_ore at 8,12,8 of each chunk).
+[Collection("App")]
 public class SidebarTests
 {
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;
@@ -95,7 +96,7 @@ public class SidebarTests
     [Fact]
     public Task ShadowChoiceOfTheLevelScreensSidebarShowsTheMapsSetting() => Session.Dispatch(async () =>
     {
-        var (_, level) = await LevelScreenTests.OpenLevelAsync();
+        var (shell, level) = await LevelScreenTests.OpenLevelAsync();
         await LevelScreenTests.WaitFor(() => Task.FromResult(level.Sidebars));
         for (var i = 0; i < 20; i++)
         {
@@ -106,6 +107,7 @@ public class SidebarTests
         var window = Peltafen.AvaloniaApp.Screens.ShellWindowView.Instance;
         window.UpdateLayout();
         Assert.Equal([true, false, false, false], window.GetVisualDescendants().OfType<RadioButton>().Select(r => r.IsChecked == true));
+        await shell.DeactivateAsync(true); // no longer opens the worlds of the tests after
         window.Close();
         return true;
     }, CancellationToken.None);

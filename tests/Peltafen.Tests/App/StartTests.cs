@@ -31,6 +31,8 @@ public static class TestApp
             .AfterSetup(_ => RxSchedulers.MainThreadScheduler = ReactiveUI.Primitives.Concurrency.AvaloniaScheduler.For(Dispatcher.UIThread));
 }
 
+// The tests that start the program share its one container (Bootstrapper.Start), so they run one after another
+[Collection("App")]
 public class StartTests
 {
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(StartTests).Assembly);
@@ -112,6 +114,7 @@ public class StartTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(host.IsOpen);
         Assert.False(settings.IsActive);
+        await shell.DeactivateAsync(true); // no longer opens the worlds of the tests after
         window.Close();
         return true;
     }, CancellationToken.None);
