@@ -6,6 +6,9 @@ public class MemTable
 {
     public OrderedDictionary<byte[], byte[]?> Entries { get; private set; } = new OrderedDictionary<byte[], byte[]?>();
 
+    /// <summary>The sequence number of each key's newest entry: its batch's sequence number plus its place in the batch.</summary>
+    public Dictionary<byte[], long> Sequences { get; } = new(ByteArrayComparer.Default);
+
     public static MemTable FromFile(string e)
     {
         using var r = new LogReader(new FileStream(e, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), false);
@@ -23,7 +26,7 @@ public class MemTable
             using (entryStream)
             using (var memReader = new BinaryReader(entryStream))
             {
-                memReader.ReadUInt64(); //seqNum
+                var seqNum = memReader.ReadInt64();
                 var batchCount = memReader.ReadUInt32();
 
                 for (var i = 0; i < batchCount; i++)
@@ -36,6 +39,7 @@ public class MemTable
                         if (key == null) throw new InvalidDataException("Null key in memtable");
                         var value = memReader.ReadLevelDbByteArray();
                         map[key] = value;
+                        _entries.Sequences[key] = seqNum + i;
                         continue;
                     }
 
@@ -44,6 +48,7 @@ public class MemTable
                         var key = memReader.ReadLevelDbByteArray();
                         if (key == null) throw new InvalidDataException("Null key in memtable");
                         map[key] = null;
+                        _entries.Sequences[key] = seqNum + i;
                         continue;
                     }
 

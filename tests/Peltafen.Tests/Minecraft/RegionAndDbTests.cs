@@ -58,16 +58,7 @@ public class RegionAndDbTests : IDisposable
     public async Task DbReadsTablesAndTheLogWithTheNewestEntryWinning()
     {
         // table 000005.ldb (zlib data block): ka, kb, x; log 000003.log: kb overwritten, x deleted
-        var table = WriteTable(("ka", 1, "table-a"), ("kb", 2, "table-b"), ("x", 3, "table-x"));
-        await File.WriteAllBytesAsync(Path.Combine(_folder, "000005.ldb"), table);
-        var edit = new MemoryStream();
-        Varint(edit, 1, 26);
-        edit.Write("leveldb.BytewiseComparator"u8);
-        Varint(edit, 2, 3, 7, 0, 5, (ulong)table.Length);
-        Bytes(edit, InternalKey("ka", 1, 1));
-        Bytes(edit, InternalKey("x", 3, 1));
-        await File.WriteAllBytesAsync(Path.Combine(_folder, "MANIFEST-000002"), LogRecord(edit.ToArray()));
-        await File.WriteAllTextAsync(Path.Combine(_folder, "CURRENT"), "MANIFEST-000002\n");
+        WriteDbWithTable(_folder, ("ka"u8.ToArray(), 1, "table-a"u8.ToArray()), ("kb"u8.ToArray(), 2, "table-b"u8.ToArray()), ("x"u8.ToArray(), 3, "table-x"u8.ToArray()));
         var batch = new MemoryStream();
         batch.Write(BitConverter.GetBytes(10UL));
         batch.Write(BitConverter.GetBytes(2U));
@@ -87,12 +78,28 @@ public class RegionAndDbTests : IDisposable
         var entries = await db.EnumEntriesWithPrefixAsync("k"u8.ToArray(), [2]);
         Assert.Equal(new[] { "ka=table-a", "kb=log-b" },
             entries.Select(e => Encoding.UTF8.GetString(e.Key.Span) + "=" + Text(e.Value)).Order());
+        Assert.Equal(new[] { "ka=1", "kb=10" }, // a log entry's sequence number is its batch's
+            (await db.EnumSequencesWithPrefixAsync("k"u8.ToArray(), [2])).Select(e => Encoding.UTF8.GetString(e.Key.Span) + "=" + e.Value).Order());
     }
 
     private static string? Text(ArraySegment<byte>? value) => value is { } v ? Encoding.UTF8.GetString(v) : null;
 
-    private static byte[] InternalKey(string key, ulong sequence, byte type) =>
-        [.. Encoding.UTF8.GetBytes(key), .. BitConverter.GetBytes(sequence << 8 | type)];
+    private static byte[] InternalKey(byte[] key, ulong sequence, byte type) => [.. key, .. BitConverter.GetBytes(sequence << 8 | type)];
+
+    // a LevelDB folder whose MANIFEST (log number 3) lists one table, 000005.ldb, of the entries (sorted by key)
+    internal static void WriteDbWithTable(string folder, params (byte[] Key, ulong Sequence, byte[] Value)[] entries)
+    {
+        var table = WriteTable(entries);
+        File.WriteAllBytes(Path.Combine(folder, "000005.ldb"), table);
+        var edit = new MemoryStream();
+        Varint(edit, 1, 26);
+        edit.Write("leveldb.BytewiseComparator"u8);
+        Varint(edit, 2, 3, 7, 0, 5, (ulong)table.Length);
+        Bytes(edit, InternalKey(entries[0].Key, entries[0].Sequence, 1));
+        Bytes(edit, InternalKey(entries[^1].Key, entries[^1].Sequence, 1));
+        File.WriteAllBytes(Path.Combine(folder, "MANIFEST-000002"), LogRecord(edit.ToArray()));
+        File.WriteAllText(Path.Combine(folder, "CURRENT"), "MANIFEST-000002\n");
+    }
 
     private static void Varint(MemoryStream s, params ulong[] values)
     {
@@ -112,7 +119,7 @@ public class RegionAndDbTests : IDisposable
     }
 
     // a table: one data block (zlib), an empty meta index block, an index block, the footer
-    private static byte[] WriteTable(params (string Key, ulong Sequence, string Value)[] entries)
+    private static byte[] WriteTable(params (byte[] Key, ulong Sequence, byte[] Value)[] entries)
     {
         var file = new MemoryStream();
         var data = new MemoryStream();
@@ -121,7 +128,7 @@ public class RegionAndDbTests : IDisposable
             var internalKey = InternalKey(key, sequence, 1);
             Varint(data, 0, (ulong)internalKey.Length, (ulong)value.Length);
             data.Write(internalKey);
-            data.Write(Encoding.UTF8.GetBytes(value));
+            data.Write(value);
         }
         data.Write(BitConverter.GetBytes(0));
         data.Write(BitConverter.GetBytes(1));

@@ -13,7 +13,7 @@ namespace Peltafen.Minecraft.FileFormats.Bedrock.LevelDb;
 public class Db : IAsyncDisposable
 {
     private readonly List<Table> _tables = new();
-    private readonly Dictionary<byte[], byte[]?> _logEntries = new(ByteArrayComparer.Default);
+    private readonly Dictionary<byte[], (long Sequence, byte[]? Value)> _logEntries = new(ByteArrayComparer.Default);
 
     public Db(string path, ILogger logger)
     {
@@ -29,8 +29,11 @@ public class Db : IAsyncDisposable
         foreach (var log in Directory.EnumerateFiles(path, "*.log")
                      .Where(f => ulong.TryParse(Path.GetFileNameWithoutExtension(f), out var n) && n >= logNumber)
                      .OrderBy(f => f, StringComparer.Ordinal))
-            foreach (var entry in MemTable.FromFile(log).Entries)
-                _logEntries[entry.Key] = entry.Value;
+        {
+            var memTable = MemTable.FromFile(log);
+            foreach (var entry in memTable.Entries)
+                _logEntries[entry.Key] = (memTable.Sequences[entry.Key], entry.Value);
+        }
 
         logger.Debug("Opened LevelDB {Path}: {Tables} tables, {LogEntries} log entries", path, _tables.Count, _logEntries.Count);
     }
@@ -38,7 +41,7 @@ public class Db : IAsyncDisposable
     public Task<ArraySegment<byte>?> GetEntry(ReadOnlyMemory<byte> key)
     {
         if (_logEntries.TryGetValue(key.ToArray(), out var logValue))
-            return Task.FromResult(Rent(logValue));
+            return Task.FromResult(Rent(logValue.Value));
 
         var newestSequence = -1L;
         byte[]? newest = null;
@@ -56,7 +59,14 @@ public class Db : IAsyncDisposable
         return Task.FromResult(Rent(newest));
     }
 
-    public Task<Dictionary<ReadOnlyMemory<byte>, ArraySegment<byte>?>> EnumEntriesWithPrefixAsync(ReadOnlyMemory<byte> prefix, int[] validLengths)
+    public Task<Dictionary<ReadOnlyMemory<byte>, ArraySegment<byte>?>> EnumEntriesWithPrefixAsync(ReadOnlyMemory<byte> prefix, int[] validLengths) =>
+        Task.FromResult(EnumNewest(prefix, validLengths).ToDictionary(e => e.Key, e => Rent(e.Value.Value), ByteMemoryComparer.Default));
+
+    /// <summary>The sequence number of the newest record of each live key with the prefix and one of the lengths.</summary>
+    public Task<Dictionary<ReadOnlyMemory<byte>, long>> EnumSequencesWithPrefixAsync(ReadOnlyMemory<byte> prefix, int[] validLengths) =>
+        Task.FromResult(EnumNewest(prefix, validLengths).ToDictionary(e => e.Key, e => e.Value.Sequence, ByteMemoryComparer.Default));
+
+    private IEnumerable<KeyValuePair<ReadOnlyMemory<byte>, (long Sequence, byte[]? Value)>> EnumNewest(ReadOnlyMemory<byte> prefix, int[] validLengths)
     {
         var newest = new Dictionary<ReadOnlyMemory<byte>, (long Sequence, byte[]? Value)>(ByteMemoryComparer.Default);
         foreach (var table in _tables.Where(t => t.MayContain(prefix.Span, true)))
@@ -73,19 +83,13 @@ public class Db : IAsyncDisposable
 
         foreach (var (key, value) in _logEntries)
             if (key.AsSpan().StartsWith(prefix.Span) && validLengths.Contains(key.Length))
-                newest[key] = (long.MaxValue, value);
+                newest[key] = value;
 
-        return Task.FromResult(newest.Where(e => e.Value.Value != null)
-            .ToDictionary(e => e.Key, e => Rent(e.Value.Value), ByteMemoryComparer.Default));
+        return newest.Where(e => e.Value.Value != null);
     }
 
-    public ValueTask DisposeAsync()
-    {
-        foreach (var table in _tables)
-            table.Dispose();
-        _tables.Clear();
-        return ValueTask.CompletedTask;
-    }
+    /// <summary>The world and each of its dimensions dispose the one Db they share: it holds no open file, and stays readable.</summary>
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 
     private static bool IsValue(BlockReader entry) => (entry.SequenceNumber & 0xFF) == 1;
 
@@ -143,18 +147,19 @@ public class Db : IAsyncDisposable
         return logNumber;
     }
 
-    /// <summary>A table file (.ldb): its index block in memory, data blocks read when sought.</summary>
-    private sealed class Table : IDisposable
+    /// <summary>A table file (.ldb): its index block in memory, data blocks read when sought (the file opened for each read).</summary>
+    private sealed class Table
     {
-        private readonly FileStream _file;
+        private readonly string _fileName;
         private readonly byte[] _index;
         private readonly byte[] _smallest;
         private readonly byte[] _largest;
 
         public Table(string fileName, byte[] smallest, byte[] largest)
         {
-            _file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            _index = ReadBlock(TableFooter.LoadFrom(_file).BlockIndexHandle);
+            _fileName = fileName;
+            using (var file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                _index = ReadBlock(TableFooter.LoadFrom(file).BlockIndexHandle);
             _smallest = smallest[..^8];
             _largest = largest[..^8];
         }
@@ -182,15 +187,16 @@ public class Db : IAsyncDisposable
         private byte[] ReadBlock(BlockHandle handle)
         {
             var data = new byte[handle.Size + 5];
-            if (RandomAccess.Read(_file.SafeFileHandle, data, handle.Offset) != data.Length)
-                throw new EndOfStreamException($"Block at {handle.Offset} is out of {_file.Name}");
+            using (var file = File.OpenHandle(_fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                if (RandomAccess.Read(file, data, handle.Offset) != data.Length)
+                    throw new EndOfStreamException($"Block at {handle.Offset} is out of {_fileName}");
             var compressed = new MemoryStream(data, 0, (int)handle.Size);
             return data[handle.Size] switch
             {
                 0 => data[..(int)handle.Size],
                 2 => Inflate(new ZLibStream(compressed, CompressionMode.Decompress)),
                 4 => Inflate(new DeflateStream(compressed, CompressionMode.Decompress)),
-                var type => throw new InvalidDataException($"Unsupported block compression {type} in {_file.Name}")
+                var type => throw new InvalidDataException($"Unsupported block compression {type} in {_fileName}")
             };
         }
 
@@ -203,7 +209,5 @@ public class Db : IAsyncDisposable
                 return result.ToArray();
             }
         }
-
-        public void Dispose() => _file.Dispose();
     }
 }

@@ -19,7 +19,8 @@ public class BedrockWorldIndex
     private static readonly byte[] PlayerPrefix = Encoding.UTF8.GetBytes("player_");
     private static readonly byte[] LocalPlayerKey = Encoding.UTF8.GetBytes("~local_player");
 
-    public Dictionary<int, BedrockDimensionIndex> Dimensions { get; } = new();
+    /// <summary>The dimensions in their number order: overworld, nether, end.</summary>
+    public SortedDictionary<int, BedrockDimensionIndex> Dimensions { get; } = new();
 
     /// <summary>Player ids (the key without "player_") and their keys.</summary>
     public Dictionary<string, byte[]> PlayerKeys { get; } = new();
@@ -32,11 +33,10 @@ public class BedrockWorldIndex
         progressHandler?.ProgressText("Scanning world for chunks");
 
         // keys of chunk records without a sub chunk index: x, z, [dimension,] type
-        var chunkEntries = await levelDb.EnumEntriesWithPrefixAsync(ReadOnlyMemory<byte>.Empty, [9, 13]).ConfigureAwait(false);
-        foreach (var (key, value) in chunkEntries)
+        var chunkEntries = await levelDb.EnumSequencesWithPrefixAsync(ReadOnlyMemory<byte>.Empty, [9, 13]).ConfigureAwait(false);
+        foreach (var (key, sequence) in chunkEntries)
         {
             ctsToken.ThrowIfCancellationRequested();
-            Return(value);
             if (ChunkKey.Decode(key.Span) is not { Type: ChunkKeyType.Version or ChunkKeyType.VersionLegacy } chunkKey)
                 continue;
 
@@ -44,8 +44,12 @@ public class BedrockWorldIndex
                 result.Dimensions[chunkKey.Dimension] = dimension = new BedrockDimensionIndex();
 
             var chunk = new ChunkPoint(chunkKey.X, chunkKey.Z);
-            dimension.Regions.GetOrAdd(chunk.ToRegionPoint(WorldMetrics.Minecraft), _ => new BedrockIndexRegion()).SetChunk(chunk, 0);
+            dimension.Regions.GetOrAdd(chunk.ToRegionPoint(WorldMetrics.Minecraft), _ => new BedrockIndexRegion()).SetChunk(chunk, sequence);
         }
+
+        // a region's hash changes with its newest chunk record, so its cached tiles are rendered again
+        foreach (var region in result.Dimensions.Values.SelectMany(d => d.Regions.Values))
+            region.Hash = BitConverter.GetBytes(region.LastSequence);
 
         // player_<uuid> and player_server_<uuid>
         var playerEntries = await levelDb.EnumEntriesWithPrefixAsync(PlayerPrefix, [PlayerPrefix.Length + 36, PlayerPrefix.Length + 43]).ConfigureAwait(false);
