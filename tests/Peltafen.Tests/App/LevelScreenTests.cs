@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.VisualTree;
 using Caliburn.Micro;
 using Peltafen.AvaloniaApp;
+using Peltafen.AvaloniaApp.Layers;
 using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
 using Peltafen.AvaloniaApp.Screens.Level;
 using Peltafen.AvaloniaApp.Screens;
@@ -154,6 +155,29 @@ public class LevelScreenTests
         {
             ShellWindowView.Instance.UpdateLayout();
             return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().FirstOrDefault(v => v is Control { DataContext: var d } && d == marker));
+        });
+        await shell.DeactivateAsync(true);
+        ShellWindowView.Instance.Close();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task HytaleWarpsOfTheOpenDimensionAreMarked() => Session.Dispatch(async () =>
+    {
+        // a Hytale save of one dimension "default" without chunks; warps.json: "home" in it, "arena" in another world
+        var path = Path.Combine(Path.GetTempPath(), "peltafen-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(path, "universe", "worlds", "default", "chunks"));
+        File.WriteAllText(Path.Combine(path, "config.json"), "{}");
+        File.WriteAllText(Path.Combine(path, "universe", "warps.json"),
+            """{"Warps": [{"Id": "home", "World": "default", "X": 48, "Z": 20}, {"Id": "arena", "World": "arena", "X": 1, "Z": 1}]}""");
+
+        var (shell, level) = await OpenLevelAsync(path: path);
+        var marker = Assert.Single(level.Map!.Map.Layers.OfType<MarkersLayer>().SelectMany(l => l.Markers).OfType<HytalePoiViewModel>());
+        Assert.Equal(("home", new Point(48, 20)), (marker.Name, marker.ContentLocation));
+        await WaitFor(() =>
+        {
+            ShellWindowView.Instance.UpdateLayout();
+            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().OfType<HytalePoiView>().FirstOrDefault());
         });
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();

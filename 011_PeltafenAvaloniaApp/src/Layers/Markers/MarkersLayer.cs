@@ -42,6 +42,16 @@ public class MarkersLayer(string id) : Layer(id)
             });
         return layer;
     }
+
+    /// <summary>The warps of a Hytale world that are in this dimension.</summary>
+    public static MarkersLayer CreateWarps(string id, IWorld world, IWorldDimension dimension, Services.MarkerImageProvider images)
+    {
+        var layer = new MarkersLayer(id);
+        if (world is Level.DataSources.Hytale.HytaleWorld { Warps: { } warps })
+            layer.Markers.AddRange(warps.Where(w => w.World == dimension.DimensionId)
+                .Select(w => new HytalePoiViewModel(images) { Poi = new HytalePoi { Id = w.Id, X = w.X, Z = w.Z } }));
+        return layer;
+    }
 }
 
 /// <summary>Places the markers of a <see cref="MarkersLayer"/> at their locations.</summary>

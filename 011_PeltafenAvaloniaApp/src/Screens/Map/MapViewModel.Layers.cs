@@ -27,6 +27,7 @@ public partial class MapViewModel
     public MarkerTileLayer PlayersLayer { get; private set; } = null!;
     public MarkersLayer LocalPlayerLayer { get; private set; } = null!;
     public MarkersLayer SpawnLayer { get; private set; } = null!;
+    public MarkersLayer WarpsLayer { get; private set; } = null!;
     public SelectionLayer SelectionLayer { get; private set; } = null!;
     public SingleSelectionLayer SingleSelectionLayer { get; private set; } = null!;
     public DebugLayer DebugLayer { get; private set; } = null!;
@@ -60,11 +61,12 @@ public partial class MapViewModel
         PlayersLayer = new MarkerTileLayer("players", TileSize, key => new PlayersMarkerTile(key, TileSize, dimension, images));
         LocalPlayerLayer = MarkersLayer.CreateLocalPlayer("localplayer", World, dimension.WorldDimension, images);
         SpawnLayer = MarkersLayer.CreateSpawn("spawn", World, dimension.WorldDimension, images);
+        WarpsLayer = MarkersLayer.CreateWarps("warps", World, dimension.WorldDimension, images);
         SelectionLayer = new SelectionLayer("selection", WorldMetrics) { IsVisible = false };
         SingleSelectionLayer = new SingleSelectionLayer("singleselection", WorldMetrics);
         DebugLayer = new DebugLayer("debug");
         RulerLayer = new RulerLayer("ruler") { IsVisible = false };
-        Map.Layers.AddRange([SeedBiomeLayer, SlimeChunkLayer, WorldBorderLayer, EntitiesLayer, PlayersLayer, LocalPlayerLayer, SpawnLayer,
+        Map.Layers.AddRange([SeedBiomeLayer, SlimeChunkLayer, WorldBorderLayer, EntitiesLayer, PlayersLayer, LocalPlayerLayer, SpawnLayer, WarpsLayer,
             SelectionLayer, SingleSelectionLayer, DebugLayer, RulerLayer]);
 
         Changed.SubscribePrimitives(_ => UpdateOverlayVisibility()).DisposeWith(_disposables);
@@ -90,6 +92,7 @@ public partial class MapViewModel
         PlayersLayer.IsVisible = markers && GuiSettings.ShowServerPlayers;
         LocalPlayerLayer.IsVisible = markers && GuiSettings.ShowLocalPlayer;
         SpawnLayer.IsVisible = markers && GuiSettings.ShowSpawn;
+        WarpsLayer.IsVisible = markers;
     }
 
     // The isometric renderer takes its view (angle, pitch, projection, sun, shadows) when made: a change makes the layer anew.
