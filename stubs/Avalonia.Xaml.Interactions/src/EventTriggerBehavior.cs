@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Input;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Metadata;
 using Avalonia.Xaml.Interactivity;
 
@@ -28,9 +29,14 @@ public class EventTriggerBehavior : Behavior
 
     protected override void OnAttached()
     {
-        // the actions resolve their bindings ($parent, DataContext) from the object the behavior is attached to
-        foreach (var action in Actions.OfType<ISetLogicalParent>())
-            action.SetParent(AssociatedObject as StyledElement);
+        // the actions resolve their bindings ($parent, DataContext) from the object the behavior is attached to: they are its
+        // logical children, in its logical tree while it is in one
+        SetActionsParent(AssociatedObject as StyledElement);
+        if (AssociatedObject is StyledElement element)
+        {
+            element.AttachedToLogicalTree += OnAttachedToLogicalTree;
+            element.DetachedFromLogicalTree += OnDetachedFromLogicalTree;
+        }
         _event = AssociatedObject!.GetType().GetEvent(EventName) ?? throw new ArgumentException($"No event {EventName} on {AssociatedObject.GetType().Name}.");
         _handler = Delegate.CreateDelegate(_event.EventHandlerType!, this, typeof(EventTriggerBehavior).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance)!);
         _event.AddEventHandler(AssociatedObject, _handler);
@@ -39,8 +45,26 @@ public class EventTriggerBehavior : Behavior
     protected override void OnDetaching()
     {
         _event?.RemoveEventHandler(AssociatedObject, _handler);
+        if (AssociatedObject is StyledElement element)
+        {
+            element.AttachedToLogicalTree -= OnAttachedToLogicalTree;
+            element.DetachedFromLogicalTree -= OnDetachedFromLogicalTree;
+        }
+        SetActionsParent(null);
+    }
+
+    private void OnAttachedToLogicalTree(object? sender, LogicalTreeAttachmentEventArgs e)
+    {
+        SetActionsParent(null);
+        SetActionsParent(AssociatedObject as StyledElement);
+    }
+
+    private void OnDetachedFromLogicalTree(object? sender, LogicalTreeAttachmentEventArgs e) => SetActionsParent(null);
+
+    private void SetActionsParent(StyledElement? parent)
+    {
         foreach (var action in Actions.OfType<ISetLogicalParent>())
-            action.SetParent(null);
+            action.SetParent(parent);
     }
 
     private void OnEvent(object? sender, EventArgs e)

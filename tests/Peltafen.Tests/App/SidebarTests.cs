@@ -1,7 +1,10 @@
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using DynamicModel.Idm;
@@ -137,6 +140,45 @@ public class SidebarTests
         await UntilAsync(() => vm.ListItems!.OfType<BlockItemViewModel>().Select(b => b.Block.Name).SequenceEqual(["minecraft:sand"]));
         ((ICommand)vm.CopyBlockNamesAndColorValuesCommand).Execute(null);
         await UntilAsync(() => clipboard.TryGetTextAsync().Result?.StartsWith("minecraft:sand = #") == true);
+        window.Close();
+        return true;
+    }, CancellationToken.None);
+
+    // tapping the chevron of a block with states shows its state rows and hides them again; a state row copies its name with the
+    // state in the stylesheets' syntax
+    [Fact]
+    public Task BlockListChevronTogglesTheStatesAndAStateRowCopiesItsName() => Session.Dispatch(async () =>
+    {
+        var factory = Bootstrapper.CreateFactory();
+        using var map = await OpenMapAsync(factory);
+        (await RenderAsync(map, new BlockRect(0, 0, 16, 16))).Dispose();
+        var window = new Window { Width = 400, Height = 600 };
+        var vm = new BlockListViewModel(TopLevel.GetTopLevel(window)!.Clipboard!) { WorkspaceMap = map, SearchText = "minecraft:water" };
+        window.Content = new BlockListView { DataContext = vm };
+        window.Show();
+        await vm.ActivateAsync();
+        await UntilAsync(() => vm.ListItems?.Count == 1 && window.GetVisualDescendants().OfType<ListBoxItem>().Any());
+        window.UpdateLayout();
+        var chevron = window.GetVisualDescendants().OfType<StackPanel>().Single(p => p.Classes.Contains("childverticalcenter"));
+        void Tap()
+        {
+            var at = chevron.TranslatePoint(new Rect(chevron.Bounds.Size).Center, window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            window.UpdateLayout();
+        }
+
+        Tap();
+        var state = Assert.IsType<StateItemViewModel>(vm.ListItems![1]);
+        await UntilAsync(() => window.GetVisualDescendants().OfType<ListBoxItem>().Count() == vm.ListItems.Count);
+        var row = window.GetVisualDescendants().OfType<ListBoxItem>().Single(i => i.DataContext == state).GetVisualDescendants().OfType<Grid>().First();
+        row.ContextMenu!.Open(row);
+        row.ContextMenu.Items.OfType<MenuItem>().Single().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await UntilAsync(() => window.Clipboard!.TryGetTextAsync().Result == "minecraft:water[level:0]");
+        row.ContextMenu.Close();
+
+        Tap();
+        Assert.Single(vm.ListItems);
         window.Close();
         return true;
     }, CancellationToken.None);
