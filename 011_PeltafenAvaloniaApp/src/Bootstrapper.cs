@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Caliburn.Micro;
@@ -8,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Peltafen.AvaloniaApp.Layers;
 using Peltafen.AvaloniaApp.Services;
 using Peltafen.AvaloniaApp.Services.Libraries;
-using Peltafen.Core.Model.Stylesheets;
 using Peltafen.AvaloniaApp.Screens;
 using Peltafen.AvaloniaApp.Screens.Browser;
 using Peltafen.AvaloniaApp.Screens.Level;
@@ -18,6 +15,7 @@ using Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks;
 using Peltafen.AvaloniaApp.Screens.Level.Sidebar.Highlight;
 using Peltafen.AvaloniaApp.Screens.Level.Sidebar.RenderSettings;
 using Peltafen.AvaloniaApp.Services.Jobs;
+using Peltafen.Project;
 using ReactiveUI;
 
 namespace Peltafen.AvaloniaApp;
@@ -25,9 +23,6 @@ namespace Peltafen.AvaloniaApp;
 // The container behind Caliburn's IoC.Get: built at the start, it serves the program's services and view models.
 public static class Bootstrapper
 {
-    // Assemblies whose [IdmEntity] interfaces the factory implements
-    private static readonly Assembly[] ModelAssemblies = [typeof(Bootstrapper).Assembly, typeof(IStylesheetGradient).Assembly];
-
     public static IServiceProvider Start(string? settingsPath = null)
     {
         var services = new ServiceCollection()
@@ -59,28 +54,5 @@ public static class Bootstrapper
         return provider;
     }
 
-    public static IFactory CreateFactory()
-    {
-        var builder = new ModelDefinitionBuilder();
-        foreach (var type in ModelAssemblies.SelectMany(a => a.GetTypes())
-                     .Where(t => t.IsInterface && t.IsDefined(typeof(IdmEntityAttribute), false)))
-            builder.WithType(type);
-        var definition = new ModelDefinition();
-        builder.Build(definition);
-        var implementation = new ModelImplementation();
-        new ModelImplementer(definition, implementation, new ModelImplementerOptions
-        {
-            BaseType = typeof(ModelBase),
-            UseNotification = true,
-            UseNotificationPropagation = true,
-            AutoCreateCollections = true,
-            CollectionImplementations =
-            {
-                [typeof(IList<>)] = typeof(ObservableCollection<>),
-                [typeof(ICollection<>)] = typeof(ObservableCollection<>),
-                [typeof(IDictionary<,>)] = typeof(Dictionary<,>),
-            },
-        }).UpdateImplementation();
-        return new Factory(implementation);
-    }
+    public static IFactory CreateFactory() => ModelFactory.Create(typeof(Bootstrapper).Assembly);
 }

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using DynamicModel.Idm;
 using Peltafen.Common;
@@ -17,7 +16,7 @@ using Peltafen.Core.Tiles.Terrain.Slice;
 using Peltafen.Geometry;
 using Peltafen.Level.Abstractions.DataSources;
 using Peltafen.Level.DataSources;
-using Peltafen.Tests.Idm;
+using Peltafen.Project;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -28,25 +27,7 @@ namespace Peltafen.Tests.Core;
 internal sealed class CoreWorld : IAsyncDisposable
 {
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;
-    public static readonly IFactory Factory = CreateFactory();
-
-    private static IFactory CreateFactory()
-    {
-        var builder = new ModelDefinitionBuilder();
-        foreach (var type in typeof(PeltafenCoreAssemblyReference).Assembly.GetTypes().Where(t => t.IsInterface && t.IsDefined(typeof(IdmEntityAttribute), false)))
-            builder.WithType(type);
-        var definition = new ModelDefinition();
-        builder.Build(definition);
-        var implementation = new ModelImplementation();
-        new ModelImplementer(definition, implementation, new ModelImplementerOptions
-        {
-            BaseType = typeof(NotifyingModelBase),
-            UseNotification = true,
-            AutoCreateCollections = true,
-            CollectionImplementations = { [typeof(IList<>)] = typeof(ObservableCollection<>), [typeof(IDictionary<,>)] = typeof(Dictionary<,>) },
-        }).UpdateImplementation();
-        return new Factory(implementation);
-    }
+    public static readonly IFactory Factory = ModelFactory.Create();
 
     private static string JavaWorldPath([CallerFilePath] string file = "") => Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 

@@ -1,8 +1,8 @@
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using DynamicModel.Idm;
 using DynamicModel.Idm.Exceptions;
 using DynamicModel.Idm.Json;
+using Peltafen.Project;
 
 namespace Peltafen.Tests.Idm;
 
@@ -34,33 +34,9 @@ public interface INotAModel
     int Value { get; set; }
 }
 
-// The notifying base type the program passes as ModelImplementerOptions.BaseType.
-public class NotifyingModelBase : INotifyPropertyChanged
-{
-    public event PropertyChangedEventHandler? PropertyChanged;
-    public void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-}
-
 public class IdmTests
 {
-    private static readonly IFactory Factory = CreateFactory();
-
-    private static IFactory CreateFactory()
-    {
-        var definition = new ModelDefinition();
-        new ModelDefinitionBuilder().WithType(typeof(ITestMapSettings)).WithType(typeof(ITestHighlightSettings))
-            .WithType(typeof(ITestHighlightItem)).Build(definition);
-        var implementation = new ModelImplementation();
-        new ModelImplementer(definition, implementation, new ModelImplementerOptions
-        {
-            BaseType = typeof(NotifyingModelBase),
-            UseNotification = true,
-            UseNotificationPropagation = true,
-            AutoCreateCollections = true,
-            CollectionImplementations = { [typeof(IList<>)] = typeof(ObservableCollection<>), [typeof(IDictionary<,>)] = typeof(Dictionary<,>) }
-        }).UpdateImplementation();
-        return new Factory(implementation);
-    }
+    private static readonly IFactory Factory = ModelFactory.Create(typeof(IdmTests).Assembly);
 
     private static ITestMapSettings CreateSettings()
     {

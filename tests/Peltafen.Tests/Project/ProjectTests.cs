@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using DynamicModel.Idm;
 using SixLabors.ImageSharp;
@@ -9,7 +7,6 @@ using Peltafen.Core.Expressions;
 using Peltafen.Geometry;
 using Peltafen.Level.DataSources;
 using Peltafen.Project;
-using Peltafen.Tests.Idm;
 using Peltafen.WebExport;
 
 namespace Peltafen.Tests.Project;
@@ -19,29 +16,10 @@ namespace Peltafen.Tests.Project;
 public class ProjectTests
 {
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;
-    private static readonly IFactory Factory = CreateFactory();
+    private static readonly IFactory Factory = ModelFactory.Create();
 
     private static string JavaWorldPath([CallerFilePath] string file = "") =>
         Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
-
-    // as the program does: every [IdmEntity] of Peltafen.Core, notifying, with collections made on creation
-    private static IFactory CreateFactory()
-    {
-        var builder = new ModelDefinitionBuilder();
-        foreach (var type in typeof(PeltafenCoreAssemblyReference).Assembly.GetTypes().Where(t => t.IsInterface && t.IsDefined(typeof(IdmEntityAttribute))))
-            builder.WithType(type);
-        var definition = new ModelDefinition();
-        builder.Build(definition);
-        var implementation = new ModelImplementation();
-        new ModelImplementer(definition, implementation, new ModelImplementerOptions
-        {
-            BaseType = typeof(NotifyingModelBase),
-            UseNotification = true,
-            AutoCreateCollections = true,
-            CollectionImplementations = { [typeof(IList<>)] = typeof(ObservableCollection<>), [typeof(IDictionary<,>)] = typeof(Dictionary<,>) },
-        }).UpdateImplementation();
-        return new Factory(implementation);
-    }
 
     private static async Task<Image<Rgba32>> ExportImage(string folder, BlockRect area, int zoom)
     {

@@ -97,7 +97,7 @@ public class ImageSharpSerializer(ImageFormat imageFormat, ImageFormatSettings? 
     public static async Task SaveImageToFileAsync(Image<SixLabors.ImageSharp.PixelFormats.Bgra32> image, string imageFileName, ImageFormat imageFormat, ImageFormatSettings? settings = null)
     {
         var fileParent = Path.GetDirectoryName(imageFileName);
-        if (fileParent != null)
+        if (!string.IsNullOrEmpty(fileParent))
             Directory.CreateDirectory(fileParent);
 
         switch (imageFormat)

@@ -1,6 +1,6 @@
 using ReactiveUI;
 
-namespace Peltafen.AvaloniaApp;
+namespace Peltafen.Project;
 
 // Base type of the model classes that DynamicModel.Idm generates: its notification hook raises PropertyChanged.
 public class ModelBase : ReactiveObject
