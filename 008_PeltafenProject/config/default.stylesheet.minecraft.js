@@ -1,7 +1,9 @@
 // Block colours of Java and Bedrock worlds; later styles override earlier ones.
 var STYLESHEET = {
     main: function (s) {
-        s.Style("*").Color("other");
+        // the ground is darker below sea level and lighter towards the mountains, along the 2D settings' altitudes
+        s.Curve("elevation").Point(s.Altitude.Min, 0.7).Point(s.Altitude.Sea, 1).Point(s.Altitude.Mountain, 1.15).Point(s.Altitude.Max, 1.3);
+        s.Style("*").Color("other").LightnessByElevation("elevation");
         s.Style("minecraft:stone, minecraft:smooth_stone, minecraft:stone_bricks").Color("stone");
         s.Style("minecraft:deepslate, minecraft:cobbled_deepslate, minecraft:tuff").Color("deepslate");
         s.Style("minecraft:granite").Color("granite");

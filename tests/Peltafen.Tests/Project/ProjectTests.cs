@@ -4,6 +4,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Core;
 using Peltafen.Core.Expressions;
+using Peltafen.Core.Model.Workspaces;
 using Peltafen.Geometry;
 using Peltafen.Level.DataSources;
 using Peltafen.Project;
@@ -21,10 +22,12 @@ public class ProjectTests
     private static string JavaWorldPath([CallerFilePath] string file = "") =>
         Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 
-    private static async Task<Image<Rgba32>> ExportImage(string folder, BlockRect area, int zoom)
+    private static async Task<Image<Rgba32>> ExportImage(string folder, BlockRect area, int zoom, Action<IRendererSettings>? change = null)
     {
         var options = new ImageMapExportOptions { LevelPath = JavaWorldPath(), OutputFileName = Path.Combine(folder, $"map{zoom}.png"), AreaRect = area, Zoom = zoom };
-        await new ImageMapExport(options, Factory, WorkspaceMap.GetDefaultSettings(Factory), Log).RunAsync(default);
+        var settings = WorkspaceMap.GetDefaultSettings(Factory);
+        change?.Invoke(settings.RendererSettings);
+        await new ImageMapExport(options, Factory, settings, Log).RunAsync(default);
         return await Image.LoadAsync<Rgba32>(options.OutputFileName);
     }
 
@@ -51,6 +54,23 @@ public class ProjectTests
             Assert.Equal((16, 16), (zoomed.Width, zoomed.Height));
             Assert.True(IsWater(zoomed[0, 0]) && IsWater(zoomed[7, 7]), zoomed[7, 7].ToString());
             Assert.True(IsGrass(zoomed[8, 8]) && IsGrass(zoomed[15, 0]), zoomed[8, 8].ToString());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task AChangedAltitudeRecoloursTheGround()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // the shipped stylesheet's elevation curve: the grass at y=63 is darker once the sea level is above it
+            using var before = await ExportImage(folder, new BlockRect(0, 0, 2, 2), 0);
+            using var after = await ExportImage(folder, new BlockRect(0, 0, 2, 2), 0, s => s.AltitudeSea = 100);
+            Assert.True(after[1, 1].G < before[1, 1].G - 10, $"{before[1, 1]} {after[1, 1]}");
         }
         finally
         {
