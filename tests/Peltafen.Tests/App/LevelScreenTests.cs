@@ -132,13 +132,13 @@ public class LevelScreenTests
         return true;
     }, CancellationToken.None);
 
-    [Fact]
-    public Task ServerPlayerMarkerStandsAtThePlayersBlock() => Session.Dispatch(async () =>
+    // the test world with one player in playerdata: {Pos: [x, 64d, z], Dimension: "minecraft:overworld"}, its level screen at the
+    // player at zoom 0: checks the player's marker and the control that shows it
+    private static Task WithPlayerAsync(double x, double z, Action<IHaveLocation, Control> check) => Session.Dispatch(async () =>
     {
-        // the test world with one player in playerdata: {Pos: [40.5d, 64d, -7.5d], Dimension: "minecraft:overworld"}
         var path = CopyOfJavaWorld();
         var nbt = new Minecraft.NbtTests.NbtWriter(true).Tag(TagType.Compound, "").Tag(TagType.List, "Pos").Num(1, (int)TagType.Double).Num(4, 3);
-        foreach (var v in new[] { 40.5, 64, -7.5 })
+        foreach (var v in new[] { x, 64, z })
             nbt.Num(8, BitConverter.DoubleToInt64Bits(v));
         nbt.Tag(TagType.String, "Dimension").Str("minecraft:overworld").End();
         Directory.CreateDirectory(Path.Combine(path, "playerdata"));
@@ -148,14 +148,13 @@ public class LevelScreenTests
         var (shell, level) = await OpenLevelAsync(path: path);
         var map = level.Map!;
         map.Map.SetViewportSize(new Size(256, 256), 1);
-        map.Map.ContentLocation = new MapContentLocation(new Point(40, 0), 0);
+        map.Map.ContentLocation = new MapContentLocation(new Point(x, z), 0);
         var marker = await WaitFor(() => Task.FromResult(map.PlayersLayer.GetVisibleTiles(false).SelectMany(t => ((MarkerTile)t.Item).Markers).FirstOrDefault()));
-        Assert.Equal(new Point(40.5, -7.5), marker.ContentLocation);
-        await WaitFor(() =>
+        check(marker, await WaitFor(() =>
         {
             ShellWindowView.Instance.UpdateLayout();
-            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().FirstOrDefault(v => v is Control { DataContext: var d } && d == marker));
-        });
+            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().OfType<Control>().FirstOrDefault(v => v.DataContext == marker));
+        }));
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;
@@ -183,4 +182,16 @@ public class LevelScreenTests
         ShellWindowView.Instance.Close();
         return true;
     }, CancellationToken.None);
+
+    [Fact]
+    public Task ServerPlayerMarkerStandsAtThePlayersBlock() =>
+        WithPlayerAsync(40.5, -7.5, (marker, _) => Assert.Equal(new Point(40.5, -7.5), marker.ContentLocation));
+
+    // the marker of a player 1.5 blocks from tile 0's left edge reaches into tile -1: no control below the map clips it
+    [Fact]
+    public Task PlayerMarkerByATileEdgeShowsWhole() => WithPlayerAsync(1.5, 20.5, (_, control) =>
+    {
+        foreach (var clip in control.GetVisualAncestors().TakeWhile(v => v is not IMapControl).Where(v => v.ClipToBounds))
+            Assert.True(new Rect(clip.Bounds.Size).Contains(new Rect(control.Bounds.Size).TransformToAABB(control.TransformToVisual(clip)!.Value)), clip.GetType().Name);
+    });
 }

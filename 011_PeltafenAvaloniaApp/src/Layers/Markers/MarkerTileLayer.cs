@@ -13,6 +13,7 @@ public class MarkerTileLayerView(IMap map, MarkerTileLayer layer) : ControlTileL
 {
     protected override Control CreateTileControl(Peltafen.Common.IRef<ITile> tile) => new ItemsTileControl(tile.Item)
     {
+        ClipToBounds = false, // an ItemsControl clips; a marker near the tile's edge reaches into the next tile
         ItemsSource = ((MarkerTile)tile.Item).Markers,
         ItemsPanel = new FuncTemplate<Panel?>(() => new TileItemsPanel())
     };
