@@ -44,6 +44,13 @@ public class LevelScreenTests
         throw new TimeoutException();
     }
 
+    // the first control of the shell window, laid out anew each try, that matches
+    private static Task<T> WaitForShown<T>(Func<T, bool> match) where T : Control => WaitFor(() =>
+    {
+        ShellWindowView.Instance.UpdateLayout();
+        return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().OfType<T>().FirstOrDefault(match));
+    });
+
     // A copy of the test world for each test that opens it: the map caches its tiles in a folder named by the world's path
     private static string CopyOfJavaWorld()
     {
@@ -150,11 +157,7 @@ public class LevelScreenTests
         map.Map.SetViewportSize(new Size(256, 256), 1);
         map.Map.ContentLocation = new MapContentLocation(new Point(x, z), 0);
         var marker = await WaitFor(() => Task.FromResult(map.PlayersLayer.GetVisibleTiles(false).SelectMany(t => ((MarkerTile)t.Item).Markers).FirstOrDefault()));
-        check(marker, await WaitFor(() =>
-        {
-            ShellWindowView.Instance.UpdateLayout();
-            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().OfType<Control>().FirstOrDefault(v => v.DataContext == marker));
-        }));
+        check(marker, await WaitForShown<Control>(v => v.DataContext == marker));
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;
@@ -173,11 +176,7 @@ public class LevelScreenTests
         var (shell, level) = await OpenLevelAsync(path: path);
         var marker = Assert.Single(level.Map!.Map.Layers.OfType<MarkersLayer>().SelectMany(l => l.Markers).OfType<HytalePoiViewModel>());
         Assert.Equal(("home", new Point(48, 20)), (marker.Name, marker.ContentLocation));
-        await WaitFor(() =>
-        {
-            ShellWindowView.Instance.UpdateLayout();
-            return Task.FromResult(ShellWindowView.Instance.GetVisualDescendants().OfType<HytalePoiView>().FirstOrDefault());
-        });
+        await WaitForShown<HytalePoiView>(_ => true);
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;
