@@ -38,7 +38,19 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var shell = IoC.Get<ShellViewModel>();
-            desktop.MainWindow = new ShellWindowView { DataContext = shell };
+            var window = new ShellWindowView { DataContext = shell };
+            desktop.MainWindow = window;
+            Task? closing = null; // the shell closes with its level screen (its tile cache writes its information) before the window
+            window.Closing += async (_, e) =>
+            {
+                if (closing is { IsCompleted: true })
+                    return;
+                e.Cancel = true;
+                if (closing != null)
+                    return;
+                await (closing = shell.DeactivateAsync(true));
+                window.Close();
+            };
             await shell.ActivateAsync();
             Log.Information("Settings file: {Path}", GuiSettings.DefaultPath);
         }

@@ -115,6 +115,27 @@ public class LevelScreenTests
         return true;
     }, CancellationToken.None);
 
+    // the zoom -2 tile 0,0 lies over regions 0,0 and 1,0: its source hash takes both, so it is not the one of the zoom -1 tile over 0,0 alone
+    [Fact]
+    public Task ZoomedOutTileOverTwoRegionsHashesBoth() => Session.Dispatch(async () =>
+    {
+        var path = CopyOfJavaWorld();
+        File.Copy(Path.Combine(path, "region", "r.0.0.mca"), Path.Combine(path, "region", "r.1.0.mca"));
+        var (shell, level) = await OpenLevelAsync(path: path);
+        var map = level.Map!;
+        map.Map.SetViewportSize(new Size(256, 256), 1);
+        async Task<string?> SourceHash(int zoom)
+        {
+            map.Map.ContentLocation = new MapContentLocation(new Point(128 << -zoom, 128 << -zoom), zoom); // the tile 0,0 fills the view
+            return (await WaitFor(() => map.TileCache.TileStores[zoom].GetTileMetadataAsync(new IntPoint(0, 0)))).SourceVersionHash;
+        }
+
+        Assert.NotEqual(await SourceHash(-1), await SourceHash(-2));
+        await shell.DeactivateAsync(true);
+        ShellWindowView.Instance.Close();
+        return true;
+    }, CancellationToken.None);
+
     [Fact]
     public Task TypedLocationsMoveTheMapToTheirBlock() => Session.Dispatch(async () =>
     {

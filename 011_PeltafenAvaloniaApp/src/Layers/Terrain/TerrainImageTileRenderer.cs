@@ -359,7 +359,12 @@ public class TerrainImageTileRenderer : ImageTileRenderer
                      .Select(r => WorldDimension.Regions.GetRegionHash(r))
                      .WhereNotNull())
         {
-            currentHashBytes ??= hashBytes;
+            if (currentHashBytes != null)
+            {
+                sha256.TransformBlock(currentHashBytes, 0, currentHashBytes.Length, null, 0);
+            }
+
+            currentHashBytes = hashBytes;
         }
 
         if (currentHashBytes == null)

@@ -92,7 +92,7 @@ public partial class LevelViewModel : Screen
     {
         if (map == null)
             return;
-        map.Dispose();
+        await map.DisposeAsync();
         map.WorkspaceMap.Dispose();
         await map.WorkspaceMap.WorkspaceDimension.DisposeAsync();
     }

@@ -26,7 +26,7 @@ using Serilog;
 namespace Peltafen.AvaloniaApp.Screens.Map;
 
 // The map of one dimension: its layers, moving and zooming, the shadow choice and the context menu's copy commands.
-public partial class MapViewModel : ReactiveObject, IDisposable
+public partial class MapViewModel : ReactiveObject, IAsyncDisposable
 {
     public const int TileSize = 256;
 
@@ -227,17 +227,16 @@ public partial class MapViewModel : ReactiveObject, IDisposable
     public string? GetRegionFileName(BlockPoint block) =>
         (WorkspaceMap.WorkspaceDimension.WorldDimension.Regions as IJavaRegionProvider<IWorldRegion>)?.GetRegionFileName(block.ToRegionPoint(WorldMetrics));
 
-    public void Dispose()
+    // ends when the tile cache has written its tiles' information and closed
+    public async ValueTask DisposeAsync()
     {
         foreach (var settings in WatchedSettings)
             settings.PropertyChanged -= SettingsChanged;
         _disposables.Dispose();
         Map.Dispose();
-        _ = TerrainLayer.DisposeAsync().AsTask().ContinueWith(async _ =>
-        {
-            foreach (var store in TileCache.TileStores.Values.OfType<Peltafen.Core.Tiles.TileStore<PixelMemoryTile<Bgra32>>>())
-                await store.FlushMetadata();
-            await TileCache.CloseAsync();
-        });
+        await TerrainLayer.DisposeAsync();
+        foreach (var store in TileCache.TileStores.Values.OfType<Peltafen.Core.Tiles.TileStore<PixelMemoryTile<Bgra32>>>())
+            await store.FlushMetadata();
+        await TileCache.CloseAsync();
     }
 }
