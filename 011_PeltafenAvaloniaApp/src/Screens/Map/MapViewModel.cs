@@ -237,6 +237,8 @@ public partial class MapViewModel : ReactiveObject, IAsyncDisposable
         await TerrainLayer.DisposeAsync();
         foreach (var store in TileCache.TileStores.Values.OfType<Peltafen.Core.Tiles.TileStore<PixelMemoryTile<Bgra32>>>())
             await store.FlushMetadata();
-        await TileCache.CloseAsync();
+        // waits for the tile saves under way, whatever their end: a cancelled or failed one (another map of this world had its
+        // file open) has nothing to keep, and its renderer had it
+        await TileCache.CloseAsync().ContinueWith(_ => { }, TaskScheduler.Default);
     }
 }
