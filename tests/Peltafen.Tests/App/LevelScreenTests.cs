@@ -16,6 +16,8 @@ using Peltafen.Geometry;
 using Peltafen.Level.DataSources;
 using Peltafen.Minecraft.Nbt;
 using ReactiveUI;
+using Serilog;
+using Serilog.Events;
 using SixLabors.ImageSharp.PixelFormats;
 
 namespace Peltafen.Tests.App;
@@ -110,6 +112,22 @@ public class LevelScreenTests
 
         var shown = map.TerrainLayer.GetVisibleTiles(false).Select(t => t.Item).Single(t => t.TileKey == new TileKey(0, 0, 0));
         await WaitFor(() => Task.FromResult(shown.IsFinished ? shown.Image : null));
+        await shell.DeactivateAsync(true);
+        ShellWindowView.Instance.Close();
+        return true;
+    }, CancellationToken.None);
+
+    // a double-click sends two opens that overlap: each in turn replaces the level screen, and none logs an error
+    [Fact]
+    public Task OverlappingOpensReplaceTheLevelScreenInTurn() => Session.Dispatch(async () =>
+    {
+        var (shell, _) = await OpenLevelAsync();
+        var errors = new List<LogEvent>();
+        Serilog.Log.Logger = new LoggerConfiguration().WriteTo.Observers(e => e.Subscribe(errors.Add), LogEventLevel.Error).CreateLogger();
+        var open = new OpenLevelMessage { Path = CopyOfJavaWorld() };
+        await Task.WhenAll(shell.OpenLevelAsync(open), shell.OpenLevelAsync(open));
+        Serilog.Log.Logger = Serilog.Core.Logger.None;
+        Assert.Empty(errors);
         await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;

@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using AvaloniaEdit.Document;
 using Caliburn.Micro;
 using DialogHostAvalonia;
+using Nito.AsyncEx;
 using Peltafen.AvaloniaApp.Misc.MainMenus;
 using Peltafen.AvaloniaApp.Screens.Browser;
 using Peltafen.AvaloniaApp.Screens.Browser.BrowserItems;
@@ -22,6 +23,7 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
 {
     private readonly MultipleDisposable _disposables = new();
     private readonly IMessageBus _messageBus;
+    private readonly AsyncLock _activateLock = new(); // opens that overlap (a double-click) replace the level screen one after another
 
     public MainMenuHost MainMenuHost { get; } = new();
 
@@ -76,7 +78,8 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
         try
         {
             await level.OpenAsync(message.Path, message.DimensionId, this);
-            await ActivateItemAsync(level);
+            using (await _activateLock.LockAsync())
+                await ActivateItemAsync(level);
         }
         catch (Exception ex)
         {
