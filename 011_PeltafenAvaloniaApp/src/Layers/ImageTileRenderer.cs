@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Nito.AsyncEx;
 using Peltafen.AvaloniaControls.Map.Model;
 using Peltafen.Common;
 using Serilog;
@@ -47,6 +48,7 @@ public sealed class ImageTileRenderState
 public abstract class ImageTileRenderer : IImageTileRenderer
 {
     private readonly ConcurrentDictionary<TileKey, ImageTileRenderState> _states = new();
+    private readonly AsyncCountdownEvent _rendersStarting = new(0); // disposing waits for them: they reach services the map's owner disposes next
 
     protected ImageTileRenderer(ILogger logger)
     {
@@ -70,7 +72,10 @@ public abstract class ImageTileRenderer : IImageTileRenderer
             });
 
         if (states.Count > 0)
+        {
+            _rendersStarting.AddCount();
             _ = StartRenderAsync(states);
+        }
     }
 
     protected abstract Task StartRenderCore(IReadOnlyList<ImageTileRenderState> states);
@@ -85,6 +90,10 @@ public abstract class ImageTileRenderer : IImageTileRenderer
         {
             Logger.Error(ex, "Tile render failed: {Message}", ex.Message);
         }
+        finally
+        {
+            _rendersStarting.Signal();
+        }
     }
 
     private void Finished(ImageTileRenderState state) => _states.TryRemove(KeyValuePair.Create(state.TileKey, state));
@@ -95,11 +104,11 @@ public abstract class ImageTileRenderer : IImageTileRenderer
         GC.SuppressFinalize(this);
     }
 
-    protected virtual ValueTask DisposeAsyncCore()
+    protected virtual async ValueTask DisposeAsyncCore()
     {
         foreach (var state in _states.Values)
             state.CtsTokenSource.Cancel();
         _states.Clear();
-        return ValueTask.CompletedTask;
+        await _rendersStarting.WaitAsync().ConfigureAwait(false);
     }
 }

@@ -117,7 +117,7 @@ public class LevelScreenTests
         return true;
     }, CancellationToken.None);
 
-    // a double-click sends two opens that overlap: each in turn replaces the level screen, and none logs an error
+    // quadruple-clicks send opens that overlap: each in turn replaces the level screen, and none logs an error until all have closed
     [Fact]
     public Task OverlappingOpensReplaceTheLevelScreenInTurn() => Session.Dispatch(async () =>
     {
@@ -125,10 +125,11 @@ public class LevelScreenTests
         var errors = new List<LogEvent>();
         Serilog.Log.Logger = new LoggerConfiguration().WriteTo.Observers(e => e.Subscribe(errors.Add), LogEventLevel.Error).CreateLogger();
         var open = new OpenLevelMessage { Path = CopyOfJavaWorld() };
-        await Task.WhenAll(shell.OpenLevelAsync(open), shell.OpenLevelAsync(open));
+        for (var i = 0; i < 3; i++)
+            await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => shell.OpenLevelAsync(open)));
+        await shell.DeactivateAsync(true);
         Serilog.Log.Logger = Serilog.Core.Logger.None;
         Assert.Empty(errors);
-        await shell.DeactivateAsync(true);
         ShellWindowView.Instance.Close();
         return true;
     }, CancellationToken.None);

@@ -33,6 +33,10 @@ public partial class MapViewModel : ReactiveObject, IAsyncDisposable
     private readonly MultipleDisposable _disposables = new();
     private readonly ILogger _logger;
 
+    // the maps of a dimension alive at once (a reopen, a double-click) share its tile cache, whose stores open a tile's file one
+    // at a time; the last one closed closes it
+    private static readonly Dictionary<string, (ZoomTileCache<PixelMemoryTile<Bgra32>> Cache, int Maps)> SharedTileCaches = new();
+
     public MapViewModel(WorkspaceMap workspaceMap, GuiSettings guiSettings, ILogger logger)
     {
         WorkspaceMap = workspaceMap;
@@ -105,8 +109,13 @@ public partial class MapViewModel : ReactiveObject, IAsyncDisposable
     private void CreateLayers()
     {
         var folder = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{World.RootPath}|{WorkspaceMap.WorkspaceDimension.WorldDimension.DimensionId}")))[..16];
-        TileCache = new ZoomTileCache<PixelMemoryTile<Bgra32>>(Map.MinZoomLevel, Map.MaxZoomLevel, TileSize,
-            new ImageSharpPixelMemorySerializer(PngFormat.Instance), Path.Combine(Path.GetTempPath(), "Peltafen", "tiles", folder), ".png");
+        lock (SharedTileCaches)
+        {
+            var (cache, maps) = SharedTileCaches.GetValueOrDefault(folder);
+            TileCache = cache ?? new ZoomTileCache<PixelMemoryTile<Bgra32>>(Map.MinZoomLevel, Map.MaxZoomLevel, TileSize,
+                new ImageSharpPixelMemorySerializer(PngFormat.Instance), Path.Combine(Path.GetTempPath(), "Peltafen", "tiles", folder), ".png");
+            SharedTileCaches[folder] = (TileCache, maps + 1);
+        }
         var renderer = new TerrainImageTileRenderer(WorkspaceMap.WorkspaceDimension.WorldDimension, WorkspaceMap.CreateTerrainRenderService(),
             WorldMetrics, TileCache, _logger) { VersionHash = WorkspaceMap.GetVersionHash() };
         TerrainLayer = new RenderImageTileLayer("terrain", TileSize, renderer, null!, caching: true);
@@ -235,10 +244,20 @@ public partial class MapViewModel : ReactiveObject, IAsyncDisposable
         _disposables.Dispose();
         Map.Dispose();
         await TerrainLayer.DisposeAsync();
+        lock (SharedTileCaches)
+        {
+            var folder = Path.GetFileName(TileCache.RootPath);
+            var maps = SharedTileCaches[folder].Maps - 1;
+            if (maps > 0)
+            {
+                SharedTileCaches[folder] = (TileCache, maps);
+                return;
+            }
+            SharedTileCaches.Remove(folder);
+        }
         foreach (var store in TileCache.TileStores.Values.OfType<Peltafen.Core.Tiles.TileStore<PixelMemoryTile<Bgra32>>>())
             await store.FlushMetadata();
-        // waits for the tile saves under way, whatever their end: a cancelled or failed one (another map of this world had its
-        // file open) has nothing to keep, and its renderer had it
+        // waits for the tile saves under way, whatever their end: a cancelled or failed one has nothing to keep, and its renderer had it
         await TileCache.CloseAsync().ContinueWith(_ => { }, TaskScheduler.Default);
     }
 }
