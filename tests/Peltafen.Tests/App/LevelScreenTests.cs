@@ -126,8 +126,12 @@ public class LevelScreenTests
         Serilog.Log.Logger = new LoggerConfiguration().WriteTo.Observers(e => e.Subscribe(errors.Add), LogEventLevel.Error).CreateLogger();
         var open = new OpenLevelMessage { Path = CopyOfJavaWorld() };
         for (var i = 0; i < 3; i++)
-            await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => shell.OpenLevelAsync(open)));
-        await shell.DeactivateAsync(true);
+        {
+            var opens = Task.WhenAll(Enumerable.Range(0, 4).Select(_ => shell.OpenLevelAsync(open)));
+            if (i == 2)
+                await shell.DeactivateAsync(true); // the window closes while the last opens are under way
+            await opens;
+        }
         Serilog.Log.Logger = Serilog.Core.Logger.None;
         Assert.Empty(errors);
         ShellWindowView.Instance.Close();

@@ -24,6 +24,8 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
     private readonly MultipleDisposable _disposables = new();
     private readonly IMessageBus _messageBus;
     private readonly AsyncLock _activateLock = new(); // opens that overlap (a double-click) replace the level screen one after another
+    private readonly AsyncCountdownEvent _opens = new(0); // the opens under way, which the shell's close waits for
+    private bool _closed;
 
     public MainMenuHost MainMenuHost { get; } = new();
 
@@ -74,17 +76,30 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
     // Opens the world as the level screen, in place of the one open before.
     public async Task OpenLevelAsync(OpenLevelMessage message)
     {
+        _opens.AddCount();
         var level = IoC.Get<LevelViewModel>();
         try
         {
             await level.OpenAsync(message.Path, message.DimensionId, this);
             using (await _activateLock.LockAsync())
-                await ActivateItemAsync(level);
+            {
+                if (_closed) // opened after the shell closed: closed, not shown
+                {
+                    await level.ActivateAsync();
+                    await level.DeactivateAsync(true);
+                }
+                else
+                    await ActivateItemAsync(level);
+            }
         }
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Could not open {Path}", message.Path);
             await level.DeactivateAsync(true);
+        }
+        finally
+        {
+            _opens.Signal();
         }
     }
 
@@ -112,10 +127,15 @@ public partial class ShellViewModel : Conductor<Screen>, IHaveMainMenuHost, IBro
 
     protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
     {
-        await base.OnDeactivateAsync(close, cancellationToken);
+        using (await _activateLock.LockAsync(cancellationToken)) // not while an opened level is activated
+        {
+            await base.OnDeactivateAsync(close, cancellationToken);
+            _closed = close;
+        }
         if (close)
         {
             _disposables.Dispose();
+            await _opens.WaitAsync(); // the opens under way close their level
         }
     }
 }

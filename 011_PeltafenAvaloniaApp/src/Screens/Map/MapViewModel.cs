@@ -250,7 +250,7 @@ public partial class MapViewModel : ReactiveObject, IAsyncDisposable
             var maps = SharedTileCaches[folder].Maps - 1;
             if (maps > 0)
             {
-                SharedTileCaches[folder] = (TileCache, maps);
+                SharedTileCaches[folder] = (SharedTileCaches[folder].Cache, maps);
                 return;
             }
             SharedTileCaches.Remove(folder);
