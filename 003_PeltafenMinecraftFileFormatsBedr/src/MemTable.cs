@@ -57,7 +57,7 @@ public class MemTable
             }
         }
 
-        _entries.Entries = new OrderedDictionary<byte[], byte[]?>(map.OrderBy(x => x.Key, ByteArrayComparer.Default));
+        _entries.Entries = new OrderedDictionary<byte[], byte[]?>(map.OrderBy(x => x.Key, ByteArrayComparer.Default), ByteArrayComparer.Default);
         return _entries;
     }
 }
