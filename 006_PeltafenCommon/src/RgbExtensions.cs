@@ -41,18 +41,18 @@ public static class RgbExtensions
 	{
 		float aBack = back.W;
 		float aFore = front.W;
-		float temp = 1 - aBack;
+		float temp = 1 - aFore;
 
 		// DA, the destination alpha.
-		float outA = aBack + (aFore * temp);
+		float outA = aFore + (aBack * temp);
 		if (outA == 0)
 		{
 			return Vector4.Zero;
 		}
 
-		float outX = ((back.X * aBack) + (front.X * aFore * temp)) / outA;
-		float outY = ((back.Y * aBack) + (front.Y * aFore * temp)) / outA;
-		float outZ = ((back.Z * aBack) + (front.Z * aFore * temp)) / outA;
+		float outX = ((front.X * aFore) + (back.X * aBack * temp)) / outA;
+		float outY = ((front.Y * aFore) + (back.Y * aBack * temp)) / outA;
+		float outZ = ((front.Z * aFore) + (back.Z * aBack * temp)) / outA;
 		return new Vector4(outX, outY, outZ, outA);
 	}
 }
