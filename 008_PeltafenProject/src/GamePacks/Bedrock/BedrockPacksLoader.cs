@@ -110,19 +110,28 @@ public static class BedrockPacksLoader
                     || !BedrockPackBase.LoadManifestFromJson(manifestJson).IsResourcePack)
                     continue;
 
-                var blocks = new Dictionary<string, BedrockResourceBlock>();
-                if (await storage.GetStringAsync(root + "blocks.json").ConfigureAwait(false) is { } blocksJson)
+                try
                 {
-                    var obj = JObject.Parse(blocksJson);
-                    obj.Remove("format_version");
-                    foreach (var (name, value) in obj)
-                        blocks[name.Contains(':') ? name[(name.IndexOf(':') + 1)..] : name] = value!.ToObject<BedrockResourceBlock>(Serializer)!;
-                }
+                    var blocks = new Dictionary<string, BedrockResourceBlock>();
+                    if (await storage.GetStringAsync(root + "blocks.json").ConfigureAwait(false) is { } blocksJson)
+                    {
+                        var obj = JObject.Parse(blocksJson);
+                        obj.Remove("format_version");
+                        foreach (var (name, value) in obj)
+                            blocks[name.Contains(':') ? name[(name.IndexOf(':') + 1)..] : name] = value!.ToObject<BedrockResourceBlock>(Serializer)!;
+                    }
 
-                var atlasJson = await storage.GetStringAsync(root + "textures/terrain_texture.json").ConfigureAwait(false);
-                var atlas = atlasJson is null ? null : JObject.Parse(atlasJson).ToObject<BedrockTextureAtlas>(Serializer);
-                logger.Information("Bedrock resource pack at \"{root}\": {count} blocks", root, blocks.Count);
-                return new ResourcePack(storage, root, blocks, atlas);
+                    var atlasJson = await storage.GetStringAsync(root + "textures/terrain_texture.json").ConfigureAwait(false);
+                    var atlas = atlasJson is null ? null : JObject.Parse(atlasJson).ToObject<BedrockTextureAtlas>(Serializer);
+                    logger.Information("Bedrock resource pack at \"{root}\": {count} blocks", root, blocks.Count);
+                    return new ResourcePack(storage, root, blocks, atlas);
+                }
+                catch (JsonException ex)
+                {
+                    logger.Warning(ex, "Bedrock resource pack at \"{root}\" could not be read", root);
+                    storage.Dispose();
+                    return null;
+                }
             }
 
             storage.Dispose();
