@@ -163,7 +163,7 @@ public static class HytaleTextureAverageSetter
 
     private static async Task<Image<Rgba32>> GetTexture(string textureName, IReadOnlyList<IRef<HytaleAssetPack>> packs)
     {
-        foreach (var pack in packs)
+        foreach (var pack in packs.Reverse())
         {
             var texture=await pack.Item.GetTextureAsync(textureName).ConfigureAwait(false);
             if (texture != null) return texture;
