@@ -386,7 +386,7 @@ public static class LevelEngineFactory
         ILogger logger,
         CancellationToken cancellationToken)
     {
-        if (!options.UseDatapacks)
+        if (!options.UseDatapacks && world.Type != WorldType.Java)
         {
             return null;
         }
