@@ -26,7 +26,7 @@ public class BlockStateModelProvider : AsyncFallbackProviderBase<IRefC<RandomVar
     {
         _blockRegistry = blockRegistry;
         _evaluator = evaluator;
-        _textureSource = textureSource;
+        _textureSource = textureSource.Clone();
         _modelProvider = modelProvider.Clone();
         _dataPacks = dataPacks.Select(e => e.Clone()).ToArray();
 
@@ -258,7 +258,12 @@ public class BlockStateModelProvider : AsyncFallbackProviderBase<IRefC<RandomVar
                 }
             }
         }
-        return new RandomVariants<BlockStateModel>(randomVariants).CreateC();
+        var foundVariants = randomVariants.Where(v => v != null).ToArray();
+        if (foundVariants.Length == 0)
+        {
+            return null;
+        }
+        return new RandomVariants<BlockStateModel>(foundVariants).CreateC();
     }
 
     private Task<IRef<ITextureWithMetadata>?> GetTextureAsync(string textureName)
