@@ -20,7 +20,9 @@ public class BlockStateShadowMapProvider
 
     protected override async Task<BlockModelShadowMap[]> GenerateEntry(int key)
     {
-        var serverRenderParams = _blockStateParamsProvider.GetItem(key) ?? throw new InvalidOperationException();
+        var serverRenderParams = _blockStateParamsProvider.GetItem(key);
+        if(serverRenderParams == null)
+            return null;
         using var modelRef = _blockStateModelProvider.GetItem(key);
 
         if(modelRef == null)
