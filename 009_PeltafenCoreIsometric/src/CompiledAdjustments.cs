@@ -25,7 +25,7 @@ public class CompiledAdjustments
         for (var i = 0; i < _mapping.Length; i++)
         {
             var value = v++ / (double)0xFFFF;
-            value = Math.Clamp(value + contrast * Math.Pow(4 * value * (1 - value), power), 0, 1);
+            value = Math.Clamp(value + contrast * Math.Pow(Math.Max(0, 4 * value * (1 - value)), power), 0, 1);
 
             value = Math.Pow(value, invGamma);
 
