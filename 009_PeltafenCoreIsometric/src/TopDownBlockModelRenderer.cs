@@ -32,6 +32,9 @@ public static class TopDownBlockModelRenderer
 
             foreach (var quadsWithTextures in RenderQuadGenerator.GetQuadsWithTextures(blockStateModel, null).Parts)
             {
+                if (quadsWithTextures.Textures is { } partTextures)
+                    foreach (var partTexture in partTextures)
+                        references.TryAdd(references.Count.ToString(), partTexture);
                 foreach (var quad in quadsWithTextures.Quads)
                 {
                     var texImage = quad.TextureIndex is { } textureId
