@@ -201,6 +201,14 @@ public class ModelImplementer
         var subinterfacesTypeQueue = new Queue<Type>();
         interfaceTypes.Add(entityDefinition.MainInterface);
         subinterfacesTypeQueue.Enqueue(entityDefinition.MainInterface);
+        if (entityDefinition.AdditionalInterfaces != null)
+        {
+            foreach (var additionalInterface in entityDefinition.AdditionalInterfaces.Where(i => !interfaceTypes.Contains(i)))
+            {
+                interfaceTypes.Add(additionalInterface);
+                subinterfacesTypeQueue.Enqueue(additionalInterface);
+            }
+        }
         while (subinterfacesTypeQueue.Count > 0)
         {
             var currentInterface = subinterfacesTypeQueue.Dequeue();
