@@ -28,15 +28,26 @@ namespace DynamicModel.Idm.PropertyImplementers {
                 return;
             }
             var newEventHandlerMethod = obj.GetType().GetMethod(propertyName + "OnCollectionChanged");
+            var itemChangedMethod = obj.GetType().GetMethod(propertyName + "OnCollectionItemChanged");
 
             if (valueField is INotifyCollectionChanged) {
                 TypeGenerationTools.RemoveEventHandler(valueField, "CollectionChanged", obj, newEventHandlerMethod);
+                if (valueField is System.Collections.IEnumerable oldItems) {
+                    foreach (var item in oldItems.OfType<INotifyPropertyChanged>()) {
+                        TypeGenerationTools.RemoveEventHandler(item, "PropertyChanged", obj, itemChangedMethod);
+                    }
+                }
             }
 
             base.SetterMethod(obj, propertyName, value, ref valueField);
 
             if (valueField is INotifyCollectionChanged) {
                 TypeGenerationTools.AddEventHandler(valueField,"CollectionChanged",obj,newEventHandlerMethod);
+                if (valueField is System.Collections.IEnumerable newItems) {
+                    foreach (var item in newItems.OfType<INotifyPropertyChanged>()) {
+                        TypeGenerationTools.AddEventHandler(item, "PropertyChanged", obj, itemChangedMethod);
+                    }
+                }
             }
         }
 
