@@ -37,6 +37,16 @@ public class CollectionSynchronizer<TSource, TDest> : IDisposable where TSource 
 
     private void SourceCollectionOnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
+        if (e.Action == NotifyCollectionChangedAction.Reset)
+        {
+            _destCollection.Clear();
+            foreach (var item in _sourceCollection)
+            {
+                _destCollection.Add(_sourceToDest(item));
+            }
+            return;
+        }
+
         if (e.NewItems != null)
         {
             foreach (var newItem in e.NewItems)
