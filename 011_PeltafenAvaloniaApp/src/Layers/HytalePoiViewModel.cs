@@ -54,7 +54,7 @@ public partial class HytalePoiViewModel : ViewAware, IHaveLocation
     {
         Image =
             poi != null
-                ? await _markerImageProvider.GetImageAsync("hytale.teleport.png").ConfigureAwait(false)
+                ? await _markerImageProvider.GetImageAsync("hytale.teleport.png").ConfigureAwait(true)
                 : null;
     }
 }
