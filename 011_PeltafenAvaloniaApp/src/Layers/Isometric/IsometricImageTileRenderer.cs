@@ -307,7 +307,13 @@ public class IsometricImageTileRenderer : ImageTileRenderer, IAsyncDisposable
             }));
         }
 
-        await Task.WhenAll(tasks).ConfigureAwait(false);
+        try
+        {
+            await Task.WhenAll(tasks).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
     
     
