@@ -271,7 +271,7 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
                 var subTilePoint = tile.TileKey.ToTilePoint().ScaleBy(shrinkBy);
                 using (var imageCont = Image.WrapMemory<Rgba32>(
                            image.Item.Memory,
-                           SHADOWMAP_TILE_SIZE, SHADOWMAP_TILE_SIZE))
+                           _tileSize, _tileSize))
                 using (var imageClone = imageCont.Clone(ctx => ctx.Resize(new Size(shrunkSize, shrunkSize), KnownResamplers.Lanczos3, false)))
                 {
                     state.TempImage.Value.Item.DrawFast(
@@ -288,12 +288,12 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
                         var dstYi = (nativeTile.Z - subTilePoint.Z) * shrunkSize;
 
                         var srcPixelStride = (1 << shrinkBy) * 3;
-                        var srcRowStride = (1 << shrinkBy) * SHADOWMAP_TILE_SIZE * 3;
+                        var srcRowStride = (1 << shrinkBy) * _tileSize * 3;
 
                         for (var y = 0; y < shrunkSize; y++)
                         {
                             var srcOffset = y * srcRowStride;
-                            var dstOffset = ((dstYi + y) * SHADOWMAP_TILE_SIZE + dstXi) * 3;
+                            var dstOffset = ((dstYi + y) * _tileSize + dstXi) * 3;
 
                             for (var x = 0; x < shrunkSize; x++)
                             {
