@@ -84,7 +84,7 @@ public class ShadowMapCache : IAsyncDisposable
                 cancellationToken.ThrowIfCancellationRequested();
                 var task = _holders.Select(x => x.GetTask(tilePoint))
                               .FirstOrDefault(x => x is not null)
-                           ?? _loadShadowMapAsync(tilePoint, cancellationToken);
+                           ?? _loadShadowMapAsync(tilePoint, CancellationToken.None);
                 var tilePointIndex = (tilePoint.Z - holder.TileRect.Top) * holder.TileRect.Width +
                                      (tilePoint.X - holder.TileRect.Left);
 
@@ -123,7 +123,12 @@ public class ShadowMapCache : IAsyncDisposable
 
                 if (!task.IsCompleted)
                 {
-                    await task.ConfigureAwait(false);
+                    await Task.WhenAny(task).ConfigureAwait(false);
+                }
+
+                if (task.Status != TaskStatus.RanToCompletion)
+                {
+                    continue;
                 }
 
                 var refCountable = task.Result;
