@@ -26,7 +26,7 @@ public class MainMenuHost
 
     private static MainMenu GetMergedMainMenu(System.Collections.Generic.IEnumerable<MainMenu> mainMenus)
     {
-        return mainMenus.First();
+        return mainMenus.FirstOrDefault();
     }
 
     private static void MergeSub(MainMenuSub mergedSub, MainMenuSub sub)
@@ -160,7 +160,7 @@ public class MainMenuHost
         var mainMenu = GetMergedMainMenu(_mainMenus);
 
         Menu.Items.Clear();
-        if (mainMenu.Items != null)
+        if (mainMenu?.Items != null)
         {
             foreach (var item in mainMenu.Items
                          .OrderBy(x => x.ActualOrder)
