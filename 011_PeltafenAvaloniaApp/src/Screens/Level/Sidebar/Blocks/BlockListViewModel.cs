@@ -28,6 +28,7 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
     {
         private readonly IClipboard _clipboard;
         private readonly MultipleDisposable _disposables = new();
+        private int _reloadVersion;
 
         public BlockListViewModel(IClipboard clipboard)
         {
@@ -376,6 +377,7 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
 
         private async Task ReloadBlocks()
         {
+            var version = Interlocked.Increment(ref _reloadVersion);
             AvaloniaList<ReactiveObject>? items = null;
 
             await Task.Run(async () =>
@@ -408,7 +410,13 @@ namespace Peltafen.AvaloniaApp.Screens.Level.Sidebar.Blocks
                     blocks.Select(b => new BlockItemViewModel(WorkspaceMap, b)));
             });
 
-            Dispatcher.UIThread.Post(() => { ListItems = items; });
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (version == Volatile.Read(ref _reloadVersion))
+                {
+                    ListItems = items;
+                }
+            });
         }
 
         private void ToggleStates(BlockItemViewModel v)
