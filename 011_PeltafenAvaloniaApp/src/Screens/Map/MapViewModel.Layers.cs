@@ -100,14 +100,15 @@ public partial class MapViewModel
     {
         this.RaisePropertyChanged(nameof(UseIsometric));
         var old = IsoLayer;
-        IsoLayer = UseIsometric ? IsoImageTileLayer.Create(WorkspaceMap, _logger) : null;
+        var layer = UseIsometric ? IsoImageTileLayer.Create(WorkspaceMap, _logger) : null;
+        IsoLayer = layer;
         if (old != null)
         {
             Map.Layers.Remove(old);
             await old.DisposeAsync();
         }
 
-        if (IsoLayer != null)
-            Map.Layers.Insert(Map.Layers.IndexOf(TerrainLayer) + 1, IsoLayer);
+        if (layer != null && ReferenceEquals(IsoLayer, layer))
+            Map.Layers.Insert(Map.Layers.IndexOf(TerrainLayer) + 1, layer);
     }
 }
