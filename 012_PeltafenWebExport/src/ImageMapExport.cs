@@ -164,7 +164,7 @@ namespace Peltafen.WebExport
                 var requestTasks = new List<Task>();
                 foreach (var region in selectedRegions)
                 {
-                    var destPixelOffset = region.ScaleBy(-3).X << 15 + region.ScaleBy(-3).Z;
+                    var destPixelOffset = (region.ScaleBy(-3).X << 15) + region.ScaleBy(-3).Z;
 
                     var regionRenderBlockRect = region.ToBlockRect(world.WorldMetrics)
                         .Intersect(selectedBlockRect);
