@@ -43,7 +43,7 @@ namespace Peltafen.Core.Shadows
         {
             using var _ = await _disposeLock.WriterLockAsync().ConfigureAwait(false);
             
-            foreach (var holder in _holders)
+            foreach (var holder in _holders.ToList())
             {
                 await holder.DisposeAsync().ConfigureAwait(false);
             }
@@ -105,9 +105,10 @@ namespace Peltafen.Core.Shadows
                             continue;
 
                         if (!task.IsCompleted)
-                            await task.ConfigureAwait(false);
+                            await Task.WhenAny(task).ConfigureAwait(false);
 
-                        task.Result?.Dispose();
+                        if (task.Status == TaskStatus.RanToCompletion)
+                            task.Result?.Dispose();
                     }
                 }
             }
