@@ -107,7 +107,10 @@ public abstract class TileLayerBase : Layer
                 var tileKey = new TileKey(tp.X, tp.Z, zoomLevel);
                 if (!_visibleTiles.ContainsKey(tileKey))
                 {
-                    var d = RefCountable.Create<ITile>(CreateTile(tileKey)!)!.Value;
+                    var tile = CreateTile(tileKey);
+                    if (tile == null)
+                        continue;
+                    var d = RefCountable.Create<ITile>(tile)!.Value;
                     _visibleTiles[tileKey] = d;
                     d.Item.PropertyChanged += VisibleTilePropertyChanged;
                     tilesCreated.Add(d.Clone());
