@@ -66,7 +66,6 @@ public class MapViewport
 
 	public Size BlockToView(BlockSize blockSize)
 	{
-		var s = ContentToView.Transform(new Point(blockSize.X, blockSize.Z));
-		return new Size(s.X, s.Y);
+		return new Size(blockSize.X * ZoomFactor, blockSize.Z * ZoomFactor);
 	}
 }
