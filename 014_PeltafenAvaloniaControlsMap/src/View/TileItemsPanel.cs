@@ -51,24 +51,24 @@ public class TileItemsPanel : Panel
 
             if (child.DataContext is ITileItemViewModel itemViewModel && itemViewModel.AlignInsideTile)
             {
-                if (contentPosition.X < 0)
+                if (viewPosition.X < 0)
                 {
-                    contentPosition = contentPosition.WithX(0);
+                    viewPosition = viewPosition.WithX(0);
                 }
 
-                if (contentPosition.Y < 0)
+                if (viewPosition.Y < 0)
                 {
-                    contentPosition = contentPosition.WithY(0);
+                    viewPosition = viewPosition.WithY(0);
                 }
 
-                if (contentPosition.X > finalSize.Width - width)
+                if (viewPosition.X > finalSize.Width - width)
                 {
-                    contentPosition = contentPosition.WithX(finalSize.Width - width);
+                    viewPosition = viewPosition.WithX(finalSize.Width - width);
                 }
 
-                if (contentPosition.Y > finalSize.Height - height)
+                if (viewPosition.Y > finalSize.Height - height)
                 {
-                    contentPosition = contentPosition.WithY(finalSize.Height - height);
+                    viewPosition = viewPosition.WithY(finalSize.Height - height);
                 }
             }
 
