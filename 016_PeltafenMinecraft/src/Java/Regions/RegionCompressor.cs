@@ -83,8 +83,9 @@ public static class RegionCompressor
                     7; // 4 bytes for length + 1 byte for compression method + 2 bytes for zlib header
                 var inputSize = chunkLength - headerLength;
                 var input = compressedData.Memory.Span.Slice(headerLength, inputSize);
+                int written;
                 while(!TryDecompress(input, buffer.Memory.Span,
-                          out _))
+                          out written))
                 {
                     // Destination buffer is too small, retry with a larger buffer
                     buffer.Dispose();
@@ -95,11 +96,11 @@ public static class RegionCompressor
                     buffer = MemoryPool<byte>.Shared.Rent(currentBufferSize);
                 }
 
-                return buffer.AsStream();
+                return new SlicedMemoryOwner(buffer, written).AsStream();
 
             case 3: // Uncompressed
             {
-                var stream = compressedData.AsStream();
+                var stream = new SlicedMemoryOwner(compressedData, chunkLength + 4).AsStream();
                 stream.Seek(5, SeekOrigin.Begin);
                 return stream;
             }
@@ -136,5 +137,12 @@ public static class RegionCompressor
             default:
                 throw new InvalidDataException("Chunk decompression error");
         }
+    }
+
+    private sealed class SlicedMemoryOwner(IMemoryOwner<byte> owner, int length) : IMemoryOwner<byte>
+    {
+        public Memory<byte> Memory => owner.Memory.Slice(0, length);
+
+        public void Dispose() => owner.Dispose();
     }
 }
