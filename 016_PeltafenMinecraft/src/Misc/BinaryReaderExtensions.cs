@@ -23,8 +23,7 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(short));
-		if (reader.Read(span) != span.Length)
-			throw new EndOfStreamException();
+		ReadFully(reader, span);
 		return temp;
 	}
 
@@ -35,8 +34,7 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(int));
-		if (reader.Read(span) != span.Length)
-			throw new EndOfStreamException();
+		ReadFully(reader, span);
 		return temp;
 	}
 
@@ -47,8 +45,18 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(long));
-		if (reader.Read(span) != span.Length)
-			throw new EndOfStreamException();
+		ReadFully(reader, span);
 		return temp;
+	}
+
+	private static void ReadFully(BinaryReader reader, Span<byte> span)
+	{
+		while (!span.IsEmpty)
+		{
+			var read = reader.Read(span);
+			if (read == 0)
+				throw new EndOfStreamException();
+			span = span[read..];
+		}
 	}
 }
