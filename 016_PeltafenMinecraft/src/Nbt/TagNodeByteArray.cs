@@ -6,7 +6,7 @@ public class TagNodeByteArray : TagNode
 
 	public byte[] Data { get; set; }
 
-	public override TagNode Copy() => new TagNodeByteArray(Data);
+	public override TagNode Copy() => new TagNodeByteArray((byte[])Data.Clone());
 
 	public override TagType GetTagType() => TagType.ByteArray;
 
