@@ -6,7 +6,7 @@ public class TagNodeIntArray : TagNode
 
 	public int[] Data { get; set; }
 
-	public override TagNode Copy() => new TagNodeIntArray(Data);
+	public override TagNode Copy() => new TagNodeIntArray((int[])Data?.Clone());
 
 	public override TagType GetTagType() => TagType.IntArray;
 
