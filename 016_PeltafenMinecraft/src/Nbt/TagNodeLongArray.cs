@@ -6,7 +6,7 @@ public class TagNodeLongArray : TagNode
 
 	public long[] Data { get; set; }
 
-	public override TagNode Copy() => new TagNodeLongArray(Data);
+	public override TagNode Copy() => new TagNodeLongArray((long[])Data?.Clone());
 
 	public override TagType GetTagType() => TagType.LongArray;
 
