@@ -469,6 +469,7 @@ public static class BlockModelRenderer
             // If the dot product isn't positive, the surface doesn't face the light
             if (normal.DotProduct(rayVector3D) <= 0)
             {
+                quad.Texture?.Dispose();
                 continue;
             }
 
@@ -547,6 +548,8 @@ public static class BlockModelRenderer
             }
 
             RasterizeToShadowMap(points, depths, texture?.Item, color, uvs, mode, bits, alphaValues, colors, occluderDepths, width, height, minU, minV, resolution);
+
+            texture?.Dispose();
         }
 
         return new(mode, bits, alphaValues, colors, occluderDepths, rayVector, resolution, minU, maxU, minV, maxV, basisU, basisV);
@@ -671,6 +674,8 @@ public static class BlockModelRenderer
 
         var loadedTextures = new ConcurrentDictionary<string, IRef<ITextureWithMetadata>?>();
 
+        BlockModelQuad[] quads = [];
+
         try
         {
             await LoadTextures(blockModels, loadedTextures, textureSource).ConfigureAwait(false);
@@ -690,7 +695,7 @@ public static class BlockModelRenderer
 
             Array.Fill(depthBuffer, float.MinValue);
 
-            var quads = GetQuads(blockModels, loadedTextures, viewPoint);
+            quads = GetQuads(blockModels, loadedTextures, viewPoint);
 
             foreach (var quad in quads)
             {
@@ -723,6 +728,11 @@ public static class BlockModelRenderer
         finally
         {
             // Dispose cloned textures.
+
+            foreach (var quad in quads)
+            {
+                quad.Texture?.Dispose();
+            }
 
             foreach (var (_, loadedTexture) in loadedTextures)
             {
