@@ -142,15 +142,16 @@ public sealed class AsyncSingletonRefCache<TKey, TValue> : IDisposable
         if (!_entries.TryGetValue(key, out var entry))
             return false;
 
+        var pendingLoad = entry.LoadTask;
+        if (pendingLoad is not null)
+        {
+            await pendingLoad.ConfigureAwait(false);
+        }
+
         await entry.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
 
         try
         {
-            if (entry.LoadTask is not null)
-            {
-                await entry.LoadTask.ConfigureAwait(false);
-            }
-
             entry.CachedRef?.Dispose();
             entry.CachedRef = default;
             entry.LoadTask = null;
