@@ -285,7 +285,7 @@ public class CachingIsometricViewportRenderer : IAsyncDisposable
                         }
 
                         paramsProvider = _paramsProvider;
-                        if (paramsProvider.Item.Get(index.Value)[0].IsFullCube)
+                        if (paramsProvider.Item.Get(index.Value)?[0].IsFullCube == true)
                         {
                             neighborMap = NeighborMap.Set(neighborMap, xOff, yOff, zOff);
                         }
