@@ -154,6 +154,6 @@ public partial class ChunkCache(
 
 	private bool QueryActiveHolders(RegionPoint x)
 	{
-		return _holders.All(h => h.ChunkRect.ToRegionRect(_worldMetrics).Contains(x));
+		return _holders.Any(h => h.ChunkRect.ToRegionRect(_worldMetrics).Contains(x));
 	}
 }
