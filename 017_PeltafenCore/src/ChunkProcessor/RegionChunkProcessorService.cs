@@ -187,7 +187,7 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
         }, new ExecutionDataflowBlockOptions
         {
             MaxDegreeOfParallelism = GetMaxCpuCount(_options.MaxRegionProcessorCount, 4), BoundedCapacity = GetMaxCpuCount(_options.MaxRegionProcessorCount, 4),
-            CancellationToken = cancellationToken
+            CancellationToken = CancellationToken.None
         });
         return actionBlock;
     }
@@ -211,6 +211,10 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
             }
 
             var jobs = GetNextRegionToProcessMemoryOptimized(out var region).ToList();
+            if (jobs.Count == 0)
+            {
+                return null;
+            }
 
             foreach (var job in jobs)
             {
@@ -388,6 +392,7 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
         }))).ConfigureAwait(false);
 
         _queueLengthChanged.OnNext(_queuedJobs.Count);
+        _queuedJobsAvailable.Set();
     }
 
     private async Task PreprocessChunkAsync(IWorldChunk chunk, IList<RegionChunkProcessorJob> jobs, CancellationToken ctsToken)
@@ -701,6 +706,10 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
         }
 
         selectedRegion = selected;
+        if (max == int.MinValue)
+        {
+            return Enumerable.Empty<RegionChunkProcessorJob>();
+        }
         return jobs.Where(j => j.RegionsToStart.Contains(selected));
     }
 
