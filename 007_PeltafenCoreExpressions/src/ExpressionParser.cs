@@ -152,6 +152,7 @@ public static class ExpressionParser
                 switch (tokenizer.Token)
                 {
                     case ExpressionToken.ClosingBracket:
+                        tokenizer.TextCanContainColon=true;
                         tokenizer.GetNext();
                         return new ParsedPropsExpression(properties.ToList());
                     case ExpressionToken.Text:
@@ -163,6 +164,7 @@ public static class ExpressionParser
                         properties[key]=value;
                         if (tokenizer.Token==ExpressionToken.ClosingBracket)
                         {
+                            tokenizer.TextCanContainColon=true;
                             tokenizer.GetNext();
                             return new ParsedPropsExpression(properties.ToList());
                         }

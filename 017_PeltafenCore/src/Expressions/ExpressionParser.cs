@@ -152,6 +152,7 @@ public static class ExpressionParser
                 switch (tokenizer.Token)
                 {
                     case ExpressionToken.ClosingBracket:
+                        tokenizer.TextCanContainColon = true;
                         tokenizer.GetNext();
                         return new ParsedPropsExpression(properties.ToList());
                     case ExpressionToken.Text:
@@ -167,6 +168,7 @@ public static class ExpressionParser
 
                         if (tokenizer.Token == ExpressionToken.ClosingBracket)
                         {
+                            tokenizer.TextCanContainColon = true;
                             tokenizer.GetNext();
                             return new ParsedPropsExpression(properties.ToList());
                         }
