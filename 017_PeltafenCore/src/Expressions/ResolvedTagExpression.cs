@@ -12,6 +12,10 @@ namespace Peltafen.Core.Expressions
             ResolvedTagName = resolvedTagName;
         }
 
-        public TagName ResolvedTagName { get; set; }
+        public new TagName ResolvedTagName
+        {
+            get { return base.ResolvedTagName; }
+            set { base.ResolvedTagName = value; }
+        }
     }
 }
