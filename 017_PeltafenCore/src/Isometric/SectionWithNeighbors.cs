@@ -112,7 +112,7 @@ namespace Peltafen.Core.Isometric
 
         public uint GetTint(int x, int z)
         {
-            var chunk = GetChunk(new ChunkPoint(x, z));
+            var chunk = GetChunk(new BlockPoint(x, z).ToChunkPoint(Metrics));
             if (chunk == null)
                 return 0;
             var chunkBlock = new BlockPoint(x, z).ToChunkRelative(Metrics);
