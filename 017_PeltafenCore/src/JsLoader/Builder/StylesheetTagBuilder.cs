@@ -32,7 +32,7 @@ public class StylesheetTagBuilder
         var newSet = tags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         set.AddRange(newSet);
-        set = set.Distinct().ToList();
+        set = Enumerable.Reverse(set).Distinct().Reverse().ToList();
 
         // remove duplicate remove tags that reside before their removal. traverse backwards to make it easy to alter the underlying collection
         for (int i = set.Count - 1; i >= 1; i--)
