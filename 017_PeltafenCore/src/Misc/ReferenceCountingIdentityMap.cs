@@ -17,6 +17,17 @@ public class ReferenceCountingIdentityMap<TKey, TValue> where TKey : notnull
         var entry = _items.AddOrUpdate(key,
             k => (new Lazy<TValue>(() => _factory(k, ctsToken)), 1),
             (_, e) => (e.Value, e.Count + 1));
-        return entry.Value.Value;
+        try
+        {
+            return entry.Value.Value;
+        }
+        catch (OperationCanceledException) when (ctsToken.IsCancellationRequested)
+        {
+            while (_items.TryGetValue(key, out var current) && ReferenceEquals(current.Value, entry.Value)
+                && !_items.TryUpdate(key, (new Lazy<TValue>(() => _factory(key, CancellationToken.None)), current.Count), current))
+            {
+            }
+            throw;
+        }
     }
 }
