@@ -72,7 +72,7 @@ public class ShadowCasterPool : IDisposable
         {
             if (lazyKeyValuePair.Value.IsValueCreated)
             {
-                lazyKeyValuePair.Value.Value.Dispose();
+                lazyKeyValuePair.Value.Value.ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion | TaskContinuationOptions.ExecuteSynchronously);
             }
         }
     }
