@@ -171,7 +171,7 @@ public partial class StylesheetCompilationContext
     {
         Rgba32 rgba = default;
         color.ToRgba32(ref rgba);
-        rgba.A = opacity is null ? (byte)255 : (byte)Math.Clamp((opacity.Value / 100.0) * 255.0, 0.0, 255.0);
+        rgba.A = opacity is null ? rgba.A : (byte)Math.Clamp((opacity.Value / 100.0) * 255.0, 0.0, 255.0);
         return rgba;
     }
 
