@@ -48,6 +48,8 @@ namespace Peltafen.Core.Resolver
             }
 
             // get questionCount too and singleStarIndex, if any
+            starCount = 0;
+            questionCount = 0;
             for (var i = 0; i < pattern.Length; i++)
             {
                 var c = pattern[i];
@@ -88,7 +90,7 @@ namespace Peltafen.Core.Resolver
                     return name.Contains(pattern.Slice(1, pattern.Length-2), StringComparison.OrdinalIgnoreCase);
             }
 
-            return FileSystemName.MatchesSimpleExpression(pattern, name, false);
+            return FileSystemName.MatchesSimpleExpression(pattern, name, true);
         }
     }
 
