@@ -437,7 +437,7 @@ public class TerrainRendererBlockStylesGenerator
                 stepColor = new Rgba32(255, 0, 255);
             }
 
-            positions[i] = Math.Min(maxPos, Math.Max(minPos, step.Position));
+            positions[i] = step.Position;
             rs[i] = stepColor.R;
             gs[i] = stepColor.G;
             bs[i] = stepColor.B;
@@ -445,16 +445,16 @@ public class TerrainRendererBlockStylesGenerator
         }
 
         // avoid exceptions during interpolation.
-        positions[0] = minPos - 128;
-        positions[1] = minPos - 64;
+        positions[0] = Math.Min(minPos, positions[2]) - 128;
+        positions[1] = Math.Min(minPos, positions[2]) - 64;
         rs[1] = rs[2];
         rs[0] = rs[2];
         gs[1] = gs[2];
         gs[0] = gs[2];
         bs[1] = bs[2];
         bs[0] = bs[2];
-        positions[stepCount + 2] = maxPos + 64;
-        positions[stepCount + 3] = maxPos + 128;
+        positions[stepCount + 2] = Math.Max(maxPos, positions[stepCount + 1]) + 64;
+        positions[stepCount + 3] = Math.Max(maxPos, positions[stepCount + 1]) + 128;
         rs[stepCount + 2] = rs[stepCount + 1];
         rs[stepCount + 3] = rs[stepCount + 1];
         gs[stepCount + 2] = gs[stepCount + 1];
