@@ -141,7 +141,8 @@ public class BlockStateTagNameAssociations : IGeneratorFactory
                 if (tagAssociation.Tag.Name.Name[0] == '-')
                 {
                     // Remove
-                    tagNames.Remove(tagAssociation.Tag.Name);
+                    var targetName = tagAssociation.Tag.Name.Name.Substring(1);
+                    tagNames.RemoveAll(t => t.Name == targetName);
                 }
                 else
                 {
