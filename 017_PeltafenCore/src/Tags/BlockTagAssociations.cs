@@ -125,7 +125,7 @@ public class BlockTagAssociations : IGeneratorFactory
                 if (tag.Name.Name[0] == '-' && blockStateIndependent is {Count:>0})
                 {
                     // Remove
-                    blockStateIndependent.Remove(tag.Name);
+                    blockStateIndependent.RemoveAll(n => n.Name == tag.Name.Name.Substring(1));
                 }
                 else
                 {
