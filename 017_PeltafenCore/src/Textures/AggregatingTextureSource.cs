@@ -19,7 +19,7 @@ public class AggregatingTextureSource(IReadOnlyList<ITextureSource> sources, boo
     public async Task<IRef<Image<Rgba32>>?> GetTextureImage(string textureName)
     {
         IRef<Image<Rgba32>>? result = null;
-        foreach (var source in Sources.Reverse())
+        foreach (var source in Sources)
         {
             var has = source.HasTexture(textureName);
             if (has)
