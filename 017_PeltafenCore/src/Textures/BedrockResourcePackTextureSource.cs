@@ -96,7 +96,7 @@ public class BedrockResourcePackTextureSource : ITextureSource, IDisposable
     {
         Level.NamespaceParser.GetNameAndNamespace(textureName, out _, out var blockName);
 
-        if (!Blocks.TryGetValue(blockName, out var block)) return null;
+        if (Blocks == null || Atlas == null || !Blocks.TryGetValue(blockName, out var block)) return null;
 
         var textureId = block.Textures?.Up;
 
