@@ -1,6 +1,7 @@
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
+using System;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -39,9 +40,11 @@ public class BlockImageSprite
             {
                 ctx.Resize(img.Width, 16);
             }
-            if (img.Width > 16 && img.Height != img.Width)
+            if (img.Width >= 16 && img.Height != img.Width)
             {
-                ctx.Crop(16, 16);
+                var current = ctx.GetCurrentSize();
+                var frame = Math.Min(current.Width, current.Height);
+                ctx.Crop(frame, frame);
             }
             ctx.Resize(Size, Size, KnownResamplers.NearestNeighbor);
         });

@@ -31,7 +31,7 @@ public class TextureSprite
         // Preprocess - crop the texture to 16x16 and scale
         using var preprocessed = img.Clone(ctx =>
         {
-            if(img.Width > 16 || img.Height > 16) ctx.Crop(16, 16);
+            if(img.Width > 16 || img.Height > 16) ctx.Crop(Math.Min(img.Width, img.Height), Math.Min(img.Width, img.Height));
             ctx.Resize(Size, Size, KnownResamplers.Lanczos8);
         });
 
