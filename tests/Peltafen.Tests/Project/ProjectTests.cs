@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using DynamicModel.Idm;
+using Sdcb.SimdCodecs.Qoi;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Peltafen.Core;
@@ -22,13 +23,16 @@ public class ProjectTests
     private static string JavaWorldPath([CallerFilePath] string file = "") =>
         Path.Combine(Path.GetDirectoryName(file)!, "..", "Level", "Data", "JavaWorld");
 
-    private static async Task<Image<Rgba32>> ExportImage(string folder, BlockRect area, int zoom, Action<IRendererSettings>? change = null)
+    private static async Task<Image<Rgba32>> ExportImage(string folder, BlockRect area, int zoom, Action<IRendererSettings>? change = null, string extension = "png")
     {
-        var options = new ImageMapExportOptions { LevelPath = JavaWorldPath(), OutputFileName = Path.Combine(folder, $"map{zoom}.png"), AreaRect = area, Zoom = zoom };
+        var options = new ImageMapExportOptions { LevelPath = JavaWorldPath(), OutputFileName = Path.Combine(folder, $"map{zoom}.{extension}"), AreaRect = area, Zoom = zoom };
         var settings = WorkspaceMap.GetDefaultSettings(Factory);
         change?.Invoke(settings.RendererSettings);
         await new ImageMapExport(options, Factory, settings, Log).RunAsync(default);
-        return await Image.LoadAsync<Rgba32>(options.OutputFileName);
+        if (extension != "qoi")
+            return await Image.LoadAsync<Rgba32>(options.OutputFileName);
+        var qoi = QoiDecoder.Decode(await File.ReadAllBytesAsync(options.OutputFileName));
+        return Image.LoadPixelData<Rgba32>(qoi.Pixels, qoi.Width, qoi.Height);
     }
 
     private static bool IsGrass(Rgba32 p) => p.A == 255 && p.G > p.R && p.G > p.B;
@@ -48,6 +52,8 @@ public class ProjectTests
             Assert.True(IsGrass(whole[9, 9]), whole[9, 9].ToString());
             Assert.True(IsSand(whole[20, 3]), whole[20, 3].ToString());
             Assert.True(IsSand(whole[30, 28]), whole[30, 28].ToString());
+            using var qoi = await ExportImage(folder, new BlockRect(0, 0, 32, 32), 0, extension: "qoi");
+            Assert.Equal(whole[5, 6], qoi[5, 6]);
 
             // blocks 4..11 at two pixels a block: the pool fills the top left 8x8 pixels
             using var zoomed = await ExportImage(folder, new BlockRect(4, 4, 8, 8), 1);

@@ -1,4 +1,6 @@
 using Microsoft.Extensions.ObjectPool;
+using Sdcb.SimdCodecs.Abstractions;
+using Sdcb.SimdCodecs.Qoi;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Formats.Bmp;
@@ -47,6 +49,9 @@ public class ImageSharpSerializer(ImageFormat imageFormat, ImageFormatSettings? 
                 break;
             case ImageFormat.Webp:
                 await tile.Image.SaveAsWebpAsync(stream, GetWebpEncoder(settings)).ConfigureAwait(false);
+                break;
+            case ImageFormat.Qoi:
+                SaveAsQoi(tile.Image, stream);
                 break;
             default: throw new Exception($"Image format \"{ImageFormat}\" not supported");
         }
@@ -120,8 +125,19 @@ public class ImageSharpSerializer(ImageFormat imageFormat, ImageFormatSettings? 
             case ImageFormat.Webp:
                 await image.SaveAsWebpAsync(imageFileName, GetWebpEncoder(settings)).ConfigureAwait(false);
                 break;
+            case ImageFormat.Qoi:
+                await using (var file = File.Create(imageFileName))
+                    SaveAsQoi(image, file);
+                break;
             default: throw new Exception($"Image format \"{imageFormat}\" not supported");
         }
+    }
+
+    private static void SaveAsQoi(Image<SixLabors.ImageSharp.PixelFormats.Bgra32> image, Stream stream)
+    {
+        var pixels = new byte[image.Width * image.Height * 4];
+        image.CopyPixelDataTo(pixels);
+        QoiEncoder.Encode(pixels, image.Width, image.Height, PixelFormat.Bgra32, stream);
     }
 
     public static PngEncoder GetPngEncoder(ImageFormatSettings? settings)
