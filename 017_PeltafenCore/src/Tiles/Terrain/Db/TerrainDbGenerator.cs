@@ -34,6 +34,7 @@ public class TerrainDbGenerator
         foreach (var bp in chunkDataSource.Location.ToBlockRect(worldMetrics).EnumBlocksZx())
         {
             var rbp   = bp.ToTileRelative(tile.TileSize);
+            var cbp   = bp.ToTileRelative(worldMetrics.BlocksPerChunk);
             var inx   = rbp.Z * tile.TileSize + rbp.X;
             var currY = chunkDataSource.MaxY;
 
@@ -46,7 +47,7 @@ public class TerrainDbGenerator
             {
                 var b = blocksToDb.Current;
 
-                var biome = chunkDataSource.GetBiomeIndex(rbp.X, rbp.Z, currY);
+                var biome = chunkDataSource.GetBiomeIndex(cbp.X, cbp.Z, currY);
 
                 yield return new TerrainDbBlockData
                 {
