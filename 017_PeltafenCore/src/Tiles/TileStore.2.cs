@@ -149,10 +149,25 @@ public class TileStore<TTile, TMetadata> : ITileStore<TTile,TMetadata>
 
     async Task SaveTileAsync(TTile tile)
     {
-        var task = InternalSaveTileAsync(tile);
-        await _savingTiles.AddOrUpdate(tile.TileLocation, task, (point, task1) => task);
-		_savingTiles.TryRemove(tile.TileLocation, out _);
+        Task<TTile> task;
+        lock (_savingTiles)
+        {
+            _savingTiles.TryGetValue(tile.TileLocation, out var previous);
+            task = ChainSaveTileAsync(previous, tile);
+            _savingTiles[tile.TileLocation] = task;
+        }
+        await task;
+		_savingTiles.TryRemove(new KeyValuePair<IntPoint, Task<TTile>>(tile.TileLocation, task));
 	}
+
+    async Task<TTile> ChainSaveTileAsync(Task<TTile> previous, TTile tile)
+    {
+        if (previous != null)
+        {
+            try { await previous.ConfigureAwait(false); } catch { }
+        }
+        return await InternalSaveTileAsync(tile).ConfigureAwait(false);
+    }
 
     async Task<TTile> InternalSaveTileAsync(TTile tile)
     {
