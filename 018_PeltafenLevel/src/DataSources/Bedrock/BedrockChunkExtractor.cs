@@ -247,7 +247,7 @@ public partial class BedrockChunkExtractor : IDisposable {
 
                 if (k is { Type: ChunkKeyType.SubChunkBiomes }) {
                     chunk.BiomeLayout = BiomeLayout.BedrockSectionPalette;
-                    Load3DBiomesFromData(chunk, valueSegment);
+                    Load3DBiomesFromData(chunk, valueSegment, dimensionNumber);
                     return true;
                 }
             }
@@ -258,7 +258,8 @@ public partial class BedrockChunkExtractor : IDisposable {
 
     private void Load3DBiomesFromData(
         FlattenedChunkData chunk,
-        ReadOnlyMemory<byte> biomeEntryValue) {
+        ReadOnlyMemory<byte> biomeEntryValue,
+        int dimensionNumber) {
         if (chunk.Sections == null)
             return;
 
@@ -266,15 +267,32 @@ public partial class BedrockChunkExtractor : IDisposable {
 
         data = data.Slice(512);
 
+        var expectedY = dimensionNumber == 0 ? -4 : 0;
+        FlattenedSectionData? previous = null;
+
         foreach (var section in chunk.Sections) {
             if (section is null || section.Y < -4 || section.Y > 19)
                 continue;
 
+            for (; expectedY < section.Y; expectedY++) {
+                var skippedLength = GetBiomeStorageLength(data);
+                if (data[0] != 0xFF)
+                    previous = null;
+                data = data.Slice(skippedLength);
+            }
+
+            expectedY = section.Y + 1;
+
             var header = data[0];
             data = data.Slice(1);
 
-            if (header == 0xFF)
-                return;
+            if (header == 0xFF) {
+                if (previous is null)
+                    continue;
+                CopyBiomes(previous, section);
+                previous = section;
+                continue;
+            }
 
             var isPersisted = (header & 1) == 1;
             if (!isPersisted)
@@ -325,7 +343,43 @@ public partial class BedrockChunkExtractor : IDisposable {
 
                 section.BiomePalette.Value.Array![i] = biome.Index;
             }
+
+            previous = section;
         }
+    }
+
+    private static int GetBiomeStorageLength(ReadOnlySpan<byte> data) {
+        var header = data[0];
+        if (header == 0xFF)
+            return 1;
+
+        var bitsPerBiome = header >> 1;
+        if (bitsPerBiome == 0)
+            return 1 + sizeof(int);
+
+        var dataLength =
+            AlignedLittleEndianInt32Accessor.GetInt32ArrayLength(
+                1 << 4 * 3,
+                bitsPerBiome) * sizeof(int);
+        var paletteLength =
+            BinaryPrimitives.ReadInt32LittleEndian(data.Slice(1 + dataLength));
+        return 1 + dataLength + sizeof(int) + paletteLength * sizeof(int);
+    }
+
+    private static void CopyBiomes(FlattenedSectionData from, FlattenedSectionData to) {
+        if (from.Biomes is { } biomes) {
+            to.Biomes = ArraySegmentPoolExtensions.Allocate<byte>(biomes.Count);
+            biomes.AsSpan().CopyTo(to.Biomes.Value.Array!);
+        }
+
+        if (from.BiomePalette is { } palette) {
+            to.BiomePalette = ArraySegmentPoolExtensions.Allocate<int>(palette.Count);
+            palette.AsSpan().CopyTo(to.BiomePalette.Value.Array!);
+        }
+
+        to.BitsPerBiome = from.BitsPerBiome;
+        to.BiomeAccessor = from.BiomeAccessor;
+        to.BiomeLayout = from.BiomeLayout;
     }
 
     private bool Load2DBiomes(ChunkPoint chunkPoint, int dimensionNumber,
