@@ -48,10 +48,22 @@ public class BedrockWorld : IWorld
     public static async Task<BedrockWorld> OpenAsync(string path, Serilog.ILogger logger, CancellationToken ctsToken, IProgressHandler progressHandler = null)
     {
         var result = new BedrockWorld(path, logger);
-        await Task.Run(async () =>
+        try
         {
-            await result.InitializeAsync(ctsToken, progressHandler).ConfigureAwait(false);
-        }, ctsToken).ConfigureAwait(false);
+            await Task.Run(async () =>
+            {
+                await result.InitializeAsync(ctsToken, progressHandler).ConfigureAwait(false);
+            }, ctsToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            if (result.LevelDb != null)
+            {
+                await result.LevelDb.DisposeAsync().ConfigureAwait(false);
+            }
+            result.Registry?.Dispose();
+            throw;
+        }
         return result;
     }
 
