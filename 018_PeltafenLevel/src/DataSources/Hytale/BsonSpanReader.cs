@@ -147,6 +147,7 @@ public ref partial struct BsonSpanReader(ReadOnlySpan<byte> bsonDocument, Span<B
                 if (subType == 2)
                 {
                     _ = ReadInt32Raw(ref _pos);
+                    size -= 4;
                 }
 
                 EnsureAvailable(size);
