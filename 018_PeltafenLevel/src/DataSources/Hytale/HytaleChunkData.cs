@@ -187,6 +187,11 @@ public class HytaleChunkData : IDisposable
         var relativeIndex = sectionY - firstSectionY;
 
         //Remember, its contiguous, so we just get the section at the index.
+        if (relativeIndex < 0 || relativeIndex >= Sections.Count)
+        {
+            return null;
+        }
+
         return Sections[relativeIndex];
     }
 }
