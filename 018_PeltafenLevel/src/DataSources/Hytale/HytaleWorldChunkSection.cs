@@ -90,7 +90,7 @@ public class HytaleWorldChunkSection : IWorldChunkSection
         var maxBlueLight = 
             Math.Max(GetLightChannel(globalLight, 3), GetLightChannel(localLight, 3));
 
-        return (byte) (Math.Max(maxSkyLight, Math.Max(maxRedLight, maxGreenLight)) & 0xF);
+        return (byte) (Math.Max(maxSkyLight, Math.Max(maxRedLight, Math.Max(maxGreenLight, maxBlueLight))) & 0xF);
     }
 
     private short GetTraverse(Span<byte> data, int index, int pointer, int depth)
