@@ -40,7 +40,7 @@ public class JavaWorldRegionProvider<T> : IJavaRegionProvider<T>
         RegionsChanged = _regionsChanged.AsObservable();
         RegionFolder = new RegionFolder(regionsPath,
             Directory.Exists(regionsPath) 
-                ? Directory.EnumerateFiles(regionsPath,"*.mca").Any() ? ".mca" : ".mcr"
+                ? Directory.EnumerateFiles(regionsPath,"*.mca").Any() || !Directory.EnumerateFiles(regionsPath,"*.mcr").Any() ? ".mca" : ".mcr"
                 : ".mca");
         
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
