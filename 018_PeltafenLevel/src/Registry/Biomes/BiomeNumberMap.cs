@@ -38,8 +38,10 @@ namespace Peltafen.Level.Registry.Biomes
         {
             foreach (KeyValuePair<int, string> map in mappings)
             {
-                _map.TryAdd(map.Key, map.Value);
+                _map[map.Key] = map.Value;
             }
+
+            Array.Clear(_biomes);
         }
 
         private IBiome GenerateBiome(int biomeNumber)
