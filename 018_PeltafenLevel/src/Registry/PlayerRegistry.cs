@@ -90,7 +90,7 @@ namespace Peltafen.Level.Registry
         public async Task RefreshAsync()
         {
             // Quick check outside lock
-            if (_isLoaded || IsLoading) return;
+            if (_isLoaded) return;
 
             using (await _refreshLock.LockAsync().ConfigureAwait(false))
             {
