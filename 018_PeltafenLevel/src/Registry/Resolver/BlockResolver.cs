@@ -9,6 +9,7 @@ public class BlockResolver : IBlockResolver
 {
     private readonly ConcurrentDictionary<IBlock, List<IBlockTag>> _blockTags;
 	private ThreadLocal<bool> _gettingTagsForBlock;
+	private readonly ThreadLocal<HashSet<IBlockTag>> _visitingTags = new(() => new HashSet<IBlockTag>());
 	private char[] _targetSeparators = new char[] { ',' };
     private char[] _patternSeparators = new char[] { ' ' };
     public BlockResolver(IBlockNameMatcher blockNameMatcher, IBlockTagRegistry blockTagRegistry)
@@ -67,9 +68,21 @@ public class BlockResolver : IBlockResolver
                 return isNegated;
             }
 
+            var visiting = _visitingTags.Value!;
             foreach (var tag in tags)
-                if (IsTargetMatchBlock(tag.Target, block, useBlockTagAssociations))
-                    return !isNegated;
+            {
+                if (!visiting.Add(tag))
+                    continue;
+                try
+                {
+                    if (IsTargetMatchBlock(tag.Target, block, useBlockTagAssociations))
+                        return !isNegated;
+                }
+                finally
+                {
+                    visiting.Remove(tag);
+                }
+            }
             return isNegated;
         }
 
