@@ -4,79 +4,79 @@ using Peltafen.Geometry;
 
 namespace Peltafen.Hytale;
 
-public class HytaleRegionFolder(string f)
+public class HytaleRegionFolder(string path)
 {
-    public string Path { get; } = System.IO.Path.GetFullPath(f);
+    public string Path { get; } = System.IO.Path.GetFullPath(path);
 
-    public IEnumerable<RegionPoint> EnumRegions(CancellationToken f)
+    public IEnumerable<RegionPoint> EnumRegions(CancellationToken cancellationToken)
     {
-        return EnumRegions(Path, f);
+        return EnumRegions(Path, cancellationToken);
     }
 
-    public static IEnumerable<string> EnumRegionFileNames(string f, CancellationToken @as)
+    public static IEnumerable<string> EnumRegionFileNames(string path, CancellationToken cancellationToken)
     {
-        if (!Directory.Exists(f))
+        if (!Directory.Exists(path))
         {
             yield break;
         }
         
-        foreach (var i in Directory.EnumerateFiles(f, "*.region.bin")
-                     .Where(f =>
-                         TryParseRegionFileName(f, out var ab) && IsValidRegion(ab)))
+        foreach (var fileName in Directory.EnumerateFiles(path, "*.region.bin")
+                     .Where(file =>
+                         TryParseRegionFileName(file, out var region) && IsValidRegion(region)))
         {
-            @as.ThrowIfCancellationRequested();
-            yield return i;
+            cancellationToken.ThrowIfCancellationRequested();
+            yield return fileName;
         }
     }
     
-    public static IEnumerable<RegionPoint> EnumRegions(string f, CancellationToken @as)
+    public static IEnumerable<RegionPoint> EnumRegions(string path, CancellationToken cancellationToken)
     {
-        return EnumRegionFileNames(f, @as).Select(ParseRegionFileName);
+        return EnumRegionFileNames(path, cancellationToken).Select(ParseRegionFileName);
     }
 
-    public static string GetRegionFileName(RegionPoint f, string @as)
+    public static string GetRegionFileName(RegionPoint regionPoint, string extension)
     {
-        return string.Create(CultureInfo.InvariantCulture, $"{f.X}.{f.Z}{@as}");
+        return string.Create(CultureInfo.InvariantCulture, $"{regionPoint.X}.{regionPoint.Z}{extension}");
     }
     
     public static RegionPoint ParseRegionFileName(string fileName)
     {
-        if (!TryParseRegionFileName(fileName, out var ab))
+        if (!TryParseRegionFileName(fileName, out var regionPoint))
         {
             throw new InvalidDataException("Error parsing region file name (\"" + fileName + "\")");
         }
-        return ab;
+        return regionPoint;
     }
-    public static bool TryParseRegionFileName(string f, out RegionPoint @as)
+    public static bool TryParseRegionFileName(string fileName, out RegionPoint regionPoint)
     {
-        @as = new RegionPoint(0, 0);
-        var ab = System.IO.Path
-            .GetFileNameWithoutExtension(f);
+        regionPoint = new RegionPoint(0, 0);
+        var name = System.IO.Path
+            .GetFileNameWithoutExtension(fileName);
         
-        if (!ab.EndsWith(".region"))
+        if (!name.EndsWith(".region"))
         {
             return false;
         }
-        var bc = (ab[..^".region".Length]).Split('.', 2);
-        if (bc.Length != 2)
+        var parts = (name[..^".region".Length]).Split('.', 2);
+        if (parts.Length != 2)
         {
             return false;
         }
-        if (!(int.TryParse(bc[0], out var i) && int.TryParse(bc[1], out var j)))
+        if (!(int.TryParse(parts[0], out var x) && int.TryParse(parts[1], out var z)))
         {
             return false;
         }
-        @as = new RegionPoint(i, j);
+        regionPoint = new RegionPoint(x, z);
         
         return true;
     }
-    static bool IsValidRegion(RegionPoint f)
+    static bool IsValidRegion(RegionPoint regionPoint)
     {
-        var @as = 67108863 / WorldMetrics.Hytale.BlocksPerRegion;
-        return f.Left > -@as && f.Left < @as && f.Top > -@as && f.Top < @as;
+        var limit = 67108863 / WorldMetrics.Hytale.BlocksPerRegion;
+        return regionPoint.Left > -limit && regionPoint.Left < limit && regionPoint.Top > -limit && regionPoint.Top < limit;
     }
-    public string GetRegionFileName(RegionPoint f)
+    public string GetRegionFileName(RegionPoint regionPoint)
     {
-        return System.IO.Path.Combine(Path, GetRegionFileName(f, ".region.bin"));
+        return System.IO.Path.Combine(Path, GetRegionFileName(regionPoint, ".region.bin"));
     }
 }

@@ -10,7 +10,7 @@ public class HytaleRocksDb : IDisposable
     private readonly RocksDb _db;
     private readonly ColumnFamilyHandle _chunksColumn;
 
-    public HytaleRocksDb(string f)
+    public HytaleRocksDb(string path)
     {
         var dbOptions = new DbOptions();
         dbOptions.SetCreateIfMissing(false);
@@ -27,7 +27,7 @@ public class HytaleRocksDb : IDisposable
         columnFamilies.Add("default", chunksCF);
         columnFamilies.Add("chunks", chunksCF);
 
-        _db = RocksDb.OpenReadOnly(dbOptions, f, columnFamilies, false);
+        _db = RocksDb.OpenReadOnly(dbOptions, path, columnFamilies, false);
         _chunksColumn = _db.GetColumnFamily("chunks");
 
         using var _ = _db.NewIterator(_chunksColumn);

@@ -13,7 +13,7 @@ public static class BitPackedArrayAccessor
 		int valueArrayIndex          = itemBitOffset >> 6;
 		int itemBitOffsetInLong      = itemBitOffset - (valueArrayIndex << 6);
 		int numberOfBitsInFirstLong  = Math.Min(64 - itemBitOffsetInLong, bitsPerValue);
-		var value                    = (long)(array[valueArrayIndex] >> itemBitOffsetInLong);
+		var value                    = array[valueArrayIndex] >> itemBitOffsetInLong;
 		long mask                    = (1L << numberOfBitsInFirstLong) - 1;
 		value &= mask;
 
@@ -34,7 +34,7 @@ public static class BitPackedArrayAccessor
 		int valueArrayIndex          = itemBitOffset >> 6;
 		int itemBitOffsetInLong      = itemBitOffset - (valueArrayIndex << 6);
 		int numberOfBitsInFirstLong  = Math.Min(64 - itemBitOffsetInLong, bitsPerValue);
-		var value                    = (long)(BinaryPrimitives.ReadInt64BigEndian(array[(valueArrayIndex << 3)..]) >> itemBitOffsetInLong);
+		var value                    = BinaryPrimitives.ReadInt64BigEndian(array[(valueArrayIndex << 3)..]) >> itemBitOffsetInLong;
 		long mask                    = (1L << numberOfBitsInFirstLong) - 1;
 		value = value & mask;
 

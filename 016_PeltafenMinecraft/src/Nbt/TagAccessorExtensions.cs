@@ -53,12 +53,12 @@ public static class TagAccessorExtensions
 	                                       int          dim0,
 	                                       int          dim1)
 	{
-		var a2 = tag.GetAsByteArray();
-		if (a2.Length != dim0 * dim1)
-			throw new InvalidDataException($"Data length ({a2.Length}) is longer than excepted ({dim0 * dim1})");
-		var a3 = new byte[dim0, dim1];
-		Buffer.BlockCopy(a2, 0, a3, 0, a2.Length);
-		return a3;
+		var flat = tag.GetAsByteArray();
+		if (flat.Length != dim0 * dim1)
+			throw new InvalidDataException($"Data length ({flat.Length}) is longer than excepted ({dim0 * dim1})");
+		var result = new byte[dim0, dim1];
+		Buffer.BlockCopy(flat, 0, result, 0, flat.Length);
+		return result;
 	}
 
 	public static byte[,] GetAsByte2DArrayDef(this TagNodeCompound tag,
@@ -88,12 +88,12 @@ public static class TagAccessorExtensions
 	                                        int          dim1,
 	                                        int          dim2)
 	{
-		var a2 = tag.GetAsByteArray();
-		if (a2.Length != dim0 * dim1 * dim2)
-			throw new InvalidDataException($"Data length ({a2.Length}) is longer than expected ({dim0 * dim1 * dim2})");
-		var a3 = new byte[dim0, dim1, dim2];
-		Buffer.BlockCopy(a2, 0, a3, 0, a2.Length);
-		return a3;
+		var flat = tag.GetAsByteArray();
+		if (flat.Length != dim0 * dim1 * dim2)
+			throw new InvalidDataException($"Data length ({flat.Length}) is longer than expected ({dim0 * dim1 * dim2})");
+		var result = new byte[dim0, dim1, dim2];
+		Buffer.BlockCopy(flat, 0, result, 0, flat.Length);
+		return result;
 	}
 
 	public static byte[,,] GetAsByte3DArrayDef(this TagNodeCompound tag,
@@ -230,12 +230,12 @@ public static class TagAccessorExtensions
 	                                     int          dim0,
 	                                     int          dim1)
 	{
-		var a2 = tag.GetAsIntArray();
-		if (a2.Length != dim0 * dim1)
-			throw new InvalidDataException($"Data length ({a2.Length}) is longer than expected ({dim0 * dim1})");
-		var a3 = new int[dim0, dim1];
-		Buffer.BlockCopy(a2, 0, a3, 0, a2.Length * 4);
-		return a3;
+		var flat = tag.GetAsIntArray();
+		if (flat.Length != dim0 * dim1)
+			throw new InvalidDataException($"Data length ({flat.Length}) is longer than expected ({dim0 * dim1})");
+		var result = new int[dim0, dim1];
+		Buffer.BlockCopy(flat, 0, result, 0, flat.Length * 4);
+		return result;
 	}
 
 	public static int[,] GetAsInt2DArrayDef(this TagNodeCompound tag,

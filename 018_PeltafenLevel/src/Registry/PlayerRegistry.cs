@@ -82,8 +82,8 @@ namespace Peltafen.Level.Registry
         {
             return _playersByRegion.Keys
                 .Where(regionRect.Contains)
-                .SelectMany(region => _playersByRegion.TryGetValue(region, out var chunkPlayers)
-                    ? chunkPlayers.Keys
+                .SelectMany(region => _playersByRegion.TryGetValue(region, out var regionPlayers)
+                    ? regionPlayers.Keys
                     : Enumerable.Empty<IPlayer>());
         }
 
@@ -121,9 +121,9 @@ namespace Peltafen.Level.Registry
                         {
                             if (player.Location.HasValue)
                             {
-                                var pp = player.Location.Value.ToBlockPoint().ToRegionPoint(World.WorldMetrics);
+                                var regionPoint = player.Location.Value.ToBlockPoint().ToRegionPoint(World.WorldMetrics);
                                 
-                                var region = _playersByRegion.GetOrAdd(pp,
+                                var region = _playersByRegion.GetOrAdd(regionPoint,
                                     a => new());
                                 region.TryAdd(player, false);
                             }

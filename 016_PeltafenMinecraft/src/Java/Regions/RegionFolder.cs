@@ -35,13 +35,13 @@ public class RegionFolder
     {
         if(!Directory.Exists(path)) yield break;
 
-        var z = 0;
+        var regionCount = 0;
 
         foreach(var file in Directory.EnumerateFiles(path, "r.*" + fileExtension)
                     .Where(f => TryParseRegionFileName(f, out var r) && IsValidRegion(r)))
         {
             ctsToken.ThrowIfCancellationRequested();
-            progressHandler?.Progress(0, $"{++z:N0} regions found");
+            progressHandler?.Progress(0, $"{++regionCount:N0} regions found");
             yield return file;
         }
     }

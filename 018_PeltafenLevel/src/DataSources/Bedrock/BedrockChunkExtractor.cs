@@ -126,15 +126,15 @@ public partial class BedrockChunkExtractor : IDisposable {
                 BinaryNbtFormat.Bedrock);
             var p = parser.Parser;
 
-            var dataLen = 0;
-            var pc = 0;
+            var nameLength = 0;
+            var propertyCount = 0;
             p.BeginChildren();
 
             // parse nbt
             while (p.FetchNextSibling()) {
                 if (p.NameEquals(TAG_NAME)) {
                     p.GetData(_blockNameBuffer);
-                    dataLen = p.DataLength;
+                    nameLength = p.DataLength;
                 }
                 else if (p.NameEquals(TAG_STATES)) {
                     p.BeginChildren();
@@ -146,25 +146,25 @@ public partial class BedrockChunkExtractor : IDisposable {
                             p.DataMemory, p.Type,
                             BinaryNbtFormat.Bedrock);
 
-                        if (pc >= _propBuffer.Length)
+                        if (propertyCount >= _propBuffer.Length)
                             GrowPropBuffer();
 
-                        _propBuffer[pc] = new KeyValuePair<BlockProperty,
+                        _propBuffer[propertyCount] = new KeyValuePair<BlockProperty,
                             BlockPropertyValue
                         >(prop, val);
-                        pc++;
+                        propertyCount++;
                     }
                 }
             }
 
-            if (dataLen <= 0)
+            if (nameLength <= 0)
                 section.BlockPalette.Value.Array![i] = BlockRegistry.Air.Index;
             else {
                 var key = new BlockKey(
-                    _blockNameBuffer.AsMemory(0, dataLen)
+                    _blockNameBuffer.AsMemory(0, nameLength)
                 );
                 var state = BlockRegistry.GetOrAddBlockState(key,
-                    _propBuffer.AsMemory(0, pc));
+                    _propBuffer.AsMemory(0, propertyCount));
 
                 section.BlockPalette.Value.Array![i] = state.Index;
             }
@@ -207,11 +207,11 @@ public partial class BedrockChunkExtractor : IDisposable {
                 if (k is { Dimension: { } d, Type: { } t }
                     && d == dimensionNumber
                     && t == ChunkKeyType.SubChunkBlocks) {
-                    var ms = LoadSectionBlocks(valueSegment);
-                    if (ms is not null) {
-                        ms.Y = k.Value.SubChunkIndex;
+                    var section = LoadSectionBlocks(valueSegment);
+                    if (section is not null) {
+                        section.Y = k.Value.SubChunkIndex;
 
-                        sections.Write(ms);
+                        sections.Write(section);
                     }
                 }
             }
@@ -311,8 +311,7 @@ public partial class BedrockChunkExtractor : IDisposable {
                 section.Biomes =
                     ArraySegmentPoolExtensions.Allocate<byte>(dataLength);
 
-                var blocksData = data.Slice(0, dataLength);
-                blocksData.CopyTo(section.Biomes.Value.Array!);
+                data.Slice(0, dataLength).CopyTo(section.Biomes.Value.Array!);
 
                 data = data.Slice(dataLength);
 
@@ -406,10 +405,7 @@ public partial class BedrockChunkExtractor : IDisposable {
             chunkData.BiomeLayout = BiomeLayout.FlatZxLegacy;
             chunkData.Biomes = ArraySegmentPoolExtensions.Allocate<byte>(256);
 
-            var heightMap = data.Span;
-            var biomeMap = heightMap.Slice(512, 256);
-
-            biomeMap.CopyTo(chunkData.Biomes.Value!);
+            data.Span.Slice(512, 256).CopyTo(chunkData.Biomes.Value!);
         }
     }
 

@@ -51,27 +51,27 @@ public class BedrockWorldEntityRegion : IWorldEntityRegion
     private async Task<List<RootTag>> LoadChunkData(ChunkPoint chunkPoint, CancellationToken ctsToken)
     {
         var result = new List<RootTag>();
-        byte[] key0 = ChunkKey.EncodePositionAndType(chunkPoint.X, chunkPoint.Z, ChunkKeyType.Entity, Dimension);
-        var nbtData0 = await LevelDb.GetEntry(key0).ConfigureAwait(false);
-        if (nbtData0 != null)
+        byte[] entityKey = ChunkKey.EncodePositionAndType(chunkPoint.X, chunkPoint.Z, ChunkKeyType.Entity, Dimension);
+        var entityData = await LevelDb.GetEntry(entityKey).ConfigureAwait(false);
+        if (entityData != null)
         {
-            result.Add(NbtConvert.Deserialize(nbtData0.Value.AsMemory(), BinaryNbtFormat.LittleEndian));
+            result.Add(NbtConvert.Deserialize(entityData.Value.AsMemory(), BinaryNbtFormat.LittleEndian));
         }
 
         // new entity format
-        byte[] key1 = Encoding.UTF8.GetBytes("digp").Concat(ChunkKey.EncodePosition(chunkPoint.X, chunkPoint.Z, Dimension).ToArray()).ToArray();
-        var nbtData1 = await LevelDb.GetEntry(key1.AsMemory()).ConfigureAwait(false);
-        if (nbtData1 != null)
+        byte[] digestKey = Encoding.UTF8.GetBytes("digp").Concat(ChunkKey.EncodePosition(chunkPoint.X, chunkPoint.Z, Dimension)).ToArray();
+        var digestData = await LevelDb.GetEntry(digestKey.AsMemory()).ConfigureAwait(false);
+        if (digestData != null)
         {
-            var digests = nbtData1.Value;
+            var digests = digestData.Value;
             for (var i = 0; i < digests.Count; i += 8)
             {
                 var digest = digests[i..(i + 8)];
-                byte[] keyN = Encoding.UTF8.GetBytes("actorprefix").Concat(digest).ToArray();
-                var nbtDataN = await LevelDb.GetEntry(keyN.AsMemory()).ConfigureAwait(false);
-                if (nbtDataN != null)
+                byte[] actorKey = Encoding.UTF8.GetBytes("actorprefix").Concat(digest).ToArray();
+                var actorData = await LevelDb.GetEntry(actorKey.AsMemory()).ConfigureAwait(false);
+                if (actorData != null)
                 {
-                    result.Add(NbtConvert.Deserialize(nbtDataN.Value.AsMemory(), BinaryNbtFormat.LittleEndian));
+                    result.Add(NbtConvert.Deserialize(actorData.Value.AsMemory(), BinaryNbtFormat.LittleEndian));
                 }
             }
         }

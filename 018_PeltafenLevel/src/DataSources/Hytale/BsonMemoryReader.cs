@@ -113,7 +113,7 @@ public ref partial struct BsonMemoryReader
                 var length = ReadInt32Raw(ref _pos);
                 EnsureAvailable(1);
                 var sub = _buffer[_pos++];
-                if (sub == 0x02) { ReadInt32Raw(ref _pos); length -= 4; }
+                if ((BsonBinarySubtype)sub == BsonBinarySubtype.BinaryOld) { ReadInt32Raw(ref _pos); length -= 4; }
                 EnsureAvailable(length);
                 _pos += length;
                 break;

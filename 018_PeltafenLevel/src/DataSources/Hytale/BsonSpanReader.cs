@@ -144,7 +144,7 @@ public ref partial struct BsonSpanReader(ReadOnlySpan<byte> bsonDocument, Span<B
                 var size = ReadInt32Raw(ref _pos);
                 EnsureAvailable(1);
                 var subType = _buffer[_pos++];
-                if (subType == 2)
+                if ((BsonBinarySubtype)subType == BsonBinarySubtype.BinaryOld)
                 {
                     _ = ReadInt32Raw(ref _pos);
                     size -= 4;

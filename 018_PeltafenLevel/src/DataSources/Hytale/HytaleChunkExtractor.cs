@@ -92,7 +92,7 @@ public static class HytaleChunkExtractor
     /// <param name="registry"></param>
     private static void LoadEnvironmentChunk(ReadOnlyMemory<byte> buffer, HytaleChunkData chunkData, IWorldRegistry registry)
     {
-        var buf = _blockNameBuf.Value!;
+        var buf = _biomeNameBuf.Value!;
         var bufSpan = buf.AsSpan();
 
         var biomes = new SpanReader(buffer.Span);
@@ -165,7 +165,7 @@ public static class HytaleChunkExtractor
         chunkData.BiomePaletteMap = revReferenceSegment;
     }
 
-    private static readonly ThreadLocal<byte[]> _blockNameBuf = new(() => new byte[256]); // adjust size as needed
+    private static readonly ThreadLocal<byte[]> _biomeNameBuf = new(() => new byte[256]); // adjust size as needed
 
     private static void ReadBlockChunk(ref BsonMemoryReader reader, HytaleChunkData chunkData)
     {

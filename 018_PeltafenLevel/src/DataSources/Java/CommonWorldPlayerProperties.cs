@@ -19,15 +19,15 @@ public abstract class CommonWorldPlayerProperties : IWorldPlayerProperties
     {
         get
         {
-            var positionNbTag = Nbt.Find<ListTag>("Pos");
-            if (positionNbTag == null || positionNbTag.Count != 3)
+            var positionTag = Nbt.Find<ListTag>("Pos");
+            if (positionTag == null || positionTag.Count != 3)
             {
                 return null;
             }
             
-            var x = positionNbTag[0].GetAsDouble();
-            var y = positionNbTag[1].GetAsDouble();
-            var z = positionNbTag[2].GetAsDouble();
+            var x = positionTag[0].GetAsDouble();
+            var y = positionTag[1].GetAsDouble();
+            var z = positionTag[2].GetAsDouble();
 
             return new WorldPoint3D(x, y, z);
         }
@@ -39,15 +39,13 @@ public abstract class CommonWorldPlayerProperties : IWorldPlayerProperties
     {
         get
         {
-            var rotationNbTag = Nbt.Find<ListTag>("Rotation");
-            if (rotationNbTag == null || rotationNbTag.Count != 2)
+            var rotationTag = Nbt.Find<ListTag>("Rotation");
+            if (rotationTag == null || rotationTag.Count != 2)
             {
                 return null;
             }
             
-            var x = rotationNbTag[0].GetAsDouble();
-
-            return x;
+            return rotationTag[0].GetAsDouble();
         }
     }
 

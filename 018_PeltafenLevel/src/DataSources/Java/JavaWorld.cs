@@ -125,29 +125,28 @@ public class JavaWorld : IWorld
             return null;
         }
         
-        using var uncompressedMemory = MemoryOwner<byte>.Allocate(fileLength);
+        using var compressedMemory = MemoryOwner<byte>.Allocate(fileLength);
 
-        if (fileStream.Read(uncompressedMemory.Span) != fileLength)
+        if (fileStream.Read(compressedMemory.Span) != fileLength)
         {
             throw new EndOfStreamException();
         }
 
-        var ret = Compression.GZip.Decompress(uncompressedMemory.Memory);
-        return ret;
+        return Compression.GZip.Decompress(compressedMemory.Memory);
     }
 
     public async Task<IPlayer?> GetPlayer(string id)
     {
-        using var uncompressedMemory = await GetPlayerNbtRaw(id).ConfigureAwait(false);
+        using var compressedMemory = await GetPlayerNbtRaw(id).ConfigureAwait(false);
         {
-            if (uncompressedMemory == null || uncompressedMemory.Memory.Length == 0)
+            if (compressedMemory == null || compressedMemory.Memory.Length == 0)
             {
                 return null;
             }
 
             var player = new Peltafen.Level.Registry.Player(id);
 
-            using var memReader = new Peltafen.Minecraft.Nbt.Parsers.BinaryNbtMemoryParser(uncompressedMemory.Memory, Peltafen.Minecraft.Nbt.Parsers.BinaryNbtFormat.Default);
+            using var memReader = new Peltafen.Minecraft.Nbt.Parsers.BinaryNbtMemoryParser(compressedMemory.Memory, Peltafen.Minecraft.Nbt.Parsers.BinaryNbtFormat.Default);
             {
                 memReader.BeginChildren();
 

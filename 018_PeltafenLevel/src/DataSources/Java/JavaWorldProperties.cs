@@ -16,10 +16,10 @@ public class JavaWorldProperties : IJavaWorldProperties
         Nbt = nbt;
         WorldGenSettingsNbt = worldGenSettingsNbt;
 
-        var playerKey = Nbt.Find<CompoundTag>("Data/Player");
-        if (playerKey != null)
+        var playerTag = Nbt.Find<CompoundTag>("Data/Player");
+        if (playerTag != null)
         {
-            PlayerProperties = new JavaWorldPlayerProperties(playerKey)
+            PlayerProperties = new JavaWorldPlayerProperties(playerTag)
             {
                 IsLocal = true
             };

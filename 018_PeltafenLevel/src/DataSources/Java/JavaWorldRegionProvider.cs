@@ -91,8 +91,7 @@ public class JavaWorldRegionProvider<T> : IJavaRegionProvider<T>
 
     public async Task<RootTag> GetChunkNbt(ChunkPoint c, CancellationToken ctsToken)
     {
-        T taskGetRegion = await GetRegion(c.ToRegionPoint(WorldMetrics.Minecraft), ctsToken).ConfigureAwait(false);
-        if (taskGetRegion is not JavaWorldRegion region) 
+        if (await GetRegion(c.ToRegionPoint(WorldMetrics.Minecraft), ctsToken).ConfigureAwait(false) is not JavaWorldRegion region) 
             return default;
 
         try
@@ -160,7 +159,7 @@ public class JavaWorldRegionProvider<T> : IJavaRegionProvider<T>
 
     public IEnumerable<RegionPoint> GetRegions(RegionRect regionRect)
     {
-        if ((double)regionRect.Width * (double)regionRect.Height > _regions.Count)
+        if ((double)regionRect.Width * regionRect.Height > _regions.Count)
             return _regions.Keys.Where(regionRect.Contains);
         
         return regionRect.EnumRegionsZx().Where(r => _regions.ContainsKey(r));
@@ -184,7 +183,7 @@ public class JavaWorldRegionProvider<T> : IJavaRegionProvider<T>
         if (regionRect.Contains(BoundsRegionRect))
             return true; // early contains by bounds
         
-        if ((double)regionRect.Width * (double)regionRect.Height > _regions.Count)
+        if ((double)regionRect.Width * regionRect.Height > _regions.Count)
             return _regions.Keys.Any(regionRect.Contains);
         
         return regionRect.EnumRegionsZx().Any(r => _regions.ContainsKey(r));

@@ -20,14 +20,14 @@ public partial class BlockNameMatcher : IBlockNameMatcher
             pattern = pattern[..^1];
             name = name[..^1];
         }
-        var asterixCount = 0;
-        var asterixPos = -1;
+        var asteriskCount = 0;
+        var asteriskPos = -1;
         var questionMarkCount = 0;
         for (var i = 0; i < pattern.Length; i++)
             if (pattern[i] == '*')
             {
-                asterixCount++;
-                asterixPos = i;
+                asteriskCount++;
+                asteriskPos = i;
             }
             else if (pattern[i] == '?')
             {
@@ -36,13 +36,13 @@ public partial class BlockNameMatcher : IBlockNameMatcher
 
         if (questionMarkCount == 0)
         {
-            if (asterixCount == 0)
+            if (asteriskCount == 0)
                 return name.Equals(pattern, StringComparison.Ordinal);
-            if (asterixCount == 1 && pattern[0] == '*') return name.EndsWith(pattern[1..], StringComparison.Ordinal);
-            if (asterixCount == 1 && pattern[^1] == '*') return name.StartsWith(pattern[..^1], StringComparison.Ordinal);
-            if (asterixCount == 1)
-                return name.StartsWith(pattern[..asterixPos], StringComparison.Ordinal) &&
-                       name.EndsWith(pattern[(asterixPos + 1)..], StringComparison.Ordinal);
+            if (asteriskCount == 1 && pattern[0] == '*') return name.EndsWith(pattern[1..], StringComparison.Ordinal);
+            if (asteriskCount == 1 && pattern[^1] == '*') return name.StartsWith(pattern[..^1], StringComparison.Ordinal);
+            if (asteriskCount == 1)
+                return name.StartsWith(pattern[..asteriskPos], StringComparison.Ordinal) &&
+                       name.EndsWith(pattern[(asteriskPos + 1)..], StringComparison.Ordinal);
         }
 
         return FileSystemName.MatchesSimpleExpression(pattern, name, false);

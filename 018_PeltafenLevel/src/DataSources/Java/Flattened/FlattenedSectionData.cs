@@ -40,7 +40,7 @@ public class FlattenedSectionData : IDisposable
 
     private int _isDisposed;
 
-    private WorldMetrics _wordMetrics;
+    private WorldMetrics _worldMetrics;
 
     public bool IsEmpty
     {
@@ -69,7 +69,7 @@ public class FlattenedSectionData : IDisposable
             sectionData.Recycle();
         }
         
-        sectionData._wordMetrics = worldMetrics;
+        sectionData._worldMetrics = worldMetrics;
 
         return sectionData;
     }
@@ -110,7 +110,7 @@ public class FlattenedSectionData : IDisposable
 
     public void GetAnvilBlocks(Span<ushort> buffer)
     {
-        var length = _wordMetrics.BlocksPerChunk * _wordMetrics.BlocksPerChunk * _wordMetrics.BlocksPerSection;
+        var length = _worldMetrics.BlocksPerChunk * _worldMetrics.BlocksPerChunk * _worldMetrics.BlocksPerSection;
 
         if (buffer.Length < length)
         {
@@ -125,7 +125,7 @@ public class FlattenedSectionData : IDisposable
     
     public IEnumerable<ushort> GetAnvilBlocks()
     {
-        for (var inx = 0; inx < _wordMetrics.BlocksPerChunk * _wordMetrics.BlocksPerChunk * 16; inx++)
+        for (var inx = 0; inx < _worldMetrics.BlocksPerChunk * _worldMetrics.BlocksPerChunk * 16; inx++)
         {
             yield return GetAnvilBlock(inx);
         }

@@ -124,9 +124,8 @@ public class FlattenedWorldChunk : IWorldChunk
             case BiomeLayout.FlatZxLegacy:
             case BiomeLayout.JavaYzx:
             {
-                var bio = ChunkData.GetBiomeNumber(relX, relZ, Y);
-                var mappedBio = Registry.BiomeNumberMap.GetBiome(bio);
-                return mappedBio.Index;
+                var biomeNumber = ChunkData.GetBiomeNumber(relX, relZ, Y);
+                return Registry.BiomeNumberMap.GetBiome(biomeNumber).Index;
             }
 
             case BiomeLayout.BedrockSectionPalette:
@@ -312,14 +311,14 @@ public class FlattenedWorldChunk : IWorldChunk
         }
         else
         {
-            var lastSecion = ChunkData.Sections.Count - 1;
+            var lastSectionIndex = ChunkData.Sections.Count - 1;
 
-            while (lastSecion > 0 && (ChunkData.Sections[lastSecion]?.IsEmpty ?? true))
+            while (lastSectionIndex > 0 && (ChunkData.Sections[lastSectionIndex]?.IsEmpty ?? true))
             {
-                lastSecion--;
+                lastSectionIndex--;
             }
 
-            MaxY = ChunkData.Sections.Count > 0 ? (short)((ChunkData.Sections[lastSecion].Y * _worldMetrics.BlocksPerSection) + _worldMetrics.BlocksPerSection - 1) : (short)-1;
+            MaxY = ChunkData.Sections.Count > 0 ? (short)((ChunkData.Sections[lastSectionIndex].Y * _worldMetrics.BlocksPerSection) + _worldMetrics.BlocksPerSection - 1) : (short)-1;
             MinY = ChunkData.Sections.Count > 0 ? (short)(ChunkData.Sections[0].Y * _worldMetrics.BlocksPerSection) : (short)0;
 
             if (ChunkData.Sections.Array != null)
@@ -356,8 +355,8 @@ public class FlattenedWorldChunk : IWorldChunk
 
             for (int i = 0; i < Sections.Count; i++)
             {
-                var xx = Sections[i];
-                sectionsBySectionYSpan[xx.SectionY - minSectionY] = xx;
+                var section = Sections[i];
+                sectionsBySectionYSpan[section.SectionY - minSectionY] = section;
             }
         }
     }
