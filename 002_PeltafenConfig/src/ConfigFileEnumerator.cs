@@ -41,7 +41,7 @@ namespace Peltafen.Config
 
         public static IEnumerable<(string ConfigName, Stream ConfigStream)> EnumerateFiles(string fileNameBase, IReadOnlyCollection<string> worldTypes, string[] extensions)
         {
-            return EnumerateFiles(fileNameBase, worldTypes, extensions, Array.Empty<string>() as ICollection<string>);
+            return EnumerateFiles(fileNameBase, worldTypes, extensions, Array.Empty<string>());
         }
 
         public static IEnumerable<(string ConfigName, Stream ConfigStream)> EnumerateFiles(string fileNameBase, IReadOnlyCollection<string> worldTypes, string[] extensions, ICollection<string> conditionals)

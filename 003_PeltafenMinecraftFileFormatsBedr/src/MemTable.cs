@@ -9,18 +9,18 @@ public class MemTable
     /// <summary>The sequence number of each key's newest entry: its batch's sequence number plus its place in the batch.</summary>
     public Dictionary<byte[], long> Sequences { get; } = new(ByteArrayComparer.Default);
 
-    public static MemTable FromFile(string e)
+    public static MemTable FromFile(string fileName)
     {
-        using var r = new LogReader(new FileStream(e, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), false);
+        using var r = new LogReader(new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), false);
         return FromLogReader(r);
     }
 
-    public static MemTable FromLogReader(LogReader e)
+    public static MemTable FromLogReader(LogReader logReader)
     {
-        var _entries = new MemTable();
+        var memTable = new MemTable();
         var map = new Dictionary<byte[], byte[]?>(ByteArrayComparer.Default);
 
-        while (e.GetNext(out var entryStream))
+        while (logReader.GetNext(out var entryStream))
         {
             if (entryStream == null) continue;
             using (entryStream)
@@ -39,7 +39,7 @@ public class MemTable
                         if (key == null) throw new InvalidDataException("Null key in memtable");
                         var value = memReader.ReadLevelDbByteArray();
                         map[key] = value;
-                        _entries.Sequences[key] = seqNum + i;
+                        memTable.Sequences[key] = seqNum + i;
                         continue;
                     }
 
@@ -48,7 +48,7 @@ public class MemTable
                         var key = memReader.ReadLevelDbByteArray();
                         if (key == null) throw new InvalidDataException("Null key in memtable");
                         map[key] = null;
-                        _entries.Sequences[key] = seqNum + i;
+                        memTable.Sequences[key] = seqNum + i;
                         continue;
                     }
 
@@ -57,7 +57,7 @@ public class MemTable
             }
         }
 
-        _entries.Entries = new OrderedDictionary<byte[], byte[]?>(map.OrderBy(x => x.Key, ByteArrayComparer.Default), ByteArrayComparer.Default);
-        return _entries;
+        memTable.Entries = new OrderedDictionary<byte[], byte[]?>(map.OrderBy(x => x.Key, ByteArrayComparer.Default), ByteArrayComparer.Default);
+        return memTable;
     }
 }

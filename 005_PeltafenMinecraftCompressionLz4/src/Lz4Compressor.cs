@@ -16,13 +16,13 @@ public class Lz4Compressor : ICompressor
 
     private static ReadOnlyMemory<byte> Magic = "LZ4Block"u8.ToArray();
 
-    public IArrayPoolMemoryOwner<byte> Decompress(ReadOnlyMemory<byte> c)
+    public IArrayPoolMemoryOwner<byte> Decompress(ReadOnlyMemory<byte> compressed)
     {
-        var cs = c.Span; //compressed span
+        var cs = compressed.Span; //compressed span
         int decompressedSize = 0; //how much we've decompressed so far
 
         int bufferSize = DecompressionBufferSize; //start with the standard default buffer size
-        byte[] b = Allocator<byte>.Shared.Rent(bufferSize);
+        byte[] buffer = Allocator<byte>.Shared.Rent(bufferSize);
         try
         {
             while (true)
@@ -43,14 +43,14 @@ public class Lz4Compressor : ICompressor
                 if (compressedLength == 0)
                 {
                     //0 length means stream end, use buffer in exact size of uncompressed data
-                    return Allocator<byte>.Shared.CreateOwner(b, 0, decompressedSize);
+                    return Allocator<byte>.Shared.CreateOwner(buffer, 0, decompressedSize);
                 }
 
                 if (compressedLength > cs.Length)
                     throw new InvalidDataException("Invalid LZ4 compressed length");
 
-                const int N = 0xF0;
-                var method = token & N;
+                const int CompressionMethodMask = 0xF0;
+                var method = token & CompressionMethodMask;
 
                 //verify compression method
                 switch (method)
@@ -74,14 +74,14 @@ public class Lz4Compressor : ICompressor
                             throw new InvalidOperationException("Decompressed data size is too large");
                     }
 
-                    var oldBuffer = b;
-                    b = Allocator<byte>.Shared.Rent(bufferSize);
+                    var oldBuffer = buffer;
+                    buffer = Allocator<byte>.Shared.Rent(bufferSize);
 
-                    oldBuffer.AsSpan(0, decompressedSize).CopyTo(b.AsSpan());
+                    oldBuffer.AsSpan(0, decompressedSize).CopyTo(buffer.AsSpan());
                     Allocator<byte>.Shared.Return(oldBuffer);
                 }
 
-                int result = LZ4Codec.Decode(cs[..compressedLength], b.AsSpan()[decompressedSize..]);
+                int result = LZ4Codec.Decode(cs[..compressedLength], buffer.AsSpan()[decompressedSize..]);
 
                 if (result < 0 || result != decompressedLength)
                     throw new InvalidOperationException("Error decompressing LZ4 stream");
@@ -94,7 +94,7 @@ public class Lz4Compressor : ICompressor
         catch
         {
             //return buffer on error
-            Allocator<byte>.Shared.Return(b);
+            Allocator<byte>.Shared.Return(buffer);
             throw;
         }
     }

@@ -7,20 +7,20 @@ public class BucketArray<T> : IEnumerable<KeyValuePair<int, T>>
 	//To index into the bucket list, use the remaining high bits
 	private readonly T[][] _array;
 
-	public BucketArray(int e)
+	public BucketArray(int bucketCount)
 	{
-		_array = new T[e][];
+		_array = new T[bucketCount][];
 	}
 
-	public ref T this[int e]
+	public ref T this[int index]
 	{
-		get { return ref (_array[e >> 10] ??= new T[1024])[e & 1023]; }
+		get { return ref (_array[index >> 10] ??= new T[1024])[index & 1023]; }
 	}
 
-	public void EnsureBucketCreatedForIndex(int e)
+	public void EnsureBucketCreatedForIndex(int index)
 	{
-		if (_array[e >> 10] == null)
-			Interlocked.CompareExchange(ref _array[e >> 10], new T[1024], null);
+		if (_array[index >> 10] == null)
+			Interlocked.CompareExchange(ref _array[index >> 10], new T[1024], null);
 	}
 
 	public IEnumerator<KeyValuePair<int, T>> GetEnumerator()

@@ -2,8 +2,8 @@ namespace Peltafen.Common;
 
 public class RefHolder<T> where T : class?, IDisposable
 {
-    public static RefHolder<T>? Create(IRef<T>? e) =>
-        e is null ? null : new RefHolder<T> { Ref = e.Value };
+    public static RefHolder<T>? Create(IRef<T>? itemRef) =>
+        itemRef is null ? null : new RefHolder<T> { Ref = itemRef.Value };
     
     public required IRef<T> Ref { get; init; }
 }

@@ -31,7 +31,6 @@ public static partial class ConfigurationLoader
         logger = logger.ForContext("SourceContext", nameof(ConfigurationLoader));
 
         logger.Information("Loading JS stylesheets from config/stylesheet.js");
-        var baseDirectory = AppContext.BaseDirectory;
 
         var conditionalFiles = ConfigFileEnumerator.EnumerateFiles("stylesheet", worldType.GetConfigPostfixes(), [".js"], conditionals);
         foreach (var (fileName, stream) in conditionalFiles)
@@ -106,7 +105,6 @@ public static partial class ConfigurationLoader
         logger = logger.ForContext("SourceContext", nameof(ConfigurationLoader));
 
         logger.Information("Loading biome colors from config/biomecolors.txt");
-        var baseDirectory = AppContext.BaseDirectory;
 
         var conditionalFiles = ConfigFileEnumerator.EnumerateFiles("biomecolors", worldType.GetConfigPostfixes(), [".txt"], conditionals);
         foreach (var (fileName, stream) in conditionalFiles)
@@ -151,7 +149,6 @@ public static partial class ConfigurationLoader
         logger = logger.ForContext("SourceContext", nameof(ConfigurationLoader));
 
         logger.Information("Loading biome tints from config/biometints.txt");
-        var baseDirectory = AppContext.BaseDirectory;
 
         var conditionalFiles = ConfigFileEnumerator.EnumerateFiles("biometints", worldType.GetConfigPostfixes(), [".txt"], conditionals);
         foreach (var (fileName, stream) in conditionalFiles)
@@ -216,7 +213,6 @@ public static partial class ConfigurationLoader
         logger = logger.ForContext("SourceContext", nameof(ConfigurationLoader));
 
         logger.Information("Loading colors from config/colors.txt");
-        var baseDirectory = AppContext.BaseDirectory;
 
         var conditionalFiles = ConfigFileEnumerator.EnumerateFiles("colors", worldType.GetConfigPostfixes(), [".txt"], conditionals);
         foreach (var (fileName, stream) in conditionalFiles)
@@ -264,7 +260,6 @@ public static partial class ConfigurationLoader
         logger = logger.ForContext("SourceContext", nameof(ConfigurationLoader));
 
         logger.Information("Loading block styles from config/blockstyles.txt");
-        var baseDirectory = AppContext.BaseDirectory;
 
         var conditionalFiles = ConfigFileEnumerator.EnumerateFiles("blockstyles", worldType.GetConfigPostfixes(), [".txt"], conditionals);
         foreach (var (fileName, stream) in conditionalFiles)

@@ -52,13 +52,13 @@ public static class LevelEngineFactory
             logger.Error(e, "Error loading game packs");
         }
 
-        if (world is JavaWorld javaWorld1 && javaWorld1.Properties.DataVersion is { } dataVersion && dataVersion >= 5009)
+        if (world is JavaWorld javaWorld && javaWorld.Properties.DataVersion is { } dataVersion && dataVersion >= 5009)
         {
             var defaultBlockStates = ConfigurationLoader.LoadTxtDefaultBlockStates(world.Type, logger);
             if (defaultBlockStates.Count > 0)
             {
                 var defaultBlockStateResolver = new DefaultBlockStateResolver(defaultBlockStates, world.Registry.BlockRegistry);
-                javaWorld1.DefaultBlockStateResolver = defaultBlockStateResolver;
+                javaWorld.DefaultBlockStateResolver = defaultBlockStateResolver;
             }
         }
 
@@ -73,7 +73,7 @@ public static class LevelEngineFactory
         var biomeNumberMap = ConfigurationLoader.LoadBiomeNumberMaps(world.Type, "biomenumbers", logger);
         world.Registry.BiomeNumberMap.SetBiomeIds(biomeNumberMap);
 
-        var cubiomesIds = ConfigurationLoader.LoadBiomeNumberMaps(world.Type, "cubiomesids", logger) as IReadOnlyDictionary<int, string>;
+        var cubiomesIds = ConfigurationLoader.LoadBiomeNumberMaps(world.Type, "cubiomesids", logger);
         var cubiomesBiomeNumberMap = new BiomeNumberMap(world.Registry.BiomeRegistry, cubiomesIds);
 
         if (world.Type == WorldType.Java)

@@ -20,8 +20,8 @@ public class BlockStateShadowMapProvider
 
     protected override async Task<BlockModelShadowMap[]> GenerateEntry(int key)
     {
-        var serverRenderParams = _blockStateParamsProvider.GetItem(key);
-        if(serverRenderParams == null)
+        var blockStateParams = _blockStateParamsProvider.GetItem(key);
+        if(blockStateParams == null)
             return null;
         using var modelRef = _blockStateModelProvider.GetItem(key);
 
@@ -39,7 +39,7 @@ public class BlockStateShadowMapProvider
                 continue;
 
             var variant = model.Variants[variantIndex].Item;
-            if(serverRenderParams[variantIndex]!.HasShadowMap is false)
+            if(blockStateParams[variantIndex]!.HasShadowMap is false)
                 continue;
 
             BlockModelShadowMap shadowMap;
@@ -57,14 +57,14 @@ public class BlockStateShadowMapProvider
             }
             else
             {
-                var ssm = BlockModelShadowMapMode.Bitmask;
+                var mode = BlockModelShadowMapMode.Bitmask;
 
                 if(variant.Textures.Values.Any(t => t is { Item.HasTransparency: true }))
                 {
-                    ssm = _shadowMapMode;
+                    mode = _shadowMapMode;
                 }
 
-                shadowMap = BlockModelShadowMapGenerator.GetShadowMap(quad, _sunVector, 2, ssm);
+                shadowMap = BlockModelShadowMapGenerator.GetShadowMap(quad, _sunVector, 2, mode);
                 shadowMaps[variantIndex] = shadowMap;
             }
         }

@@ -5,15 +5,15 @@ namespace Peltafen.Core.Isometric;
 public class CompiledAdjustments
 {
     private readonly float[] _mapping;
-    private readonly bool _isPasstrough;
+    private readonly bool _isPassthrough;
 
     public CompiledAdjustments(float gamma, float midtone, float contrast, float power)
     {
         var invGamma = 1 / gamma;
         var midtoneMultiplier = midtone + 1.0f;
 
-        _isPasstrough = invGamma == 1 && midtoneMultiplier == 1 && contrast == 0;
-        if (_isPasstrough)
+        _isPassthrough = invGamma == 1 && midtoneMultiplier == 1 && contrast == 0;
+        if (_isPassthrough)
         {
             _mapping = [];
             return;
@@ -36,7 +36,7 @@ public class CompiledAdjustments
 
     public void AdjustStraight(ref Vector4 value)
     {
-        if (_isPasstrough) return;
+        if (_isPassthrough) return;
 
         value.X = _mapping[(int)(value.X * 0xFFFF) + 0x10000];
         value.Y = _mapping[(int)(value.Y * 0xFFFF) + 0x10000];

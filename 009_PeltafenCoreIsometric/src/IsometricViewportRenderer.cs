@@ -93,14 +93,14 @@ public static partial class IsometricViewportRenderer
 			? Allocator<byte>.Shared.Allocate(destWidth * destHeight)
 			: null;
 		var blockDepth = occludeDepth != null
-			? ((IMemoryOwner<byte>)occludeDepth).Memory.Span
+			? occludeDepth.Memory.Span
 			: default;
 
 		blockDepth.Clear();
 
 		using var occlusionColorArr = Allocator<Vector4>.Shared.Allocate(destWidth * destHeight);
 
-		var occlusionColor = ((IMemoryOwner<Vector4>)occlusionColorArr).Memory.Span;
+		var occlusionColor = occlusionColorArr.Memory.Span;
 
 		occlusionColor.Clear();
 
@@ -305,7 +305,7 @@ public static partial class IsometricViewportRenderer
 		}
 		finally
 		{
-			(occupationMap as IDisposable)?.Dispose();
+			occupationMap.Dispose();
 		}
 	}
 

@@ -21,10 +21,9 @@ public static class RenderQuadGenerator
     public static MultipartRenderQuadsWithTextures GetQuadsWithTextures(
         IEnumerable<RenderQuads> parts, Dictionary<string, Common.IRef<ITextureWithMetadata>?>? textures)
     {
-        Dictionary<string, Common.IRef<ITextureWithMetadata>?>? texturesFinal = textures;
         List<RenderQuadsWithTextures> source = [];
         source.AddRange(parts.Select<RenderQuads, RenderQuadsWithTextures>(p =>
-            GetQuadsWithTextures(p, texturesFinal)));
+            GetQuadsWithTextures(p, textures)));
 
         return new MultipartRenderQuadsWithTextures(source.ToArray());
     }
@@ -45,13 +44,12 @@ public static class RenderQuadGenerator
     public static MultipartRenderQuads GetQuads(
         IReadOnlyList<ModelReference> parts, Viewpoint? backfaceCullingViewpoint = null)
     {
-        Viewpoint? backfaceCullingViewpoint1 = backfaceCullingViewpoint;
         if (parts.Sum(x => x.Model.Elements?.Length * 6 ?? 0) == 0)
             return new MultipartRenderQuads([]);
 
         List<RenderQuads> source = [];
         source.AddRange(parts.Select<ModelReference, RenderQuads>(r =>
-            GetQuads(r, backfaceCullingViewpoint1)));
+            GetQuads(r, backfaceCullingViewpoint)));
         return new MultipartRenderQuads(source.ToArray());
     }
 
@@ -124,30 +122,30 @@ public static class RenderQuadGenerator
 
             if (modelReference.X is not null || modelReference.Y is not null || modelReference.Z is not null)
             {
-                Point3D oo = new(8, 8, 8);
+                Point3D blockCenter = new(8, 8, 8);
 
                 if (modelReference.X is not null && modelReference.X != 0)
                 {
-                    Angle ada = Angle.FromDegrees(modelReference.X.Value);
-                    Vector3D ua = new(1, 0, 0);
+                    Angle rotationAngle = Angle.FromDegrees(modelReference.X.Value);
+                    Vector3D rotationAxis = new(1, 0, 0);
                     for (int i = 0; i < rotated.Length; i++)
-                        rotated[i] = oo + (rotated[i] - oo).Rotate(ua, -ada);
+                        rotated[i] = blockCenter + (rotated[i] - blockCenter).Rotate(rotationAxis, -rotationAngle);
                 }
 
                 if (modelReference.Y is not null && modelReference.Y != 0)
                 {
-                    Angle ada = Angle.FromDegrees(modelReference.Y.Value);
-                    Vector3D ua = new(0, 1, 0);
+                    Angle rotationAngle = Angle.FromDegrees(modelReference.Y.Value);
+                    Vector3D rotationAxis = new(0, 1, 0);
                     for (int i = 0; i < rotated.Length; i++)
-                        rotated[i] = oo + (rotated[i] - oo).Rotate(ua, -ada);
+                        rotated[i] = blockCenter + (rotated[i] - blockCenter).Rotate(rotationAxis, -rotationAngle);
                 }
 
                 if (modelReference.Z is not null && modelReference.Z != 0)
                 {
-                    Angle ada = Angle.FromDegrees(modelReference.Z.Value);
-                    Vector3D ua = new(0, 0, 1);
+                    Angle rotationAngle = Angle.FromDegrees(modelReference.Z.Value);
+                    Vector3D rotationAxis = new(0, 0, 1);
                     for (int i = 0; i < rotated.Length; i++)
-                        rotated[i] = oo + (rotated[i] - oo).Rotate(ua, -ada);
+                        rotated[i] = blockCenter + (rotated[i] - blockCenter).Rotate(rotationAxis, -rotationAngle);
                 }
             }
 
@@ -257,12 +255,12 @@ public static class RenderQuadGenerator
 
                 if (face.Rotation.GetValueOrDefault() != 0)
                 {
-                    int rr = (face.Rotation.GetValueOrDefault() / 90) % 4;
+                    int quarterTurns = (face.Rotation.GetValueOrDefault() / 90) % 4;
 
                     Span<Point2D> uvs = new Point2D[4];
                     points.CopyTo(uvs);
                     for (int v = 0; v < 4; v++)
-                        points[(v + rr) % 4] = uvs[v];
+                        points[(v + quarterTurns) % 4] = uvs[v];
                 }
 
                 int tintIndex = face.TintIndex.GetValueOrDefault(-1);

@@ -20,9 +20,9 @@ public static class TopDownBlockModelRenderer
         
         try
         {
-            if (!destImage.DangerousTryGetSinglePixelMemory(out var aaa))
+            if (!destImage.DangerousTryGetSinglePixelMemory(out var destPixels))
                 return;
-            var aaaSpan = aaa.Span;
+            var destSpan = destPixels.Span;
 
             int imageWidth = destImage.Width;
             int imageHeight = destImage.Height;
@@ -40,9 +40,9 @@ public static class TopDownBlockModelRenderer
                     var texImage = quad.TextureIndex is { } textureId
                                    && quadsWithTextures.Textures is { } textures
                                    && textures[textureId] is { } textureRef
-                                   && textureRef.Item.TextureImage?.Item is var texImagee
-                                   && texImagee is not null
-                        ? texImagee
+                                   && textureRef.Item.TextureImage?.Item is var textureImage
+                                   && textureImage is not null
+                        ? textureImage
                         : null;
 
                     if (texImage is not null)
@@ -63,11 +63,11 @@ public static class TopDownBlockModelRenderer
                         Vertex vert_A = verts[0];
                         Vertex vert_B = verts[1];
                         Vertex vert_C = verts[2];
-                        RasterizeTriangleTopDown(vert_A, vert_B, vert_C, texImage, tint, aaaSpan, imageWidth, imageHeight, depthBuffer, destPixelX, destPixelY, pixelSize, viewPoint);
+                        RasterizeTriangleTopDown(vert_A, vert_B, vert_C, texImage, tint, destSpan, imageWidth, imageHeight, depthBuffer, destPixelX, destPixelY, pixelSize, viewPoint);
 
                         // Triangle 2: ACD
                         Vertex vert_D = verts[3];
-                        RasterizeTriangleTopDown(vert_A, vert_C, vert_D, texImage, tint, aaaSpan, imageWidth, imageHeight, depthBuffer, destPixelX, destPixelY, pixelSize, viewPoint);
+                        RasterizeTriangleTopDown(vert_A, vert_C, vert_D, texImage, tint, destSpan, imageWidth, imageHeight, depthBuffer, destPixelX, destPixelY, pixelSize, viewPoint);
                     }
                 }
             }
@@ -196,10 +196,10 @@ Vertex v0, Vertex v1, Vertex v2,
         double area = (py1 - py2) * (px0 - px2) + (px2 - px1) * (py0 - py2);
         if (Math.Abs(area) < 1e-9) return;
 
-        if (!texture.DangerousTryGetSinglePixelMemory(out var kakafkla))
+        if (!texture.DangerousTryGetSinglePixelMemory(out var texturePixels))
             throw new InvalidOperationException("texture.SinglePixelMemory failed");
 
-        var textureSpan = kakafkla.Span;
+        var textureSpan = texturePixels.Span;
 
         for (int y = minY; y <= maxY; y++)
         {

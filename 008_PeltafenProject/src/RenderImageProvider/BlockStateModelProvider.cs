@@ -57,7 +57,7 @@ public class BlockStateModelProvider : AsyncFallbackProviderBase<IRefC<RandomVar
         }
         if (blockStateDef.Variants != null)
         {
-            return await GetVariantsModelAsnyc(blockState, blockStateDef.Variants).ConfigureAwait(false);
+            return await GetVariantsModelAsync(blockState, blockStateDef.Variants).ConfigureAwait(false);
         }
 
         return null;
@@ -220,7 +220,7 @@ public class BlockStateModelProvider : AsyncFallbackProviderBase<IRefC<RandomVar
         return new RandomVariants<BlockStateModel>(blockModel).CreateC();
     }
 
-    private async Task<IRefC<RandomVariants<BlockStateModel>>?> GetVariantsModelAsnyc(IBlockState blockState, List<JavaDataPackBlockStateVariants> variants)
+    private async Task<IRefC<RandomVariants<BlockStateModel>>?> GetVariantsModelAsync(IBlockState blockState, List<JavaDataPackBlockStateVariants> variants)
     {
         var variant = variants.FirstOrDefault(v => v.When == null || _evaluator.Match(v.When, blockState)) ?? variants.First();
         var randomVariants = new RandomVariant<BlockStateModel>[variant.Variants.Count];

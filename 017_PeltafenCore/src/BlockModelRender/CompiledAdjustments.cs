@@ -5,7 +5,7 @@ namespace Peltafen.Core.BlockModelRender;
 public class CompiledAdjustments
 {
     private readonly float[] _mapping;
-    private readonly bool _isPasstrough;
+    private readonly bool _isPassthrough;
 
     public CompiledAdjustments(float gamma, float contrast, float midtoneFactor,
         float midtoneExponent)
@@ -13,9 +13,9 @@ public class CompiledAdjustments
         var g = 1.0f / gamma;
         var c = contrast + 1;
 
-        _isPasstrough = g == 1 && c == 1 && midtoneFactor == 0;
+        _isPassthrough = g == 1 && c == 1 && midtoneFactor == 0;
 
-        if (_isPasstrough)
+        if (_isPassthrough)
         {
             _mapping = [];
             return;
@@ -40,7 +40,7 @@ public class CompiledAdjustments
 
     public void AdjustStraight(ref System.Numerics.Vector4 value)
     {
-        if (_isPasstrough)
+        if (_isPassthrough)
         {
             return;
         }

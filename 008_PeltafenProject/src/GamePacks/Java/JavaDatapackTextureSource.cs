@@ -34,8 +34,8 @@ public class JavaDatapackTextureSource: ITextureSource
             {
                 if(texture.Height != texture.Width)
                 {
-                    var e = Math.Min(texture.Height, texture.Width);
-                    texture.Mutate(i => i.Crop(e, e));
+                    var size = Math.Min(texture.Height, texture.Width);
+                    texture.Mutate(i => i.Crop(size, size));
                 }
 
                 return RefCountable.Create(texture);

@@ -308,15 +308,15 @@ public static class JavaPacksLoader
 
                     while (reader.ReadLine() is { } line)
                     {
-                        var l = line.IndexOf(':');
+                        var colonIndex = line.IndexOf(':');
 
-                        if (l >= 0)
+                        if (colonIndex >= 0)
                         {
-                            var key = line[..l];
+                            var key = line[..colonIndex];
 
                             if (key == "Implementation-Version")
                             {
-                                version = line[(l + 1)..].Trim();
+                                version = line[(colonIndex + 1)..].Trim();
                                 break;
                             }
                         }
@@ -434,11 +434,11 @@ public static class JavaPacksLoader
         var textureAverageStyles = new List<IStyle>();
         var tintStyles = new List<IStyle>();
         var tags = new List<IStylesheetTag>();
-        var dp = datapacks.Prepend(vanillaPack).ToList();
+        var allPacks = datapacks.Prepend(vanillaPack).ToList();
 
         await JavaTextureAverageSetter.GetDatapackStyles(
             vanillaPack,
-            dp,
+            allPacks,
             textureSource,
             factory,
             null,
@@ -452,7 +452,7 @@ public static class JavaPacksLoader
         {
             await JavaTextureAverageSetter.GetDatapackStyles(
                 datapack,
-                dp,
+                allPacks,
                 textureSource,
                 factory,
                 null,
