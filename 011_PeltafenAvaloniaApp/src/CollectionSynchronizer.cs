@@ -57,9 +57,9 @@ public class CollectionSynchronizer<TSource, TDest> : IDisposable where TSource 
 
         if (e.OldItems != null)
         {
-            foreach (var newItem in e.OldItems)
+            foreach (var oldItem in e.OldItems)
             {
-                _destCollection.Remove(_destCollection.Single(copy => (object) _sourceFromDest(copy) == newItem));
+                _destCollection.Remove(_destCollection.Single(copy => (object) _sourceFromDest(copy) == oldItem));
             }
         }
     }

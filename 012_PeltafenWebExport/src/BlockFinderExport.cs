@@ -58,9 +58,9 @@ public class BlockFinderExport
         }
 
         BlockRect superSet = Options.AreaRect;
-        BlockRect world2Rect = dimension.Regions.BoundsRegionRect.ToBlockRect(world.WorldMetrics);
+        BlockRect worldBlockRect = dimension.Regions.BoundsRegionRect.ToBlockRect(world.WorldMetrics);
         HashSet<RegionPoint> regions = dimension.Regions.GetRegions().ToHashSet();
-        BlockRect selectedBlockRect = superSet.IsEmpty ? world2Rect : BlockRect.Intersect(world2Rect, superSet!);
+        BlockRect selectedBlockRect = superSet.IsEmpty ? worldBlockRect : BlockRect.Intersect(worldBlockRect, superSet);
         RegionRect selectedRegionRect = selectedBlockRect.ToRegionRect(world.WorldMetrics);
         IEnumerable<RegionPoint> selectedRegions = regions.Where(r => selectedRegionRect.Contains(r));
 

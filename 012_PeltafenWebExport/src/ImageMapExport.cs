@@ -114,8 +114,8 @@ namespace Peltafen.WebExport
             // Calculate image size
             var mapImageSizeInPixels =
                 new IntSize(selectedBlockRect.Width, selectedBlockRect.Height).ScaleBy(Options.Zoom);
-            var destWidth = (int)mapImageSizeInPixels.X;
-            var destHeight = (int)mapImageSizeInPixels.Z;
+            var destWidth = mapImageSizeInPixels.X;
+            var destHeight = mapImageSizeInPixels.Z;
 
             Logger.Information("Output image size: {width} x {height} pixels", destWidth, destHeight);
             Logger.Information("Required memory: {memory} MB", destWidth * destHeight * 4 / 1e6);
@@ -147,10 +147,9 @@ namespace Peltafen.WebExport
                 backgroundColor = new Bgra32(backgroundColorRgb.R, backgroundColorRgb.G, backgroundColorRgb.B, backgroundColorRgb.A);
 
             // assembly of whole image from regions
-            var bytes = new Bgra32[destWidth * destHeight];
-            var destPixels = new Memory<Bgra32>(bytes);
-            var destPixelSpan =  destPixels.Span;
-            destPixelSpan.Fill(backgroundColor);
+            var pixels = new Bgra32[destWidth * destHeight];
+            var destPixels = new Memory<Bgra32>(pixels);
+            destPixels.Span.Fill(backgroundColor);
 
             using var destImage = Image.WrapMemory<Bgra32>(destPixels, destWidth, destHeight);
 
@@ -193,7 +192,7 @@ namespace Peltafen.WebExport
                                     var shrinkSize = new IntSize(regionRenderBlockRect.Width, regionRenderBlockRect.Height)
                                         .ScaleBy(Options.Zoom);
                                     image.Mutate(ctx => ctx.Resize(
-                                        new Size((int)shrinkSize.X, (int)shrinkSize.Z),
+                                        new Size(shrinkSize.X, shrinkSize.Z),
                                         KnownResamplers.Lanczos8,
                                         false));
                                 }
@@ -206,7 +205,7 @@ namespace Peltafen.WebExport
                                 {
                                     // The copy itself is not thread safe
                                     destImage.Mutate(d =>
-                                        d.DrawImage(image, new Point((int) pixelOffset.X, (int) pixelOffset.Z), 1f));
+                                        d.DrawImage(image, new Point(pixelOffset.X, pixelOffset.Z), 1f));
 
                                     var updatedRect = r.Result.RenderedPixelRect
                                         .ScaleBy(Math.Min(0, Options.Zoom))
@@ -247,7 +246,7 @@ namespace Peltafen.WebExport
             }
 
             // Save image to file
-            using (var resultImage = Image.LoadPixelData<Bgra32>(bytes.AsSpan(), destWidth, destHeight))
+            using (var resultImage = Image.LoadPixelData<Bgra32>(pixels.AsSpan(), destWidth, destHeight))
             {
                 if (Options.Trim)
                 {

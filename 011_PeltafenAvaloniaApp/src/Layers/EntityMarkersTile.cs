@@ -35,7 +35,7 @@ public class EntityMarkersTile : MarkerTile
         WorkspaceDimension = workspaceDimension;
         MarkerImageProvider = markerImageProvider;
 
-        BlockRect = TileKey.ToTilePoint().ToBlockRect(256).ScaleBy(-TileKey.ZoomLevel);
+        BlockRect = TileKey.ToTilePoint().ToBlockRect(tileSize).ScaleBy(-TileKey.ZoomLevel);
 
         UpdateMarkersAsync();
     }

@@ -32,7 +32,7 @@ public class PlayersMarkerTile : MarkerTile
     {
         WorkspaceDimension = workspaceDimension;
         MarkerImageProvider = markerImageProvider;
-        BlockRect = TileKey.ToTilePoint().ToBlockRect(256).ScaleBy(-TileKey.ZoomLevel);
+        BlockRect = TileKey.ToTilePoint().ToBlockRect(tileSize).ScaleBy(-TileKey.ZoomLevel);
         WorkspaceDimension.WorkspaceLevel.World.Registry.PlayerRegistry.PlayersAdded
             .SubscribePrimitives(players => { if (players.Any(ContainsPlayer)) UpdateMarkersAsync(); })
             .DisposeWith(_disposables);
@@ -63,7 +63,7 @@ public class PlayersMarkerTile : MarkerTile
         var players = new List<IPlayer>();
         var count = 0;
         long sumX = 0;
-        long sumY = 0;
+        long sumZ = 0;
         foreach (var player in WorkspaceDimension.WorkspaceLevel.World.Registry.PlayerRegistry.GetPlayers(
                      BlockRect.ToRegionRect(WorkspaceDimension.WorkspaceLevel.World.WorldMetrics)))
         {
@@ -74,7 +74,7 @@ public class PlayersMarkerTile : MarkerTile
 
             count++;
             sumX += (int)System.Math.Floor(player.Location.Value.X);
-            sumY += (int)System.Math.Floor(player.Location.Value.Z);
+            sumZ += (int)System.Math.Floor(player.Location.Value.Z);
             if (count <= MaxMarkerCount)
             {
                 players.Add(player);
@@ -100,7 +100,7 @@ public class PlayersMarkerTile : MarkerTile
         }
 
         var averageLocation =
-            new BlockPoint((int)(sumX / count), (int)(sumY / count));
+            new BlockPoint((int)(sumX / count), (int)(sumZ / count));
         var manyVM = IoC.Get<ManyMarkersViewModel>();
         manyVM.ContentLocation = averageLocation.ToPoint();
         manyVM.MarkerCount = count;

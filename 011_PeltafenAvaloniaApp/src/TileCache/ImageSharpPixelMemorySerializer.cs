@@ -33,19 +33,19 @@ public class ImageSharpPixelMemorySerializer : ITileSerializer<PixelMemoryTile<B
     {
         using var image = await Image.LoadAsync<Bgra32>(stream).ConfigureAwait(false);
 
-        var pool = Allocator<Bgra32>.Shared.Allocate(tileSize * tileSize);
+        var memoryOwner = Allocator<Bgra32>.Shared.Allocate(tileSize * tileSize);
         for (var y = 0; y < tileSize; y++)
         {
             var pixelRow = image.DangerousGetPixelRowMemory(y)
                            .Span[..tileSize];
-            pixelRow.CopyTo(pool.Memory.Span[(y * tileSize)..]);
+            pixelRow.CopyTo(memoryOwner.Memory.Span[(y * tileSize)..]);
         }
 
         return new PixelMemoryTile<Bgra32>(
             tilePoint,
             tileSize,
-            pool.Memory,
-            pool);
+            memoryOwner.Memory,
+            memoryOwner);
     }
 
     /// <inheritdoc />

@@ -131,8 +131,7 @@ public partial class Map : ReactiveObject, IMap
             return;
         }
 
-        var b = Layers.Aggregate(default(Rect), (current, layer) => current.Union(layer.ContentBounds));
-        ContentBounds = b;
+        ContentBounds = Layers.Aggregate(default(Rect), (current, layer) => current.Union(layer.ContentBounds));
     }
 
     public void Dispose()

@@ -140,9 +140,8 @@ public class NewIsometricImageTileRenderer : ImageTileRenderer
         DirectShadowCaster? shadowCaster = null;
         if (options.UseShadows)
         {
-            var sunAngle2 = ShadowCasterPool.GetSunAngle(_options.SunAltitudeAngle, _options.SunDirectionAngle);
             shadowCaster = new DirectShadowCaster(
-                sunAngle2,
+                sunAngle,
                 _slicerSettings.UseTopY ? _slicerSettings.TopY ?? Dimension.MaxY : Dimension.MaxY,
                 true,
                 _worldMetrics,

@@ -118,7 +118,7 @@ public class SlimeChunkImageTileRenderer : ImageTileRenderer, IDisposable
     private bool IsSlimeChunkJava(ChunkPoint chunkPoint, ulong seed)
     {
         var rand = new JavaRandom(
-            (ulong)seed
+            seed
             + (ulong)(chunkPoint.X * chunkPoint.X * 0x4c1906)
             + (ulong)(chunkPoint.X * 0x5ac0db)
             + ((ulong)(chunkPoint.Z * chunkPoint.Z)) * 0x4307a7

@@ -79,9 +79,7 @@ public class MixedProjectionMap : Peltafen.AvaloniaControls.Map.Model.Map
                 ContentLocation.Location.X / scale,
                 62,
                 ContentLocation.Location.Y / scale, 0, 62, 0, renderParams);
-            var p2 = new Point(pos.Item1 - 50, pos.Item2 - 50);
-            p2 = ContentViewport.ContentToView.Transform(p2);
-            return p2;
+            return ContentViewport.ContentToView.Transform(new Point(pos.Item1 - 50, pos.Item2 - 50));
         }
         return base.GetScrollerPosition();
     }
@@ -194,7 +192,7 @@ public class MixedProjectionMap : Peltafen.AvaloniaControls.Map.Model.Map
         return new Point(point.Item1, point.Item2);
     }
 
-    private Rect GetIsometricScrollBounds(IsometricRenderParams i, BlockRect blockRect, double dpiScale)
+    private Rect GetIsometricScrollBounds(IsometricRenderParams renderParams, BlockRect blockRect, double dpiScale)
     {
         const int minY = -64;
         const int maxY = 319;
@@ -208,7 +206,7 @@ public class MixedProjectionMap : Peltafen.AvaloniaControls.Map.Model.Map
             new Point3D(blockRect.Left, maxY, blockRect.Bottom),
             new Point3D(blockRect.Right, maxY, blockRect.Top),
             new Point3D(blockRect.Right, maxY, blockRect.Bottom),
-        }.Select(p => BlockToIsometricScrollPoint(i, new Point(p.X, p.Z), p.Y, dpiScale)).ToArray();
+        }.Select(p => BlockToIsometricScrollPoint(renderParams, new Point(p.X, p.Z), p.Y, dpiScale)).ToArray();
         var minX = corners.Min(p => p.X);
         var maxX = corners.Max(p => p.X);
         var minYPixel = corners.Min(p => p.Y);

@@ -22,10 +22,10 @@ public partial class HytaleSettingsViewModel : Screen
 	public string DefaultHytaleInstallationPath { get; } = HytaleInstallation.GetHytalePath();
 
 	[Reactive]
-	public partial ReactiveCommand<RxVoid, RxVoid> BrowseHytaleInstallationPathCommad { get; private set; }
+	public partial ReactiveCommand<RxVoid, RxVoid> BrowseHytaleInstallationPathCommand { get; private set; }
 
 	[Reactive]
-	public partial ReactiveCommand<RxVoid, RxVoid> BrowseHytaleAssetsZipFileCommad { get; private set; }
+	public partial ReactiveCommand<RxVoid, RxVoid> BrowseHytaleAssetsZipFileCommand { get; private set; }
 
 	[Reactive]
 	public partial string DefaultHytaleAssetsZipFile { get; private set; }
@@ -39,18 +39,18 @@ public partial class HytaleSettingsViewModel : Screen
 	{
 		await base.OnInitializedAsync(cancellationToken);
 
-		BrowseHytaleInstallationPathCommad = ReactiveCommand.CreateFromTask(BrowseHytaleInstallationPath).DisposeWith(_disposables);
-		BrowseHytaleAssetsZipFileCommad = ReactiveCommand.CreateFromTask(BrowseHytaleAssetsZipFile).DisposeWith(_disposables);
+		BrowseHytaleInstallationPathCommand = ReactiveCommand.CreateFromTask(BrowseHytaleInstallationPath).DisposeWith(_disposables);
+		BrowseHytaleAssetsZipFileCommand = ReactiveCommand.CreateFromTask(BrowseHytaleAssetsZipFile).DisposeWith(_disposables);
 
 		this.WhenAnyValue(x => x.GuiSettings.HytaleInstallationPath)
 			.SubscribePrimitives(x =>
 			{
-				_ = RefreshDefaultHytaleClientPath();
+				_ = RefreshDefaultHytaleAssetsZipFile();
 			})
 			.DisposeWith(_disposables);
 	}
 
-	private async Task RefreshDefaultHytaleClientPath()
+	private async Task RefreshDefaultHytaleAssetsZipFile()
 	{
 		string installPath = GuiSettings.HytaleInstallationPath.NullIfEmptyOrWhitespace() is { } ip ? ip : HytaleInstallation.GetHytalePath();
 

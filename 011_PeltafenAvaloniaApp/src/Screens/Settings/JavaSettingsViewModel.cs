@@ -20,23 +20,23 @@ public partial class JavaSettingsViewModel(GuiSettings guiSettings) : Screen
 
 	public string DefaultJavaInstallationPath { get; } = JavaInstallation.GetMinecraftPath();
 
-	[Reactive] public partial ReactiveCommand<RxVoid, RxVoid> BrowseJavaInstallationPathCommad { get; private set; }
+	[Reactive] public partial ReactiveCommand<RxVoid, RxVoid> BrowseJavaInstallationPathCommand { get; private set; }
 
-	[Reactive] public partial ReactiveCommand<RxVoid, RxVoid> BrowseJavaClientJarCommad { get; private set; }
+	[Reactive] public partial ReactiveCommand<RxVoid, RxVoid> BrowseJavaClientJarCommand { get; private set; }
 
 	[Reactive] public partial string DefaultJavaClientJar { get; private set; }
 
 	protected override async Task OnInitializedAsync(CancellationToken cancellationToken)
 	{
 		await base.OnInitializedAsync(cancellationToken);
-		BrowseJavaInstallationPathCommad = ReactiveCommand.CreateFromTask(async () =>
+		BrowseJavaInstallationPathCommand = ReactiveCommand.CreateFromTask(async () =>
 		{
 			if (TopLevel.GetTopLevel(ShellWindowView.Instance) is { } top
 			    && await top.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Select local Minecraft installation folder" }) is [var folder]
 			    && folder.TryGetLocalPath() is { } path)
 				GuiSettings.JavaInstallationPath = path;
 		}).DisposeWith(_disposables);
-		BrowseJavaClientJarCommad = ReactiveCommand.CreateFromTask(async () =>
+		BrowseJavaClientJarCommand = ReactiveCommand.CreateFromTask(async () =>
 		{
 			var options = new FilePickerOpenOptions
 			{

@@ -68,16 +68,16 @@ public partial class HytaleLevelBrowserItem : CollectionBrowserItem, IHavePath
 
         var dimensionIds = await Peltafen.Level.DataSources.World.EnumDimensionIdsAsync(Path);
 
-        var removeableItems = ItemsCache.Items.Cast<HytaleDimensionBrowserItem>().Where(item => !dimensionIds.Contains(item.DimensionId));
-        foreach (var removeableItem in removeableItems.ToArray())
+        var removableItems = ItemsCache.Items.Cast<HytaleDimensionBrowserItem>().Where(item => !dimensionIds.Contains(item.DimensionId));
+        foreach (var removableItem in removableItems.ToArray())
         {
-            ItemsCache.Remove(removeableItem);
+            ItemsCache.Remove(removableItem);
         }
 
-        var removedWorlds = dimensionIds.Where(s => ItemsCache.Items.Cast<HytaleDimensionBrowserItem>().All(item => item.DimensionId != s));
-        foreach (var removedWorld in removedWorlds)
+        var newDimensionIds = dimensionIds.Where(s => ItemsCache.Items.Cast<HytaleDimensionBrowserItem>().All(item => item.DimensionId != s));
+        foreach (var dimensionId in newDimensionIds)
         {
-            ItemsCache.AddOrUpdate(new HytaleDimensionBrowserItem(Path, removedWorld));
+            ItemsCache.AddOrUpdate(new HytaleDimensionBrowserItem(Path, dimensionId));
         }
     }
 }
