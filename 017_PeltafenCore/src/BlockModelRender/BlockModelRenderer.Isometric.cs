@@ -424,10 +424,10 @@ public static partial class IsometricBlockModelRenderer
         }
 
         var denominatorReciprocal = 1.0f / denominator;
-        var barycentricUStep = dy12 * denominatorReciprocal;
-        var barycentricVStep = dx21 * denominatorReciprocal;
-        var depthVStep = dy20 * denominatorReciprocal;
-        var depthWStep = dx02 * denominatorReciprocal;
+        var baryUStepX = dy12 * denominatorReciprocal;
+        var baryUStepY = dx21 * denominatorReciprocal;
+        var baryVStepX = dy20 * denominatorReciprocal;
+        var baryVStepY = dx02 * denominatorReciprocal;
 
         var startSampleX = iMinX + 0.5f;
         var startSampleY = iMinY + 0.5f;
@@ -436,29 +436,29 @@ public static partial class IsometricBlockModelRenderer
         var rowStartBaryV = (dy20 * (startSampleX - v2.X) + dx02 * (startSampleY - v2.Y))
             * denominatorReciprocal;
 
-        var depthUStepDelta = v0.Depth - v2.Depth;
-        var depthVStepDelta = v1.Depth - v2.Depth;
-        var depthUStep = barycentricUStep * depthUStepDelta + depthVStep * depthVStepDelta;
-        var depthWStep2 = barycentricVStep * depthUStepDelta + depthWStep * depthVStepDelta;
-        var rowDepth = v2.Depth + rowStartBaryU * depthUStepDelta + rowStartBaryV * depthVStepDelta;
+        var depthDelta0 = v0.Depth - v2.Depth;
+        var depthDelta1 = v1.Depth - v2.Depth;
+        var depthStepX = baryUStepX * depthDelta0 + baryVStepX * depthDelta1;
+        var depthStepY = baryUStepY * depthDelta0 + baryVStepY * depthDelta1;
+        var rowDepth = v2.Depth + rowStartBaryU * depthDelta0 + rowStartBaryV * depthDelta1;
 
-        var texUStepDelta = v0.U - v2.U;
-        var texVStepDelta = v1.U - v2.U;
-        var texUStep = barycentricUStep * texUStepDelta + depthVStep * texVStepDelta;
-        var texVStep2 = barycentricVStep * texUStepDelta + depthWStep * texVStepDelta;
-        var rowU = v2.U + rowStartBaryU * texUStepDelta + rowStartBaryV * texVStepDelta;
+        var texUDelta0 = v0.U - v2.U;
+        var texUDelta1 = v1.U - v2.U;
+        var texUStepX = baryUStepX * texUDelta0 + baryVStepX * texUDelta1;
+        var texUStepY = baryUStepY * texUDelta0 + baryVStepY * texUDelta1;
+        var rowU = v2.U + rowStartBaryU * texUDelta0 + rowStartBaryV * texUDelta1;
 
-        var texVStepDelta2 = v0.V - v2.V;
-        var texVStepDelta3 = v1.V - v2.V;
-        var texVStep = barycentricUStep * texVStepDelta2 + depthVStep * texVStepDelta3;
-        var texVStep3 = barycentricVStep * texVStepDelta2 + depthWStep * texVStepDelta3;
-        var rowV = v2.V + rowStartBaryU * texVStepDelta2 + rowStartBaryV * texVStepDelta3;
+        var texVDelta0 = v0.V - v2.V;
+        var texVDelta1 = v1.V - v2.V;
+        var texVStepX = baryUStepX * texVDelta0 + baryVStepX * texVDelta1;
+        var texVStepY = baryUStepY * texVDelta0 + baryVStepY * texVDelta1;
+        var rowV = v2.V + rowStartBaryU * texVDelta0 + rowStartBaryV * texVDelta1;
 
-        var aoStepDelta = v0.AmbientOcclusion - v2.AmbientOcclusion;
-        var aoStepDelta2 = v1.AmbientOcclusion - v2.AmbientOcclusion;
-        var aoUStep = barycentricUStep * aoStepDelta + depthVStep * aoStepDelta2;
-        var aoVStep = barycentricVStep * aoStepDelta + depthWStep * aoStepDelta2;
-        var rowAo = v2.AmbientOcclusion + rowStartBaryU * aoStepDelta + rowStartBaryV * aoStepDelta2;
+        var aoDelta0 = v0.AmbientOcclusion - v2.AmbientOcclusion;
+        var aoDelta1 = v1.AmbientOcclusion - v2.AmbientOcclusion;
+        var aoStepX = baryUStepX * aoDelta0 + baryVStepX * aoDelta1;
+        var aoStepY = baryUStepY * aoDelta0 + baryVStepY * aoDelta1;
+        var rowAo = v2.AmbientOcclusion + rowStartBaryU * aoDelta0 + rowStartBaryV * aoDelta1;
 
         var hasHitMap = !hitMap.IsEmpty;
         var hasAoPixels = !aoPixels.IsEmpty;
@@ -483,12 +483,12 @@ public static partial class IsometricBlockModelRenderer
                     currentBaryU + currentBaryV > 1.0f ||
                     currentDepth < depthBuffer[itemIndex])
                 {
-                    currentBaryU += barycentricUStep;
-                    currentBaryV += depthVStep;
-                    currentDepth += depthUStep;
-                    currentU += texUStep;
-                    currentV += texVStep;
-                    currentAo += aoUStep;
+                    currentBaryU += baryUStepX;
+                    currentBaryV += baryVStepX;
+                    currentDepth += depthStepX;
+                    currentU += texUStepX;
+                    currentV += texVStepX;
+                    currentAo += aoStepX;
                     itemIndex++;
                     continue;
                 }
@@ -520,12 +520,12 @@ public static partial class IsometricBlockModelRenderer
 
                 if (color.A == 0)
                 {
-                    currentBaryU += barycentricUStep;
-                    currentBaryV += depthVStep;
-                    currentDepth += depthUStep;
-                    currentU += texUStep;
-                    currentV += texVStep;
-                    currentAo += aoUStep;
+                    currentBaryU += baryUStepX;
+                    currentBaryV += baryVStepX;
+                    currentDepth += depthStepX;
+                    currentU += texUStepX;
+                    currentV += texVStepX;
+                    currentAo += aoStepX;
                     itemIndex++;
                     continue;
                 }
@@ -585,20 +585,20 @@ public static partial class IsometricBlockModelRenderer
                     };
                 }
 
-                currentBaryU += barycentricUStep;
-                currentBaryV += depthVStep;
-                currentDepth += depthUStep;
-                currentU += texUStep;
-                currentV += texVStep;
-                currentAo += aoUStep;
+                currentBaryU += baryUStepX;
+                currentBaryV += baryVStepX;
+                currentDepth += depthStepX;
+                currentU += texUStepX;
+                currentV += texVStepX;
+                currentAo += aoStepX;
                 itemIndex++;
             }
-            rowStartBaryU += barycentricVStep;
-            rowStartBaryV += depthWStep;
-            rowDepth += depthWStep2;
-            rowU += texVStep2;
-            rowV += texVStep3;
-            rowAo += aoVStep;
+            rowStartBaryU += baryUStepY;
+            rowStartBaryV += baryVStepY;
+            rowDepth += depthStepY;
+            rowU += texUStepY;
+            rowV += texVStepY;
+            rowAo += aoStepY;
         }
     }
 }

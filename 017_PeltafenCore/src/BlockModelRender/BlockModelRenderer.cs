@@ -103,7 +103,7 @@ public static class BlockModelRenderer
     public static BlockModelQuad[] GetQuads(IReadOnlyList<IBlockModelPart> blockModels,
         IReadOnlyDictionary<string, IRef<ITextureWithMetadata>?> loadedTextures, Viewpoint? viewPoint)
     {
-        using var blockModelQuadsMaybe = new ArrayPoolBufferWriter<BlockModelQuad>();
+        using var blockModelQuads = new ArrayPoolBufferWriter<BlockModelQuad>();
 
         foreach (var blockModel in blockModels)
         {
@@ -406,7 +406,7 @@ public static class BlockModelRenderer
                             new() { WorldPos = p3, UV = uv[3] }
                         };
 
-                        blockModelQuadsMaybe.Write(new()
+                        blockModelQuads.Write(new()
                         {
                             Verts = blockModelVerts,
                             TintIndex = tintNum,
@@ -418,7 +418,7 @@ public static class BlockModelRenderer
             }
         }
 
-        return blockModelQuadsMaybe.WrittenMemory.ToArray();
+        return blockModelQuads.WrittenMemory.ToArray();
     }
 
     public static BlockModelShadowMap GetShadowMap(IReadOnlyList<IBlockModelPart> blockModels,

@@ -574,15 +574,15 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
         var rect = ChunkRect.BoundsRectOf(jobs.Select(j => j.Request.Item.ChunkRect));
 
         var chunkArray = Allocator<ChunkPoint>.Shared.Rent(_worldMetrics.ChunksPerRegion * _worldMetrics.ChunksPerRegion);
-        int chunkPoints = 0;
+        int chunkPointCount = 0;
         foreach (var c in dataSource.GetChunkPoints())
         {
             if (rect.Contains(c))
             {
-                chunkArray[chunkPoints++] = c;
+                chunkArray[chunkPointCount++] = c;
             }
         }
-        var regionChunkPoints = new ArraySegment<ChunkPoint>(chunkArray, 0, chunkPoints);
+        var regionChunkPoints = new ArraySegment<ChunkPoint>(chunkArray, 0, chunkPointCount);
         regionChunkPoints.AsSpan().Sort((a, b) =>
         {
             int result = Comparer<int>.Default.Compare(a.X % 32 / 16, b.X % 32 / 16);
@@ -667,13 +667,13 @@ public class RegionChunkProcessorService : IChunkProcessorService, IAsyncDisposa
 
         _queuedJobs.RemoveWhere(j => canceledJobs.Contains(j));
 
-        foreach (var regionJobKvp in canceledJobs)
+        foreach (var job in canceledJobs)
         {
-            if (regionJobKvp.Processing == 0)
+            if (job.Processing == 0)
             {
                 try
                 {
-                    await regionJobKvp.Finish().ConfigureAwait(false);
+                    await job.Finish().ConfigureAwait(false);
                 }
                 catch (Exception e)
                 {

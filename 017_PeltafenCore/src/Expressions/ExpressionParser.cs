@@ -191,8 +191,6 @@ public static class ExpressionParser
     
     private static ParsedExpression ParseRoot(ExpressionTokenizer tokenizer, string? defaultNamespace)
     {
-        var expression = ParseExpression(tokenizer, defaultNamespace);
-        
-        return expression;
+        return ParseExpression(tokenizer, defaultNamespace);
     }
 }

@@ -99,10 +99,10 @@ public class ExpressionTokenizer
 		       (TextCanContainColon || c != ':');
 	}
 
-	public bool GetNext(params ExpressionToken[] exceptedTokens)
+	public bool GetNext(params ExpressionToken[] expectedTokens)
 	{
 		var result = GetNext();
-		ExceptTokens(exceptedTokens);
+		ExpectTokens(expectedTokens);
 		return result;
 	}
 
@@ -114,7 +114,7 @@ public class ExpressionTokenizer
 	public ExpressionToken Token { get; private set; }
 	public bool Eof { get; private set; }
 
-	public void ExceptTokens(params ExpressionToken[] tokens)
+	public void ExpectTokens(params ExpressionToken[] tokens)
 	{
 		if (!tokens.Contains(Token))
 		{

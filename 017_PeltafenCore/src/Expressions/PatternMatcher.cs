@@ -7,7 +7,7 @@ public class PatternMatcher
 	private readonly ReadOnlyMemory<char> _pattern;
 	private readonly bool _hasQuestionMarks;
 	private readonly PatternKind _patternKind;
-	private readonly int _asterixPosition;
+	private readonly int _asteriskPosition;
 	private readonly Regex _regex;
 
 	public PatternKind PatternKind => _patternKind;
@@ -51,14 +51,14 @@ public class PatternMatcher
 			}
 			else
 			{
-				_asterixPosition = _pattern.Span.IndexOf('*');
-				if (_asterixPosition != _pattern.Span.LastIndexOf('*'))
+				_asteriskPosition = _pattern.Span.IndexOf('*');
+				if (_asteriskPosition != _pattern.Span.LastIndexOf('*'))
 				{
 					_patternKind = PatternKind.Regex;
 				}
 				else
 				{
-					_patternKind = _asterixPosition < 0 ? PatternKind.Exact : PatternKind.StartsAndEndsWith;
+					_patternKind = _asteriskPosition < 0 ? PatternKind.Exact : PatternKind.StartsAndEndsWith;
 				}
 			}
 		}
@@ -94,8 +94,8 @@ public class PatternMatcher
 			case PatternKind.Contains:
 				return value.IndexOf(pattern) >= 0;
 			case PatternKind.StartsAndEndsWith:
-				var prefix = pattern[.._asterixPosition];
-				var suffix = pattern[(_asterixPosition + 1)..];
+				var prefix = pattern[.._asteriskPosition];
+				var suffix = pattern[(_asteriskPosition + 1)..];
 				if (value.Length < prefix.Length + suffix.Length)
 				{
 					return false;
@@ -145,8 +145,7 @@ public class PatternMatcher
 			return false;
 		}
 
-		var editedTagValueLength = pattern.Length;
-		value = value.Slice(value.Length - editedTagValueLength);
+		value = value.Slice(value.Length - pattern.Length);
 
 		for (var i = 0; i < pattern.Length; i++)
 		{

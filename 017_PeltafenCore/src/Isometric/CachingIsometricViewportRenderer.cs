@@ -246,13 +246,13 @@ public class CachingIsometricViewportRenderer : IAsyncDisposable
 
         var blockStateStyles = _isoContext.Item.CombinedProvider.GetItem(blockStateIndex.Value);
         var variantIndex = blockStateStyles == null ? -1 : GetVariantIndex(x, z, y, blockStateStyles.Length);
-        var blockState1 = blockStateStyles?[variantIndex];
+        var blockImage = blockStateStyles?[variantIndex];
 
         var tint = GetTint(sections, x, z, y, blockStateIndex);
 
         var result = new BlockToRender()
         {
-            BlockImage = blockState1,
+            BlockImage = blockImage,
             NeighborMap = neighborMap,
             EdgeNeighborMap = edgeNeighborMap,
             UseAmbientOcclusion = useAmbientOcclusion,

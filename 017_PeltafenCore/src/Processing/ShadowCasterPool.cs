@@ -52,7 +52,7 @@ public class ShadowCasterPool : IDisposable
             throw new ArgumentException("zoomLevel must be <= 5");
         }
 
-        var shadowCasterTask = await _shadowCasters.GetOrAdd(zoomLevel, tuple => new Lazy<Task<IRef<ShadowCaster>>>(() =>
+        var shadowCasterRef = await _shadowCasters.GetOrAdd(zoomLevel, _ => new Lazy<Task<IRef<ShadowCaster>>>(() =>
             {
                 return Task.Run(() =>
                 {
@@ -63,7 +63,7 @@ public class ShadowCasterPool : IDisposable
             }, LazyThreadSafetyMode.ExecutionAndPublication)
         ).Value.ConfigureAwait(false);
 
-        return shadowCasterTask.Clone();
+        return shadowCasterRef.Clone();
     }
 
     public void Dispose()

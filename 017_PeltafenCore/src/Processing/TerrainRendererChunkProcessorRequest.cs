@@ -35,7 +35,7 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
     IHighlightSettings highlightSettings,
     IHighlightService<TPixel> highlightService,
     BlockTagAssociations blockTagAssociations,
-    BlockStateTagNameAssociations blockStateTagNameNameAssociations,
+    BlockStateTagNameAssociations blockStateTagNameAssociations,
     IRef<ShadowCaster>? shadowCaster,
     WorldMetrics worldMetrics,
     WorldType worldType,
@@ -86,7 +86,7 @@ public class TerrainRendererChunkProcessorRequest<TPixel>(
     public ITerrainRendererBlockStyleProvider StyleProvider { get; } = styleProvider;
     public ITerrainRendererBiomeTintsProvider BiomeTintsProvider { get; } = biomeTintsProvider;
     public IBlockImageProvider ModelRenderProvider { get; } = modelRenderProvider;
-    public BlockStateTagNameAssociations BlockStateTagNameAssociations { get; } = blockStateTagNameNameAssociations;
+    public BlockStateTagNameAssociations BlockStateTagNameAssociations { get; } = blockStateTagNameAssociations;
     public BlockTagAssociations BlockTagAssociations { get; } = blockTagAssociations;
     public IBlockModelShadowMapSource BlockModelShadowMapSource { get; } = blockModelShadowMapSource;
 

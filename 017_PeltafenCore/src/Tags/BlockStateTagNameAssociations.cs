@@ -108,17 +108,17 @@ public class BlockStateTagNameAssociations : IGeneratorFactory
         var blockIndex =
             _blockRegistry.GetBlockIndexFromState(blockState);
 
-        var blockStateIndependentTags =
+        var stateDependentTags =
             _blockTagAssociations.GetBlockStateDependentTagsForBlock(
                 blockIndex);
 
-        var blockStateDependentTags
+        var stateIndependentTagNames
             = _blockTagAssociations.GetBlockStateIndependentTagNamesForBlock(
                 blockIndex);
 
-        Volatile.Write(ref _entries[blockState], blockStateDependentTags);
+        Volatile.Write(ref _entries[blockState], stateIndependentTagNames);
 
-        if (blockStateIndependentTags.Count == 0 ||
+        if (stateDependentTags.Count == 0 ||
             _blockRegistry.GetBlockState(blockState).PropertiesList.Count == 0)
         {
             _generators[blockState].Finished();
@@ -127,15 +127,15 @@ public class BlockStateTagNameAssociations : IGeneratorFactory
 
         List<TagName>? tagNames = null;
 
-        for (var i = 0; i < blockStateIndependentTags.Count; i++)
+        for (var i = 0; i < stateDependentTags.Count; i++)
         {
-            var tagAssociation = blockStateIndependentTags[i];
+            var tagAssociation = stateDependentTags[i];
 
             if (_blockStateExpressionEvaluator.Match(
                     tagAssociation.SolvedExpression!,
                     _blockRegistry.GetBlockState(blockState)))
             {
-                tagNames ??= blockStateDependentTags.ToList();
+                tagNames ??= stateIndependentTagNames.ToList();
                 _entries[blockState] = tagNames;
 
                 if (tagAssociation.Tag.Name.Name[0] == '-')

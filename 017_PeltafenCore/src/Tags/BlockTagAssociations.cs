@@ -42,9 +42,9 @@ public class BlockTagAssociations : IGeneratorFactory
         // Finish the rest after the first task completes
         for (int i = 0; i < blocks.Length; i++)
         {
-            var blockState = blocks.Span[i];
-            _generators.EnsureBucketCreatedForIndex(blockState);
-            await _generators[blockState].EnsureStarted(this, blockState).ConfigureAwait(false);
+            var block = blocks.Span[i];
+            _generators.EnsureBucketCreatedForIndex(block);
+            await _generators[block].EnsureStarted(this, block).ConfigureAwait(false);
         }
     }
 

@@ -89,8 +89,8 @@ public class TileStore<TTile> : ITileStore<TTile> where TTile : class, ITile
     {
         ThrowIfClosed();
 
-        var regionFileName = GetTileFileName(tilePoint);
-        return File.Exists(regionFileName);
+        var tileFileName = GetTileFileName(tilePoint);
+        return File.Exists(tileFileName);
     }
 
     public Task<TTile?> GetTileAsync(IntPoint tilePoint, CancellationToken ctsToken)
@@ -169,10 +169,10 @@ public class TileStore<TTile> : ITileStore<TTile> where TTile : class, ITile
             ThrowIfClosed();
 
             using var _ = await _tileLock.LockAsync().ConfigureAwait(false);
-            var regionFileName = GetTileFileName(tilePoint);
-            if (File.Exists(regionFileName))
+            var tileFileName = GetTileFileName(tilePoint);
+            if (File.Exists(tileFileName))
             {
-                File.Delete(regionFileName);
+                File.Delete(tileFileName);
             }
         });
     }
@@ -327,13 +327,13 @@ public class TileStore<TTile> : ITileStore<TTile> where TTile : class, ITile
     {
         return Task.Run(async () =>
         {
-            var regionFileName = GetTileFileName(tilePoint);
-            if (!File.Exists(regionFileName))
+            var tileFileName = GetTileFileName(tilePoint);
+            if (!File.Exists(tileFileName))
             {
                 return null;
             }
 
-            var fileStream = new FileStream(regionFileName, FileMode.Open, FileAccess.Read, FileShare.None, 4096, true);
+            var fileStream = new FileStream(tileFileName, FileMode.Open, FileAccess.Read, FileShare.None, 4096, true);
             await using var _ = fileStream.ConfigureAwait(false);
             return await TileSerializer.DeserializeTileAsync(fileStream, tilePoint, TileSize).ConfigureAwait(false);
         }, ctsToken);
@@ -343,15 +343,15 @@ public class TileStore<TTile> : ITileStore<TTile> where TTile : class, ITile
     {
         return Task.Run(async () =>
         {
-            var regionFileName = GetTileFileName(tile.TileLocation);
+            var tileFileName = GetTileFileName(tile.TileLocation);
 
-            var directory = Path.GetDirectoryName(regionFileName);
+            var directory = Path.GetDirectoryName(tileFileName);
             if (directory != null && !Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
             }
 
-            var fileStream = new FileStream(regionFileName, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true);
+            var fileStream = new FileStream(tileFileName, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true);
             await using var _ = fileStream.ConfigureAwait(false);
             await TileSerializer.SerializeTileAsync(tile, fileStream, null).ConfigureAwait(false);
         }, ctsToken);

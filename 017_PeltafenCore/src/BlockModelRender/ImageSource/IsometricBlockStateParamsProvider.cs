@@ -22,8 +22,8 @@ public class IsometricBlockStateParamsProvider : IIsometricBlockStateParamsProvi
 
     private IsometricBlockStateParams[] Generate(int blockStateIndex)
     {
-        var themeGroup = _blockModelSource.Item.GetItem(blockStateIndex);
-        if (themeGroup == null)
+        var blockModels = _blockModelSource.Item.GetItem(blockStateIndex);
+        if (blockModels == null)
         {
             return new[]
             {
@@ -31,12 +31,12 @@ public class IsometricBlockStateParamsProvider : IIsometricBlockStateParamsProvi
             };
         }
 
-        var @params = new IsometricBlockStateParams[themeGroup.Length];
-        for (var i = 0; i < themeGroup.Length; i++)
+        var @params = new IsometricBlockStateParams[blockModels.Length];
+        for (var i = 0; i < blockModels.Length; i++)
         {
-            var theme = themeGroup[i];
-            var isFullCube = theme.Parts.Any(m => m.IsFullCube);
-            var ambientOcclusion = theme.Parts.Any(m => m.AmbientOcclusion ?? true);
+            var blockModel = blockModels[i];
+            var isFullCube = blockModel.Parts.Any(m => m.IsFullCube);
+            var ambientOcclusion = blockModel.Parts.Any(m => m.AmbientOcclusion ?? true);
             @params[i] = new IsometricBlockStateParams
             {
                 IsFullCube = isFullCube,

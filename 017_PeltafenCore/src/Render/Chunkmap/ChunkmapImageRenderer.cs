@@ -108,9 +108,9 @@ public class ChunkmapImageRenderer
                         return;
                     }
 
-                    var hashByte = span[partOfChunkRow];
+                    var hasChunk = span[partOfChunkRow];
 
-                    if (hashByte == 0)
+                    if (hasChunk == 0)
                     {
                         continue;
                     }

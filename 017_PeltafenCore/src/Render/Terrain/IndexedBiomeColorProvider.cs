@@ -29,6 +29,6 @@ public class IndexedBiomeColorProvider(IBiomeRegistry biomeRegistry, IBiomeColor
         var hash = new XxHash32();
         hash.Append(biomeName.AsSpan().AsBytes());
         var bytes = hash.GetCurrentHash();
-        return new Rgba32((byte)bytes[0], (byte)bytes[1], (byte)bytes[2]);
+        return new Rgba32(bytes[0], bytes[1], bytes[2]);
     }
 }

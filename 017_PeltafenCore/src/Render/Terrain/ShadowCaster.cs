@@ -51,15 +51,14 @@ public class ShadowCaster : IDisposable
             var dz = (double)z / zoomFactor + _offsetBase;
             var initialPos = new Point3D(dx, 0.99609375, dz);
 
-            var tmp = ShadowRayCast.GetIntersectedBlocks(initialPos, sunVector, _maxY)
+            var intersections = ShadowRayCast.GetIntersectedBlocks(initialPos, sunVector, _maxY)
                 .Where(x => x.Item1.X != 0 || x.Item1.Y != 0 || x.Item1.Z != 0)
                 .ToArray();
-            var l = tmp.Length;
-            var blocks = new (BlockPoint3D, double opacity)[l];
+            var blocks = new (BlockPoint3D, double opacity)[intersections.Length];
             for (var i = 0; i < blocks.Length - 1; ++i)
             {
-                blocks[i].Item1 = tmp[i].Item1;
-                blocks[i].Item2 = tmp[i + 1].Item2.DistanceTo(tmp[i].Item2) / Sqrt2;
+                blocks[i].Item1 = intersections[i].Item1;
+                blocks[i].Item2 = intersections[i + 1].Item2.DistanceTo(intersections[i].Item2) / Sqrt2;
             }
 
             _intersectedBlocks[x, z] = blocks;

@@ -81,8 +81,8 @@ public class ShadowMapWithBlockState(
         buffer[inx++] = 0;
 
         chunkContext.Writer.Advance(inx);
-        var chunkRelBlockPoint = blockPoint - BlockRect.TopLeft;
-        _index[chunkRelBlockPoint.Z * BlockRect.Width + chunkRelBlockPoint.X] = offset;
+        var localPoint = blockPoint - BlockRect.TopLeft;
+        _index[localPoint.Z * BlockRect.Width + localPoint.X] = offset;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         void Write(Span<byte> buffer, int blockState, int count, out int i)

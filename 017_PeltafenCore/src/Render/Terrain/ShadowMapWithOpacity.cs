@@ -48,11 +48,11 @@ public class ShadowMapWithOpacity(BlockRect blockRect, WorldMetrics worldMetrics
         buffer.WriteVarShort((short)((sliceBlockSource.Current.Count << 1) | 1), ref inx);
         buffer[inx++] = sliceBlockSource.Current.Metadata?.ShadowOpacity ?? byte.MaxValue;
 
-        var slicLastTopY = sliceBlockSource.Current.TopY - sliceBlockSource.Current.Count;
+        var sliceLastTopY = sliceBlockSource.Current.TopY - sliceBlockSource.Current.Count;
 
         while (sliceBlockSource.MoveNext())
         {
-            var deltaY = slicLastTopY - sliceBlockSource.Current.TopY;
+            var deltaY = sliceLastTopY - sliceBlockSource.Current.TopY;
             if (deltaY > 0)
             {
                 buffer.WriteVarShort((short)(deltaY << 1), ref inx);
@@ -60,14 +60,14 @@ public class ShadowMapWithOpacity(BlockRect blockRect, WorldMetrics worldMetrics
 
             buffer.WriteVarShort((short)((sliceBlockSource.Current.Count << 1) | 1), ref inx);
             buffer[inx++] = sliceBlockSource.Current.Metadata?.ShadowOpacity ?? byte.MaxValue;
-            slicLastTopY = sliceBlockSource.Current.TopY - sliceBlockSource.Current.Count;
+            sliceLastTopY = sliceBlockSource.Current.TopY - sliceBlockSource.Current.Count;
         }
 
         buffer[inx++] = 0;
 
         chunkContext.Writer.Advance(inx);
-        var chunkRelBlockPoint = blockPoint - BlockRect.TopLeft;
-        _index[chunkRelBlockPoint.Z * BlockRect.Width + chunkRelBlockPoint.X] = offset;
+        var localPoint = blockPoint - BlockRect.TopLeft;
+        _index[localPoint.Z * BlockRect.Width + localPoint.X] = offset;
     }
 
     public ShadowMapChunkContext BeginChunk(ChunkPoint chunkPoint)

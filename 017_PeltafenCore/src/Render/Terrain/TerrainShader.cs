@@ -40,7 +40,7 @@ public partial class TerrainShader
         InitShadowPixels();
     }
 
-    private static void F<TPixel>(Span2D<short> elevations, Span2D<short> caveheights, short e, short c, int x, int z, Memory<TPixel> destPixels, 
+    private static void DrawCaveEdge<TPixel>(Span2D<short> elevations, Span2D<short> caveheights, short e, short c, int x, int z, Memory<TPixel> destPixels, 
         int destStride, int imageX, int imageY, int zoomFactor, TPixel color, int dx, int dy, int dtx, int dty, int sx, int sz) where TPixel : IPixel, new()    {
         var ne = elevations[z, x];
         var big = zoomFactor > 8;
@@ -78,12 +78,12 @@ public partial class TerrainShader
         var c = caveheights[bz, bx];
         var color = Color.Black.ToPixel<T>();
         
-        F(elevations, caveheights, e, c, bx - 1, bz, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, 0, 1, 0, 0, 1);
-        F(elevations, caveheights, e, c, bx, bz - 1, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, 0, 0, 1, 1, 0);
+        DrawCaveEdge(elevations, caveheights, e, c, bx - 1, bz, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, 0, 1, 0, 0, 1);
+        DrawCaveEdge(elevations, caveheights, e, c, bx, bz - 1, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, 0, 0, 1, 1, 0);
         if(zoomFactor >= 4)
         {
-            F(elevations, caveheights, e, c, bx + 1, bz, destPixels, destStride, imageX, imageY, zoomFactor, color, zoomFactor - 1, 0, zoomFactor - 2, 0, 0, 1);
-            F(elevations, caveheights, e, c, bx, bz + 1, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, zoomFactor - 1, 0, zoomFactor - 2, 1, 0);
+            DrawCaveEdge(elevations, caveheights, e, c, bx + 1, bz, destPixels, destStride, imageX, imageY, zoomFactor, color, zoomFactor - 1, 0, zoomFactor - 2, 0, 0, 1);
+            DrawCaveEdge(elevations, caveheights, e, c, bx, bz + 1, destPixels, destStride, imageX, imageY, zoomFactor, color, 0, zoomFactor - 1, 0, zoomFactor - 2, 1, 0);
         }
     }
 
@@ -265,13 +265,13 @@ public partial class TerrainShader
         ShadowPixels = new Dictionary<int, Rgba32[,][]>();
         for(var zoomFactor = 2; zoomFactor <= 128; zoomFactor *= 2)
         {
-            var gotDataS = Assembly.GetAssembly(typeof(TerrainShader))!;
-            var gotDataSResName = gotDataS.GetName().Name + string.Format(".Resources.shadow{0}.png", zoomFactor);
-            using(var gotDataBr = gotDataS.GetManifestResourceStream(gotDataSResName))
+            var assembly = Assembly.GetAssembly(typeof(TerrainShader))!;
+            var resourceName = assembly.GetName().Name + string.Format(".Resources.shadow{0}.png", zoomFactor);
+            using(var resourceStream = assembly.GetManifestResourceStream(resourceName))
             {
-                using(var gotDataImg = Image.Load<Rgba32>(gotDataBr!))
+                using(var image = Image.Load<Rgba32>(resourceStream!))
                 {
-                    var tw = gotDataImg.Width / 3;
+                    var tw = image.Width / 3;
                     var pixels = new Rgba32[3, 3][];
 
                     for(var i = 0; i < 3; i++)
@@ -281,7 +281,7 @@ public partial class TerrainShader
                             var pixelArray = new Rgba32[tw * tw];
                             for(var k = 0; k < tw; k++)
                             {
-                                var sourceSpan = gotDataImg.DangerousGetPixelRowMemory(j * tw + k).Span;
+                                var sourceSpan = image.DangerousGetPixelRowMemory(j * tw + k).Span;
                                 sourceSpan = sourceSpan.Slice(i * tw, tw);
                                 sourceSpan.CopyTo(pixelArray.AsSpan(k * tw, tw));
                             }

@@ -22,9 +22,9 @@ public class ChunkmapTileSource(IWorldDimension regions, int tileSize, WorldMetr
     public async Task<ChunkmapTile?> GetTileAsync(IntPoint tilePoint, CancellationToken ctsToken)
     {
         // find the region that holds the top left block of this tile
-        var pk = tilePoint.ToBlockRect(TileSize).ToRegionRect(_worldMetrics).TopLeft;
+        var regionPoint = tilePoint.ToBlockRect(TileSize).ToRegionRect(_worldMetrics).TopLeft;
 
-        using var dataSource = await Regions.Regions.GetRegion(pk, ctsToken).ConfigureAwait(false);
+        using var dataSource = await Regions.Regions.GetRegion(regionPoint, ctsToken).ConfigureAwait(false);
 
         if (dataSource is null)
             return null; // outside world

@@ -82,9 +82,9 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
         _includeBiomes     = includeBiomes ?? _chunkIncludeBiomes;
 
         CurrentBlockPoint = blockPoint;
-        var rBp = CurrentBlockPoint.ToChunkRelative(_worldMetrics);
-        _rx = rBp.X;
-        _rz = rBp.Z;
+        var chunkRelative = CurrentBlockPoint.ToChunkRelative(_worldMetrics);
+        _rx = chunkRelative.X;
+        _rz = chunkRelative.Z;
 
         _currentY = _worldChunk.MaxY + 1;
 
@@ -144,7 +144,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
 
         var minY   = _worldChunk.MinY;
         int currY  = _currentY;
-        int currBp = GetSectionRelativeBlockY(currY, _worldMetrics.BlocksPerSection);
+        int sectionRelativeY = GetSectionRelativeBlockY(currY, _worldMetrics.BlocksPerSection);
 
         Current.BlockState = null;
         Current.Biome      = null;
@@ -154,7 +154,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
         while (true)
         {
             currY--;
-            currBp--;
+            sectionRelativeY--;
 
             if (currY < minY)
             {
@@ -167,9 +167,9 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
 
             int blockStateIndex;
 
-            if (currBp < 0)
+            if (sectionRelativeY < 0)
             {
-                currBp = _worldMetrics.BlocksPerSection - 1;
+                sectionRelativeY = _worldMetrics.BlocksPerSection - 1;
 
                 int sectionY = _worldChunk.Sections[_currentSectionInx - 1].SectionY;
 
@@ -187,14 +187,14 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
                         Current.BlockState = _airBlock.Index;
                         Current.Count      = (short)(currY + 1 - (sectionY * _worldMetrics.BlocksPerSection + _worldMetrics.BlocksPerSection));
                         currY              = sectionY * _worldMetrics.BlocksPerSection + _worldMetrics.BlocksPerSection;
-                        currBp             = 0;
+                        sectionRelativeY             = 0;
                         continue;
                     }
                     else if (Current.BlockState == _airBlock.Index)
                     {
                         Current.Count += (short)(currY + 1 - (sectionY * _worldMetrics.BlocksPerSection + _worldMetrics.BlocksPerSection));
                         currY         =  sectionY * _worldMetrics.BlocksPerSection + _worldMetrics.BlocksPerSection;
-                        currBp        =  0;
+                        sectionRelativeY        =  0;
                         continue;
                     }
                     else
@@ -204,7 +204,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
                         if (_includeBiomes)
                         {
                             if (currSection.HasBiomes)
-                                Current.Biome = currSection.GetBiomeIndex(_rx, _rz, currBp);
+                                Current.Biome = currSection.GetBiomeIndex(_rx, _rz, sectionRelativeY);
                             else
                                 Current.Biome = _worldChunk.GetBiomeIndex(_rx, _rz, currY);
                         }
@@ -215,8 +215,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
                 }
             }
 
-            var blockStateIndexTmp = currSection.GetBlockStateIndex(_rx, _rz, currBp);
-            blockStateIndex = blockStateIndexTmp ?? _airBlock.Index;
+            blockStateIndex = currSection.GetBlockStateIndex(_rx, _rz, sectionRelativeY) ?? _airBlock.Index;
 
             if (Current.BlockState is not null)
             {
@@ -238,7 +237,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
                 if (_includeBiomes)
                 {
                     if (currSection.HasBiomes)
-                        Current.Biome = currSection.GetBiomeIndex(_rx, _rz, currBp);
+                        Current.Biome = currSection.GetBiomeIndex(_rx, _rz, sectionRelativeY);
                     else
                         Current.Biome = _worldChunk.GetBiomeIndex(_rx, _rz, currY);
                 }
@@ -247,7 +246,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
 
                 if (_includeBlockLight)
                 {
-                    if (currBp == _worldMetrics.BlocksPerSection - 1)
+                    if (sectionRelativeY == _worldMetrics.BlocksPerSection - 1)
                     {
                         Current.Light = 0;
 
@@ -260,7 +259,7 @@ public class BlocksToTerrainDbConverter : IEnumerator<TerrainDbBlock>
                         }
                     }
                     else
-                        Current.Light = currSection.GetBlockLight(_rx, _rz, currBp + 1);
+                        Current.Light = currSection.GetBlockLight(_rx, _rz, sectionRelativeY + 1);
                 }
             }
             else

@@ -27,9 +27,6 @@ public class SliceGenerator
 
     private SliceTile CreateTile(IntPoint tileLocation, int tileSize)
     {
-        var tileBlockRect = tileLocation.ToBlockRect(tileSize);
-        var tileWidth = tileBlockRect.Width;
-        var tileHeight = tileBlockRect.Height;
         return new SliceTile(tileLocation, tileSize, _worldMetrics);
     }
 
@@ -41,22 +38,22 @@ public class SliceGenerator
         paletteBuilder.GetOrAddPaletteIndex(BlockRegistry.Air.Index);
         var biomesPaletteBuilder = new PaletteBuilder<int>();
         var terrainBlocks = new List<TerrainDbBlockData>();
-        var block = BlockRegistry.GetOrAddBlockProperty("waterlogged");
-        block.GetOrAddValue(Encoding.UTF8.GetBytes("true"), TagType.String, BinaryNbtFormat.NetworkLittleEndian);
+        var waterloggedProperty = BlockRegistry.GetOrAddBlockProperty("waterlogged");
+        waterloggedProperty.GetOrAddValue(Encoding.UTF8.GetBytes("true"), TagType.String, BinaryNbtFormat.NetworkLittleEndian);
         var converter = new TerrainDbBlocksToSliceBlocksConverter();
-        foreach (var blocksForBlockX in tile.TileLocation.ToBlockRect(tile.TileSize).EnumBlocksZx())
+        foreach (var blockPoint in tile.TileLocation.ToBlockRect(tile.TileSize).EnumBlocksZx())
         {
             converter.Reset(
                 SliceGeneratorBlockStateSettingsProvider,
                 Options,
                 BlockRegistry,
-                dbTile.GetBlocksRecycling(blocksForBlockX).GetEnumerator(),
-                dbTile.TopYs[dbTile.GetArrayIndex(blocksForBlockX)],
+                dbTile.GetBlocksRecycling(blockPoint).GetEnumerator(),
+                dbTile.TopYs[dbTile.GetArrayIndex(blockPoint)],
                 false,
                 false,
                 false);
             var sliceBlock = converter.MoveNext() ? converter.Current : null;
-            var arrayIndex = tile.GetArrayIndex(blocksForBlockX);
+            var arrayIndex = tile.GetArrayIndex(blockPoint);
             tile.BlockOffsets[arrayIndex] = (sliceBlock is { BlockState: not null }) ? terrainBlocks.Count : -1;
             tile.BlockCounts[arrayIndex] = (sliceBlock is { BlockState: not null }) ? (byte)1 : (byte)0;
             if (sliceBlock != null)

@@ -190,7 +190,7 @@ public class TerrainDbBlocksToSliceBlocksConverter : IEnumerator<SliceBlock>
             }
 
             
-            var isBlocking = meta.BlockType is BlockType.Air;
+            var isAir = meta.BlockType is BlockType.Air;
             
             var isCaveBreaking = meta.BlockType is BlockType.Solid or BlockType.Unknown;
             var isCaveNonBlocking = isCaveBreaking || meta.BlockType is BlockType.Fluid;
@@ -198,7 +198,7 @@ public class TerrainDbBlocksToSliceBlocksConverter : IEnumerator<SliceBlock>
 
             if (Current.BlockState is null)
             {
-                if (isBlocking)
+                if (isAir)
                 {
                     isMust = false;
                     if (isUg)

@@ -41,9 +41,9 @@ public class BiomeFinderDataSource : IHighlightBlockBoolDataSource, IHighlightBl
         {
             for (var y = Math.Max(Options.MinY, section.SectionY*16); y < Math.Min(Options.MaxY+1,section.SectionY*16+16); y++)
             {
-                var blockState = chunk.GetBiomeIndex(biomePoint.X, biomePoint.Z, y);
+                var biomeIndex = chunk.GetBiomeIndex(biomePoint.X, biomePoint.Z, y);
 
-                if (blockState.HasValue && BiomeMatchMap.IsMatch(blockState.Value))
+                if (biomeIndex.HasValue && BiomeMatchMap.IsMatch(biomeIndex.Value))
                 {
                     SetValue(blockPoint);
                     return;
@@ -52,9 +52,9 @@ public class BiomeFinderDataSource : IHighlightBlockBoolDataSource, IHighlightBl
         }
     }
 
-    private bool IsMatch(int blockState)
+    private bool IsMatch(int biome)
     {
-        return BiomeMatchMap.IsMatch(blockState);
+        return BiomeMatchMap.IsMatch(biome);
     }
 
     public bool Prepare(ReadOnlyMemory<int> blockStates, ReadOnlyMemory<int> biomes)

@@ -36,13 +36,13 @@ public class BiomeFinderDataSourceFactory : IHighlightBlockDataSourceFactory
     {
     }
 
-    public IHighlightBlockDataSource CreateDataSource(BlockRect BiomeRect)
+    public IHighlightBlockDataSource CreateDataSource(BlockRect blockRect)
     {
         var options = new BiomeFinderDataSourceOptions
         {
             MinY = (short?) Settings.MinY ?? short.MinValue,
             MaxY = (short?) Settings.MaxY ?? short.MaxValue
         };
-        return new BiomeFinderDataSource(BiomeRect, _biomeMatchMap, options, _worldMetrics);
+        return new BiomeFinderDataSource(blockRect, _biomeMatchMap, options, _worldMetrics);
     }
 }

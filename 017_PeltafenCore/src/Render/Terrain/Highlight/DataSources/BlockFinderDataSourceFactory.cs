@@ -14,13 +14,13 @@ public class BlockFinderDataSourceFactory : IHighlightBlockDataSourceFactory
         IBlockStateExpressionEvaluator evaluator,
         IBlockFinderHighlightDataSourceSettings settings, 
         Level.Abstractions.BlockRegistry.IBlockRegistry blockRegistry,
-        BlockExpressionResolver bockExpressionResolver, string defaultNamespace)
+        BlockExpressionResolver blockExpressionResolver, string defaultNamespace)
     {
         Settings = settings;
 
         _expression = ExpressionParser.Parse(Settings.Expression.AsMemory(), defaultNamespace);
         
-        bockExpressionResolver.ResolveExpression(_expression);
+        blockExpressionResolver.ResolveExpression(_expression);
         
         _matchMap = new MatchMap<int>(blockState =>
         {
