@@ -23,7 +23,7 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace Peltafen.Tests.Core;
 
 // The small Java world of Level/Data/JavaWorld (chunks 0..1 x 0..1; odd chunk x desert with sand, else plains with grass at y=63;
-// a water pool at x 4-7, z 4-7 of chunk 0,0; diamond_ore at 8,12,8 of each chunk) with the tag and expression engines 017 works with.
+// a water pool at x 4-7, z 4-7 of chunk 0,0; diamond_ore at 8,12,8 of each chunk) with the tag and expression engines Peltafen.Core works with.
 internal sealed class CoreWorld : IAsyncDisposable
 {
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;

@@ -6,7 +6,7 @@ using Peltafen.Project;
 
 namespace Peltafen.Tests.Idm;
 
-// Shaped like 017's IWorkspaceMapSettings / IHighlightSettings / IStylesheetSettings.
+// Shaped like Peltafen.Core's IWorkspaceMapSettings / IHighlightSettings / IStylesheetSettings.
 [IdmEntity]
 public interface ITestMapSettings
 {
