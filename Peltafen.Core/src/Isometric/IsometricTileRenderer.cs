@@ -75,10 +75,11 @@ public class IsometricTileRenderer
 
             using var holders = await CreateHoldersAsync(orderedTiles, tileScale, cancellationToken).ConfigureAwait(false);
 
-            using var shadowMapHolders = _shadowMapCache == null ? null : await CreateShadowmapHoldersOrReleaseAsync(orderedTiles, tileScale, holders, cancellationToken).ConfigureAwait(false);
-
+            IMemoryOwner<IShadowMapCacheHolder?>? shadowMapHolders = null;
             try
             {
+                shadowMapHolders = _shadowMapCache == null ? null : await CreateShadowmapHoldersAsync(orderedTiles, tileScale, holders, cancellationToken).ConfigureAwait(false);
+
                 var nativeTileProcessingActionBlock = CreateNativeTileProcessingActionBlock(tileScale, updateTileFunc);
 
                 var chunkPreloadingBlock = new TransformBlock<(IntPoint, TTile, IAsyncChunkCacheHolder, IShadowMapCacheHolder?), (IntPoint, TTile, IAsyncChunkCacheHolder, IShadowMapCacheHolder?)>(async (v) =>
@@ -198,6 +199,7 @@ public class IsometricTileRenderer
                 }
 
                 holders.Memory.Span.Clear();
+                shadowMapHolders?.Dispose();
             }
         }
     }
@@ -308,29 +310,6 @@ public class IsometricTileRenderer
 
             result.Memory.Span.Clear();
             result.Dispose();
-
-            throw;
-        }
-    }
-
-    private async Task<IMemoryOwner<IShadowMapCacheHolder?>> CreateShadowmapHoldersOrReleaseAsync(ReadOnlyMemory<ITileToRender> tiles, int tileScale, IMemoryOwner<IAsyncChunkCacheHolder> holders, CancellationToken cancellationToken)
-    {
-        try
-        {
-            return await CreateShadowmapHoldersAsync(tiles, tileScale, holders, cancellationToken).ConfigureAwait(false);
-        }
-        catch
-        {
-            for (int i = 0; i < holders.Memory.Length; i++)
-            {
-                var holder = holders.Memory.Span[i];
-                if (holder != null)
-                {
-                    await holder.DisposeAsync().ConfigureAwait(false);
-                }
-            }
-
-            holders.Memory.Span.Clear();
 
             throw;
         }
