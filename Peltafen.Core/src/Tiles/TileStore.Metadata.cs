@@ -152,22 +152,14 @@ public class TileStore<TTile, TMetadata> : ITileStore<TTile,TMetadata>
         Task<TTile> task;
         lock (_savingTiles)
         {
-            _savingTiles.TryGetValue(tile.TileLocation, out var previous);
-            task = ChainSaveTileAsync(previous, tile);
+            task = _savingTiles.TryGetValue(tile.TileLocation, out var previous)
+                ? previous.ContinueWith(_ => InternalSaveTileAsync(tile)).Unwrap()
+                : InternalSaveTileAsync(tile);
             _savingTiles[tile.TileLocation] = task;
         }
         await task;
 		_savingTiles.TryRemove(new KeyValuePair<IntPoint, Task<TTile>>(tile.TileLocation, task));
 	}
-
-    async Task<TTile> ChainSaveTileAsync(Task<TTile> previous, TTile tile)
-    {
-        if (previous != null)
-        {
-            try { await previous.ConfigureAwait(false); } catch { }
-        }
-        return await InternalSaveTileAsync(tile).ConfigureAwait(false);
-    }
 
     async Task<TTile> InternalSaveTileAsync(TTile tile)
     {
