@@ -23,7 +23,7 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(short));
-		ReadFully(reader, span);
+		reader.BaseStream.ReadExactly(span);
 		return temp;
 	}
 
@@ -34,7 +34,7 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(int));
-		ReadFully(reader, span);
+		reader.BaseStream.ReadExactly(span);
 		return temp;
 	}
 
@@ -45,18 +45,7 @@ public static class BinaryReaderExtensions
 		var tempMemory  = temp.AsMemory();
 		using var pin   = tempMemory.Pin();
 		Span<byte> span = new(pin.Pointer, temp.Length * sizeof(long));
-		ReadFully(reader, span);
+		reader.BaseStream.ReadExactly(span);
 		return temp;
-	}
-
-	private static void ReadFully(BinaryReader reader, Span<byte> span)
-	{
-		while (!span.IsEmpty)
-		{
-			var read = reader.Read(span);
-			if (read == 0)
-				throw new EndOfStreamException();
-			span = span[read..];
-		}
 	}
 }
