@@ -57,11 +57,7 @@ public class BedrockWorld : IWorld
         }
         catch
         {
-            if (result.LevelDb != null)
-            {
-                await result.LevelDb.DisposeAsync().ConfigureAwait(false);
-            }
-            result.Registry?.Dispose();
+            await result.DisposeAsync().ConfigureAwait(false);
             throw;
         }
         return result;
@@ -101,8 +97,9 @@ public class BedrockWorld : IWorld
 
     public async ValueTask DisposeAsync()
     {
-        await LevelDb.DisposeAsync().ConfigureAwait(false);
-        Registry.Dispose();
+        if (LevelDb != null)
+            await LevelDb.DisposeAsync().ConfigureAwait(false);
+        Registry?.Dispose();
     }
 
     public IEnumerable<string> EnumDimensionIds()
