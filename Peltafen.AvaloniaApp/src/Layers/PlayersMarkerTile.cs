@@ -55,6 +55,13 @@ public class PlayersMarkerTile : MarkerTile
         return true;
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+            _disposables.Dispose();
+        base.Dispose(disposing);
+    }
+
     private async Task UpdateMarkersAsync()
     {
         WorkspaceDimension.WorkspaceLevel.World.Registry.PlayerRegistry.EnsureLoadedAsync();
