@@ -22,8 +22,10 @@ public static class WorldProperties
         var rootTag = World.DeserializeLevelDat(levelDataPath)
             ?? throw new Exception($"Cannot load level.dat from \"{levelDataPath}\"");
 
-        var worldGenSettings = File.Exists(levelDataPath)
-            ? World.DeserializeLevelDat(levelDataPath)
+        var worldGenSettingsPath = Path.Combine(path, "data", "minecraft", "world_gen_settings.dat");
+
+        var worldGenSettings = File.Exists(worldGenSettingsPath)
+            ? World.DeserializeLevelDat(worldGenSettingsPath)
             : null;
 
         return worldType switch
