@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace Peltafen.Minecraft.Nbt;
 
@@ -6,7 +7,7 @@ public static class TagNodeExtensions
 {
 	public static TagNode CreateNode(TagType tagType)
 	{
-		return Activator.CreateInstance(GetTagClass(tagType)) as TagNode
+		return RuntimeHelpers.GetUninitializedObject(GetTagClass(tagType)) as TagNode
 		    ?? throw new InvalidOperationException($"Error creating TagNode instance of type {tagType}");
 	}
 
