@@ -10,9 +10,9 @@ namespace Peltafen.Core.Expressions
     {
         public ResolvedPropsExpression(IReadOnlyList<KeyValuePair<string, string>> properties, IReadOnlyList<KeyValuePair<BlockProperty, string>> resolvedProperties) : base(properties)
         {
-            ResolvedProperties = resolvedProperties;
+            base.ResolvedProperties = resolvedProperties;
         }
 
-        public IReadOnlyList<KeyValuePair<BlockProperty, string>> ResolvedProperties { get; }
+        public new IReadOnlyList<KeyValuePair<BlockProperty, string>> ResolvedProperties => base.ResolvedProperties;
     }
 }
