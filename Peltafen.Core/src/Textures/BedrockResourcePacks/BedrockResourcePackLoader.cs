@@ -40,7 +40,9 @@ public static class BedrockResourcePackLoader
             ContractResolver = new DefaultContractResolver
             {
                 NamingStrategy = new SnakeCaseNamingStrategy(false, false)
-            }
+            },
+            // A module type other than resources or data (script, client_data, skin_pack, ...) is left null
+            Error = (_, e) => e.ErrorContext.Handled = e.ErrorContext.Member is "type"
         };
 
         return JsonConvert.DeserializeObject<Manifest>(json, jsonSerializerSettings);
