@@ -23,13 +23,13 @@ public class JavaDataPackTextureSource(
             dataPack.Dispose();
     }
 
-    public async Task<Image<Rgba32>?> GetTextureImage(string textureName)
+    public async Task<IRef<Image<Rgba32>>?> GetTextureImage(string textureName)
     {
         foreach (var dataPack in _dataPacks.Reverse())
         {
             var result = await dataPack.Item.GetTextureAsync(textureName).ConfigureAwait(false);
             if (result is not null)
-                return result;
+                return RefCountable.Create(result);
         }
         return null;
     }
